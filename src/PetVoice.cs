@@ -1,0 +1,390 @@
+using System;
+using System.Collections;
+using BepInEx.Configuration;
+using Strobotnik.Klattersynth;
+using UnityEngine;
+using Object = UnityEngine.Object;
+
+namespace PetCompanion;
+
+internal sealed class PetVoice
+{
+	internal struct Dyn
+	{
+		internal float Volume;
+
+		internal float Speed;
+
+		internal float Pitch;
+	}
+
+	private TTSVoice _tts;
+
+	private AudioSource _src;
+
+	private readonly PetFollower _f;
+
+	private bool _failed;
+
+	internal Dyn? Last;
+
+	private Dyn? _now;
+
+	private AudioSource _cloud;
+
+	private float _checkAt;
+
+	/// <summary>
+	/// Builds a new array on each call; either entry is null until its source has been created.
+	/// </summary>
+	internal AudioSource[] Sources => new AudioSource[2] { _src, _cloud };
+
+	/// <summary>
+	/// While a per-line Dyn is set it overrides the configured value; otherwise the config value is
+	/// clamped to 0..2.
+	/// </summary>
+	private float Vol
+	{
+		get
+		{
+			Dyn? now = _now;
+			if (now.HasValue)
+			{
+				return _now.Value.Volume;
+			}
+			return Mathf.Clamp(TuneConfig.Volume.Value, 0f, 2f);
+		}
+	}
+
+	private float Spd
+	{
+		get
+		{
+			Dyn? now = _now;
+			if (now.HasValue)
+			{
+				return _now.Value.Speed;
+			}
+			return Mathf.Clamp(TuneConfig.Speed.Value, 0.5f, 1.6f);
+		}
+	}
+
+	private float Pit
+	{
+		get
+		{
+			Dyn? now = _now;
+			if (now.HasValue)
+			{
+				return _now.Value.Pitch;
+			}
+			return Mathf.Clamp(TuneConfig.Pitch.Value, 0.5f, 2f);
+		}
+	}
+
+	internal PetVoice(PetFollower f)
+	{
+		_f = f;
+	}
+
+	/// <summary>
+	/// Built once and cached. After one exception _failed stays set, so later calls return false
+	/// without retrying.
+	/// </summary>
+	private bool Build()
+	{
+		if ((Object)(object)_tts != (Object)null)
+		{
+			return true;
+		}
+		if (_failed)
+		{
+			return false;
+		}
+		try
+		{
+			GameObject val = new GameObject("PetVoice");
+			// The object stays inactive until the voices are assigned, so TTSVoice only wakes with
+			// its voices already in place.
+			val.SetActive(false);
+			val.transform.SetParent(((Component)_f).transform, false);
+			val.transform.localPosition = Vector3.up * 0.8f;
+			AudioSource val2 = val.AddComponent<AudioSource>();
+			val2.playOnAwake = false;
+			val2.spatialBlend = 0.85f;
+			val2.minDistance = 2f;
+			val2.maxDistance = 22f;
+			val2.rolloffMode = AudioRolloffMode.Linear;
+			val2.pitch = 1f;
+			val2.volume = 1f;
+			if ((Object)(object)AudioManager.instance != (Object)null && (Object)(object)AudioManager.instance.TTSSoundGroup != (Object)null)
+			{
+				val2.outputAudioMixerGroup = AudioManager.instance.TTSSoundGroup;
+			}
+			Speech[] array = new Speech[2];
+			for (int i = 0; i < 2; i++)
+			{
+				GameObject val3 = new GameObject("Voice" + i);
+				val3.transform.SetParent(val.transform, false);
+				Speech obj = val3.AddComponent<Speech>();
+				obj.voiceBaseFrequency = 330;
+				// Voice 0 has voicingSource off and voice 1 has it on.
+				obj.voicingSource = i != 0;
+				array[i] = obj;
+			}
+			TTSVoice val4 = val.AddComponent<TTSVoice>();
+			val4.voices = array;
+			val.SetActive(true);
+			_tts = val4;
+			_src = val2;
+			Plugin.Log.LogInfo((object)"Pet voice ready (built by hand)");
+			return true;
+		}
+		catch (Exception ex)
+		{
+			_failed = true;
+			Plugin.Log.LogWarning((object)("Pet voice build failed: " + ex));
+			return false;
+		}
+	}
+
+	/// <summary>
+	/// Starts from volume 0.7, speed 0.95, pitch 1.0, adds mood and punctuation offsets, then
+	/// clamps. With Excited and "Wow!!" the result is volume 0.7+0.25+0.2=1.15, speed 1.15 and
+	/// pitch 1.1. The caps boost does not apply because only 3 letters are present.
+	/// </summary>
+	internal static Dyn Compute(string text, Mood mood)
+	{
+		float num = 0.7f;
+		float num2 = 0.95f;
+		float num3 = 1f;
+		switch (mood)
+		{
+		case Mood.Excited:
+			num += 0.25f;
+			num2 += 0.2f;
+			num3 += 0.1f;
+			break;
+		case Mood.Happy:
+			num += 0.1f;
+			num2 += 0.08f;
+			num3 += 0.05f;
+			break;
+		case Mood.Angry:
+			num += 0.3f;
+			num2 += 0.1f;
+			num3 -= 0.1f;
+			break;
+		case Mood.Sad:
+			num -= 0.25f;
+			num2 -= 0.2f;
+			num3 -= 0.1f;
+			break;
+		case Mood.Worried:
+			num -= 0.1f;
+			num2 += 0.05f;
+			num3 += 0.05f;
+			break;
+		case Mood.Scared:
+			num += 0.1f;
+			num2 += 0.2f;
+			num3 += 0.15f;
+			break;
+		case Mood.Surprised:
+			num += 0.2f;
+			num2 -= 0.05f;
+			num3 += 0.15f;
+			break;
+		case Mood.Proud:
+			num += 0.1f;
+			num2 -= 0.08f;
+			num3 -= 0.03f;
+			break;
+		}
+		string value = text ?? "";
+		int num4 = 0;
+		int num5 = 0;
+		int num6 = 0;
+		string text2 = value;
+		foreach (char c in text2)
+		{
+			if (c == '!' || c == '\uff01')
+			{
+				num4++;
+			}
+			else if (char.IsLetter(c))
+			{
+				num5++;
+				if (char.IsUpper(c))
+				{
+					num6++;
+				}
+			}
+		}
+		// Each '!' adds 0.1, capped at 0.3, so three or more marks all count the same.
+		num += Mathf.Min(0.3f, 0.1f * (float)num4);
+		if (value.Contains("...") || value.Contains("\u2026"))
+		{
+			num2 -= 0.1f;
+		}
+		if (value.Contains("?") || value.Contains("\uff1f"))
+		{
+			num3 += 0.05f;
+		}
+		// Counts as shouting only with at least 4 letters, more than half of them upper case.
+		if (num5 >= 4 && (float)num6 > (float)num5 * 0.5f)
+		{
+			num += 0.15f;
+		}
+		if (value.Length > 60)
+		{
+			num2 += 0.05f;
+		}
+		return new Dyn
+		{
+			Volume = Mathf.Clamp(num, 0.25f, 1.5f),
+			Speed = Mathf.Clamp(num2, 0.6f, 1.4f),
+			Pitch = Mathf.Clamp(num3, 0.7f, 1.5f)
+		};
+	}
+
+	private void Tune()
+	{
+		if (!((Object)(object)_src == (Object)null))
+		{
+			// Speed is applied as the AudioSource pitch, which also raises the tone. The base
+			// frequency is divided by speed to offset that: Pit 1.0 at Spd 1.25 gives
+			// 250/1.25=200.
+			float num = Spd;
+			_src.volume = Vol;
+			_src.pitch = num;
+			int num2 = Mathf.RoundToInt(250f * Pit / num);
+			Speech[] voices = _tts.voices;
+			foreach (Speech val in voices)
+			{
+				if ((Object)(object)val != (Object)null)
+				{
+					val.voiceBaseFrequency = num2;
+				}
+			}
+		}
+	}
+
+	internal void Speak(string text, string lang = null, Mood? mood = null, Dyn? dyn = null)
+	{
+		if (!Plugin.Voice.Value || string.IsNullOrWhiteSpace(text))
+		{
+			return;
+		}
+		// Precedence is an explicit dyn, then a mood-based Compute, then null so the clamped
+		// config values apply. Last records whichever was chosen.
+		if (dyn.HasValue)
+		{
+			_now = dyn;
+		}
+		else if (AiConfig.Ready && TuneConfig.AiVoice.Value && (Object)(object)_f != (Object)null)
+		{
+			_now = Compute(text, mood ?? _f.VoiceMood ?? _f.CurrentMood);
+		}
+		else
+		{
+			_now = null;
+		}
+		Last = _now;
+		// When a cloud URL is set the local synth is skipped, unless the cloud request fails.
+		if (!string.IsNullOrWhiteSpace(AiConfig.TtsUrl.Value) && (Object)(object)_f != (Object)null)
+		{
+			_f.StartCoroutine(Cloud(text));
+			return;
+		}
+		SpeakGame(text, lang);
+	}
+
+	private IEnumerator Cloud(string text)
+	{
+		AudioClip clip = null;
+		string err = null;
+		yield return AiClient.Speak(text, delegate(AudioClip c, string e)
+		{
+			clip = c;
+			err = e;
+		});
+		if ((Object)(object)clip == (Object)null)
+		{
+			Plugin.Log.LogWarning((object)("Pet cloud voice: " + err));
+			// If the cloud request fails, the line is spoken by the local synth in the current
+			// game language.
+			SpeakGame(text, null);
+			yield break;
+		}
+		if ((Object)(object)_cloud == (Object)null)
+		{
+			GameObject val = new GameObject("PetCloudVoice");
+			val.transform.SetParent(((Component)_f).transform, false);
+			val.transform.localPosition = Vector3.up * 0.8f;
+			_cloud = val.AddComponent<AudioSource>();
+			_cloud.spatialBlend = 0.85f;
+			_cloud.minDistance = 2f;
+			_cloud.maxDistance = 22f;
+			_cloud.rolloffMode = AudioRolloffMode.Linear;
+			if ((Object)(object)AudioManager.instance != (Object)null && (Object)(object)AudioManager.instance.TTSSoundGroup != (Object)null)
+			{
+				_cloud.outputAudioMixerGroup = AudioManager.instance.TTSSoundGroup;
+			}
+		}
+		// The single cloud source is reused, so a new clip cuts off the one still playing. Only
+		// speed is applied here, not Pit.
+		_cloud.Stop();
+		_cloud.volume = Vol;
+		_cloud.pitch = Spd;
+		_cloud.clip = clip;
+		_cloud.Play();
+	}
+
+	private void SpeakGame(string text, string lang)
+	{
+		if (!Build())
+		{
+			return;
+		}
+		Tune();
+		string text2 = (string.IsNullOrEmpty(lang) ? Lang.CurrentCode() : lang);
+		// Language codes starting with "vi" produce no local speech at all.
+		if (!text2.StartsWith("vi"))
+		{
+			try
+			{
+				string text3 = text;
+				// ResolveLocale may rewrite the text through ref, so the rewritten text3 is what
+				// gets spoken and logged.
+				string text4 = TTSPronunciation.ResolveLocale(ref text3, text2);
+				_tts.TTSSpeakNow(text3, false, text4);
+				_checkAt = Time.time + 1.5f;
+				Plugin.Log.LogInfo((object)("Pet voice speaks [" + text4 + "]: " + text3));
+			}
+			catch (Exception ex)
+			{
+				Plugin.Log.LogWarning((object)("Pet voice speak: " + ex.Message));
+			}
+		}
+	}
+
+	internal void Tick()
+	{
+		// This is a one-shot diagnostic fired about 1.5 s after speaking. Resetting _checkAt to 0
+		// keeps it from repeating.
+		if (!(_checkAt <= 0f) && !(Time.time < _checkAt) && !((Object)(object)_src == (Object)null))
+		{
+			_checkAt = 0f;
+			Plugin.Log.LogInfo((object)("Pet voice check: playing=" + _src.isPlaying + " volume=" + _src.volume + " mixer=" + (((Object)(object)_src.outputAudioMixerGroup != (Object)null) ? ((Object)_src.outputAudioMixerGroup).name : "none") + " active=" + ((Component)_src).gameObject.activeInHierarchy + " speaking=" + ((Object)(object)_tts != (Object)null && _tts.isSpeaking)));
+		}
+	}
+
+	internal void Stop()
+	{
+		if ((Object)(object)_tts != (Object)null)
+		{
+			_tts.StopAndClearVoice();
+		}
+	}
+}
