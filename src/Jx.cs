@@ -21,7 +21,7 @@ namespace PetCompanion
             // directly.
             return d != null && d.TryGetValue(key, out v) && v is List<object> l ? l : new List<object>();
         }
-        internal static float N(object v, float def)
+        internal static float N(object v, float def = 0f)
         {
             // Only a boxed double is read; any other value gives def.
             return v is double ? (float)(double)v : def;

@@ -48,7 +48,7 @@ internal class PetBrain : MonoBehaviour
     /// still on screen after 1.5 s; below 2 it waits for the screen to clear and 3.5 s of quiet.
     /// Priority 3 and up skips the random roll.
     /// </summary>
-    internal bool Say(string tag, string key, int prio, float cooldown, params object[] args)
+    internal bool Say(string tag, string key, int prio, float cooldown = 0f, params object[] args)
     {
         if (!Plugin.Talk.Value)
         {

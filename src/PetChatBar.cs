@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PetCompanion.I18n;
 using UnityEngine;
 
 namespace PetCompanion;

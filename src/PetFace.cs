@@ -96,7 +96,7 @@ internal sealed class PetFace
 
     internal void Show(Mood m, float seconds)
     {
-        _cur = m == Mood.Default ? 0 : Slot(m);
+        _cur = m == Mood.Neutral ? 0 : Slot(m);
         _until = Time.time + seconds;
     }
 

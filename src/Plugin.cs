@@ -95,6 +95,7 @@ public class Plugin : BaseUnityPlugin
         var h = new Harmony(Guid);
         h.PatchAll(typeof(MenuHook));
         h.PatchAll(typeof(ChatHook));
+        h.PatchAll(typeof(CarryBreakHook));
         // 配置绑定 + 设置页
         LangHost.Init(Config);
         OutfitStore.Init(System.IO.Path.Combine(Paths.ConfigPath, "PetCompanion"), self);

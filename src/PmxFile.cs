@@ -415,15 +415,6 @@ internal sealed class PmxBone
     internal int[] IkLinks;         // From the end inwards, with the angle of each possibly limited
 }
 
-internal sealed class PmxMorph
-{
-    internal string Name;
-    internal string NameEn;
-    internal int Kind;              // 0 group 1 vertex 2 bone 3-7 UV 8 material 9 flip 10 impulse
-    internal int[] Index;           // What it applies to, for the kinds that have them
-    internal float[] Data;          // A vector of three each for a vertex morph, a rate each for a group
-}
-
 internal sealed class PmxBody
 {
     internal string Name;

@@ -1,0 +1,282 @@
+// Stand-in for the engine's legacy input manager, screen and cursor (UnityEngine.Input, KeyCode, Screen, Cursor).
+// All state is driven by the host through GUIHost (PressKey, HoldKey, TypeText, Click, ...).
+using System;
+
+namespace UnityEngine
+{
+    /// <summary>Key codes with the engine's names and numeric values (enough to parse keys from config text).</summary>
+    public enum KeyCode
+    {
+        None = 0,
+        Backspace = 8,
+        Tab = 9,
+        Clear = 12,
+        Return = 13,
+        Pause = 19,
+        Escape = 27,
+        Space = 32,
+        Exclaim = 33,
+        DoubleQuote = 34,
+        Hash = 35,
+        Dollar = 36,
+        Percent = 37,
+        Ampersand = 38,
+        Quote = 39,
+        LeftParen = 40,
+        RightParen = 41,
+        Asterisk = 42,
+        Plus = 43,
+        Comma = 44,
+        Minus = 45,
+        Period = 46,
+        Slash = 47,
+        Alpha0 = 48,
+        Alpha1 = 49,
+        Alpha2 = 50,
+        Alpha3 = 51,
+        Alpha4 = 52,
+        Alpha5 = 53,
+        Alpha6 = 54,
+        Alpha7 = 55,
+        Alpha8 = 56,
+        Alpha9 = 57,
+        Colon = 58,
+        Semicolon = 59,
+        Less = 60,
+        Equals = 61,
+        Greater = 62,
+        Question = 63,
+        At = 64,
+        LeftBracket = 91,
+        Backslash = 92,
+        RightBracket = 93,
+        Caret = 94,
+        Underscore = 95,
+        BackQuote = 96,
+        A = 97,
+        B = 98,
+        C = 99,
+        D = 100,
+        E = 101,
+        F = 102,
+        G = 103,
+        H = 104,
+        I = 105,
+        J = 106,
+        K = 107,
+        L = 108,
+        M = 109,
+        N = 110,
+        O = 111,
+        P = 112,
+        Q = 113,
+        R = 114,
+        S = 115,
+        T = 116,
+        U = 117,
+        V = 118,
+        W = 119,
+        X = 120,
+        Y = 121,
+        Z = 122,
+        LeftCurlyBracket = 123,
+        Pipe = 124,
+        RightCurlyBracket = 125,
+        Tilde = 126,
+        Delete = 127,
+        Keypad0 = 256,
+        Keypad1 = 257,
+        Keypad2 = 258,
+        Keypad3 = 259,
+        Keypad4 = 260,
+        Keypad5 = 261,
+        Keypad6 = 262,
+        Keypad7 = 263,
+        Keypad8 = 264,
+        Keypad9 = 265,
+        KeypadPeriod = 266,
+        KeypadDivide = 267,
+        KeypadMultiply = 268,
+        KeypadMinus = 269,
+        KeypadPlus = 270,
+        KeypadEnter = 271,
+        KeypadEquals = 272,
+        UpArrow = 273,
+        DownArrow = 274,
+        RightArrow = 275,
+        LeftArrow = 276,
+        Insert = 277,
+        Home = 278,
+        End = 279,
+        PageUp = 280,
+        PageDown = 281,
+        F1 = 282,
+        F2 = 283,
+        F3 = 284,
+        F4 = 285,
+        F5 = 286,
+        F6 = 287,
+        F7 = 288,
+        F8 = 289,
+        F9 = 290,
+        F10 = 291,
+        F11 = 292,
+        F12 = 293,
+        F13 = 294,
+        F14 = 295,
+        F15 = 296,
+        Numlock = 300,
+        CapsLock = 301,
+        ScrollLock = 302,
+        RightShift = 303,
+        LeftShift = 304,
+        RightControl = 305,
+        LeftControl = 306,
+        RightAlt = 307,
+        LeftAlt = 308,
+        RightCommand = 309,
+        LeftCommand = 310,
+        LeftWindows = 311,
+        RightWindows = 312,
+        AltGr = 313,
+        Help = 315,
+        Print = 316,
+        SysReq = 317,
+        Break = 318,
+        Menu = 319,
+        Mouse0 = 323,
+        Mouse1 = 324,
+        Mouse2 = 325,
+        Mouse3 = 326,
+        Mouse4 = 327,
+        Mouse5 = 328,
+        Mouse6 = 329,
+        JoystickButton0 = 330,
+        JoystickButton1 = 331,
+        JoystickButton2 = 332,
+        JoystickButton3 = 333,
+        JoystickButton4 = 334,
+        JoystickButton5 = 335,
+        JoystickButton6 = 336,
+        JoystickButton7 = 337,
+        JoystickButton8 = 338,
+        JoystickButton9 = 339,
+        JoystickButton10 = 340,
+        JoystickButton11 = 341,
+        JoystickButton12 = 342,
+        JoystickButton13 = 343,
+        JoystickButton14 = 344,
+        JoystickButton15 = 345,
+        JoystickButton16 = 346,
+        JoystickButton17 = 347,
+        JoystickButton18 = 348,
+        JoystickButton19 = 349,
+    }
+
+    public enum IMECompositionMode
+    {
+        Auto = 0,
+        On = 1,
+        Off = 2,
+    }
+
+    public enum CursorLockMode
+    {
+        None = 0,
+        Locked = 1,
+        Confined = 2,
+    }
+
+    public enum CursorMode
+    {
+        Auto = 0,
+        ForceSoftware = 1,
+    }
+
+    /// <summary>Keyboard and mouse state of the current frame, latched by GUIHost.BeginFrame.</summary>
+    public static partial class Input
+    {
+        public static bool GetKey(KeyCode key) => GUIHost.IsHeld(key);
+        public static bool GetKeyDown(KeyCode key) => GUIHost.WentDown(key);
+        public static bool GetKeyUp(KeyCode key) => GUIHost.WentUp(key);
+
+        public static bool GetKey(string name) => GetKey(GUIHost.ParseKeyName(name));
+        public static bool GetKeyDown(string name) => GetKeyDown(GUIHost.ParseKeyName(name));
+        public static bool GetKeyUp(string name) => GetKeyUp(GUIHost.ParseKeyName(name));
+
+        public static bool GetMouseButton(int button) => GUIHost.IsHeld(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GUIHost.WentDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GUIHost.WentUp(KeyCode.Mouse0 + button);
+
+        public static bool anyKey => GUIHost.AnyHeld;
+        public static bool anyKeyDown => GUIHost.AnyDown;
+
+        /// <summary>Screen pixels, origin at the bottom left (GUI space flipped in y).</summary>
+        public static Vector3 mousePosition => new Vector3(GUIHost.MouseGui.x, Screen.height - GUIHost.MouseGui.y, 0f);
+
+        /// <summary>Wheel notches this frame; y positive when the wheel turns away from the user (scrolling up).</summary>
+        public static Vector2 mouseScrollDelta => GUIHost.ScrollThisFrame;
+
+        public static bool mousePresent => true;
+
+        /// <summary>The characters typed this frame.</summary>
+        public static string inputString => GUIHost.InputStringThisFrame;
+
+        public static IMECompositionMode imeCompositionMode { get; set; } = IMECompositionMode.Auto;
+
+        /// <summary>Text being composed by the input method (host-set via GUIHost.SetComposition).</summary>
+        public static string compositionString => GUIHost.Composition ?? "";
+
+        public static Vector2 compositionCursorPos { get; set; }
+
+        public static bool imeIsSelected => imeCompositionMode == IMECompositionMode.On;
+
+        /// <summary>Named axes: "Horizontal"/"Vertical" from arrows and WASD, "Mouse ScrollWheel" from the wheel.</summary>
+        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
+
+        public static float GetAxisRaw(string axisName)
+        {
+            switch (axisName)
+            {
+                case "Horizontal":
+                    return (GetKey(KeyCode.RightArrow) || GetKey(KeyCode.D) ? 1f : 0f) - (GetKey(KeyCode.LeftArrow) || GetKey(KeyCode.A) ? 1f : 0f);
+                case "Vertical":
+                    return (GetKey(KeyCode.UpArrow) || GetKey(KeyCode.W) ? 1f : 0f) - (GetKey(KeyCode.DownArrow) || GetKey(KeyCode.S) ? 1f : 0f);
+                case "Mouse ScrollWheel":
+                    return mouseScrollDelta.y * 0.1f;
+                default:
+                    return 0f;
+            }
+        }
+
+        public static void ResetInputAxes() => GUIHost.ReleaseAll();
+    }
+
+    /// <summary>Screen size; 1920x1080 unless the host or SetResolution changes it.</summary>
+    public static partial class Screen
+    {
+        public static int width { get; private set; } = 1920;
+        public static int height { get; private set; } = 1080;
+        public static bool fullScreen { get; set; } = true;
+        public static float dpi => 96f;
+
+        public static void SetResolution(int width, int height, bool fullscreen)
+        {
+            Screen.width = Math.Max(1, width);
+            Screen.height = Math.Max(1, height);
+            fullScreen = fullscreen;
+        }
+
+        internal static void SetSize(int w, int h)
+        {
+            width = Math.Max(1, w);
+            height = Math.Max(1, h);
+        }
+    }
+
+    public static partial class Cursor
+    {
+        public static bool visible { get; set; } = true;
+        public static CursorLockMode lockState { get; set; } = CursorLockMode.None;
+    }
+}

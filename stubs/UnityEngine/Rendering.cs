@@ -1,0 +1,2139 @@
+// Stand-in for the engine's rendering data holders (UnityEngine.Mesh, BoneWeight, Material, MaterialPropertyBlock,
+// Shader, Texture/Texture2D, ImageConversion, Renderer, MeshRenderer, MeshFilter, SkinnedMeshRenderer, Light,
+// LineRenderer, TrailRenderer, ParticleSystem, Gradient, AssetBundle, and the UnityEngine.Rendering enums).
+// Nothing is drawn: these objects keep what is put in them, and bounds are computed from the mesh and transform.
+using System;
+using System.Collections.Generic;
+using UnityEngine.Rendering;
+
+namespace UnityEngine.Rendering
+{
+    public enum ShadowCastingMode
+    {
+        Off = 0,
+        On = 1,
+        TwoSided = 2,
+        ShadowsOnly = 3
+    }
+
+    public enum IndexFormat
+    {
+        UInt16 = 0,
+        UInt32 = 1
+    }
+
+    public enum BlendMode
+    {
+        Zero = 0,
+        One = 1,
+        DstColor = 2,
+        SrcColor = 3,
+        OneMinusDstColor = 4,
+        SrcAlpha = 5,
+        OneMinusSrcColor = 6,
+        DstAlpha = 7,
+        OneMinusDstAlpha = 8,
+        SrcAlphaSaturate = 9,
+        OneMinusSrcAlpha = 10
+    }
+
+    public enum CompareFunction
+    {
+        Disabled = 0,
+        Never = 1,
+        Less = 2,
+        Equal = 3,
+        LessEqual = 4,
+        Greater = 5,
+        NotEqual = 6,
+        GreaterEqual = 7,
+        Always = 8
+    }
+
+    public enum CullMode
+    {
+        Off = 0,
+        Front = 1,
+        Back = 2
+    }
+
+    public enum LightShadowResolution
+    {
+        FromQualitySettings = -1,
+        Low = 0,
+        Medium = 1,
+        High = 2,
+        VeryHigh = 3
+    }
+
+    public enum LightProbeUsage
+    {
+        Off = 0,
+        BlendProbes = 1,
+        UseProxyVolume = 2,
+        CustomProvided = 4
+    }
+
+    public enum ReflectionProbeUsage
+    {
+        Off = 0,
+        BlendProbes = 1,
+        BlendProbesAndSkybox = 2,
+        Simple = 3
+    }
+}
+
+namespace UnityEngine
+{
+    public enum MeshTopology
+    {
+        Triangles = 0,
+        Quads = 2,
+        Lines = 3,
+        LineStrip = 4,
+        Points = 5
+    }
+
+    public enum SkinQuality
+    {
+        Auto = 0,
+        Bone1 = 1,
+        Bone2 = 2,
+        Bone4 = 4
+    }
+
+    public enum TextureFormat
+    {
+        Alpha8 = 1,
+        ARGB4444 = 2,
+        RGB24 = 3,
+        RGBA32 = 4,
+        ARGB32 = 5,
+        RGB565 = 7,
+        R16 = 9,
+        DXT1 = 10,
+        DXT5 = 12,
+        RGBA4444 = 13,
+        BGRA32 = 14,
+        RHalf = 15,
+        RGHalf = 16,
+        RGBAHalf = 17,
+        RFloat = 18,
+        RGFloat = 19,
+        RGBAFloat = 20,
+        R8 = 63,
+        RG16 = 62
+    }
+
+    public enum FilterMode
+    {
+        Point = 0,
+        Bilinear = 1,
+        Trilinear = 2
+    }
+
+    public enum TextureWrapMode
+    {
+        Repeat = 0,
+        Clamp = 1,
+        Mirror = 2,
+        MirrorOnce = 3
+    }
+
+    [Flags]
+    public enum MaterialGlobalIlluminationFlags
+    {
+        None = 0,
+        RealtimeEmissive = 1,
+        BakedEmissive = 2,
+        EmissiveIsBlack = 4,
+        AnyEmissive = 3
+    }
+
+    public enum LightType
+    {
+        Spot = 0,
+        Directional = 1,
+        Point = 2,
+        Area = 3,
+        Rectangle = 3,
+        Disc = 4
+    }
+
+    public enum LightShadows
+    {
+        None = 0,
+        Hard = 1,
+        Soft = 2
+    }
+
+    public enum LightRenderMode
+    {
+        Auto = 0,
+        ForcePixel = 1,
+        ForceVertex = 2
+    }
+
+    public enum LineTextureMode
+    {
+        Stretch = 0,
+        Tile = 1,
+        DistributePerSegment = 2,
+        RepeatPerSegment = 3,
+        Static = 4
+    }
+
+    public enum LineAlignment
+    {
+        View = 0,
+        Local = 1,
+        TransformZ = 1
+    }
+
+    public enum GradientMode
+    {
+        Blend = 0,
+        Fixed = 1,
+        PerceptualBlend = 2
+    }
+
+    // ---- mesh -------------------------------------------------------------------------------------
+
+    public struct BoneWeight : IEquatable<BoneWeight>
+    {
+        public float weight0;
+        public float weight1;
+        public float weight2;
+        public float weight3;
+        public int boneIndex0;
+        public int boneIndex1;
+        public int boneIndex2;
+        public int boneIndex3;
+
+        public bool Equals(BoneWeight o) =>
+            weight0 == o.weight0 && weight1 == o.weight1 && weight2 == o.weight2 && weight3 == o.weight3
+            && boneIndex0 == o.boneIndex0 && boneIndex1 == o.boneIndex1 && boneIndex2 == o.boneIndex2 && boneIndex3 == o.boneIndex3;
+
+        public override bool Equals(object obj) => obj is BoneWeight b && Equals(b);
+        public override int GetHashCode() => boneIndex0 ^ (boneIndex1 << 8) ^ weight0.GetHashCode();
+        public static bool operator ==(BoneWeight a, BoneWeight b) => a.Equals(b);
+        public static bool operator !=(BoneWeight a, BoneWeight b) => !a.Equals(b);
+    }
+
+    /// <summary>Vertex data, sub-mesh triangle lists, skin data and blend-shape frames, kept as given.</summary>
+    public partial class Mesh : Object
+    {
+        private sealed class ShapeFrame
+        {
+            internal float Weight;
+            internal Vector3[] Vertices;
+            internal Vector3[] Normals;
+            internal Vector3[] Tangents;
+        }
+
+        private sealed class Shape
+        {
+            internal string Name;
+            internal readonly List<ShapeFrame> Frames = new List<ShapeFrame>();
+        }
+
+        private Vector3[] _vertices = new Vector3[0];
+        private Vector3[] _normals = new Vector3[0];
+        private Vector4[] _tangents = new Vector4[0];
+        private Vector2[] _uv = new Vector2[0];
+        private Vector2[] _uv2 = new Vector2[0];
+        private Color[] _colors = new Color[0];
+        private BoneWeight[] _boneWeights = new BoneWeight[0];
+        private Matrix4x4[] _bindposes = new Matrix4x4[0];
+        private List<int[]> _subMeshes = new List<int[]> { new int[0] };
+        private List<MeshTopology> _topology = new List<MeshTopology> { MeshTopology.Triangles };
+        private List<Shape> _shapes = new List<Shape>();
+        private Bounds _bounds;
+
+        public Mesh()
+        {
+        }
+
+        public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
+        public bool isReadable => true;
+
+        public int vertexCount => _vertices.Length;
+
+        public Vector3[] vertices
+        {
+            get => (Vector3[])_vertices.Clone();
+            set
+            {
+                _vertices = value != null ? (Vector3[])value.Clone() : new Vector3[0];
+                RecalculateBounds();
+            }
+        }
+
+        public Vector3[] normals
+        {
+            get => (Vector3[])_normals.Clone();
+            set => _normals = Checked(value, "normals");
+        }
+
+        public Vector4[] tangents
+        {
+            get => (Vector4[])_tangents.Clone();
+            set => _tangents = Checked(value, "tangents");
+        }
+
+        public Vector2[] uv
+        {
+            get => (Vector2[])_uv.Clone();
+            set => _uv = Checked(value, "uv");
+        }
+
+        public Vector2[] uv2
+        {
+            get => (Vector2[])_uv2.Clone();
+            set => _uv2 = Checked(value, "uv2");
+        }
+
+        public Color[] colors
+        {
+            get => (Color[])_colors.Clone();
+            set => _colors = Checked(value, "colors");
+        }
+
+        public Color32[] colors32
+        {
+            get
+            {
+                var r = new Color32[_colors.Length];
+                for (int i = 0; i < r.Length; i++) r[i] = _colors[i];
+                return r;
+            }
+            set
+            {
+                if (value == null) { _colors = new Color[0]; return; }
+                var c = new Color[value.Length];
+                for (int i = 0; i < c.Length; i++) c[i] = value[i];
+                colors = c;
+            }
+        }
+
+        public BoneWeight[] boneWeights
+        {
+            get => (BoneWeight[])_boneWeights.Clone();
+            set => _boneWeights = Checked(value, "bone weights");
+        }
+
+        public Matrix4x4[] bindposes
+        {
+            get => (Matrix4x4[])_bindposes.Clone();
+            set => _bindposes = value != null ? (Matrix4x4[])value.Clone() : new Matrix4x4[0];
+        }
+
+        // The engine refuses per-vertex arrays whose length differs from the vertex count.
+        private T[] Checked<T>(T[] value, string what)
+        {
+            if (value == null || value.Length == 0) return new T[0];
+            if (value.Length != _vertices.Length)
+            {
+                Debug.LogError("Mesh.' " + what + "' is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
+                throw new ArgumentException("Mesh " + what + " size " + value.Length + " differs from vertex count " + _vertices.Length);
+            }
+            return (T[])value.Clone();
+        }
+
+        public int subMeshCount
+        {
+            get => _subMeshes.Count;
+            set
+            {
+                if (value < 0) throw new ArgumentException("subMeshCount");
+                while (_subMeshes.Count < value)
+                {
+                    _subMeshes.Add(new int[0]);
+                    _topology.Add(MeshTopology.Triangles);
+                }
+                while (_subMeshes.Count > value)
+                {
+                    _subMeshes.RemoveAt(_subMeshes.Count - 1);
+                    _topology.RemoveAt(_topology.Count - 1);
+                }
+            }
+        }
+
+        /// <summary>All sub-meshes' triangles, one list.</summary>
+        public int[] triangles
+        {
+            get
+            {
+                var all = new List<int>();
+                foreach (var s in _subMeshes) all.AddRange(s);
+                return all.ToArray();
+            }
+            set
+            {
+                _subMeshes = new List<int[]> { CheckIndices(value) };
+                _topology = new List<MeshTopology> { MeshTopology.Triangles };
+                RecalculateBounds();
+            }
+        }
+
+        private int[] CheckIndices(IList<int> value)
+        {
+            if (value == null) return new int[0];
+            var r = new int[value.Count];
+            for (int i = 0; i < r.Length; i++)
+            {
+                int v = value[i];
+                if (v < 0 || v >= _vertices.Length)
+                {
+                    throw new ArgumentException("Mesh triangles refer to out of bounds vertices (" + v + " of " + _vertices.Length + ")");
+                }
+                r[i] = v;
+            }
+            return r;
+        }
+
+        public int[] GetTriangles(int submesh)
+        {
+            if (submesh < 0 || submesh >= _subMeshes.Count) throw new IndexOutOfRangeException("submesh");
+            return (int[])_subMeshes[submesh].Clone();
+        }
+
+        public int[] GetIndices(int submesh) => GetTriangles(submesh);
+        public MeshTopology GetTopology(int submesh) => _topology[submesh];
+        public uint GetIndexCount(int submesh) => (uint)_subMeshes[submesh].Length;
+
+        public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
+
+        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
+        {
+            SetTriangles((IList<int>)triangles, submesh, calculateBounds);
+        }
+
+        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles, submesh, true);
+
+        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds)
+        {
+            SetTriangles((IList<int>)triangles, submesh, calculateBounds);
+        }
+
+        private void SetTriangles(IList<int> triangles, int submesh, bool calculateBounds)
+        {
+            if (submesh < 0 || submesh >= _subMeshes.Count)
+            {
+                throw new IndexOutOfRangeException("Failed setting triangles. Submesh index is out of bounds.");
+            }
+            if (triangles != null && triangles.Count % 3 != 0)
+            {
+                throw new ArgumentException("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
+            }
+            _subMeshes[submesh] = CheckIndices(triangles);
+            _topology[submesh] = MeshTopology.Triangles;
+            if (calculateBounds) RecalculateBounds();
+        }
+
+        public void SetIndices(int[] indices, MeshTopology topology, int submesh)
+        {
+            if (submesh < 0 || submesh >= _subMeshes.Count) throw new IndexOutOfRangeException("submesh");
+            _subMeshes[submesh] = CheckIndices(indices);
+            _topology[submesh] = topology;
+            RecalculateBounds();
+        }
+
+        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
+        public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs)
+        {
+            if (channel == 0) uv = uvs?.ToArray();
+            else if (channel == 1) uv2 = uvs?.ToArray();
+        }
+
+        public void GetVertices(List<Vector3> list)
+        {
+            list.Clear();
+            list.AddRange(_vertices);
+        }
+
+        public Bounds bounds
+        {
+            get => _bounds;
+            set => _bounds = value;
+        }
+
+        public void RecalculateBounds()
+        {
+            if (_vertices.Length == 0)
+            {
+                _bounds = new Bounds(Vector3.zero, Vector3.zero);
+                return;
+            }
+            Vector3 mn = _vertices[0], mx = _vertices[0];
+            foreach (var v in _vertices)
+            {
+                mn = Vector3.Min(mn, v);
+                mx = Vector3.Max(mx, v);
+            }
+            var b = new Bounds();
+            b.SetMinMax(mn, mx);
+            _bounds = b;
+        }
+
+        /// <summary>Area-weighted face normals, summed per vertex.</summary>
+        public void RecalculateNormals()
+        {
+            var n = new Vector3[_vertices.Length];
+            foreach (var s in _subMeshes)
+            {
+                for (int i = 0; i + 2 < s.Length; i += 3)
+                {
+                    Vector3 a = _vertices[s[i]], b = _vertices[s[i + 1]], c = _vertices[s[i + 2]];
+                    Vector3 f = Vector3.Cross(b - a, c - a);
+                    n[s[i]] += f;
+                    n[s[i + 1]] += f;
+                    n[s[i + 2]] += f;
+                }
+            }
+            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
+            _normals = n;
+        }
+
+        public void RecalculateTangents()
+        {
+            _tangents = new Vector4[_vertices.Length];
+            for (int i = 0; i < _tangents.Length; i++) _tangents[i] = new Vector4(1f, 0f, 0f, 1f);
+        }
+
+        public void Optimize()
+        {
+        }
+
+        public void MarkDynamic()
+        {
+        }
+
+        public void UploadMeshData(bool markNoLongerReadable)
+        {
+        }
+
+        public void Clear() => Clear(true);
+
+        public void Clear(bool keepVertexLayout)
+        {
+            _vertices = new Vector3[0];
+            _normals = new Vector3[0];
+            _tangents = new Vector4[0];
+            _uv = new Vector2[0];
+            _uv2 = new Vector2[0];
+            _colors = new Color[0];
+            _boneWeights = new BoneWeight[0];
+            _subMeshes = new List<int[]> { new int[0] };
+            _topology = new List<MeshTopology> { MeshTopology.Triangles };
+            _shapes.Clear();
+            _bounds = new Bounds();
+        }
+
+        // ---- blend shapes ----
+
+        public int blendShapeCount => _shapes.Count;
+
+        public void AddBlendShapeFrame(string shapeName, float frameWeight, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
+        {
+            if (deltaVertices == null || deltaVertices.Length != _vertices.Length)
+            {
+                throw new ArgumentException("Mesh.AddBlendShapeFrame: the number of delta vertices must match the vertex count");
+            }
+            if (deltaNormals != null && deltaNormals.Length != _vertices.Length)
+            {
+                throw new ArgumentException("Mesh.AddBlendShapeFrame: the number of delta normals must match the vertex count");
+            }
+            Shape s = _shapes.Find(x => x.Name == shapeName);
+            if (s == null)
+            {
+                s = new Shape { Name = shapeName };
+                _shapes.Add(s);
+            }
+            else if (s.Frames.Count > 0 && frameWeight <= s.Frames[s.Frames.Count - 1].Weight)
+            {
+                throw new ArgumentException("Mesh.AddBlendShapeFrame: frame weights must increase");
+            }
+            s.Frames.Add(new ShapeFrame
+            {
+                Weight = frameWeight,
+                Vertices = (Vector3[])deltaVertices.Clone(),
+                Normals = (Vector3[])deltaNormals?.Clone(),
+                Tangents = (Vector3[])deltaTangents?.Clone()
+            });
+        }
+
+        public string GetBlendShapeName(int shapeIndex)
+        {
+            if (shapeIndex < 0 || shapeIndex >= _shapes.Count) throw new ArgumentOutOfRangeException(nameof(shapeIndex));
+            return _shapes[shapeIndex].Name;
+        }
+
+        public int GetBlendShapeIndex(string blendShapeName) => _shapes.FindIndex(x => x.Name == blendShapeName);
+
+        public int GetBlendShapeFrameCount(int shapeIndex) => _shapes[shapeIndex].Frames.Count;
+
+        public float GetBlendShapeFrameWeight(int shapeIndex, int frameIndex) => _shapes[shapeIndex].Frames[frameIndex].Weight;
+
+        public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
+        {
+            var f = _shapes[shapeIndex].Frames[frameIndex];
+            if (deltaVertices != null) Array.Copy(f.Vertices, deltaVertices, Math.Min(deltaVertices.Length, f.Vertices.Length));
+            if (deltaNormals != null && f.Normals != null) Array.Copy(f.Normals, deltaNormals, Math.Min(deltaNormals.Length, f.Normals.Length));
+            if (deltaTangents != null && f.Tangents != null) Array.Copy(f.Tangents, deltaTangents, Math.Min(deltaTangents.Length, f.Tangents.Length));
+        }
+
+        public void ClearBlendShapes()
+        {
+            _shapes.Clear();
+        }
+
+        /// <summary>The vertices with blend-shape weights (0..100 per frame weight) applied; used by BakeMesh.</summary>
+        internal Vector3[] Blended(IDictionary<int, float> weights)
+        {
+            var v = (Vector3[])_vertices.Clone();
+            if (weights == null) return v;
+            foreach (var kv in weights)
+            {
+                if (kv.Key < 0 || kv.Key >= _shapes.Count || kv.Value == 0f) continue;
+                var frames = _shapes[kv.Key].Frames;
+                if (frames.Count == 0) continue;
+                // Linear from zero to the first frame, then between neighbouring frames (extrapolated past the last).
+                float w = kv.Value;
+                for (int i = 0; i < v.Length; i++) v[i] += FrameDelta(frames, i, w);
+            }
+            return v;
+        }
+
+        private static Vector3 FrameDelta(List<ShapeFrame> frames, int i, float w)
+        {
+            ShapeFrame f0 = frames[0];
+            if (frames.Count == 1 || w <= f0.Weight) return f0.Weight != 0f ? f0.Vertices[i] * (w / f0.Weight) : f0.Vertices[i];
+            for (int k = 0; k + 1 < frames.Count; k++)
+            {
+                ShapeFrame a = frames[k], b = frames[k + 1];
+                if (w <= b.Weight || k + 2 == frames.Count)
+                {
+                    float t = (w - a.Weight) / (b.Weight - a.Weight);
+                    return Vector3.LerpUnclamped(a.Vertices[i], b.Vertices[i], t);
+                }
+            }
+            return frames[frames.Count - 1].Vertices[i];
+        }
+
+        internal override Object EngineClone()
+        {
+            return Copy();
+        }
+
+        internal Mesh Copy()
+        {
+            var m = new Mesh();
+            m.name = name;
+            m.indexFormat = indexFormat;
+            m._vertices = (Vector3[])_vertices.Clone();
+            m._normals = (Vector3[])_normals.Clone();
+            m._tangents = (Vector4[])_tangents.Clone();
+            m._uv = (Vector2[])_uv.Clone();
+            m._uv2 = (Vector2[])_uv2.Clone();
+            m._colors = (Color[])_colors.Clone();
+            m._boneWeights = (BoneWeight[])_boneWeights.Clone();
+            m._bindposes = (Matrix4x4[])_bindposes.Clone();
+            m._subMeshes = new List<int[]>();
+            foreach (var s in _subMeshes) m._subMeshes.Add((int[])s.Clone());
+            m._topology = new List<MeshTopology>(_topology);
+            m._shapes = new List<Shape>(_shapes);
+            m._bounds = _bounds;
+            return m;
+        }
+    }
+
+    // ---- shaders and materials --------------------------------------------------------------------
+
+    /// <summary>
+    /// A shader is a name, a draw queue and the property names it declares. Find knows the shaders the game
+    /// ships (a fixed list below, plus any the host registers) and returns null for any other name.
+    /// </summary>
+    public partial class Shader : Object
+    {
+        private static readonly Dictionary<string, Shader> Known = new Dictionary<string, Shader>(StringComparer.Ordinal);
+        private static readonly Dictionary<string, int> Ids = new Dictionary<string, int>(StringComparer.Ordinal);
+        private static readonly List<string> IdNames = new List<string>();
+        private static readonly object Lock = new object();
+
+        internal HashSet<string> Properties = new HashSet<string>(StringComparer.Ordinal);
+        internal int Queue = 2000;
+
+        private static readonly string[] Lit =
+        {
+            "_Color", "_MainTex", "_Cutoff", "_Glossiness", "_GlossMapScale", "_SmoothnessTextureChannel", "_Metallic",
+            "_MetallicGlossMap", "_SpecularHighlights", "_GlossyReflections", "_BumpScale", "_BumpMap", "_Parallax",
+            "_ParallaxMap", "_OcclusionStrength", "_OcclusionMap", "_EmissionColor", "_EmissionMap", "_DetailMask",
+            "_DetailAlbedoMap", "_DetailNormalMapScale", "_DetailNormalMap", "_UVSec", "_Mode", "_SrcBlend", "_DstBlend",
+            "_ZWrite"
+        };
+
+        private static void Builtins()
+        {
+            if (Known.Count > 0) return;
+            Add("Standard", 2000, Lit);
+            Add("Sprites/Default", 3000, "_MainTex", "_Color", "_RendererColor", "_Flip", "_AlphaTex", "_EnableExternalAlpha");
+            Add("Hidden/Internal-Colored", 2000, "_Color", "_SrcBlend", "_DstBlend", "_Cull", "_ZWrite", "_ZTest", "_ZBias");
+            Add("Unlit/Color", 2000, "_Color");
+            Add("Unlit/Texture", 2000, "_MainTex");
+            Add("UI/Default", 3000, "_MainTex", "_Color", "_StencilComp", "_Stencil", "_StencilOp", "_ColorMask");
+            Add("GUI/Text Shader", 3000, "_MainTex", "_Color");
+        }
+
+        private static void Add(string name, int queue, params string[] props)
+        {
+            var s = new Shader();
+            s.name = name;
+            s.Queue = queue;
+            foreach (var p in props) s.Properties.Add(p);
+            Known[name] = s;
+        }
+
+        /// <summary>Host-facing: makes another shader known to Find (the game's own shaders).</summary>
+        public static Shader Register(string name, int queue, params string[] properties)
+        {
+            lock (Lock)
+            {
+                Builtins();
+                Add(name, queue, properties ?? new string[0]);
+                return Known[name];
+            }
+        }
+
+        public static Shader Find(string name)
+        {
+            if (name == null) return null;
+            lock (Lock)
+            {
+                Builtins();
+                return Known.TryGetValue(name, out var s) && s != null ? s : null;
+            }
+        }
+
+        /// <summary>Host-facing: every known shader (for Resources.FindObjectsOfTypeAll).</summary>
+        public static Shader[] All
+        {
+            get
+            {
+                lock (Lock)
+                {
+                    Builtins();
+                    return new List<Shader>(Known.Values).ToArray();
+                }
+            }
+        }
+
+        public static int PropertyToID(string name)
+        {
+            lock (Lock)
+            {
+                if (name == null) name = "";
+                if (!Ids.TryGetValue(name, out int id))
+                {
+                    id = IdNames.Count + 1;
+                    Ids[name] = id;
+                    IdNames.Add(name);
+                }
+                return id;
+            }
+        }
+
+        internal static string NameOf(int id)
+        {
+            lock (Lock)
+            {
+                return id >= 1 && id <= IdNames.Count ? IdNames[id - 1] : "";
+            }
+        }
+
+        public int renderQueue => Queue;
+        public bool isSupported => true;
+        public int maximumLOD { get; set; } = 600;
+
+        public int FindPropertyIndex(string propertyName)
+        {
+            int i = 0;
+            foreach (var p in Properties)
+            {
+                if (p == propertyName) return i;
+                i++;
+            }
+            return -1;
+        }
+
+        public int GetPropertyCount() => Properties.Count;
+
+        public static void EnableKeyword(string keyword)
+        {
+        }
+
+        public static void DisableKeyword(string keyword)
+        {
+        }
+
+        public static void SetGlobalFloat(string name, float value)
+        {
+        }
+
+        public static void SetGlobalColor(string name, Color value)
+        {
+        }
+    }
+
+    /// <summary>Shader property values by name, keywords and tags.</summary>
+    public partial class Material : Object
+    {
+        private Shader _shader;
+        private Dictionary<string, float> _floats = new Dictionary<string, float>();
+        private Dictionary<string, Color> _colors = new Dictionary<string, Color>();
+        private Dictionary<string, Vector4> _vectors = new Dictionary<string, Vector4>();
+        private Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
+        private Dictionary<string, Vector2> _scales = new Dictionary<string, Vector2>();
+        private Dictionary<string, Vector2> _offsets = new Dictionary<string, Vector2>();
+        private Dictionary<string, string> _tags = new Dictionary<string, string>();
+        private HashSet<string> _keywords = new HashSet<string>();
+        private int _renderQueue = -1;
+
+        public Material(Shader shader)
+        {
+            if (shader == null) throw new ArgumentNullException(nameof(shader), "Creating a material requires a shader");
+            _shader = shader;
+            name = "";
+        }
+
+        public Material(Material source)
+        {
+            if (source == null) throw new ArgumentNullException(nameof(source));
+            _shader = source._shader;
+            name = source.name;
+            _floats = new Dictionary<string, float>(source._floats);
+            _colors = new Dictionary<string, Color>(source._colors);
+            _vectors = new Dictionary<string, Vector4>(source._vectors);
+            _textures = new Dictionary<string, Texture>(source._textures);
+            _scales = new Dictionary<string, Vector2>(source._scales);
+            _offsets = new Dictionary<string, Vector2>(source._offsets);
+            _tags = new Dictionary<string, string>(source._tags);
+            _keywords = new HashSet<string>(source._keywords);
+            _renderQueue = source._renderQueue;
+            globalIlluminationFlags = source.globalIlluminationFlags;
+            enableInstancing = source.enableInstancing;
+            doubleSidedGI = source.doubleSidedGI;
+        }
+
+        internal override Object EngineClone()
+        {
+            return new Material(this);
+        }
+
+        public Shader shader
+        {
+            get => _shader;
+            set
+            {
+                if (value != null) _shader = value;
+            }
+        }
+
+        public int renderQueue
+        {
+            get => _renderQueue >= 0 ? _renderQueue : _shader != null ? _shader.Queue : 2000;
+            set => _renderQueue = value;
+        }
+
+        public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
+        public bool enableInstancing { get; set; }
+        public bool doubleSidedGI { get; set; }
+        public int passCount => 1;
+
+        public Color color
+        {
+            get => GetColor("_Color");
+            set => SetColor("_Color", value);
+        }
+
+        public Texture mainTexture
+        {
+            get => GetTexture("_MainTex");
+            set => SetTexture("_MainTex", value);
+        }
+
+        public Vector2 mainTextureScale
+        {
+            get => GetTextureScale("_MainTex");
+            set => SetTextureScale("_MainTex", value);
+        }
+
+        public Vector2 mainTextureOffset
+        {
+            get => GetTextureOffset("_MainTex");
+            set => SetTextureOffset("_MainTex", value);
+        }
+
+        public string[] shaderKeywords
+        {
+            get => new List<string>(_keywords).ToArray();
+            set => _keywords = new HashSet<string>(value ?? new string[0]);
+        }
+
+        public bool HasProperty(string name) => _shader != null && name != null && _shader.Properties.Contains(name);
+        public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
+        public bool HasFloat(string name) => HasProperty(name);
+        public bool HasColor(string name) => HasProperty(name);
+        public bool HasTexture(string name) => HasProperty(name);
+
+        public void SetFloat(string name, float value) => _floats[name] = value;
+        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
+        public float GetFloat(string name) => _floats.TryGetValue(name, out var v) ? v : 0f;
+        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
+
+        public void SetInt(string name, int value) => _floats[name] = value;
+        public void SetInt(int nameID, int value) => SetInt(Shader.NameOf(nameID), value);
+        public int GetInt(string name) => (int)GetFloat(name);
+        public int GetInt(int nameID) => GetInt(Shader.NameOf(nameID));
+        public void SetInteger(string name, int value) => SetInt(name, value);
+        public int GetInteger(string name) => GetInt(name);
+
+        public void SetColor(string name, Color value) => _colors[name] = value;
+        public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
+        public Color GetColor(string name) => _colors.TryGetValue(name, out var v) ? v : name == "_Color" ? Color.white : new Color(0f, 0f, 0f, 0f);
+        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
+
+        public void SetVector(string name, Vector4 value) => _vectors[name] = value;
+        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
+        public Vector4 GetVector(string name) => _vectors.TryGetValue(name, out var v) ? v : Vector4.zero;
+        public Vector4 GetVector(int nameID) => GetVector(Shader.NameOf(nameID));
+
+        public void SetTexture(string name, Texture value) => _textures[name] = value;
+        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
+        public Texture GetTexture(string name) => _textures.TryGetValue(name, out var t) ? t : null;
+        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
+
+        public void SetTextureScale(string name, Vector2 value) => _scales[name] = value;
+        public Vector2 GetTextureScale(string name) => _scales.TryGetValue(name, out var v) ? v : Vector2.one;
+        public void SetTextureOffset(string name, Vector2 value) => _offsets[name] = value;
+        public Vector2 GetTextureOffset(string name) => _offsets.TryGetValue(name, out var v) ? v : Vector2.zero;
+
+        public string[] GetTexturePropertyNames() => new List<string>(_textures.Keys).ToArray();
+
+        public void EnableKeyword(string keyword) => _keywords.Add(keyword);
+        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
+        public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
+
+        public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
+
+        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
+
+        public string GetTag(string tag, bool searchFallbacks, string defaultValue)
+        {
+            return _tags.TryGetValue(tag, out var v) ? v : defaultValue;
+        }
+
+        public void CopyPropertiesFromMaterial(Material mat)
+        {
+            if (mat == null) return;
+            foreach (var kv in mat._floats) _floats[kv.Key] = kv.Value;
+            foreach (var kv in mat._colors) _colors[kv.Key] = kv.Value;
+            foreach (var kv in mat._vectors) _vectors[kv.Key] = kv.Value;
+            foreach (var kv in mat._textures) _textures[kv.Key] = kv.Value;
+        }
+
+        public void SetPass(int pass)
+        {
+        }
+    }
+
+    /// <summary>Per-renderer property overrides.</summary>
+    public partial class MaterialPropertyBlock
+    {
+        internal readonly Dictionary<string, float> Floats = new Dictionary<string, float>();
+        internal readonly Dictionary<string, Color> Colors = new Dictionary<string, Color>();
+        internal readonly Dictionary<string, Vector4> Vectors = new Dictionary<string, Vector4>();
+        internal readonly Dictionary<string, Texture> Textures = new Dictionary<string, Texture>();
+
+        public bool isEmpty => Floats.Count == 0 && Colors.Count == 0 && Vectors.Count == 0 && Textures.Count == 0;
+
+        public void Clear()
+        {
+            Floats.Clear();
+            Colors.Clear();
+            Vectors.Clear();
+            Textures.Clear();
+        }
+
+        public void SetFloat(string name, float value) => Floats[name] = value;
+        public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
+        public float GetFloat(string name) => Floats.TryGetValue(name, out var v) ? v : 0f;
+        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
+        public void SetInt(string name, int value) => Floats[name] = value;
+        public void SetInt(int nameID, int value) => SetInt(Shader.NameOf(nameID), value);
+        public int GetInt(string name) => (int)GetFloat(name);
+        public int GetInt(int nameID) => GetInt(Shader.NameOf(nameID));
+        public void SetColor(string name, Color value) => Colors[name] = value;
+        public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
+        public Color GetColor(string name) => Colors.TryGetValue(name, out var v) ? v : new Color(0f, 0f, 0f, 0f);
+        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
+        public void SetVector(string name, Vector4 value) => Vectors[name] = value;
+        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
+        public Vector4 GetVector(string name) => Vectors.TryGetValue(name, out var v) ? v : Vector4.zero;
+        public Vector4 GetVector(int nameID) => GetVector(Shader.NameOf(nameID));
+        public void SetTexture(string name, Texture value) => Textures[name] = value;
+        public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
+        public Texture GetTexture(string name) => Textures.TryGetValue(name, out var v) ? v : null;
+        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
+
+        internal void CopyFrom(MaterialPropertyBlock o)
+        {
+            Clear();
+            if (o == null) return;
+            foreach (var kv in o.Floats) Floats[kv.Key] = kv.Value;
+            foreach (var kv in o.Colors) Colors[kv.Key] = kv.Value;
+            foreach (var kv in o.Vectors) Vectors[kv.Key] = kv.Value;
+            foreach (var kv in o.Textures) Textures[kv.Key] = kv.Value;
+        }
+    }
+
+    // ---- textures ---------------------------------------------------------------------------------
+
+    public partial class Texture : Object
+    {
+        protected int m_Width;
+        protected int m_Height;
+
+        public virtual int width
+        {
+            get => m_Width;
+            set => m_Width = value;
+        }
+
+        public virtual int height
+        {
+            get => m_Height;
+            set => m_Height = value;
+        }
+
+        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+        public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
+        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
+        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
+        public int anisoLevel { get; set; } = 1;
+        public float mipMapBias { get; set; }
+        public virtual int mipmapCount => 1;
+        public virtual bool isReadable => true;
+        public Vector2 texelSize => new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f);
+    }
+
+    /// <summary>A picture of RGBA pixels, rows bottom first, kept in memory.</summary>
+    public partial class Texture2D : Texture
+    {
+        private Color32[] _pixels;
+        private TextureFormat _format;
+        private bool _mipChain;
+        private static Texture2D _white, _black, _gray, _clear;
+
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
+        {
+        }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
+            : this(width, height, textureFormat, mipChain, false)
+        {
+        }
+
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
+        {
+            if (width < 0 || height < 0) throw new ArgumentException("Texture2D size must not be negative");
+            m_Width = width;
+            m_Height = height;
+            _format = textureFormat;
+            _mipChain = mipChain;
+            _pixels = new Color32[width * height];
+            // A fresh texture is the engine's "unset" grey-white; take plain opaque white-ish grey.
+            for (int i = 0; i < _pixels.Length; i++) _pixels[i] = new Color32(205, 205, 205, 205);
+        }
+
+        private static Texture2D Solid(Color32 c, string n)
+        {
+            var t = new Texture2D(4, 4, TextureFormat.RGBA32, false);
+            for (int i = 0; i < t._pixels.Length; i++) t._pixels[i] = c;
+            t.name = n;
+            return t;
+        }
+
+        public static Texture2D whiteTexture => _white ?? (_white = Solid(new Color32(255, 255, 255, 255), "UnityWhite"));
+        public static Texture2D blackTexture => _black ?? (_black = Solid(new Color32(0, 0, 0, 255), "UnityBlack"));
+        public static Texture2D grayTexture => _gray ?? (_gray = Solid(new Color32(128, 128, 128, 255), "UnityGrey"));
+        public static Texture2D normalTexture => Solid(new Color32(128, 128, 255, 255), "UnityNormalMap");
+        public static Texture2D linearGrayTexture => grayTexture;
+        public static Texture2D redTexture => Solid(new Color32(255, 0, 0, 255), "UnityRed");
+
+        public override int width
+        {
+            get => m_Width;
+            set => throw new NotSupportedException("Texture2D width can't be set; use Reinitialize");
+        }
+
+        public override int height
+        {
+            get => m_Height;
+            set => throw new NotSupportedException("Texture2D height can't be set; use Reinitialize");
+        }
+
+        internal override Object EngineClone()
+        {
+            var t = (Texture2D)base.EngineClone();
+            t._pixels = (Color32[])_pixels.Clone();
+            return t;
+        }
+
+        public TextureFormat format => _format;
+
+        public override int mipmapCount
+        {
+            get
+            {
+                if (!_mipChain) return 1;
+                int n = 1, s = Math.Max(m_Width, m_Height);
+                while (s > 1)
+                {
+                    s >>= 1;
+                    n++;
+                }
+                return n;
+            }
+        }
+
+        /// <summary>Host-facing: how many times Apply was called (a texture is "uploaded" by Apply).</summary>
+        public int ApplyCount { get; private set; }
+
+        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
+        public Color32[] GetPixels32(int miplevel) => GetPixels32();
+
+        public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
+
+        public void SetPixels32(Color32[] colors, int miplevel)
+        {
+            if (colors == null) throw new ArgumentNullException(nameof(colors));
+            if (colors.Length != _pixels.Length)
+            {
+                throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data available");
+            }
+            Array.Copy(colors, _pixels, colors.Length);
+        }
+
+        public void SetPixels32(int x, int y, int blockWidth, int blockHeight, Color32[] colors, int miplevel = 0)
+        {
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++)
+                    SetPixel(x + i, y + j, colors[j * blockWidth + i]);
+        }
+
+        public Color[] GetPixels() => GetPixels(0);
+
+        public Color[] GetPixels(int miplevel)
+        {
+            var r = new Color[_pixels.Length];
+            for (int i = 0; i < r.Length; i++) r[i] = _pixels[i];
+            return r;
+        }
+
+        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
+        {
+            var r = new Color[blockWidth * blockHeight];
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++)
+                    r[j * blockWidth + i] = GetPixel(x + i, y + j);
+            return r;
+        }
+
+        public void SetPixels(Color[] colors) => SetPixels(colors, 0);
+
+        public void SetPixels(Color[] colors, int miplevel)
+        {
+            if (colors == null) throw new ArgumentNullException(nameof(colors));
+            if (colors.Length != _pixels.Length)
+            {
+                throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available");
+            }
+            for (int i = 0; i < colors.Length; i++) _pixels[i] = colors[i];
+        }
+
+        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
+        {
+            for (int j = 0; j < blockHeight; j++)
+                for (int i = 0; i < blockWidth; i++)
+                    SetPixel(x + i, y + j, colors[j * blockWidth + i]);
+        }
+
+        private int Index(int x, int y)
+        {
+            if (m_Width == 0 || m_Height == 0) return -1;
+            if (wrapMode == TextureWrapMode.Repeat)
+            {
+                x = ((x % m_Width) + m_Width) % m_Width;
+                y = ((y % m_Height) + m_Height) % m_Height;
+            }
+            else
+            {
+                x = Math.Min(Math.Max(0, x), m_Width - 1);
+                y = Math.Min(Math.Max(0, y), m_Height - 1);
+            }
+            return y * m_Width + x;
+        }
+
+        public Color GetPixel(int x, int y)
+        {
+            int i = Index(x, y);
+            return i < 0 ? new Color(0f, 0f, 0f, 0f) : (Color)_pixels[i];
+        }
+
+        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
+
+        public Color GetPixelBilinear(float u, float v)
+        {
+            if (m_Width == 0 || m_Height == 0) return new Color(0f, 0f, 0f, 0f);
+            float x = u * m_Width - 0.5f, y = v * m_Height - 0.5f;
+            int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
+            float fx = x - x0, fy = y - y0;
+            Color a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx);
+            Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx);
+            return Color.Lerp(a, b, fy);
+        }
+
+        public void SetPixel(int x, int y, Color color)
+        {
+            if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
+            _pixels[y * m_Width + x] = color;
+        }
+
+        public void SetPixel(int x, int y, Color color, int mipLevel) => SetPixel(x, y, color);
+
+        public void Apply() => Apply(true, false);
+        public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
+
+        public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
+        {
+            ApplyCount++;
+        }
+
+        /// <summary>Raw bytes in the texture's format (RGBA32, ARGB32, BGRA32, RGB24, R8/Alpha8 are read).</summary>
+        public void LoadRawTextureData(byte[] data)
+        {
+            if (data == null) throw new ArgumentNullException(nameof(data));
+            int bpp = BytesPerPixel(_format);
+            if (data.Length < _pixels.Length * bpp)
+            {
+                throw new ArgumentException("LoadRawTextureData: not enough data provided (will result in overread).");
+            }
+            for (int i = 0; i < _pixels.Length; i++)
+            {
+                int o = i * bpp;
+                switch (_format)
+                {
+                    case TextureFormat.ARGB32: _pixels[i] = new Color32(data[o + 1], data[o + 2], data[o + 3], data[o]); break;
+                    case TextureFormat.BGRA32: _pixels[i] = new Color32(data[o + 2], data[o + 1], data[o], data[o + 3]); break;
+                    case TextureFormat.RGB24: _pixels[i] = new Color32(data[o], data[o + 1], data[o + 2], 255); break;
+                    case TextureFormat.Alpha8: _pixels[i] = new Color32(255, 255, 255, data[o]); break;
+                    case TextureFormat.R8: _pixels[i] = new Color32(data[o], 0, 0, 255); break;
+                    default: _pixels[i] = new Color32(data[o], data[o + 1], data[o + 2], data[o + 3]); break;
+                }
+            }
+        }
+
+        public byte[] GetRawTextureData()
+        {
+            int bpp = BytesPerPixel(_format);
+            var data = new byte[_pixels.Length * bpp];
+            for (int i = 0; i < _pixels.Length; i++)
+            {
+                int o = i * bpp;
+                Color32 c = _pixels[i];
+                switch (_format)
+                {
+                    case TextureFormat.ARGB32: data[o] = c.a; data[o + 1] = c.r; data[o + 2] = c.g; data[o + 3] = c.b; break;
+                    case TextureFormat.BGRA32: data[o] = c.b; data[o + 1] = c.g; data[o + 2] = c.r; data[o + 3] = c.a; break;
+                    case TextureFormat.RGB24: data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; break;
+                    case TextureFormat.Alpha8: data[o] = c.a; break;
+                    case TextureFormat.R8: data[o] = c.r; break;
+                    default: data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; data[o + 3] = c.a; break;
+                }
+            }
+            return data;
+        }
+
+        private static int BytesPerPixel(TextureFormat f)
+        {
+            switch (f)
+            {
+                case TextureFormat.RGB24: return 3;
+                case TextureFormat.Alpha8:
+                case TextureFormat.R8: return 1;
+                default: return 4;
+            }
+        }
+
+        public bool Reinitialize(int width, int height) => Reinitialize(width, height, _format, _mipChain);
+
+        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
+        {
+            m_Width = width;
+            m_Height = height;
+            _format = format;
+            _mipChain = hasMipMap;
+            _pixels = new Color32[width * height];
+            return true;
+        }
+
+        public bool Resize(int width, int height) => Reinitialize(width, height);
+        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
+
+        public void Compress(bool highQuality)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The engine's image decoding. The stand-in refuses to decode (LoadImage returns false and leaves the texture
+    /// as it was), so callers use their own decoders; EncodeToPNG writes an uncompressed-deflate PNG.
+    /// </summary>
+    public static partial class ImageConversion
+    {
+        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
+
+        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            if (tex == null) throw new ArgumentNullException(nameof(tex));
+            return false;
+        }
+
+        public static byte[] EncodeToPNG(this Texture2D tex)
+        {
+            if (tex == null) throw new ArgumentNullException(nameof(tex));
+            int w = tex.width, h = tex.height;
+            Color32[] px = tex.GetPixels32();
+            // Raw scanlines, top row first, filter byte 0.
+            var raw = new byte[h * (w * 4 + 1)];
+            int o = 0;
+            for (int y = h - 1; y >= 0; y--)
+            {
+                raw[o++] = 0;
+                for (int x = 0; x < w; x++)
+                {
+                    Color32 c = px[y * w + x];
+                    raw[o++] = c.r;
+                    raw[o++] = c.g;
+                    raw[o++] = c.b;
+                    raw[o++] = c.a;
+                }
+            }
+            var ms = new System.IO.MemoryStream();
+            ms.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
+            var ihdr = new byte[13];
+            Be(ihdr, 0, (uint)w);
+            Be(ihdr, 4, (uint)h);
+            ihdr[8] = 8;
+            ihdr[9] = 6;
+            Chunk(ms, "IHDR", ihdr);
+            Chunk(ms, "IDAT", Zlib(raw));
+            Chunk(ms, "IEND", new byte[0]);
+            return ms.ToArray();
+        }
+
+        private static void Be(byte[] b, int at, uint v)
+        {
+            b[at] = (byte)(v >> 24);
+            b[at + 1] = (byte)(v >> 16);
+            b[at + 2] = (byte)(v >> 8);
+            b[at + 3] = (byte)v;
+        }
+
+        private static void Chunk(System.IO.Stream s, string type, byte[] data)
+        {
+            var len = new byte[4];
+            Be(len, 0, (uint)data.Length);
+            s.Write(len, 0, 4);
+            var body = new byte[4 + data.Length];
+            for (int i = 0; i < 4; i++) body[i] = (byte)type[i];
+            Array.Copy(data, 0, body, 4, data.Length);
+            s.Write(body, 0, body.Length);
+            var crc = new byte[4];
+            Be(crc, 0, Crc(body));
+            s.Write(crc, 0, 4);
+        }
+
+        private static uint Crc(byte[] data)
+        {
+            uint c = 0xFFFFFFFF;
+            foreach (byte b in data)
+            {
+                c ^= b;
+                for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
+            }
+            return c ^ 0xFFFFFFFF;
+        }
+
+        private static byte[] Zlib(byte[] raw)
+        {
+            var ms = new System.IO.MemoryStream();
+            ms.WriteByte(0x78);
+            ms.WriteByte(0x01);
+            using (var d = new System.IO.Compression.DeflateStream(ms, System.IO.Compression.CompressionLevel.Fastest, true))
+            {
+                d.Write(raw, 0, raw.Length);
+            }
+            uint a = 1, b = 0;
+            foreach (byte x in raw)
+            {
+                a = (a + x) % 65521;
+                b = (b + a) % 65521;
+            }
+            var adler = new byte[4];
+            Be(adler, 0, (b << 16) | a);
+            ms.Write(adler, 0, 4);
+            return ms.ToArray();
+        }
+    }
+
+    // ---- renderers --------------------------------------------------------------------------------
+
+    /// <summary>A renderer: on/off, materials, shadows, a property block and world bounds.</summary>
+    public partial class Renderer : Component
+    {
+        private Material[] _materials = new Material[0];
+        private bool[] _instanced = new bool[0];
+        private MaterialPropertyBlock _block;
+
+        public bool enabled { get; set; } = true;
+        public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
+        public bool receiveShadows { get; set; } = true;
+        public bool forceRenderingOff { get; set; }
+        public int sortingOrder { get; set; }
+        public int sortingLayerID { get; set; }
+        public string sortingLayerName { get; set; } = "Default";
+        public uint renderingLayerMask { get; set; } = 1;
+        public bool allowOcclusionWhenDynamic { get; set; } = true;
+        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
+        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
+        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
+        public Transform probeAnchor { get; set; }
+
+        /// <summary>Active, enabled and on an active object: what the engine would draw.</summary>
+        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
+
+        public Material sharedMaterial
+        {
+            get => _materials.Length > 0 ? _materials[0] : null;
+            set
+            {
+                if (_materials.Length == 0)
+                {
+                    _materials = new Material[1];
+                    _instanced = new bool[1];
+                }
+                _materials[0] = value;
+                _instanced[0] = false;
+            }
+        }
+
+        public Material[] sharedMaterials
+        {
+            get => (Material[])_materials.Clone();
+            set
+            {
+                _materials = value != null ? (Material[])value.Clone() : new Material[0];
+                _instanced = new bool[_materials.Length];
+            }
+        }
+
+        /// <summary>The renderer's own copy of its first material, made on first use.</summary>
+        public Material material
+        {
+            get
+            {
+                if (_materials.Length == 0) return null;
+                Own(0);
+                return _materials[0];
+            }
+            set => sharedMaterial = value;
+        }
+
+        public Material[] materials
+        {
+            get
+            {
+                for (int i = 0; i < _materials.Length; i++) Own(i);
+                return (Material[])_materials.Clone();
+            }
+            set => sharedMaterials = value;
+        }
+
+        private void Own(int i)
+        {
+            if (_instanced[i] || _materials[i] == null) return;
+            var copy = new Material(_materials[i]);
+            copy.name = _materials[i].name + " (Instance)";
+            _materials[i] = copy;
+            _instanced[i] = true;
+        }
+
+        public void GetSharedMaterials(List<Material> m)
+        {
+            m.Clear();
+            m.AddRange(_materials);
+        }
+
+        public void GetMaterials(List<Material> m)
+        {
+            m.Clear();
+            m.AddRange(materials);
+        }
+
+        public bool HasPropertyBlock() => _block != null && !_block.isEmpty;
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties)
+        {
+            if (properties == null)
+            {
+                _block = null;
+                return;
+            }
+            // A fresh block each time, so a renderer copied by Instantiate never shares one.
+            var b = new MaterialPropertyBlock();
+            b.CopyFrom(properties);
+            _block = b;
+        }
+
+        public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
+
+        public void GetPropertyBlock(MaterialPropertyBlock dest)
+        {
+            if (dest == null) throw new ArgumentNullException(nameof(dest));
+            dest.CopyFrom(_block);
+        }
+
+        public void GetPropertyBlock(MaterialPropertyBlock dest, int materialIndex) => GetPropertyBlock(dest);
+
+        /// <summary>The mesh-space box this renderer draws (overridden per kind).</summary>
+        internal virtual bool LocalBox(out Bounds b)
+        {
+            var f = gameObject != null ? gameObject.GetComponent<MeshFilter>() : null;
+            if (f != null && f.sharedMesh != null)
+            {
+                b = f.sharedMesh.bounds;
+                return true;
+            }
+            b = new Bounds();
+            return false;
+        }
+
+        internal virtual Transform BoxSpace => transform;
+
+        public virtual Bounds localBounds
+        {
+            get => LocalBox(out var b) ? b : new Bounds();
+            set
+            {
+            }
+        }
+
+        /// <summary>World axis-aligned box of the mesh bounds' eight corners.</summary>
+        public virtual Bounds bounds
+        {
+            get
+            {
+                Transform t = BoxSpace;
+                if (!LocalBox(out var lb)) return new Bounds(t != null ? t.position : Vector3.zero, Vector3.zero);
+                return Rendering.Boxes.World(lb, t);
+            }
+            set
+            {
+            }
+        }
+    }
+
+    public enum MotionVectorGenerationMode
+    {
+        Camera = 0,
+        Object = 1,
+        ForceNoMotion = 2
+    }
+
+    public partial class MeshRenderer : Renderer
+    {
+        public Mesh additionalVertexStreams { get; set; }
+    }
+
+    public partial class MeshFilter : Component
+    {
+        private Mesh _mesh;
+        private bool _own;
+
+        public Mesh sharedMesh
+        {
+            get => _mesh;
+            set
+            {
+                _mesh = value;
+                _own = false;
+            }
+        }
+
+        /// <summary>The filter's own copy of its mesh, made on first use.</summary>
+        public Mesh mesh
+        {
+            get
+            {
+                if (_mesh != null && !_own)
+                {
+                    _mesh = _mesh.Copy();
+                    _mesh.name = _mesh.name + " Instance";
+                    _own = true;
+                }
+                return _mesh;
+            }
+            set => sharedMesh = value;
+        }
+    }
+
+    /// <summary>A skinned renderer: mesh, bones, root bone and blend-shape weights (kept per index).</summary>
+    public partial class SkinnedMeshRenderer : Renderer
+    {
+        private Dictionary<int, float> _weights = new Dictionary<int, float>();
+        private int _weightsOwner;
+        private Transform[] _bones = new Transform[0];
+
+        // Instantiate copies fields shallowly; a copy takes its own weight table on first use.
+        private Dictionary<int, float> Weights
+        {
+            get
+            {
+                if (_weightsOwner != GetInstanceID())
+                {
+                    _weights = new Dictionary<int, float>(_weights);
+                    _weightsOwner = GetInstanceID();
+                }
+                return _weights;
+            }
+        }
+        private Bounds _localBounds;
+        private bool _boundsSet;
+
+        public Mesh sharedMesh { get; set; }
+
+        public Transform[] bones
+        {
+            get => (Transform[])_bones.Clone();
+            set => _bones = value != null ? (Transform[])value.Clone() : new Transform[0];
+        }
+
+        public Transform rootBone { get; set; }
+        public SkinQuality quality { get; set; } = SkinQuality.Auto;
+        public bool updateWhenOffscreen { get; set; }
+        public bool skinnedMotionVectors { get; set; } = true;
+        public bool forceMatrixRecalculationPerRender { get; set; }
+
+        public float GetBlendShapeWeight(int index)
+        {
+            return Weights.TryGetValue(index, out var w) ? w : 0f;
+        }
+
+        public void SetBlendShapeWeight(int index, float value)
+        {
+            int count = sharedMesh != null ? sharedMesh.blendShapeCount : 0;
+            if (index < 0 || index >= count)
+            {
+                Debug.LogError("Array index (" + index + ") is out of bounds (size=" + count + ")");
+                return;
+            }
+            Weights[index] = value;
+        }
+
+        /// <summary>The mesh with the current blend-shape weights applied to its vertices (no skinning).</summary>
+        public void BakeMesh(Mesh mesh)
+        {
+            BakeMesh(mesh, false);
+        }
+
+        public void BakeMesh(Mesh mesh, bool useScale)
+        {
+            if (mesh == null || sharedMesh == null) return;
+            mesh.Clear();
+            mesh.vertices = sharedMesh.Blended(Weights);
+            mesh.normals = sharedMesh.normals;
+            mesh.uv = sharedMesh.uv;
+            mesh.subMeshCount = sharedMesh.subMeshCount;
+            for (int i = 0; i < sharedMesh.subMeshCount; i++) mesh.SetTriangles(sharedMesh.GetTriangles(i), i);
+        }
+
+        internal override bool LocalBox(out Bounds b)
+        {
+            if (_boundsSet)
+            {
+                b = _localBounds;
+                return true;
+            }
+            if (sharedMesh != null)
+            {
+                b = sharedMesh.bounds;
+                return true;
+            }
+            b = new Bounds();
+            return false;
+        }
+
+        internal override Transform BoxSpace => rootBone != null ? rootBone : transform;
+
+        public override Bounds localBounds
+        {
+            get => LocalBox(out var b) ? b : new Bounds();
+            set
+            {
+                _localBounds = value;
+                _boundsSet = true;
+            }
+        }
+    }
+
+    /// <summary>A light: kind, colour, intensity, range, cone and shadows, on or off.</summary>
+    public partial class Light : Behaviour
+    {
+        public LightType type { get; set; } = LightType.Point;
+        public Color color { get; set; } = Color.white;
+        public float intensity { get; set; } = 1f;
+        public float range { get; set; } = 10f;
+        public float spotAngle { get; set; } = 30f;
+        public float innerSpotAngle { get; set; } = 21.8f;
+        public LightShadows shadows { get; set; } = LightShadows.None;
+        public float shadowStrength { get; set; } = 1f;
+        public float shadowBias { get; set; } = 0.05f;
+        public float shadowNormalBias { get; set; } = 0.4f;
+        public float shadowNearPlane { get; set; } = 0.2f;
+        public LightShadowResolution shadowResolution { get; set; } = LightShadowResolution.FromQualitySettings;
+        public float bounceIntensity { get; set; } = 1f;
+        public float colorTemperature { get; set; } = 6570f;
+        public bool useColorTemperature { get; set; }
+        public int cullingMask { get; set; } = -1;
+        public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
+        public Texture cookie { get; set; }
+        public float cookieSize { get; set; } = 10f;
+        public Flare flare { get; set; }
+
+        /// <summary>Host-facing: light reaching a world point from this light (0 when off or out of range).</summary>
+        public float IntensityAt(Vector3 point)
+        {
+            if (!isActiveAndEnabled) return 0f;
+            if (type == LightType.Directional) return intensity;
+            float d = Vector3.Distance(transform.position, point);
+            if (d >= range) return 0f;
+            if (type == LightType.Spot)
+            {
+                float ang = Vector3.Angle(transform.forward, point - transform.position);
+                if (ang > spotAngle * 0.5f) return 0f;
+            }
+            float k = 1f - d / range;
+            return intensity * k * k;
+        }
+    }
+
+    public partial class Flare : Object
+    {
+    }
+
+    public partial class Gradient
+    {
+        private GradientColorKey[] _colorKeys =
+        {
+            new GradientColorKey(Color.white, 0f),
+            new GradientColorKey(Color.white, 1f)
+        };
+
+        private GradientAlphaKey[] _alphaKeys =
+        {
+            new GradientAlphaKey(1f, 0f),
+            new GradientAlphaKey(1f, 1f)
+        };
+
+        public GradientMode mode { get; set; } = GradientMode.Blend;
+
+        public GradientColorKey[] colorKeys
+        {
+            get => (GradientColorKey[])_colorKeys.Clone();
+            set => _colorKeys = Sorted(value ?? new GradientColorKey[0]);
+        }
+
+        public GradientAlphaKey[] alphaKeys
+        {
+            get => (GradientAlphaKey[])_alphaKeys.Clone();
+            set => _alphaKeys = Sorted(value ?? new GradientAlphaKey[0]);
+        }
+
+        private static GradientColorKey[] Sorted(GradientColorKey[] k)
+        {
+            var r = (GradientColorKey[])k.Clone();
+            Array.Sort(r, (a, b) => a.time.CompareTo(b.time));
+            return r;
+        }
+
+        private static GradientAlphaKey[] Sorted(GradientAlphaKey[] k)
+        {
+            var r = (GradientAlphaKey[])k.Clone();
+            Array.Sort(r, (a, b) => a.time.CompareTo(b.time));
+            return r;
+        }
+
+        public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
+        {
+            this.colorKeys = colorKeys;
+            this.alphaKeys = alphaKeys;
+        }
+
+        public Color Evaluate(float time)
+        {
+            Color c = Color.white;
+            if (_colorKeys.Length > 0)
+            {
+                c = _colorKeys[0].color;
+                for (int i = 0; i < _colorKeys.Length; i++)
+                {
+                    if (time <= _colorKeys[i].time)
+                    {
+                        if (i == 0)
+                        {
+                            c = _colorKeys[0].color;
+                        }
+                        else if (mode == GradientMode.Fixed)
+                        {
+                            c = _colorKeys[i].color;
+                        }
+                        else
+                        {
+                            var a = _colorKeys[i - 1];
+                            var b = _colorKeys[i];
+                            float t = b.time > a.time ? (time - a.time) / (b.time - a.time) : 1f;
+                            c = Color.Lerp(a.color, b.color, t);
+                        }
+                        break;
+                    }
+                    c = _colorKeys[i].color;
+                }
+            }
+            float alpha = 1f;
+            if (_alphaKeys.Length > 0)
+            {
+                alpha = _alphaKeys[0].alpha;
+                for (int i = 0; i < _alphaKeys.Length; i++)
+                {
+                    if (time <= _alphaKeys[i].time)
+                    {
+                        if (i == 0)
+                        {
+                            alpha = _alphaKeys[0].alpha;
+                        }
+                        else if (mode == GradientMode.Fixed)
+                        {
+                            alpha = _alphaKeys[i].alpha;
+                        }
+                        else
+                        {
+                            var a = _alphaKeys[i - 1];
+                            var b = _alphaKeys[i];
+                            float t = b.time > a.time ? (time - a.time) / (b.time - a.time) : 1f;
+                            alpha = a.alpha + (b.alpha - a.alpha) * t;
+                        }
+                        break;
+                    }
+                    alpha = _alphaKeys[i].alpha;
+                }
+            }
+            c.a = alpha;
+            return c;
+        }
+    }
+
+    public struct GradientColorKey
+    {
+        public Color color;
+        public float time;
+
+        public GradientColorKey(Color col, float time)
+        {
+            color = col;
+            this.time = time;
+        }
+    }
+
+    public struct GradientAlphaKey
+    {
+        public float alpha;
+        public float time;
+
+        public GradientAlphaKey(float alpha, float time)
+        {
+            this.alpha = alpha;
+            this.time = time;
+        }
+    }
+
+    /// <summary>A polyline: its points, widths, colours and material.</summary>
+    public partial class LineRenderer : Renderer
+    {
+        private Vector3[] _positions = new Vector3[0];
+
+        public bool useWorldSpace { get; set; } = true;
+        public bool loop { get; set; }
+        public int numCapVertices { get; set; }
+        public int numCornerVertices { get; set; }
+        public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
+        public LineAlignment alignment { get; set; } = LineAlignment.View;
+        public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
+        public float widthMultiplier { get; set; } = 1f;
+        public Gradient colorGradient { get; set; } = new Gradient();
+        public bool generateLightingData { get; set; }
+
+        public int positionCount
+        {
+            get => _positions.Length;
+            set
+            {
+                var p = new Vector3[Math.Max(0, value)];
+                Array.Copy(_positions, p, Math.Min(p.Length, _positions.Length));
+                _positions = p;
+            }
+        }
+
+        public void SetPosition(int index, Vector3 position)
+        {
+            if (index < 0 || index >= _positions.Length)
+            {
+                Debug.LogError("LineRenderer.SetPosition index out of bounds!");
+                return;
+            }
+            _positions[index] = position;
+        }
+
+        public Vector3 GetPosition(int index)
+        {
+            if (index < 0 || index >= _positions.Length) return Vector3.zero;
+            return _positions[index];
+        }
+
+        public void SetPositions(Vector3[] positions)
+        {
+            if (positions == null) return;
+            int n = Math.Min(positions.Length, _positions.Length);
+            Array.Copy(positions, _positions, n);
+        }
+
+        public int GetPositions(Vector3[] positions)
+        {
+            if (positions == null) return 0;
+            int n = Math.Min(positions.Length, _positions.Length);
+            Array.Copy(_positions, positions, n);
+            return n;
+        }
+
+        public float startWidth
+        {
+            get => widthCurve.Evaluate(0f) * widthMultiplier;
+            set => widthCurve = AnimationCurve.Linear(0f, value / Math.Max(1e-6f, widthMultiplier), 1f, endWidth / Math.Max(1e-6f, widthMultiplier));
+        }
+
+        public float endWidth
+        {
+            get => widthCurve.Evaluate(1f) * widthMultiplier;
+            set => widthCurve = AnimationCurve.Linear(0f, startWidth / Math.Max(1e-6f, widthMultiplier), 1f, value / Math.Max(1e-6f, widthMultiplier));
+        }
+
+        public Color startColor
+        {
+            get => colorGradient.Evaluate(0f);
+            set => SetEnds(value, endColor);
+        }
+
+        public Color endColor
+        {
+            get => colorGradient.Evaluate(1f);
+            set => SetEnds(startColor, value);
+        }
+
+        private void SetEnds(Color a, Color b)
+        {
+            var g = new Gradient();
+            g.SetKeys(new[] { new GradientColorKey(a, 0f), new GradientColorKey(b, 1f) },
+                new[] { new GradientAlphaKey(a.a, 0f), new GradientAlphaKey(b.a, 1f) });
+            colorGradient = g;
+        }
+
+        internal override bool LocalBox(out Bounds b)
+        {
+            b = new Bounds();
+            if (_positions.Length == 0) return false;
+            Vector3 mn = _positions[0], mx = _positions[0];
+            foreach (var p in _positions)
+            {
+                mn = Vector3.Min(mn, p);
+                mx = Vector3.Max(mx, p);
+            }
+            b.SetMinMax(mn, mx);
+            return true;
+        }
+
+        internal override Transform BoxSpace => useWorldSpace ? null : transform;
+    }
+
+    /// <summary>A trail (kept as data).</summary>
+    public partial class TrailRenderer : Renderer
+    {
+        public float time { get; set; } = 5f;
+        public float startWidth { get; set; } = 1f;
+        public float endWidth { get; set; } = 1f;
+        public float widthMultiplier { get; set; } = 1f;
+        public bool emitting { get; set; } = true;
+        public float minVertexDistance { get; set; } = 0.1f;
+        public Color startColor { get; set; } = Color.white;
+        public Color endColor { get; set; } = Color.white;
+        public Gradient colorGradient { get; set; } = new Gradient();
+        public void Clear()
+        {
+        }
+    }
+
+    /// <summary>A particle system (kept as a component; plays nothing).</summary>
+    public partial class ParticleSystem : Component
+    {
+        private bool _playing;
+
+        public bool isPlaying => _playing;
+        public bool isStopped => !_playing;
+        public bool isEmitting => _playing;
+        public int particleCount => 0;
+
+        public void Play() => _playing = true;
+        public void Play(bool withChildren) => _playing = true;
+        public void Stop() => _playing = false;
+        public void Stop(bool withChildren) => _playing = false;
+        public void Pause() => _playing = false;
+        public void Clear()
+        {
+        }
+
+        public void Emit(int count)
+        {
+        }
+    }
+
+    public partial class ParticleSystemRenderer : Renderer
+    {
+    }
+
+    // ---- asset bundles ----------------------------------------------------------------------------
+
+    /// <summary>
+    /// The engine's asset-bundle reader. The engine's bundle format can't be read by the stand-in, so LoadFromFile
+    /// returns null (and logs that it failed), as the engine does for a bundle of another engine version.
+    /// </summary>
+    public partial class AssetBundle : Object
+    {
+        private readonly List<Object> _assets = new List<Object>();
+
+        public static AssetBundle LoadFromFile(string path)
+        {
+            return LoadFromFile(path, 0u, 0ul);
+        }
+
+        public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path, crc, 0ul);
+
+        public static AssetBundle LoadFromFile(string path, uint crc, ulong offset)
+        {
+            if (path == null || !System.IO.File.Exists(path))
+            {
+                Debug.LogError("Unable to open archive file: " + path);
+                return null;
+            }
+            Debug.LogError("Failed to read data for the AssetBundle '" + System.IO.Path.GetFileName(path) + "'.");
+            return null;
+        }
+
+        public static AssetBundle LoadFromMemory(byte[] binary)
+        {
+            Debug.LogError("Failed to read data for the AssetBundle.");
+            return null;
+        }
+
+        public bool isStreamedSceneAssetBundle => false;
+
+        public T[] LoadAllAssets<T>() where T : Object
+        {
+            var r = new List<T>();
+            foreach (var a in _assets)
+            {
+                if (a is T t) r.Add(t);
+            }
+            return r.ToArray();
+        }
+
+        public Object[] LoadAllAssets() => _assets.ToArray();
+
+        public T LoadAsset<T>(string name) where T : Object
+        {
+            foreach (var a in _assets)
+            {
+                if (a is T t && string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase)) return t;
+            }
+            return null;
+        }
+
+        public Object LoadAsset(string name) => LoadAsset<Object>(name);
+
+        public string[] GetAllAssetNames()
+        {
+            var r = new List<string>();
+            foreach (var a in _assets) r.Add(a.name);
+            return r.ToArray();
+        }
+
+        public bool Contains(string name) => LoadAsset<Object>(name) != null;
+
+        public void Unload(bool unloadAllLoadedObjects)
+        {
+            if (unloadAllLoadedObjects)
+            {
+                foreach (var a in _assets) Object.Destroy(a);
+            }
+            _assets.Clear();
+        }
+    }
+}
+
+namespace UnityEngine.Rendering
+{
+    internal static class Boxes
+    {
+        /// <summary>The world box around a local box seen through a transform (null: already world).</summary>
+        internal static Bounds World(Bounds local, Transform t)
+        {
+            if (t == null) return local;
+            Vector3 c = local.center, e = local.extents;
+            Vector3 first = t.TransformPoint(c - e);
+            Vector3 mn = first, mx = first;
+            for (int i = 0; i < 8; i++)
+            {
+                var corner = new Vector3(
+                    c.x + ((i & 1) != 0 ? e.x : -e.x),
+                    c.y + ((i & 2) != 0 ? e.y : -e.y),
+                    c.z + ((i & 4) != 0 ? e.z : -e.z));
+                Vector3 w = t.TransformPoint(corner);
+                mn = Vector3.Min(mn, w);
+                mx = Vector3.Max(mx, w);
+            }
+            var b = new Bounds();
+            b.SetMinMax(mn, mx);
+            return b;
+        }
+    }
+}
