@@ -415,6 +415,8 @@ public class LocalizationManager : MonoBehaviour
     public static LocalizationManager instance;
 
     public Dictionary<string, LocaleAsset> Locales = new Dictionary<string, LocaleAsset>();
+    /// <summary>The game's language code (SemiFunc.LocaleGetCode).</summary>
+    public string currentLocaleCode = "en";
 
     private void Awake()
     {

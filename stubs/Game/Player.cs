@@ -311,7 +311,7 @@ public class FlashlightController : MonoBehaviour
     public Behaviour halo;
     public Transform hideTransform;
     public Transform clickTransform;
-    public Vector3 hiddenRot;
+    public float hiddenRot = 90f;
     public float introRotSpeed = 1f;
     public AnimationCurve introCurveRot;
     public AnimationCurve introCurveScale;

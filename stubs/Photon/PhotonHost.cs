@@ -349,7 +349,7 @@ namespace Photon.Pun
                     {
                         _stream?.Write(frame, 0, frame.Length);
                     }
-                    catch (IOException)
+                    catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
                     {
                         Inbox.Enqueue(Closed);
                     }
@@ -362,7 +362,7 @@ namespace Photon.Pun
             try
             {
                 byte[] frame;
-                while ((frame = ReadFrame(stream)) != null)
+                while ((frame = ReadFrame(stream)) != null && ReferenceEquals(stream, _stream))
                 {
                     Inbox.Enqueue(frame);
                 }

@@ -202,6 +202,18 @@ namespace UnityEngine
 
         private bool Running => isActiveAndEnabled;
 
+        // As in the engine: a source with playOnAwake starts its clip when it becomes active, and stops when
+        // its object or the component is switched off.
+        internal override void EngineOnEnable()
+        {
+            if (playOnAwake && clip != null && _main == null) Play();
+        }
+
+        internal override void EngineOnDisable()
+        {
+            Stop();
+        }
+
         public bool isPlaying
         {
             get

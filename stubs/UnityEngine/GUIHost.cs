@@ -10,6 +10,12 @@ namespace UnityEngine
 {
     public static partial class GUIHost
     {
+        static GUIHost()
+        {
+            // EngineHost.Reset (between tests) also forgets queued input, focus and what was drawn.
+            EngineHost.ResetHooks += Reset;
+        }
+
         /// <summary>One thing drawn by a GUI call in the Repaint pass.</summary>
         public sealed class DrawItem
         {
@@ -233,6 +239,9 @@ namespace UnityEngine
             _scroll = Vector2.zero; _inputString = ""; Composition = null;
             _mouse = new Vector2(Screen.width / 2f, Screen.height / 2f);
             Drawn = new List<DrawItem>();
+            Passes = 0;
+            Input.imeCompositionMode = IMECompositionMode.Auto;
+            KeyboardPresent = true;
             GUI.ResetHostState();
         }
 

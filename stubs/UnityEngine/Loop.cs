@@ -10,42 +10,46 @@ namespace UnityEngine
 {
     public static partial class Time
     {
-        public static float time { get; internal set; }
+        // Accumulated in double so long runs of small steps stay exact enough; exposed as float like the engine.
+        internal static double s_Time, s_UnscaledTime, s_FixedTime, s_FixedUnscaledTime, s_Realtime;
+
+        public static float time => (float)s_Time;
         public static float deltaTime => EngineHost.s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
-        public static float unscaledTime { get; internal set; }
+        public static float unscaledTime => (float)s_UnscaledTime;
         public static float unscaledDeltaTime => EngineHost.s_InFixedStep ? fixedUnscaledDeltaTime : s_UnscaledDeltaTime;
         public static float smoothDeltaTime => s_DeltaTime;
-        public static float fixedTime { get; internal set; }
-        public static float fixedUnscaledTime { get; internal set; }
+        public static float fixedTime => (float)s_FixedTime;
+        public static float fixedUnscaledTime => (float)s_FixedUnscaledTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedUnscaledDeltaTime => fixedDeltaTime;
         public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup { get; internal set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static double timeAsDouble => time;
-        public static double unscaledTimeAsDouble => unscaledTime;
-        public static float timeSinceLevelLoad => time - s_LevelLoadTime;
+        public static float realtimeSinceStartup => (float)s_Realtime;
+        public static double realtimeSinceStartupAsDouble => s_Realtime;
+        public static double timeAsDouble => s_Time;
+        public static double unscaledTimeAsDouble => s_UnscaledTime;
+        public static double fixedTimeAsDouble => s_FixedTime;
+        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
         public static bool inFixedTimeStep => EngineHost.s_InFixedStep;
 
         internal static float s_DeltaTime;
         internal static float s_UnscaledDeltaTime;
-        internal static float s_LevelLoadTime;
+        internal static double s_LevelLoadTime;
 
         internal static void ResetAll()
         {
-            time = 0f;
-            unscaledTime = 0f;
-            fixedTime = 0f;
-            fixedUnscaledTime = 0f;
+            s_Time = 0;
+            s_UnscaledTime = 0;
+            s_FixedTime = 0;
+            s_FixedUnscaledTime = 0;
+            s_Realtime = 0;
             fixedDeltaTime = 0.02f;
             timeScale = 1f;
             frameCount = 0;
-            realtimeSinceStartup = 0f;
             s_DeltaTime = 0f;
             s_UnscaledDeltaTime = 0f;
-            s_LevelLoadTime = 0f;
+            s_LevelLoadTime = 0;
         }
     }
 
@@ -77,20 +81,20 @@ namespace UnityEngine
 
     public partial class WaitForSecondsRealtime : CustomYieldInstruction
     {
-        private float m_WaitUntil = -1f;
+        private double m_WaitUntil = -1;
         public float waitTime { get; set; }
         public WaitForSecondsRealtime(float time) { waitTime = time; }
         public override bool keepWaiting
         {
             get
             {
-                if (m_WaitUntil < 0f) m_WaitUntil = Time.realtimeSinceStartup + waitTime;
-                bool wait = Time.realtimeSinceStartup < m_WaitUntil;
-                if (!wait) m_WaitUntil = -1f;
+                if (m_WaitUntil < 0) m_WaitUntil = Time.s_Realtime + waitTime;
+                bool wait = Time.s_Realtime < m_WaitUntil - 1e-6;
+                if (!wait) m_WaitUntil = -1;
                 return wait;
             }
         }
-        public override void Reset() { m_WaitUntil = -1f; }
+        public override void Reset() { m_WaitUntil = -1; }
     }
 
     public sealed partial class WaitUntil : CustomYieldInstruction
@@ -148,7 +152,7 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal object m_Wait;
         internal int m_WaitFrame;
-        internal float m_WaitUntilTime;
+        internal double m_WaitUntilTime;
         internal bool m_Done;
 
         internal Coroutine() { }
@@ -192,12 +196,12 @@ namespace UnityEngine
         private static int s_Seq;
 
         private static readonly List<GameObject> s_GameObjects = new List<GameObject>();
-        private static readonly HashSet<GameObject> s_GameObjectSet = new HashSet<GameObject>();
-        private static readonly List<Object> s_PlainObjects = new List<Object>();
+        private static readonly HashSet<GameObject> s_GameObjectSet = new HashSet<GameObject>(RefComparer<GameObject>.Instance);
+        private static readonly List<WeakReference<Object>> s_PlainObjects = new List<WeakReference<Object>>();
         private static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
         private static List<MonoBehaviour> s_Sorted;
         internal static readonly List<Coroutine> s_Coroutines = new List<Coroutine>();
-        private static readonly List<KeyValuePair<Object, float>> s_TimedDestroys = new List<KeyValuePair<Object, float>>();
+        private static readonly List<KeyValuePair<Object, double>> s_TimedDestroys = new List<KeyValuePair<Object, double>>();
         private static readonly List<Object> s_PendingDestroys = new List<Object>();
         private static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
 
@@ -205,7 +209,7 @@ namespace UnityEngine
         {
             public MonoBehaviour Target;
             public string Method;
-            public float Due;
+            public double Due;
             public float Repeat;
         }
 
@@ -228,16 +232,45 @@ namespace UnityEngine
 
         internal static IEnumerable<Object> LivePlainObjects()
         {
-            foreach (Object o in s_PlainObjects.ToArray())
+            var live = new List<Object>();
+            lock (s_PlainObjects)
             {
-                if (!o.m_Destroyed) yield return o;
+                s_PlainObjects.RemoveAll(w => !w.TryGetTarget(out var o) || o.m_Destroyed);
+                foreach (var w in s_PlainObjects)
+                {
+                    if (w.TryGetTarget(out var o)) live.Add(o);
+                }
+            }
+            return live;
+        }
+
+        /// <summary>Tracks a non-scene object (asset-like: mesh, material, shader, ...) weakly so FindObjectsOfTypeAll sees it.</summary>
+        internal static void RegisterPlainObject(Object o)
+        {
+            lock (s_PlainObjects)
+            {
+                s_PlainObjects.Add(new WeakReference<Object>(o));
             }
         }
 
-        /// <summary>Lets non-scene objects (e.g. a ScriptableObject or data holder) be found by FindObjectsOfType.</summary>
-        public static void RegisterPlainObject(Object o)
+        internal static bool RemoveRef<T>(List<T> list, T item) where T : class
         {
-            if (!s_PlainObjects.Contains(o)) s_PlainObjects.Add(o);
+            for (int i = 0; i < list.Count; i++)
+            {
+                if (ReferenceEquals(list[i], item))
+                {
+                    list.RemoveAt(i);
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        internal sealed class RefComparer<T> : IEqualityComparer<T> where T : class
+        {
+            public static readonly RefComparer<T> Instance = new RefComparer<T>();
+            public bool Equals(T a, T b) => ReferenceEquals(a, b);
+            public int GetHashCode(T o) => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(o);
         }
 
         internal static int RootIndex(Transform t)
@@ -349,8 +382,8 @@ namespace UnityEngine
 
         internal static void ScheduleDestroy(Object obj, float t)
         {
-            if (t > 0f) s_TimedDestroys.Add(new KeyValuePair<Object, float>(obj, Time.time + t));
-            else if (!s_PendingDestroys.Contains(obj)) s_PendingDestroys.Add(obj);
+            if (t > 0f) s_TimedDestroys.Add(new KeyValuePair<Object, double>(obj, Time.s_Time + t));
+            else if (!s_PendingDestroys.Any(o => ReferenceEquals(o, obj))) s_PendingDestroys.Add(obj);
         }
 
         internal static void DestroyNow(Object obj)
@@ -382,7 +415,6 @@ namespace UnityEngine
             else
             {
                 obj.m_Destroyed = true;
-                s_PlainObjects.Remove(obj);
                 Safe(obj.EngineDestroyed, obj);
             }
         }
@@ -390,11 +422,11 @@ namespace UnityEngine
         private static void KillComponent(Component c)
         {
             c.m_Destroyed = true;
-            c.m_GameObject?.m_Components.Remove(c);
+            if (c.m_GameObject != null) RemoveRef(c.m_GameObject.m_Components, c);
             if (c is MonoBehaviour mb)
             {
                 mb.StopAllCoroutines();
-                s_Behaviours.Remove(mb);
+                RemoveRef(s_Behaviours, mb);
                 s_Sorted = null;
                 CancelInvoke(mb, null);
             }
@@ -425,7 +457,7 @@ namespace UnityEngine
             Transform rt = root.m_Transform;
             if (rt.m_Parent != null)
             {
-                rt.m_Parent.m_Children.Remove(rt);
+                RemoveRef(rt.m_Parent.m_Children, rt);
                 rt.m_Parent = null;
             }
             foreach (GameObject g in all)
@@ -441,7 +473,7 @@ namespace UnityEngine
                 }
                 g.m_Destroyed = true;
                 s_GameObjectSet.Remove(g);
-                s_GameObjects.Remove(g);
+                RemoveRef(s_GameObjects, g);
                 Safe(g.EngineDestroyed, g);
             }
         }
@@ -460,11 +492,11 @@ namespace UnityEngine
         private static void ProcessTimedDestroys()
         {
             if (s_TimedDestroys.Count == 0) return;
-            var due = s_TimedDestroys.Where(p => p.Value <= Time.time).ToList();
+            var due = s_TimedDestroys.Where(p => p.Value <= Time.s_Time + 1e-6).ToList();
+            s_TimedDestroys.RemoveAll(p => p.Value <= Time.s_Time + 1e-6);
             foreach (var p in due)
             {
-                s_TimedDestroys.Remove(p);
-                if (!s_PendingDestroys.Contains(p.Key)) s_PendingDestroys.Add(p.Key);
+                if (!s_PendingDestroys.Any(o => ReferenceEquals(o, p.Key))) s_PendingDestroys.Add(p.Key);
             }
         }
 
@@ -633,7 +665,7 @@ namespace UnityEngine
                 }
                 co.m_Wait = y;
                 co.m_WaitFrame = Time.frameCount;
-                if (y is WaitForSeconds ws) co.m_WaitUntilTime = Time.time + ws.m_Seconds;
+                if (y is WaitForSeconds ws) co.m_WaitUntilTime = Time.s_Time + ws.m_Seconds;
                 return;
             }
             if (!co.m_Done)
@@ -641,6 +673,15 @@ namespace UnityEngine
                 co.m_Done = true;
                 co.m_Owner?.m_Coroutines.Remove(co);
                 s_Coroutines.Remove(co);
+                // Coroutines waiting on this one go on in the same frame, as in the engine.
+                foreach (Coroutine waiter in s_Coroutines.ToArray())
+                {
+                    if (!waiter.m_Done && ReferenceEquals(waiter.m_Wait, co))
+                    {
+                        waiter.m_Wait = null;
+                        Advance(waiter);
+                    }
+                }
             }
         }
 
@@ -671,7 +712,7 @@ namespace UnityEngine
                 case null:
                     return Time.frameCount > co.m_WaitFrame;
                 case WaitForSeconds _:
-                    return Time.frameCount > co.m_WaitFrame && Time.time >= co.m_WaitUntilTime;
+                    return Time.frameCount > co.m_WaitFrame && Time.s_Time >= co.m_WaitUntilTime - 1e-6;
                 case Coroutine other:
                     return other.m_Done;
                 case CustomYieldInstruction cy:
@@ -726,7 +767,7 @@ namespace UnityEngine
 
         internal static void ScheduleInvoke(MonoBehaviour mb, string method, float time, float repeat)
         {
-            s_Invokes.Add(new InvokeEntry { Target = mb, Method = method, Due = Time.time + Math.Max(0f, time), Repeat = repeat });
+            s_Invokes.Add(new InvokeEntry { Target = mb, Method = method, Due = Time.s_Time + Math.Max(0f, time), Repeat = repeat });
         }
 
         internal static void CancelInvoke(MonoBehaviour mb, string method)
@@ -747,7 +788,7 @@ namespace UnityEngine
                     s_Invokes.Remove(e);
                     continue;
                 }
-                if (e.Due > Time.time) continue;
+                if (e.Due > Time.s_Time + 1e-6) continue;
                 if (e.Repeat > 0f) e.Due += e.Repeat;
                 else s_Invokes.Remove(e);
                 if (!e.Target.m_GameObject.activeInHierarchy && e.Repeat <= 0f) continue;
@@ -765,9 +806,9 @@ namespace UnityEngine
             Time.frameCount++;
             Time.s_UnscaledDeltaTime = dt;
             Time.s_DeltaTime = dt * Time.timeScale;
-            Time.unscaledTime += dt;
-            Time.realtimeSinceStartup += dt;
-            Time.time += Time.s_DeltaTime;
+            Time.s_UnscaledTime += dt;
+            Time.s_Realtime += dt;
+            Time.s_Time += (double)dt * Time.timeScale;
 
             ProcessTimedDestroys();
             ProcessPendingDestroys();
@@ -780,10 +821,10 @@ namespace UnityEngine
 
             // Fixed steps up to the current game time.
             int fixedGuard = 0;
-            while (Time.fixedDeltaTime > 0f && Time.fixedTime + Time.fixedDeltaTime <= Time.time + 1e-5f && fixedGuard++ < 1000)
+            while (Time.fixedDeltaTime > 0f && Time.s_FixedTime + Time.fixedDeltaTime <= Time.s_Time + 1e-6 && fixedGuard++ < 1000)
             {
-                Time.fixedTime += Time.fixedDeltaTime;
-                Time.fixedUnscaledTime += Time.fixedDeltaTime;
+                Time.s_FixedTime += Time.fixedDeltaTime;
+                Time.s_FixedUnscaledTime += Time.fixedDeltaTime;
                 s_InFixedStep = true;
                 try
                 {
@@ -796,7 +837,7 @@ namespace UnityEngine
                     s_InFixedStep = false;
                 }
             }
-            if (fixedGuard >= 1000) Time.fixedTime = Time.time;
+            if (fixedGuard >= 1000) Time.s_FixedTime = Time.s_Time;
 
             RunPhase("Update", true);
             RunInvokes();
@@ -830,8 +871,6 @@ namespace UnityEngine
             {
                 try { DestroyNow(go); } catch (Exception e) { Debug.LogException(e); }
             }
-            foreach (Object o in s_PlainObjects.ToArray()) o.m_Destroyed = true;
-            s_PlainObjects.Clear();
             s_GameObjects.Clear();
             s_GameObjectSet.Clear();
             s_Behaviours.Clear();
@@ -843,6 +882,7 @@ namespace UnityEngine
             s_InFixedStep = false;
             Time.ResetAll();
             Camera.s_Main = null;
+            SceneManagement.SceneManager.ResetAll();
             ResetHooks?.Invoke();
         }
 

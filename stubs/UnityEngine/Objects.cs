@@ -50,6 +50,7 @@ namespace UnityEngine
         public Object()
         {
             m_InstanceID = s_NextInstanceId++;
+            if (!(this is GameObject) && !(this is Component)) EngineHost.RegisterPlainObject(this);
         }
 
         public virtual string name
@@ -122,6 +123,7 @@ namespace UnityEngine
             var copy = (Object)MemberwiseClone();
             copy.m_InstanceID = s_NextInstanceId++;
             copy.m_Destroyed = false;
+            EngineHost.RegisterPlainObject(copy);
             return copy;
         }
 
@@ -422,14 +424,14 @@ namespace UnityEngine
             t.m_GameObject = this;
             if (old != null)
             {
-                int idx = m_Components.IndexOf(old);
+                int idx = m_Components.FindIndex(x => ReferenceEquals(x, old));
                 t.m_LocalPosition = old.m_LocalPosition;
                 t.m_LocalRotation = old.m_LocalRotation;
                 t.m_LocalScale = old.m_LocalScale;
                 Transform p = old.m_Parent;
                 if (p != null)
                 {
-                    int si = p.m_Children.IndexOf(old);
+                    int si = p.m_Children.FindIndex(x => ReferenceEquals(x, old));
                     p.m_Children[si] = t;
                     t.m_Parent = p;
                 }
@@ -859,7 +861,10 @@ namespace UnityEngine
             MethodInfo m = EngineHost.FindMethod(GetType(), methodName, value == null ? 0 : 1);
             if (m == null) return null;
             var e = m.Invoke(this, value == null ? null : new[] { value }) as IEnumerator;
-            return e == null ? null : StartCoroutine(e);
+            if (e == null) return null;
+            Coroutine co = StartCoroutine(e);
+            if (co != null) co.m_MethodName = methodName;
+            return co;
         }
 
         public void StopCoroutine(Coroutine routine)

@@ -334,7 +334,7 @@ namespace UnityEngine
             if (value == null || value.Length == 0) return new T[0];
             if (value.Length != _vertices.Length)
             {
-                Debug.LogError("Mesh.' " + what + "' is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
+                Debug.LogError("Mesh." + what + " is out of bounds. The supplied array needs to be the same size as the Mesh.vertices array.");
                 throw new ArgumentException("Mesh " + what + " size " + value.Length + " differs from vertex count " + _vertices.Length);
             }
             return (T[])value.Clone();
@@ -1034,7 +1034,7 @@ namespace UnityEngine
         private Color32[] _pixels;
         private TextureFormat _format;
         private bool _mipChain;
-        private static Texture2D _white, _black, _gray, _clear;
+        private static Texture2D _white, _black, _gray;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
         {
@@ -1053,7 +1053,7 @@ namespace UnityEngine
             _format = textureFormat;
             _mipChain = mipChain;
             _pixels = new Color32[width * height];
-            // A fresh texture is the engine's "unset" grey-white; take plain opaque white-ish grey.
+            // A fresh texture's contents are not defined by the engine; the stand-in fills it with a light grey.
             for (int i = 0; i < _pixels.Length; i++) _pixels[i] = new Color32(205, 205, 205, 205);
         }
 

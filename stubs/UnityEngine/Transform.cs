@@ -284,7 +284,7 @@ namespace UnityEngine
                 wr = rotation;
                 ws = lossyScale;
             }
-            m_Parent?.m_Children.Remove(this);
+            if (m_Parent != null) EngineHost.RemoveRef(m_Parent.m_Children, this);
             m_Parent = parent;
             parent?.m_Children.Add(this);
             if (worldPositionStays)
@@ -349,7 +349,7 @@ namespace UnityEngine
         {
             if (m_Parent == null) return;
             List<Transform> list = m_Parent.m_Children;
-            list.Remove(this);
+            EngineHost.RemoveRef(list, this);
             index = Mathf.Clamp(index, 0, list.Count);
             list.Insert(index, this);
         }
