@@ -169,6 +169,9 @@ namespace PetCompanion.Example
                 return "";
             };
             AddGameCommands();
+            AddWorldCommands();
+            AddAiCommands();
+            AddNetCommands();
         }
 
         internal static string Fmt(Vector3 v) =>

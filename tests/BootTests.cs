@@ -12,7 +12,9 @@ namespace PetCompanion.Tests
             Assert.True(Directory.Exists(Path.Combine(H.PluginDir, "models")));
             string cfg = Path.Combine(H.ConfigDir, "com.branonix.repo.petcompanion.cfg");
             Assert.True(File.Exists(cfg));
-            Assert.Contains("keyMenu", File.ReadAllText(cfg));
+            string text = File.ReadAllText(cfg);
+            Assert.Contains("[0.Language]", text);
+            Assert.Contains("Enable pet = true", text);
         }
     }
 }

@@ -176,13 +176,34 @@ public static class SemiFunc
     public static float InputMouseX()
     {
         InputManager im = InputManager.instance;
-        return im != null && im.disableAimingTimer > 0f ? 0f : Input.GetAxis("Mouse X");
+        return im != null && im.disableAimingTimer > 0f ? 0f : MouseDelta().x;
     }
 
     public static float InputMouseY()
     {
         InputManager im = InputManager.instance;
-        return im != null && im.disableAimingTimer > 0f ? 0f : Input.GetAxis("Mouse Y");
+        return im != null && im.disableAimingTimer > 0f ? 0f : MouseDelta().y;
+    }
+
+    private static int _mouseFrame = -1;
+    private static Vector3 _mouseLast, _mouseBefore;
+
+    /// <summary>Mouse movement since the previous frame (the axis input when the engine gives one), scaled like the game's mouse axes.</summary>
+    private static Vector2 MouseDelta()
+    {
+        float ax = Input.GetAxis("Mouse X"), ay = Input.GetAxis("Mouse Y");
+        if (ax != 0f || ay != 0f)
+        {
+            return new Vector2(ax, ay);
+        }
+        if (_mouseFrame != Time.frameCount)
+        {
+            _mouseBefore = _mouseFrame == Time.frameCount - 1 ? _mouseLast : Input.mousePosition;
+            _mouseLast = Input.mousePosition;
+            _mouseFrame = Time.frameCount;
+        }
+        Vector3 d = _mouseLast - _mouseBefore;
+        return new Vector2(d.x * 0.1f, d.y * 0.1f);
     }
 
     private static bool KeyAllowed(InputKey key)

@@ -404,6 +404,12 @@ namespace UnityEngine
             }
             else if (obj is Component c)
             {
+                Component dependant = RequiredBy(c);
+                if (dependant != null)
+                {
+                    Debug.LogError("Can't remove " + c.GetType().Name + " because " + dependant.GetType().Name + " (Script) depends on it");
+                    return;
+                }
                 if (c.m_EnableDelivered)
                 {
                     c.m_EnableDelivered = false;
@@ -417,6 +423,27 @@ namespace UnityEngine
                 obj.m_Destroyed = true;
                 Safe(obj.EngineDestroyed, obj);
             }
+        }
+
+        /// <summary>Another live component on the same object whose [RequireComponent] only c satisfies.</summary>
+        private static Component RequiredBy(Component c)
+        {
+            GameObject go = c.m_GameObject;
+            if (go == null) return null;
+            foreach (Component other in go.m_Components)
+            {
+                if (ReferenceEquals(other, c) || other.m_Destroyed) continue;
+                foreach (RequireComponent rc in other.GetType().GetCustomAttributes(typeof(RequireComponent), true))
+                {
+                    foreach (Type req in new[] { rc.m_Type0, rc.m_Type1, rc.m_Type2 })
+                    {
+                        if (req == null || !req.IsInstanceOfType(c)) continue;
+                        bool otherSatisfies = go.m_Components.Any(x => !ReferenceEquals(x, c) && !x.m_Destroyed && req.IsInstanceOfType(x));
+                        if (!otherSatisfies) return other;
+                    }
+                }
+            }
+            return null;
         }
 
         private static void KillComponent(Component c)

@@ -227,7 +227,7 @@ namespace UnityEngine
             {
                 dt = (Transform)CreateComponentInstance(st.GetType());
                 go.InstallTransform(dt);
-                CopyFields(st, dt, map, true);
+                CopyFields(st, dt, map);
             }
             else
             {
@@ -271,11 +271,7 @@ namespace UnityEngine
                 for (Type t = type; t != null && t != typeof(Object); t = t.BaseType)
                 {
                     if (t == typeof(Component) || t == typeof(MonoBehaviour) || t == typeof(Transform)) continue;
-                    foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        if (f.IsInitOnly && f.FieldType.IsValueType && false) continue;
-                        list.Add(f);
-                    }
+                    list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly));
                 }
                 fields = list.ToArray();
                 s_CopyFields[type] = fields;
@@ -283,7 +279,7 @@ namespace UnityEngine
             }
         }
 
-        private static void CopyFields(Component src, Component dst, Dictionary<Object, Object> map, bool transformExtras = false)
+        private static void CopyFields(Component src, Component dst, Dictionary<Object, Object> map)
         {
             foreach (var f in GetCopyFields(src.GetType()))
             {

@@ -1,0 +1,9 @@
+namespace PetCompanion.Example
+{
+    public partial class Host
+    {
+        private void AddAiCommands()
+        {
+        }
+    }
+}
