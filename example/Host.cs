@@ -53,9 +53,11 @@ namespace PetCompanion.Example
             }
             else PhotonHost.Offline(playerName);
             Player = GameHost.CreateWorld(playerName);
+            EnterRoom();
             var camGo = new GameObject("Main Camera");
             camGo.tag = "MainCamera";
             Cam = camGo.AddComponent<Camera>();
+            StartAi();
             LoadPlugin();
             Step(FrameTime);
         }
@@ -88,6 +90,7 @@ namespace PetCompanion.Example
             {
                 PhotonHost.Pump();
                 GameFrame();
+                NetFrame();
                 EngineHost.Step(FrameTime);
             }
         }
@@ -142,16 +145,21 @@ namespace PetCompanion.Example
 
         private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
-        private static KeyCode Key(string s) => (KeyCode)Enum.Parse(typeof(KeyCode), s, true);
+        private static KeyCode Key(string s)
+        {
+            KeyCode k = GUIHost.ParseKeyName(s);
+            return k != KeyCode.None ? k : throw new ArgumentException("unknown key " + s);
+        }
 
         private void AddCommands()
         {
-            _commands["wait"] = a => { Step(F(a[0])); return ""; };
+            _commands["wait"] = a => { Wait(F(a[0])); return ""; };
             _commands["key"] = a => { GUIHost.PressKey(Key(a[0])); Step(FrameTime * 2); return ""; };
             _commands["hold"] = a => { GUIHost.HoldKey(Key(a[0])); Step(FrameTime); return ""; };
             _commands["release"] = a => { GUIHost.ReleaseKey(Key(a[0])); Step(FrameTime); return ""; };
             _commands["type"] = a => { GUIHost.TypeText(string.Join(" ", a)); Step(FrameTime * 2); return ""; };
             _commands["click"] = a => { GUIHost.Click(F(a[0]), F(a[1])); Step(FrameTime * 3); return ""; };
+            _commands["scroll"] = a => { GUIHost.Scroll(F(a[0])); Step(FrameTime * 2); return ""; };
             _commands["screen"] = a => GUIHost.ScreenText();
             _commands["scene"] = a => SceneText();
             _commands["level"] = a => { GameHost.SetLevel(a[0]); Step(1f); return "level " + a[0]; };
@@ -177,13 +185,14 @@ namespace PetCompanion.Example
         internal static string Fmt(Vector3 v) =>
             string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", v.x, v.y, v.z);
 
-        /// <summary>The active root objects with their positions, and their direct children.</summary>
+        /// <summary>The root objects not hidden from the hierarchy, with their positions.</summary>
         public string SceneText()
         {
             var sb = new StringBuilder();
             foreach (GameObject go in EngineHost.AllObjects)
             {
-                if (go == null || go.transform.parent != null) continue;
+                // Objects hidden from the hierarchy (the ground) are left out, as the editor does.
+                if (go == null || go.transform.parent != null || (go.hideFlags & HideFlags.HideInHierarchy) != 0) continue;
                 sb.Append(go.name).Append(' ').Append(Fmt(go.transform.position));
                 if (!go.activeSelf) sb.Append(" (inactive)");
                 sb.AppendLine();
@@ -194,6 +203,8 @@ namespace PetCompanion.Example
         public void Dispose()
         {
             LogHost.LineLogged -= OnLog;
+            StopNet();
+            StopAi();
             if (_guid != null) new Harmony(_guid).UnpatchAll(_guid);
             EngineHost.Reset();
         }

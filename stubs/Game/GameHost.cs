@@ -8,7 +8,9 @@ public static class GameHost
 {
     private static readonly Dictionary<string, Level> Levels = new Dictionary<string, Level>();
     private static readonly List<GameObject> LevelObjects = new List<GameObject>();
-    private static int _nextViewId = 1000;
+    // Scene objects' view ids count from 1 in creation order, restarting with each level, so both clients
+    // that build the same level objects in the same order give them the same ids (as the game's scene views).
+    private static int _sceneViewId;
     private static int _levelSerial;
 
     /// <summary>The root object holding every manager.</summary>
@@ -30,6 +32,7 @@ public static class GameHost
         {
             Managers.AddComponent(t);
         }
+        SetupLayerCollisions();
         RunManager rm = Managers.GetComponent<RunManager>();
         rm.levelMainMenu = MakeLevel("Level - Main Menu", "menu");
         rm.levelLobbyMenu = MakeLevel("Level - Lobby Menu", "lobbymenu");
@@ -48,6 +51,19 @@ public static class GameHost
         rig.transform.SetParent(local.transform, false);
         SetLevel("level");
         return local;
+    }
+
+    // The game's layer-collision matrix: player visuals and the volume layers collide with nothing, player-only
+    // walls only with players, and the collision-check layer with everything but players.
+    private static void SetupLayerCollisions()
+    {
+        int player = LayerMask.NameToLayer("Player");
+        foreach (string n in new[] { "PlayerVisuals", "PlayerOnlyCollision", "NavmeshOnly", "RoomVolume", "LightVolume", "HideTriggers" })
+        {
+            int l = LayerMask.NameToLayer(n);
+            for (int i = 0; i < 32; i++) Physics.IgnoreLayerCollision(l, i, !(n == "PlayerOnlyCollision" && i == player));
+        }
+        Physics.IgnoreLayerCollision(LayerMask.NameToLayer("CollisionCheck"), player, true);
     }
 
     private static Level MakeLevel(string name, string kind)
@@ -94,6 +110,7 @@ public static class GameHost
             if (go != null) Object.Destroy(go);
         }
         LevelObjects.Clear();
+        _sceneViewId = 0;
         EnemyDirector.instance.enemiesSpawned.Clear();
         RoundDirector.instance.extractionPointList.Clear();
         RoundDirector.instance.Recount();
@@ -110,7 +127,7 @@ public static class GameHost
     {
         PhotonView v = go.AddComponent<PhotonView>();
         v.OwnerActorNr = owner;
-        v.ViewID = _nextViewId++;
+        v.ViewID = owner != 0 ? owner * 1000 + 1 : ++_sceneViewId;   // a player's view: actor * 1000 + 1
         return v;
     }
 
@@ -397,11 +414,12 @@ public static class GameHost
         return p;
     }
 
-    /// <summary>A hazard volume that hurts players (damage per hit), or a death pit when pit is true.</summary>
+    /// <summary>A hazard volume that hurts players (damage per hit), or a death pit when pit is true. The flat ground has
+    /// no hole, so a pit's volume stands from 1.1 m below to 1.1 m above it: whatever enters its area has fallen in.</summary>
     public static HurtCollider CreateHazard(Vector3 pos, int damage, bool pit = false)
     {
         GameObject go = Track(new GameObject(pit ? "Death Pit" : "Hazard"));
-        go.transform.position = pos + Vector3.up * (pit ? -1f : 0.5f);
+        go.transform.position = pos + Vector3.up * (pit ? 0f : 0.5f);
         BoxCollider b = go.AddComponent<BoxCollider>();
         b.isTrigger = true;
         b.size = pit ? new Vector3(3f, 2.2f, 3f) : new Vector3(1f, 1f, 1f);

@@ -529,12 +529,13 @@ namespace UnityEngine
 
         // ---- reflection of script methods ----
 
-        private static readonly Dictionary<string, MethodInfo> s_MethodCache = new Dictionary<string, MethodInfo>();
+        // Keyed by the Type itself: each host loads the plug-in into its own load context, so two types may share a name.
+        private static readonly Dictionary<(Type, string, int), MethodInfo> s_MethodCache = new Dictionary<(Type, string, int), MethodInfo>();
         private static readonly Dictionary<Type, int> s_OrderCache = new Dictionary<Type, int>();
 
         internal static MethodInfo FindMethod(Type type, string name, int paramCount)
         {
-            string key = type.AssemblyQualifiedName + "|" + name + "|" + paramCount;
+            var key = (type, name, paramCount);
             if (s_MethodCache.TryGetValue(key, out var mi)) return mi;
             mi = null;
             for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(object); t = t.BaseType)
@@ -908,6 +909,7 @@ namespace UnityEngine
             s_Invokes.Clear();
             s_InFixedStep = false;
             Time.ResetAll();
+            Random.InitState(12345); // each host (and test) starts from the same random sequence
             Camera.s_Main = null;
             SceneManagement.SceneManager.ResetAll();
             ResetHooks?.Invoke();

@@ -1298,8 +1298,9 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// The engine's image decoding. The stand-in refuses to decode (LoadImage returns false and leaves the texture
-    /// as it was), so callers use their own decoders; EncodeToPNG writes an uncompressed-deflate PNG.
+    /// The engine's image decoding. LoadImage decodes plain PNGs (8-bit RGB or RGBA, not interlaced) into the texture,
+    /// resized to the picture; anything else (JPEG, palette, grey, 16-bit, interlaced) is refused (false, texture left
+    /// as it was), so callers use their own decoders. EncodeToPNG writes an uncompressed-deflate PNG.
     /// </summary>
     public static partial class ImageConversion
     {
@@ -1308,7 +1309,66 @@ namespace UnityEngine
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
             if (tex == null) throw new ArgumentNullException(nameof(tex));
-            return false;
+            Color32[] px;
+            int w, h;
+            try { px = DecodePng(data, out w, out h); }
+            catch (Exception) { return false; }
+            if (px == null) return false;
+            tex.Reinitialize(w, h, TextureFormat.RGBA32, false);
+            tex.SetPixels32(px);
+            return true;
+        }
+
+        private static int BeInt(byte[] d, int p) => (d[p] << 24) | (d[p + 1] << 16) | (d[p + 2] << 8) | d[p + 3];
+
+        // Chunks after the signature; IDAT data joined and inflated; each row unfiltered; rows stored bottom first.
+        private static Color32[] DecodePng(byte[] d, out int w, out int h)
+        {
+            w = h = 0;
+            if (d == null || d.Length < 33 || d[0] != 137 || d[1] != 80 || d[2] != 78 || d[3] != 71) return null;
+            int ch = 0;
+            var idat = new System.IO.MemoryStream();
+            for (int p = 8; p + 12 <= d.Length;)
+            {
+                int len = BeInt(d, p);
+                string type = System.Text.Encoding.ASCII.GetString(d, p + 4, 4);
+                if (type == "IHDR")
+                {
+                    w = BeInt(d, p + 8); h = BeInt(d, p + 12);
+                    if (d[p + 16] != 8 || d[p + 20] != 0 || w <= 0 || h <= 0) return null;
+                    ch = d[p + 17] == 6 ? 4 : d[p + 17] == 2 ? 3 : 0;
+                    if (ch == 0) return null;
+                }
+                else if (type == "IDAT") idat.Write(d, p + 8, len);
+                else if (type == "IEND") break;
+                p += 12 + len;
+            }
+            if (ch == 0) return null;
+            idat.Position = 2; // the zlib header; the deflate data follows
+            var raw = new System.IO.MemoryStream();
+            using (var z = new System.IO.Compression.DeflateStream(idat, System.IO.Compression.CompressionMode.Decompress)) z.CopyTo(raw);
+            byte[] r = raw.ToArray();
+            int stride = w * ch;
+            if (r.Length < h * (stride + 1)) return null;
+            var px = new Color32[w * h];
+            var prev = new byte[stride];
+            var cur = new byte[stride];
+            for (int y = 0; y < h; y++)
+            {
+                int f = r[y * (stride + 1)];
+                for (int i = 0; i < stride; i++)
+                {
+                    int x = r[y * (stride + 1) + 1 + i], a = i >= ch ? cur[i - ch] : 0, b = prev[i], c = i >= ch ? prev[i - ch] : 0;
+                    int pa = Math.Abs(b - c), pb = Math.Abs(a - c), pc = Math.Abs(a + b - 2 * c);
+                    int pred = f == 1 ? a : f == 2 ? b : f == 3 ? (a + b) / 2
+                        : f == 4 ? (pa <= pb && pa <= pc ? a : pb <= pc ? b : c) : 0;
+                    cur[i] = (byte)(x + pred);
+                }
+                for (int x = 0; x < w; x++)
+                    px[(h - 1 - y) * w + x] = new Color32(cur[x * ch], cur[x * ch + 1], cur[x * ch + 2], ch == 4 ? cur[x * ch + 3] : (byte)255);
+                var t = prev; prev = cur; cur = t;
+            }
+            return px;
         }
 
         public static byte[] EncodeToPNG(this Texture2D tex)

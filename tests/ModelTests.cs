@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using PetCompanion.Example;
+using UnityEngine;
+using Xunit;
+
+namespace PetCompanion.Tests
+{
+    // Character files in the plug-in's models folder, chosen in the config before the game starts (useVrm + vrmModel),
+    // with F6 and in the F4 3D Models page, worn by the pet and moved by its rig.
+    public class ModelTests : IDisposable
+    {
+        Host H;
+        readonly string Root = Path.Combine(Path.GetTempPath(), "petcompanion-test-" + Guid.NewGuid().ToString("N"));
+
+        /// <summary>Writes the model files into models/ and the choice into the config, then starts the game.</summary>
+        string Boot(string model, string moreCfg = "")
+        {
+            string dir = Path.Combine(Root, "BepInEx", "plugins", "PetCompanion", "models"), cfg = Path.Combine(Root, "BepInEx", "config");
+            Directory.CreateDirectory(Path.Combine(dir, "mini", "tex"));
+            Directory.CreateDirectory(Path.Combine(dir, "previews"));
+            Directory.CreateDirectory(cfg);
+            File.WriteAllBytes(Path.Combine(dir, "zero.vrm"), ModelFiles.Glb(0, "Zero Chan", "Ann Author"));
+            File.WriteAllBytes(Path.Combine(dir, "one.vrm"), ModelFiles.Glb(1, "One Chan", "Bo Maker"));
+            File.WriteAllBytes(Path.Combine(dir, "plain.glb"), ModelFiles.Glb(-1, null, null));
+            File.WriteAllBytes(Path.Combine(dir, "broken.vrm"), ModelFiles.Glb(0, "Broken", "x").Take(400).ToArray());
+            File.WriteAllBytes(Path.Combine(dir, "mini", "mini.pmx"), ModelFiles.Pmx("Mini Pmx", "tex\\skin.png"));
+            File.WriteAllBytes(Path.Combine(dir, "mini", "tex", "skin.png"), ModelFiles.Png(1, 1, new byte[] { 250, 220, 200, 255 }));
+            File.WriteAllBytes(Path.Combine(dir, "previews", "zero.png"), ModelFiles.Png(1, 2, new byte[] { 9, 9, 9, 255, 200, 9, 9, 255 }));
+            File.WriteAllText(Path.Combine(cfg, "com.branonix.repo.petcompanion.cfg"), "[1.General]\n3D model = " + model + "\nUse a 3D model = true\n" + moreCfg);
+            H = new Host(Root);
+            H.Step(0.5f);
+            return Log;
+        }
+
+        string Log => string.Join("\n", H.Log.ToArray());
+
+        public void Dispose()
+        {
+            H?.Dispose();
+            if (_ai != null && !_ai.HasExited) _ai.Kill();
+            try { Directory.Delete(Root, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void Vrm0CharacterIsWornAndShownInTheMenu()
+        {
+            string log = Boot("zero.vrm");
+            Assert.Contains("VRM material 0 Skin: OPAQUE, shader", log);
+            Assert.Contains("Motion: legs 0.", log);
+            Assert.Contains("VRM bones: 0 finger bones bent, 0 eyes, 2 spring bones", log);
+            Assert.Contains("Humanoid: wearing the character zero.vrm", log);
+            Assert.NotNull(GameObject.Find("Vrm_zero.vrm").GetComponentInChildren<SkinnedMeshRenderer>());
+            H.Run("key F4");
+            H.Run("click " + Center("3D Models"));
+            // The chosen character's title, file, author and licence, and its preview picture (1 x 2) beside them.
+            Assert.Contains("'zero.vrm  |  Ann Author  |  CC0'", H.Run("screen"));
+            Assert.Contains(GUIHost.Drawn, d => d.Kind == "Texture" && Math.Abs(d.Rect.height - 134) < 1 && Math.Abs(d.Rect.width - 67) < 1);
+            H.Run("click " + Center("Zero Chan"));
+            H.Run("scroll 30");
+            string cards = H.Run("screen");
+            foreach (string title in new[] { "'Zero Chan'", "'One Chan'", "'plain'", "'Mini Pmx'", "'broken'" }) Assert.Contains(title, cards);
+            // Clicking a card wears that character.
+            H.Run("click " + Center("One Chan"));
+            H.Run("key F4");
+            H.Step(1f);
+            Assert.Contains("Humanoid: wearing the character one.vrm", Log);
+        }
+
+        [Fact]
+        public void Vrm1CharacterIsWorn()
+        {
+            string log = Boot("one.vrm");
+            Assert.Contains("VRM material 0 Skin: OPAQUE, shader", log);
+            Assert.Contains("VRM bones: 0 finger bones bent, 0 eyes, 1 spring bones", log);
+            Assert.Contains("Humanoid: wearing the character one.vrm", log);
+        }
+
+        [Fact]
+        public void PlainGlbIsWornByItsBoneNames()
+        {
+            string log = Boot("plain.glb");
+            Assert.Contains("VRM bones: 0 finger bones bent, 0 eyes, 0 spring bones", log);
+            Assert.Contains("Humanoid: wearing the character plain.glb", log);
+        }
+
+        [Fact]
+        public void PmxCharacterIsWornAndABrokenFileFallsBack()
+        {
+            string log = Boot("mini/mini.pmx");
+            Assert.Contains("PMX mini.pmx: 57 vertices, 19 bones (18 humanoid), 1 materials, 3 morphs, 3 face shapes, 2 physics bodies", log);
+            Assert.Contains("PMX humanoid bones: hips=center spine=upper body chest=upper body2 neck=neck head=head", log);
+            Assert.Contains("VRM bones: 0 finger bones bent, 0 eyes, 1 spring bones", log);
+            Assert.Contains("Humanoid: wearing the character mini/mini.pmx", log);
+            // F6 steps to the next file, which is cut short: the pet falls back to the player's body.
+            string f6 = H.Run("key F6") + H.Run("wait 1");
+            Assert.Contains("Humanoid: could not load broken.vrm", f6);
+            Assert.Contains("Could not load character broken", H.Run("screen"));
+            Assert.Contains("Player body:", f6);
+        }
+
+        [Fact]
+        public void RigMovesWhileWalkingIdlingTalkingAndGesturing()
+        {
+            Boot("zero.vrm", "[4.AI]\nAI pet = true\nLLM base URL = " + AiServer() + "\n");
+            Transform wrap = GameObject.Find("Vrm_zero.vrm").transform;
+            Transform Bone(string n) => wrap.GetComponentsInChildren<Transform>().First(t => t.name == n);
+            Transform leg = Bone("LeftUpLeg"), arm = Bone("RightArm"), hips = Bone("Hips"), hair = Bone("Hair");
+            var face = wrap.GetComponentInChildren<SkinnedMeshRenderer>();
+            // Walking after the player: the thigh swings and moves in every frame, and the hair springs along.
+            H.Run("walk 8 0");
+            Assert.True(Track(leg, 15, out bool each) > 15f && each);
+            Assert.True(Track(hair, 15, out each) > 1f && each);
+            // Standing: the body still moves a little in every frame.
+            H.Run("wait 6");
+            var dbg = new System.Text.StringBuilder();
+            { var f = GameObject.Find("Pet_Player").GetComponents<Component>().First(c => c.GetType().Name == "PetFollower"); var BF = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public; foreach (var n in new[] { "Hum", "Stranded", "_tumble", "_place", "_act", "IsPuppet", "_visual" }) { var fi = f.GetType().GetField(n, BF); var pi = f.GetType().GetProperty(n, BF); dbg.AppendLine(n + "=" + (fi != null ? fi.GetValue(f) : pi?.GetValue(f))); } var hum = f.GetType().GetField("Hum", BF).GetValue(f); foreach (var fi in hum.GetType().GetFields(BF)) dbg.AppendLine(" hum." + fi.Name + "=" + fi.GetValue(hum)); dbg.AppendLine("enabled " + ((MonoBehaviour)f).enabled + " active " + f.gameObject.activeInHierarchy + " wrap active " + wrap.gameObject.activeInHierarchy + " wrap parent " + wrap.parent?.name + "/" + wrap.parent?.parent?.name); }
+var sp = Bone("Spine"); var pet = GameObject.Find("Pet_Player").transform; for (int i = 0; i < 30; i++) { var q0 = sp.localRotation; var a0 = arm.localRotation; var h0 = hair.localRotation; H.Step(Host.FrameTime); dbg.AppendLine(Quaternion.Angle(q0, sp.localRotation) + " " + Quaternion.Angle(a0, arm.localRotation) + " " + Quaternion.Angle(h0, hair.localRotation) + " " + UnityEngine.Time.frameCount + " " + pet.position); }
+            File.WriteAllText("/tmp/h9-dbg.txt", dbg + string.Join("\n", H.Log));
+            Assert.True(Track(hips, 15, out each) > 0f && each);
+            // Asked to wave while happy: the arm comes up, the face smiles and the mouth speaks the reply.
+            string o = H.Run("chat please wave, I am happy");
+            var mouth = new List<float>();
+            for (int i = 0; i < 30; i++) { H.Step(Host.FrameTime); mouth.Add(face.GetBlendShapeWeight(1)); }
+            o += string.Join("\n", H.Log.Skip(H.Log.Count - 40));
+            Assert.Contains("Pet gesture: start Wave", o);
+            Assert.True(Track(arm, 15, out each) > 20f && each);
+            Assert.True(face.GetBlendShapeWeight(0) > 30f);
+            Assert.True(mouth.Max() > 10f && mouth.Min() < mouth.Max());
+        }
+
+        // How far the bone turned from its first pose over the frames, and whether it turned in every frame.
+        float Track(Transform t, int frames, out bool each)
+        {
+            Quaternion first = t.localRotation, last = first;
+            float most = 0f;
+            each = true;
+            for (int i = 0; i < frames; i++)
+            {
+                H.Step(Host.FrameTime);
+                each &= Quaternion.Angle(last, t.localRotation) > 0.01f;
+                last = t.localRotation;
+                most = Math.Max(most, Quaternion.Angle(first, last));
+            }
+            return most;
+        }
+
+        Process _ai;
+
+        // The AI service stand-in on a free port; it answers a chat line with the act and mood the line names.
+        string AiServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
+            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "ai-server.dll"), port.ToString(CultureInfo.InvariantCulture), "--exit-after", "60" })
+                psi.ArgumentList.Add(a);
+            _ai = Process.Start(psi);
+            Assert.Contains("listening", _ai.StandardOutput.ReadLine());
+            return "http://127.0.0.1:" + port + "/v1";
+        }
+
+        static string Center(string text)
+        {
+            var r = GUIHost.Find(text).First(d => d.Text == text).Rect;
+            return FormattableString.Invariant($"{r.center.x} {r.center.y}");
+        }
+    }
+}

@@ -1,0 +1,115 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace PetCompanion.Tests
+{
+    /// <summary>Jobs 18-23 through the host's world commands.</summary>
+    public class WorldTests : HostTest
+    {
+        static GameObject Pet => GameObject.Find("Pet_Player");
+
+        static string Spoken(string output) =>
+            string.Join("\n", output.Split('\n').Where(l => l.Contains("Pet voice speaks")));
+
+        // Runs half-second waits until the condition holds or the game time runs out; returns what they printed.
+        string Until(Func<string, bool> done, float seconds)
+        {
+            string all = "";
+            for (float t = 0f; t < seconds && !done(all); t += 0.5f) all += H.Run("wait 0.5");
+            return all;
+        }
+
+        static string At(Vector3 p, float y) => string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", p.x, y, p.z);
+
+        // The pet's vitals as the plug-in publishes them: health, max health, stamina, max stamina, down.
+        int[] Vitals => (int[])Photon.Pun.PhotonNetwork.LocalPlayer.CustomProperties["pet.vit"];
+
+        [Fact]
+        public void InteractGrabsThePetWhichFollowsTheViewAndIsDropped()    // job 18
+        {
+            Run("wait 1");
+            Assert.Contains("Pet collider: using layer CollisionCheck", AllLog);
+            string grab = Run("look " + At(Pet.transform.position, 0.5f), "hold E", "wait 2");
+            Assert.Contains("Huh?? Who's lifting me?!", grab);                 // the first grabbed line
+            Assert.NotNull(GameObject.Find("PetTumble"));
+            Run("look 0 4 5", "wait 1");                                       // the held pet follows the view up
+            Assert.True(Pet.transform.position.y > 1.2f, "held at " + Pet.transform.position);
+            string drop = Run("release E", "wait 2");
+            Assert.NotEmpty(Spoken(drop));                                     // a put down / dropped / thrown line
+            Assert.True(Pet.transform.position.y < 0.9f, "dropped at " + Pet.transform.position);
+        }
+
+        [Fact]
+        public void PetHealsTheOwnerBelow35PercentAndRevivesThemWhenDead()   // job 19
+        {
+            Assert.Contains("health 30/100", Run("hurt 70"));
+            Run("wait 8");
+            Assert.True(H.Player.playerHealth.health >= 60, "healed to " + H.Player.playerHealth.health);
+            Assert.Contains("(dead)", Run("die"));
+            Until(o => o.Contains("Pet revived its owner"), 25f);
+            Assert.Contains("Pet revived its owner (1/3 this level)", AllLog);
+            Assert.False(H.Player.deadSet);
+        }
+
+        [Fact]
+        public void PetReactsToTheOwnerBeingHitAndToAnEnemyKilled()         // job 20
+        {
+            Run("wait 3", "enemy Duck 3 3", "wait 3");
+            Assert.Contains("Duck", Spoken(Run("hurt 10", "wait 3")));
+            Assert.Contains("Duck", Spoken(Run("kill", "wait 3")));
+        }
+
+        [Fact]
+        public void HazardKnocksThePetOverAndAPitStrandsItUntilCalled()      // job 21
+        {
+            // Set down in a hazard: hurt, knocked over, and up again.
+            Run("hazard 0 1 60", "wait 1", "look " + At(Pet.transform.position, 0.5f), "hold E", "wait 1", "look 0 0 1.2", "wait 1.5", "release E", "wait 0.5");
+            Assert.Equal(40, Vitals[0]);
+            Assert.NotNull(GameObject.Find("PetTumble"));
+            Run("wait 12");
+            Assert.Null(GameObject.Find("PetTumble"));
+
+            // Set down in a death pit beside the owner: it falls in and calls, and the call key fetches it.
+            Run("pit -2.5 1", "wait 3.5", "look " + At(Pet.transform.position, 0.5f), "hold E", "wait 1", "look -2.5 0 1", "wait 1.5", "release E");
+            Until(o => o.Contains("Pet pit: fell in"), 3f);
+            Assert.Contains("Pet pit: fell in", AllLog);
+            string called = Run("wait 3", "key Y", "wait 1");
+            Assert.Matches("came for me|took you so long|not talking to you", called);
+            Assert.True(Vector3.Distance(Pet.transform.position, H.Player.transform.position) < 3f);
+        }
+
+        [Fact]
+        public void PetCarriesLootToTheOwnerAndBlamesWhoeverBreaksIt()      // job 22
+        {
+            Run("valuable Vase 1000 2 3");
+            Assert.Contains("carry it to the owner", Until(o => o.Contains("Pet carry: started"), 60f));
+            Run("wait 2");
+            string broke = Run("break 1", "wait 1");                          // BreakRPC while the pet holds it up
+            Assert.Contains("Vase now $900", broke);
+            Assert.Matches("Player.*Vase", Spoken(broke));                    // a carry_hit_player line: the owner is near
+            Until(o => o.Contains("Take it") || o.Contains("grab this"), 15f);
+            Assert.Contains("holding Valuable Vase", Run("grab"));
+            Assert.Matches("Thanks for taking it|Handle it with care|it's yours now", Run("wait 2"));
+        }
+
+        [Fact]
+        public void PetRidesACartAndLeadsToTheTruckWhenAllExtractionsAreDone() // job 23
+        {
+            Run("cart 5 5");
+            PhysGrabCart cart = UnityEngine.Object.FindFirstObjectByType<PhysGrabCart>();
+            Until(o => cart.Inside(Pet.transform.position), 200f);
+            Assert.True(cart.Inside(Pet.transform.position), "not in the cart");
+            Assert.Matches("cart|loot", Spoken(Run("wait 3")));               // the ride report
+            Until(o => !cart.Inside(Pet.transform.position), 20f);
+            Assert.False(cart.Inside(Pet.transform.position), "still in the cart");
+
+            Run("walk 0 8", "extraction 0 10");
+            Assert.Contains("(1/1 complete)", Run("extraction complete"));
+            Assert.Contains("truck", Run("wait 3"));                           // the last one done: back to the truck
+            Assert.True(Pet.transform.position.z < 0f, "pet at " + Pet.transform.position);   // heading for the truck at z -8
+        }
+    }
+}
