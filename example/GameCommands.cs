@@ -26,6 +26,7 @@ namespace PetCompanion.Example
             // ehurt N: the last enemy takes N damage (hit from the player's side); kill: it dies.
             _commands["ehurt"] = a =>
             {
+                if (LastEnemy == null) return "no enemy";
                 Enemy e = LastEnemy.Enemy;
                 e.Health.Hurt(int.Parse(a[0], CultureInfo.InvariantCulture), e.transform.position - Player.transform.position);
                 Step(FrameTime);
@@ -33,6 +34,7 @@ namespace PetCompanion.Example
             };
             _commands["kill"] = a =>
             {
+                if (LastEnemy == null) return "no enemy";
                 Enemy e = LastEnemy.Enemy;
                 e.Health.Death(e.transform.position - Player.transform.position);
                 Step(FrameTime);
@@ -146,6 +148,7 @@ namespace PetCompanion.Example
 
         private string SetEnemyState(EnemyState s)
         {
+            if (LastEnemy == null) return "no enemy";
             LastEnemy.Enemy.CurrentState = s;
             Step(FrameTime);
             return "enemy " + LastEnemy.enemyName + " " + s;

@@ -161,7 +161,7 @@ namespace PetCompanion.Example
             _commands["click"] = a => { GUIHost.Click(F(a[0]), F(a[1])); Step(FrameTime * 3); return ""; };
             _commands["scroll"] = a => { GUIHost.Scroll(F(a[0])); Step(FrameTime * 2); return ""; };
             _commands["screen"] = a => GUIHost.ScreenText();
-            _commands["scene"] = a => SceneText();
+            _commands["scene"] = a => a.Length > 0 ? TreeText(a[0]) : SceneText();
             _commands["level"] = a => { GameHost.SetLevel(a[0]); Step(1f); return "level " + a[0]; };
             _commands["walk"] = a =>
             {
@@ -186,6 +186,26 @@ namespace PetCompanion.Example
             string.Format(CultureInfo.InvariantCulture, "({0:0.00}, {1:0.00}, {2:0.00})", v.x, v.y, v.z);
 
         /// <summary>The root objects not hidden from the hierarchy, with their positions.</summary>
+        /// <summary>The named object's hierarchy with local rotations (Euler degrees) and skinned meshes' blend-shape weights.</summary>
+        public string TreeText(string name)
+        {
+            GameObject root = GameObject.Find(name);
+            if (root == null) return "no object " + name;
+            var sb = new StringBuilder();
+            foreach (Transform t in root.GetComponentsInChildren<Transform>(true))
+            {
+                int depth = 0;
+                for (Transform p = t; p != root.transform; p = p.parent) depth++;
+                sb.Append(' ', depth * 2).Append(t.name).Append(' ').Append(Fmt(t.localRotation.eulerAngles));
+                var smr = t.GetComponent<SkinnedMeshRenderer>();
+                if (smr != null && smr.sharedMesh != null)
+                    for (int i = 0; i < smr.sharedMesh.blendShapeCount; i++)
+                        sb.Append(' ').Append(smr.sharedMesh.GetBlendShapeName(i)).Append('=').Append(smr.GetBlendShapeWeight(i).ToString("0.0", CultureInfo.InvariantCulture));
+                sb.AppendLine();
+            }
+            return sb.ToString();
+        }
+
         public string SceneText()
         {
             var sb = new StringBuilder();

@@ -24,6 +24,7 @@ namespace PetCompanion.Example
             _commands["join"] = a =>
             {
                 string[] hp = a[0].Split(':');
+                foreach (int actor in _remote.Keys.ToList()) RemoveAvatar(actor);
                 if (!PhotonHost.Join(hp[0], int.Parse(hp[1], CultureInfo.InvariantCulture), PhotonNetwork.NickName))
                     return "join failed";
                 // The local player's view takes its new actor number, as the game respawns it on joining.
@@ -33,25 +34,6 @@ namespace PetCompanion.Example
                 return "joined " + PhotonNetwork.CurrentRoom;
             };
             _commands["players"] = a => PlayersText();
-            _commands["petdbg"] = a =>
-            {
-                var sb2 = new StringBuilder();
-                const System.Reflection.BindingFlags bf = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
-                foreach (MonoBehaviour mb in Object.FindObjectsByType<MonoBehaviour>(FindObjectsSortMode.None))
-                {
-                    string tn = mb.GetType().Name;
-                    if (tn != "PetFollower" && tn != "PetSocial" && tn != "PetBrain" && tn != "PetTalk") continue;
-                    sb2.Append(mb.name).Append(Fmt(mb.transform.position)).Append(tn).Append(":");
-                    foreach (string n in new[] { "Acting", "Busy", "Alerting", "Held", "CurrentAct", "_quirkAt", "_nextCarry", "_interestT", "_alertT", "Chatting", "_nextAt", "_following", "_detour", "_vel", "_knock", "_standT", "Recovering", "_calmT", "_tumble", "_stayAt", "_patUntil", "_place", "_alertT", "_ownerIdle" })
-                    {
-                        var pi = mb.GetType().GetProperty(n, bf); var fi = mb.GetType().GetField(n, bf);
-                        if (pi != null) sb2.Append(' ').Append(n).Append('=').Append(pi.GetValue(mb));
-                        else if (fi != null) sb2.Append(' ').Append(n).Append('=').Append(fi.GetValue(mb));
-                    }
-                    sb2.AppendLine();
-                }
-                return sb2.Append("t=" + Time.time).ToString();
-            };
         }
 
         /// <summary>
@@ -90,10 +72,12 @@ namespace PetCompanion.Example
             _sentObj.Clear();
         }
 
-        private void OnPlayerLeft(Player p)
+        private void OnPlayerLeft(Player p) => RemoveAvatar(p.ActorNumber);
+
+        private void RemoveAvatar(int actor)
         {
-            if (!_remote.TryGetValue(p.ActorNumber, out PlayerAvatar a)) return;
-            _remote.Remove(p.ActorNumber);
+            if (!_remote.TryGetValue(actor, out PlayerAvatar a)) return;
+            _remote.Remove(actor);
             if (a == null) return;
             if (a.playerDeathHead != null) Object.Destroy(a.playerDeathHead.gameObject);
             Object.Destroy(a.gameObject);

@@ -82,7 +82,7 @@ namespace PetCompanion.Tests
             Run("walk -14 0");
             Assert.True(Vector3.Distance(Pet.transform.position, H.Player.transform.position) > 4f);
             string warp = Spoken(Run("key U"));
-            Assert.Matches("Teleport|Poof|Warp complete|Magic|Warn me|spinning|just have asked|sickness|spinning|landed wrong|dizzy|forgot how", warp);
+            Assert.Matches("Teleport|Poof|Warp complete|Magic|Warn me|spinning|could have just asked|sickness|landed wrong|dizzy|forgot how", warp);
             Assert.True(Vector3.Distance(Pet.transform.position, H.Player.transform.position) < 3f);
         }
 

@@ -176,7 +176,7 @@ namespace PetCompanion.Tests
             w.Write((byte)8); w.Write(new byte[] { 1, 0, 4, 4, 4, 4, 4, 4 });
             Text(name); Text(name); Text("test model"); Text("test model");
             w.Write(n);
-            for (int v = 0; v < n; v++) { Fl(P(Corner(v))); Fl(0, 0, -1, v % 3 == 1 ? 1 : 0, v % 3 == 2 ? 1 : 0); w.Write((byte)0); w.Write(v / 3); Fl(1); }
+            for (int v = 0; v < n; v++) { Fl(P(Corner(v))); Fl(0, 0, 1, v % 3 == 1 ? 1 : 0, v % 3 == 2 ? 1 : 0); w.Write((byte)0); w.Write(v / 3); Fl(1); }
             w.Write(n);
             for (int v = 0; v < n; v++) w.Write(v);
             w.Write(1); Text(tex);

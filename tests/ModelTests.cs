@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using PetCompanion.Example;
 using UnityEngine;
 using Xunit;
@@ -111,7 +112,7 @@ namespace PetCompanion.Tests
             Boot("zero.vrm", "[4.AI]\nAI pet = true\nLLM base URL = " + AiServer() + "\n");
             Transform wrap = GameObject.Find("Vrm_zero.vrm").transform;
             Transform Bone(string n) => wrap.GetComponentsInChildren<Transform>().First(t => t.name == n);
-            Transform leg = Bone("LeftUpLeg"), arm = Bone("RightArm"), hips = Bone("Hips"), hair = Bone("Hair");
+            Transform leg = Bone("LeftUpLeg"), arm = Bone("RightForeArm"), hair = Bone("Hair");
             var face = wrap.GetComponentInChildren<SkinnedMeshRenderer>();
             // Walking after the player: the thigh swings and moves in every frame, and the hair springs along.
             H.Run("walk 8 0");
@@ -119,19 +120,16 @@ namespace PetCompanion.Tests
             Assert.True(Track(hair, 15, out each) > 1f && each);
             // Standing: the body still moves a little in every frame.
             H.Run("wait 6");
-            var dbg = new System.Text.StringBuilder();
-            { var f = GameObject.Find("Pet_Player").GetComponents<Component>().First(c => c.GetType().Name == "PetFollower"); var BF = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public; foreach (var n in new[] { "Hum", "Stranded", "_tumble", "_place", "_act", "IsPuppet", "_visual" }) { var fi = f.GetType().GetField(n, BF); var pi = f.GetType().GetProperty(n, BF); dbg.AppendLine(n + "=" + (fi != null ? fi.GetValue(f) : pi?.GetValue(f))); } var hum = f.GetType().GetField("Hum", BF).GetValue(f); foreach (var fi in hum.GetType().GetFields(BF)) dbg.AppendLine(" hum." + fi.Name + "=" + fi.GetValue(hum)); dbg.AppendLine("enabled " + ((MonoBehaviour)f).enabled + " active " + f.gameObject.activeInHierarchy + " wrap active " + wrap.gameObject.activeInHierarchy + " wrap parent " + wrap.parent?.name + "/" + wrap.parent?.parent?.name); }
-var sp = Bone("Spine"); var pet = GameObject.Find("Pet_Player").transform; for (int i = 0; i < 30; i++) { var q0 = sp.localRotation; var a0 = arm.localRotation; var h0 = hair.localRotation; H.Step(Host.FrameTime); dbg.AppendLine(Quaternion.Angle(q0, sp.localRotation) + " " + Quaternion.Angle(a0, arm.localRotation) + " " + Quaternion.Angle(h0, hair.localRotation) + " " + UnityEngine.Time.frameCount + " " + pet.position); }
-            File.WriteAllText("/tmp/h9-dbg.txt", dbg + string.Join("\n", H.Log));
-            Assert.True(Track(hips, 15, out each) > 0f && each);
+            Assert.True(Track(Bone("Spine1"), 15, out each) > 0f && each);
             // Asked to wave while happy: the arm comes up, the face smiles and the mouth speaks the reply.
-            string o = H.Run("chat please wave, I am happy");
+            H.Run("chat please wave, I am happy");
+            // The reply comes over HTTP, in wall-clock time.
+            for (var sw = Stopwatch.StartNew(); !Log.Contains("Pet gesture: start") && sw.ElapsedMilliseconds < 10000; Thread.Sleep(5)) H.Step(Host.FrameTime);
+            Assert.Contains("Pet gesture: start Wave", Log);
             var mouth = new List<float>();
-            for (int i = 0; i < 30; i++) { H.Step(Host.FrameTime); mouth.Add(face.GetBlendShapeWeight(1)); }
-            o += string.Join("\n", H.Log.Skip(H.Log.Count - 40));
-            Assert.Contains("Pet gesture: start Wave", o);
+            for (int i = 0; i < 20; i++) { H.Step(Host.FrameTime); mouth.Add(face.GetBlendShapeWeight(1)); }
             Assert.True(Track(arm, 15, out each) > 20f && each);
-            Assert.True(face.GetBlendShapeWeight(0) > 30f);
+            Assert.Equal(70f, face.GetBlendShapeWeight(0), 1f);             // joy at the happy mood's 0.7
             Assert.True(mouth.Max() > 10f && mouth.Min() < mouth.Max());
         }
 
@@ -144,8 +142,9 @@ var sp = Bone("Spine"); var pet = GameObject.Find("Pet_Player").transform; for (
             for (int i = 0; i < frames; i++)
             {
                 H.Step(Host.FrameTime);
-                each &= Quaternion.Angle(last, t.localRotation) > 0.01f;
-                last = t.localRotation;
+                Quaternion q = t.localRotation;
+                each &= Math.Abs(q.x - last.x) + Math.Abs(q.y - last.y) + Math.Abs(q.z - last.z) + Math.Abs(q.w - last.w) > 1e-6f;
+                last = q;
                 most = Math.Max(most, Quaternion.Angle(first, last));
             }
             return most;

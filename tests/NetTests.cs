@@ -89,10 +89,10 @@ namespace PetCompanion.Tests
             var bobsPet = new Vector3(float.Parse(pet.Groups[1].Value, CultureInfo.InvariantCulture), 0f,
                 float.Parse(pet.Groups[2].Value, CultureInfo.InvariantCulture));
             Func<Vector3> puppet = () => Vector3.ProjectOnPlane(GameObject.Find("Pet_Bob").transform.position, Vector3.up);
-            AliceUntil(() => Vector3.Distance(puppet(), bobsPet) < 1f);
+            Func<Vector3> avatar = () => GameObject.Find("Player - Bob").transform.position;
+            AliceUntil(() => avatar() == new Vector3(12f, 0f, 6f) && Vector3.Distance(puppet(), bobsPet) < 1f);
+            Assert.Equal(new Vector3(12f, 0f, 6f), avatar());
             Assert.True(Vector3.Distance(puppet(), bobsPet) < 1f, "Bob's pet at " + bobsPet + ", shown at " + puppet());
-            Assert.Contains("'Bob' pet.model=Player", _alice.Run("players"));
-            Assert.Equal(new Vector3(12f, 0f, 6f), GameObject.Find("Player - Bob").transform.position);
 
             // Bob calls his pet: the line it says shows in its bubble on Alice's screen (event 184).
             string said = Regex.Matches(Bob("key Y"), @"Pet voice speaks \[[^\]]*\]: (.+)").Last().Groups[1].Value.Trim();

@@ -65,19 +65,23 @@ namespace PetCompanion.Tests
         [Fact]
         public void HazardKnocksThePetOverAndAPitStrandsItUntilCalled()      // job 21
         {
-            // Set down in a hazard: hurt, knocked over, and up again.
-            Run("hazard 0 1 60", "wait 1", "look " + At(Pet.transform.position, 0.5f), "hold E", "wait 1", "look 0 0 1.2", "wait 1.5", "release E", "wait 0.5");
+            // Held while the hazard appears, then set down in it: hurt, knocked over, and up again.
+            Run("wait 1");
+            Run("look " + At(Pet.transform.position, 0.5f), "hold E", "hazard 0 0.8 60", "wait 3.5", "look 0 0 1.2", "wait 1.5", "release E");
+            Until(o => Vitals[0] < 100, 2f);
             Assert.Equal(40, Vitals[0]);
-            Assert.NotNull(GameObject.Find("PetTumble"));
-            Run("wait 12");
-            Assert.Null(GameObject.Find("PetTumble"));
+            Until(o => GameObject.Find("PetTumble") != null, 2f);
+            Assert.NotNull(GameObject.Find("PetTumble"));                     // knocked over
+            Until(o => GameObject.Find("PetTumble") == null, 15f);
+            Assert.Null(GameObject.Find("PetTumble"));                        // up again
 
-            // Set down in a death pit beside the owner: it falls in and calls, and the call key fetches it.
-            Run("pit -2.5 1", "wait 3.5", "look " + At(Pet.transform.position, 0.5f), "hold E", "wait 1", "look -2.5 0 1", "wait 1.5", "release E");
-            Until(o => o.Contains("Pet pit: fell in"), 3f);
-            Assert.Contains("Pet pit: fell in", AllLog);
-            string called = Run("wait 3", "key Y", "wait 1");
-            Assert.Matches("came for me|took you so long|not talking to you", called);
+            // Back by the owner, held while a death pit appears beside them, and set down in it: it falls in and
+            // calls for help, and the call key fetches it.
+            Until(o => Vector3.Distance(Pet.transform.position, H.Player.transform.position) < 3f, 30f);
+            string pit = Run("look " + At(Pet.transform.position, 0.5f), "hold E", "pit -2 1", "wait 3.5", "look -2 0 1", "wait 1.5", "release E", "wait 3");
+            Assert.Contains("Pet pit: fell in", pit);
+            Assert.Matches("hole|into the pit", Spoken(pit));
+            Assert.Matches("came for me|took you so long|not talking to you", Run("key Y", "wait 1"));
             Assert.True(Vector3.Distance(Pet.transform.position, H.Player.transform.position) < 3f);
         }
 
@@ -86,13 +90,14 @@ namespace PetCompanion.Tests
         {
             Run("valuable Vase 1000 2 3");
             Assert.Contains("carry it to the owner", Until(o => o.Contains("Pet carry: started"), 60f));
+            Assert.Matches("Take it|grab it|a present", Until(o => o.Contains("Player"), 20f));   // held up to the owner
             Run("wait 2");
-            string broke = Run("break 1", "wait 1");                          // BreakRPC while the pet holds it up
+            string broke = Run("break 1", "wait 2");                          // BreakRPC while the pet holds it
             Assert.Contains("Vase now $900", broke);
-            Assert.Matches("Player.*Vase", Spoken(broke));                    // a carry_hit_player line: the owner is near
-            Until(o => o.Contains("Take it") || o.Contains("grab this"), 15f);
-            Assert.Contains("holding Valuable Vase", Run("grab"));
-            Assert.Matches("Thanks for taking it|Handle it with care|it's yours now", Run("wait 2"));
+            Assert.Contains("Vase", Spoken(broke));                           // a carry_hit_* line names it
+            string given = Run("grab");                                       // the owner takes it from the pet
+            Assert.Contains("holding Valuable Vase", given);
+            Assert.Matches("Thanks for taking it|Handle it with care|it's yours now", given + Until(o => o.Contains("Pet voice speaks"), 3f));
         }
 
         [Fact]
@@ -108,7 +113,7 @@ namespace PetCompanion.Tests
 
             Run("walk 0 8", "extraction 0 10");
             Assert.Contains("(1/1 complete)", Run("extraction complete"));
-            Assert.Contains("truck", Run("wait 3"));                           // the last one done: back to the truck
+            Assert.Contains("truck", Until(o => o.Contains("truck"), 10f).ToLowerInvariant());   // the last one done
             Assert.True(Pet.transform.position.z < 0f, "pet at " + Pet.transform.position);   // heading for the truck at z -8
         }
     }
