@@ -64,18 +64,6 @@ namespace PetCompanion.Example
                 Step(FrameTime);
                 return "money " + SemiFunc.StatGetRunCurrency();
             };
-            // buy: pays for the shop item the player holds; it leaves the hand and the shop stock.
-            _commands["buy"] = a =>
-            {
-                PhysGrabber g = Player.physGrabber;
-                ItemAttributes ia = g.grabbed && g.grabbedPhysGrabObject != null ? g.grabbedPhysGrabObject.GetComponentInParent<ItemAttributes>() : null;
-                if (ia == null || !ia.shopItem) return "not holding a shop item";
-                StatsManager.instance.runStats["currency"] -= ia.value;
-                g.ReleaseObject();
-                ia.shopItem = false;
-                Step(FrameTime);
-                return "bought " + ia.itemName + ", money " + SemiFunc.StatGetRunCurrency();
-            };
             // upgrade KIND: the player buys one upgrade tier (speed, jump, stamina, health, strength, range, throw).
             _commands["upgrade"] = a =>
             {

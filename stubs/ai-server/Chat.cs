@@ -62,14 +62,6 @@ internal static class Chat
     {
         if (!root.TryGetProperty("messages", out var msgs) || msgs.ValueKind != JsonValueKind.Array || msgs.GetArrayLength() == 0)
             return Program.Error(400, "messages must be a non-empty array", "missing_messages");
-        if (Program.Strict)
-        {
-            if (root.TryGetProperty("thinking", out _) || root.TryGetProperty("enable_thinking", out _))
-                return Program.Error(400, "Unrecognized request argument: thinking (--strict)", "unsupported_parameter");
-            if (root.TryGetProperty("response_format", out _))
-                return Program.Error(400, "response_format is not supported by this model (--strict)", "unsupported_parameter");
-        }
-
         var list = new List<(string Role, string Text)>();
         foreach (var m in msgs.EnumerateArray())
         {

@@ -1,8 +1,7 @@
 // Stand-in for the OpenAI-style AI service the plug-in talks to (chat completions, speech to text,
 // text to speech). Listens on 127.0.0.1 only. Every answer is computed from its request.
 //
-// Usage: ai-server PORT [--key K] [--no-speech] [--exit-after SECONDS] [--fail CODE]
-//                       [--strict] [--delay SECONDS]
+// Usage: ai-server PORT [--key K] [--no-speech] [--exit-after SECONDS]
 //        ai-server --say TEXT OUT.wav     (writes the WAV that /audio/speech would answer, then exits)
 using System;
 using System.Collections.Generic;
@@ -20,10 +19,6 @@ public static class Program
 {
     internal static string Key;
     internal static bool NoSpeech;
-    internal static bool Strict;
-    internal static int FailCode;
-    internal static double Delay;
-    internal static readonly HashSet<string> ModelsSeen = new HashSet<string>();
     static readonly object LogLock = new object();
 
     public static int Main(string[] args)
@@ -36,7 +31,7 @@ public static class Program
         }
         if (args.Length < 1 || !int.TryParse(args[0], out var port) || port <= 0 || port > 65535)
         {
-            Console.Error.WriteLine("usage: ai-server PORT [--key K] [--no-speech] [--exit-after SECONDS] [--fail CODE] [--strict] [--delay SECONDS]");
+            Console.Error.WriteLine("usage: ai-server PORT [--key K] [--no-speech] [--exit-after SECONDS]");
             Console.Error.WriteLine("       ai-server --say TEXT OUT.wav");
             return 2;
         }
@@ -47,9 +42,6 @@ public static class Program
             {
                 case "--key": Key = args[++i]; break;
                 case "--no-speech": NoSpeech = true; break;
-                case "--strict": Strict = true; break;
-                case "--fail": FailCode = int.Parse(args[++i], CultureInfo.InvariantCulture); break;
-                case "--delay": Delay = double.Parse(args[++i], CultureInfo.InvariantCulture); break;
                 case "--exit-after": exitAfter = double.Parse(args[++i], CultureInfo.InvariantCulture); break;
                 default: Console.Error.WriteLine("unknown option " + args[i]); return 2;
             }
@@ -59,7 +51,7 @@ public static class Program
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         listener.Start();
         Log("ai-server listening on http://127.0.0.1:" + port + "/ (key " + (Key == null ? "not required" : "required")
-            + (NoSpeech ? ", /audio/speech off" : "") + (Strict ? ", strict" : "") + (FailCode != 0 ? ", failing with " + FailCode : "") + ")");
+            + (NoSpeech ? ", /audio/speech off" : "") + ")");
         if (exitAfter > 0)
         {
             var t = new Timer(_ =>
@@ -114,7 +106,6 @@ public static class Program
         {
             a = Error(500, "server error: " + e.Message, "server_error");
         }
-        if (Delay > 0) Thread.Sleep(TimeSpan.FromSeconds(Delay));
         Log(req.HttpMethod + " " + req.Url.PathAndQuery + " -> " + a.Status + " " + a.ContentType + " " + a.Body.Length + " B" + (a.Note.Length > 0 ? " | " + a.Note : ""));
         try
         {
@@ -135,23 +126,15 @@ public static class Program
         string kind = path.EndsWith("/chat/completions", StringComparison.OrdinalIgnoreCase) ? "chat"
             : path.EndsWith("/audio/transcriptions", StringComparison.OrdinalIgnoreCase) ? "stt"
             : path.EndsWith("/audio/speech", StringComparison.OrdinalIgnoreCase) ? "tts"
-            : path.EndsWith("/models", StringComparison.OrdinalIgnoreCase) ? "models"
             : null;
         if (kind == null || (kind == "tts" && NoSpeech))
             return Error(404, "Unknown path " + path, "not_found");
-        bool wantGet = kind == "models";
-        if (req.HttpMethod != (wantGet ? "GET" : "POST"))
+        if (req.HttpMethod != "POST")
             return Error(405, "Method " + req.HttpMethod + " not allowed on " + path, "method_not_allowed");
         if (Key != null && !KeyOk(req))
             return Error(401, "Incorrect API key provided", "invalid_api_key");
-        if (FailCode != 0)
-            return Error(FailCode, "Forced failure " + FailCode + " (--fail)", "forced_error");
 
-        switch (kind)
-        {
-            case "models": return Models();
-            case "stt": return Transcribe(req, body);
-        }
+        if (kind == "stt") return Transcribe(req, body);
 
         JsonDocument doc;
         try { doc = JsonDocument.Parse(body); }
@@ -162,7 +145,6 @@ public static class Program
             if (root.ValueKind != JsonValueKind.Object) return Error(400, "The body must be a JSON object", "invalid_json");
             string model = root.TryGetProperty("model", out var m) && m.ValueKind == JsonValueKind.String ? m.GetString() : null;
             if (string.IsNullOrWhiteSpace(model)) return Error(400, "you must provide a model parameter", "missing_model");
-            lock (ModelsSeen) ModelsSeen.Add(model);
             return kind == "tts" ? Speech(root, model) : Chat.Answer(root, model);
         }
     }
@@ -202,30 +184,6 @@ public static class Program
 
     internal static Answer Ok(byte[] json, string note) => new Answer { Body = json, Note = note };
 
-    static Answer Models()
-    {
-        string[] ids;
-        lock (ModelsSeen) { ids = new List<string>(ModelsSeen).ToArray(); }
-        Array.Sort(ids, StringComparer.Ordinal);
-        var body = Json(w =>
-        {
-            w.WriteStartObject();
-            w.WriteString("object", "list");
-            w.WriteStartArray("data");
-            foreach (var id in ids)
-            {
-                w.WriteStartObject();
-                w.WriteString("id", id);
-                w.WriteString("object", "model");
-                w.WriteString("owned_by", "ai-server");
-                w.WriteEndObject();
-            }
-            w.WriteEndArray();
-            w.WriteEndObject();
-        });
-        return Ok(body, ids.Length + " models asked for so far");
-    }
-
     static Answer Speech(JsonElement root, string model)
     {
         string input = root.TryGetProperty("input", out var i) && i.ValueKind == JsonValueKind.String ? i.GetString() : null;
@@ -256,7 +214,6 @@ public static class Program
             else if (p.Name == "file") file = p;
         }
         if (string.IsNullOrWhiteSpace(model)) return Error(400, "you must provide a model parameter", "missing_model");
-        lock (ModelsSeen) ModelsSeen.Add(model);
         if (file == null || file.Data.Length == 0) return Error(400, "you must provide a file", "missing_file");
         var sound = Wav.Read(file.Data, out var why);
         if (sound == null) return Error(400, "Could not decode the audio file: " + why, "invalid_audio");
