@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using PetCompanion.Example;
 using UnityEngine;
 using Xunit;
@@ -123,8 +122,8 @@ namespace PetCompanion.Tests
             Assert.True(Track(Bone("Spine1"), 15, out each) > 0f && each);
             // Asked to wave while happy: the arm comes up, the face smiles and the mouth speaks the reply.
             H.Run("chat please wave, I am happy");
-            // The reply comes over HTTP, in wall-clock time.
-            for (var sw = Stopwatch.StartNew(); !Log.Contains("Pet gesture: start") && sw.ElapsedMilliseconds < 10000; Thread.Sleep(5)) H.Step(Host.FrameTime);
+            // The host's wait holds each frame until the HTTP reply is in, so the frames that follow are the same every run.
+            H.Run("wait 0.1");
             Assert.Contains("Pet gesture: start Wave", Log);
             var mouth = new List<float>();
             for (int i = 0; i < 20; i++) { H.Step(Host.FrameTime); mouth.Add(face.GetBlendShapeWeight(1)); }

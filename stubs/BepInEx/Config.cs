@@ -106,8 +106,6 @@ namespace BepInEx.Configuration
         /// <summary>Returns the value brought into the acceptable set.</summary>
         public abstract object Clamp(object value);
 
-        public abstract bool IsValid(object value);
-
         /// <summary>A "# ..." comment line describing the acceptable values.</summary>
         public abstract string ToDescriptionString();
     }
@@ -150,11 +148,6 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value)
-        {
-            return MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
-        }
-
         public override string ToDescriptionString()
         {
             return "# Acceptable value range: From " + TomlTypeConverter.ConvertToString(MinValue, typeof(T))
@@ -185,7 +178,7 @@ namespace BepInEx.Configuration
             return IsValid(value) ? value : AcceptableValues[0];
         }
 
-        public override bool IsValid(object value)
+        public bool IsValid(object value)
         {
             return value is T v && AcceptableValues.Any(x => x.Equals(v));
         }
@@ -194,17 +187,6 @@ namespace BepInEx.Configuration
         {
             return "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(x => TomlTypeConverter.ConvertToString(x, typeof(T))));
         }
-    }
-
-    /// <summary>Arguments of ConfigFile.SettingChanged.</summary>
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-        {
-            ChangedSetting = changedSetting;
-        }
-
-        public ConfigEntryBase ChangedSetting { get; }
     }
 
     /// <summary>One bound setting, untyped view.</summary>
@@ -392,74 +374,6 @@ namespace BepInEx.Configuration
         /// <summary>When true (the default), every value change and every new binding writes the file.</summary>
         public bool SaveOnConfigSet { get; set; } = true;
 
-        public event EventHandler ConfigReloaded;
-
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-
-        public int Count
-        {
-            get { lock (_ioLock) { return Entries.Count; } }
-        }
-
-        public ICollection<ConfigDefinition> Keys
-        {
-            get { lock (_ioLock) { return Entries.Keys.ToList(); } }
-        }
-
-        public ConfigEntryBase this[ConfigDefinition key]
-        {
-            get { lock (_ioLock) { return Entries[key]; } }
-        }
-
-        public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
-
-        public bool ContainsKey(ConfigDefinition key)
-        {
-            lock (_ioLock)
-            {
-                return Entries.ContainsKey(key);
-            }
-        }
-
-        public bool TryGetEntry<T>(ConfigDefinition key, out ConfigEntry<T> entry)
-        {
-            lock (_ioLock)
-            {
-                ConfigEntryBase e;
-                if (Entries.TryGetValue(key, out e) && e is ConfigEntry<T> typed)
-                {
-                    entry = typed;
-                    return true;
-                }
-                entry = null;
-                return false;
-            }
-        }
-
-        public bool TryGetEntry<T>(string section, string key, out ConfigEntry<T> entry)
-        {
-            return TryGetEntry(new ConfigDefinition(section, key), out entry);
-        }
-
-        /// <summary>Unbinds a setting; its value is no longer written.</summary>
-        public bool Remove(ConfigDefinition key)
-        {
-            lock (_ioLock)
-            {
-                return Entries.Remove(key);
-            }
-        }
-
-        /// <summary>Host-facing: the raw text of a value read from the file but not bound, or null.</summary>
-        public string GetOrphanedValue(ConfigDefinition key)
-        {
-            lock (_ioLock)
-            {
-                string s;
-                return OrphanedEntries.TryGetValue(key, out s) ? s : null;
-            }
-        }
-
         public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
         {
             if (configDefinition == null)
@@ -572,11 +486,6 @@ namespace BepInEx.Configuration
                     _reloading = false;
                 }
             }
-            var handler = ConfigReloaded;
-            if (handler != null)
-            {
-                handler(this, EventArgs.Empty);
-            }
         }
 
         /// <summary>Writes every bound entry and every orphan, sorted by section then key, as UTF-8.</summary>
@@ -645,11 +554,6 @@ namespace BepInEx.Configuration
 
         internal void OnSettingChanged(object sender, ConfigEntryBase changed)
         {
-            var handler = SettingChanged;
-            if (handler != null)
-            {
-                handler(sender, new SettingChangedEventArgs(changed));
-            }
             bool save;
             lock (_ioLock)
             {
@@ -760,10 +664,6 @@ namespace BepInEx.Configuration
             var c = GetConverter(valueType) ?? throw new InvalidOperationException("Cannot convert to type " + valueType.Name);
             return c.ConvertToObject(value ?? "", valueType);
         }
-
-        public static T ConvertToValue<T>(string value) => (T)ConvertToValue(value, typeof(T));
-
-        public static string ConvertToString<T>(T value) => ConvertToString(value, typeof(T));
 
         /// <summary>Backslash, line breaks and tabs become escape sequences so the value stays on one line.</summary>
         public static string Escape(string s)

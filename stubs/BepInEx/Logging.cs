@@ -31,9 +31,6 @@ namespace BepInEx.Logging
         /// <summary>When false, lines are not printed to Console.Out (listeners still get them).</summary>
         public static bool Echo = true;
 
-        /// <summary>Levels that are printed when Echo is on.</summary>
-        public static LogLevel EchoLevels = LogLevel.All;
-
         /// <summary>Formats a line the way it is printed: "[Level:Source] message".</summary>
         public static string Format(LogLevel level, string source, string message)
         {
@@ -42,7 +39,7 @@ namespace BepInEx.Logging
 
         internal static void Write(LogLevel level, string source, string message)
         {
-            if (Echo && (EchoLevels & level) != 0)
+            if (Echo)
             {
                 lock (ConsoleLock)
                 {
@@ -68,30 +65,16 @@ namespace BepInEx.Logging
 
         public string SourceName { get; }
 
-        /// <summary>Raised for each line of this source, with (level, message).</summary>
-        public event Action<LogLevel, string> LogEvent;
-
         public void Log(LogLevel level, object data)
         {
             string message = data == null ? "null" : data.ToString();
-            var handler = LogEvent;
-            if (handler != null)
-            {
-                handler(level, message);
-            }
             LogHost.Write(level, SourceName, message);
         }
-
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
 
         public void LogError(object data) => Log(LogLevel.Error, data);
 
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
 
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
-
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

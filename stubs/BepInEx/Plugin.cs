@@ -1,6 +1,5 @@
-// Stand-in for the mod loader's plug-in side (BepInEx): the plug-in attributes, the base class a
-// plug-in derives from (logger, config file, plug-in info), the loader's folder paths and the list
-// of loaded plug-ins.
+// Stand-in for the mod loader's plug-in side (BepInEx): the plug-in attribute, the base class a
+// plug-in derives from (logger, config file, plug-in info) and the loader's folder paths.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -30,40 +29,6 @@ namespace BepInEx
         public Version Version { get; protected set; }
     }
 
-    /// <summary>Declares another plug-in this one needs (or can use).</summary>
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
-    {
-        [Flags]
-        public enum DependencyFlags
-        {
-            HardDependency = 1,
-            SoftDependency = 2
-        }
-
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
-
-        public string DependencyGUID { get; protected set; }
-
-        public DependencyFlags Flags { get; protected set; }
-    }
-
-    /// <summary>Restricts a plug-in to a game executable name.</summary>
-    [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute
-    {
-        public BepInProcess(string ProcessName)
-        {
-            this.ProcessName = ProcessName;
-        }
-
-        public string ProcessName { get; protected set; }
-    }
-
     /// <summary>What the loader knows about one loaded plug-in.</summary>
     public class PluginInfo
     {
@@ -72,18 +37,16 @@ namespace BepInEx
         /// <summary>Full path of the plug-in's DLL.</summary>
         public string Location { get; set; }
 
-        public BaseUnityPlugin Instance { get; set; }
-
         public override string ToString() => Metadata != null ? Metadata.Name + " " + Metadata.Version : base.ToString();
     }
 
     /// <summary>
     /// The loader's folders. Host-settable; unset ones follow from GameRootPath (default: the current
-    /// directory): BepInExRootPath = GameRoot/BepInEx, ConfigPath = root/config, PluginPath = root/plugins.
+    /// directory): BepInExRootPath = GameRoot/BepInEx, ConfigPath = root/config.
     /// </summary>
     public static class Paths
     {
-        private static string _gameRoot, _root, _config, _plugins;
+        private static string _gameRoot, _root, _config;
 
         public static string GameRootPath
         {
@@ -102,30 +65,12 @@ namespace BepInEx
             get => _config ?? Path.Combine(BepInExRootPath, "config");
             set => _config = value;
         }
-
-        public static string PluginPath
-        {
-            get => _plugins ?? Path.Combine(BepInExRootPath, "plugins");
-            set => _plugins = value;
-        }
-
-        /// <summary>Full path of the main settings file of the loader itself.</summary>
-        public static string BepInExConfigPath => Path.Combine(ConfigPath, "BepInEx.cfg");
-    }
-
-    namespace Bootstrap
-    {
-        /// <summary>The loader's table of loaded plug-ins, keyed by GUID.</summary>
-        public static class Chainloader
-        {
-            public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
-        }
     }
 
     /// <summary>
     /// Base class of every plug-in. On construction (which AddComponent does) it reads its own
     /// BepInPlugin attribute and DLL location, makes a log source named after the plug-in and opens
-    /// its config file at Paths.ConfigPath/GUID.cfg, then registers in Chainloader.PluginInfos.
+    /// its config file at Paths.ConfigPath/GUID.cfg.
     /// </summary>
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
@@ -138,13 +83,9 @@ namespace BepInEx
                 throw new InvalidOperationException("Plug-in type " + type.FullName + " has no BepInPlugin attribute");
             }
             string location = type.Assembly.Location;
-            Info = new PluginInfo { Metadata = meta, Location = location, Instance = this };
+            Info = new PluginInfo { Metadata = meta, Location = location };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), false, meta);
-            if (!string.IsNullOrEmpty(meta.GUID))
-            {
-                Bootstrap.Chainloader.PluginInfos[meta.GUID] = Info;
-            }
         }
 
         public PluginInfo Info { get; }

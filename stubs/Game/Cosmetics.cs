@@ -46,12 +46,6 @@ public class MetaManager : MonoBehaviour
     public List<List<int>> colorPresets = new List<List<int>>();
     public string presetCacheFolder = "CosmeticsPresets";
 
-    /// <summary>How many times Save ran, and what it last wrote ("equipped|colors|folder").</summary>
-    public int saveCount;
-    public string lastSave = "";
-    /// <summary>How many times the local avatar was updated from the equipped lists.</summary>
-    public int playerUpdateCount;
-
     private void Awake()
     {
         instance = this;
@@ -86,7 +80,6 @@ public class MetaManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CosmeticPlayerUpdateLocal(bool _synced, bool _forced)
     {
-        playerUpdateCount++;
         PlayerAvatar local = PlayerAvatar.instance != null ? PlayerAvatar.instance : SemiFunc.PlayerAvatarLocal();
         PlayerCosmetics pc = local != null ? local.playerCosmetics : null;
         if (pc == null)
@@ -104,9 +97,6 @@ public class MetaManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Save()
     {
-        saveCount++;
-        lastSave = string.Join(",", cosmeticEquipped) + "|"
-            + (colorsEquipped != null ? string.Join(",", colorsEquipped) : "") + "|" + presetCacheFolder;
     }
 }
 
@@ -194,10 +184,7 @@ public class PlayerCosmetics : MonoBehaviour
 
     public void CosmeticSpringLand()
     {
-        landCount++;
     }
-
-    public int landCount;
 }
 
 public class Cosmetic : MonoBehaviour

@@ -49,7 +49,6 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     public float breakSpeedLight = 3f;
     public float breakSpeedMedium = 5f;
     public float breakSpeedHeavy = 8f;
-    public int breakCount;
 
     private void Awake()
     {
@@ -84,7 +83,6 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BreakRPC(float valueLost, Vector3 _contactPoint, int breakLevel, bool _loseValue, PhotonMessageInfo _info = default)
     {
-        breakCount++;
         if (!_loseValue)
         {
             return;
@@ -137,12 +135,6 @@ public class ItemAttributes : MonoBehaviour
     public string itemName = "";
     public bool shopItem;
     public int value;
-    public PhysGrabObject physGrabObject;
-
-    private void Awake()
-    {
-        if (physGrabObject == null) physGrabObject = GetComponent<PhysGrabObject>();
-    }
 }
 
 /// <summary>A cart: counts the valuables lying in its box (inCart).</summary>

@@ -60,11 +60,6 @@ public static class SemiFunc
         return rm != null && (Is(rm.levelMainMenu) || Is(rm.levelLobbyMenu));
     }
 
-    public static bool RunIsLobbyMenu()
-    {
-        return RunManager.instance != null && Is(RunManager.instance.levelLobbyMenu);
-    }
-
     public static bool RunIsLobby()
     {
         return RunManager.instance != null && Is(RunManager.instance.levelLobby);
@@ -111,11 +106,6 @@ public static class SemiFunc
     public static bool IsMasterClient()
     {
         return IsMultiplayer() && PhotonNetwork.IsMasterClient;
-    }
-
-    public static bool IsMasterClientOrSingleplayer()
-    {
-        return !IsMultiplayer() || PhotonNetwork.IsMasterClient;
     }
 
     // --- players ---
@@ -166,11 +156,6 @@ public static class SemiFunc
     public static bool InputHold(InputKey key)
     {
         return KeyAllowed(key) && Input.GetKey(InputManager.KeyOf(key));
-    }
-
-    public static bool InputUp(InputKey key)
-    {
-        return KeyAllowed(key) && Input.GetKeyUp(InputManager.KeyOf(key));
     }
 
     public static float InputMouseX()
@@ -330,7 +315,6 @@ public class LevelGenerator : MonoBehaviour
 {
     public static LevelGenerator Instance;
 
-    public bool Generated = true;
     public List<LevelPoint> LevelPathPoints = new List<LevelPoint>();
 
     private void Awake()
@@ -341,9 +325,6 @@ public class LevelGenerator : MonoBehaviour
 
 public class LevelPoint : MonoBehaviour
 {
-    public bool Truck;
-    public bool ModuleConnect;
-    public List<LevelPoint> ConnectedPoints = new List<LevelPoint>();
 }
 
 public class TruckSafetySpawnPoint : MonoBehaviour

@@ -39,18 +39,11 @@ public class RunManager : MonoBehaviour
     public Level levelShop;
     public Level levelTutorial;
     public Level levelArena;
-    public List<Level> levels = new List<Level>();
     public int levelsCompleted;
 
     private void Awake()
     {
         instance = this;
-    }
-
-    /// <summary>Switches the current level; a normal level counts as completed when the next one starts.</summary>
-    public void ChangeLevel(Level next)
-    {
-        levelCurrent = next;
     }
 }
 
@@ -65,7 +58,6 @@ public class RoundDirector : MonoBehaviour
     public bool extractionPointsFetched;
     public bool extractionPointActive;
     public bool allExtractionPointsCompleted;
-    public ExtractionPoint extractionPointCurrent;
     public List<GameObject> extractionPointList = new List<GameObject>();
 
     private void Awake()
@@ -106,7 +98,6 @@ public class RoundDirector : MonoBehaviour
         extractionPointsCompleted = done;
         extractionPointsFetched = count > 0;
         extractionPointActive = active != null;
-        extractionPointCurrent = active;
         allExtractionPointsCompleted = count > 0 && done == count;
         currentHaul = active != null ? active.haulCurrent : 0;
         if (active != null && active.haulGoal > 0)
@@ -212,8 +203,6 @@ public class ChatManager : MonoBehaviour
     public static ChatManager instance;
 
     public bool chatActive;
-    /// <summary>Every message delivered to the chat, as "name: text".</summary>
-    public List<string> chatHistory = new List<string>();
 
     private void Awake()
     {
@@ -223,7 +212,6 @@ public class ChatManager : MonoBehaviour
     /// <summary>Delivers a chat line from a player.</summary>
     public void MessageReceived(PlayerAvatar from, string message)
     {
-        chatHistory.Add((from != null ? from.playerName : "?") + ": " + message);
         Debug.Log("[chat] " + (from != null ? from.playerName : "?") + ": " + message);
     }
 }
@@ -258,8 +246,7 @@ public class InputManager : MonoBehaviour
 {
     public static InputManager instance;
 
-    /// <summary>Seconds left during which movement, aiming or all controls (except the listed keys) are off.</summary>
-    public float disableMovementTimer;
+    /// <summary>Seconds left during which aiming or all controls (except the listed keys) are off.</summary>
     public float disableAimingTimer;
     public float disableControlsTimer;
     public List<InputKey> enabledKeys = new List<InputKey>();
@@ -275,14 +262,12 @@ public class InputManager : MonoBehaviour
     private void Update()
     {
         float dt = Time.deltaTime;
-        disableMovementTimer = Mathf.Max(0f, disableMovementTimer - dt);
         disableAimingTimer = Mathf.Max(0f, disableAimingTimer - dt);
         disableControlsTimer = Mathf.Max(0f, disableControlsTimer - dt);
     }
 
     public void DisableMovement(float time = 0.1f)
     {
-        disableMovementTimer = Mathf.Max(disableMovementTimer, time);
     }
 
     public void DisableAiming(float time = 0.1f)
@@ -339,21 +324,13 @@ public class CursorManager : MonoBehaviour
 {
     public static CursorManager instance;
 
-    public float unlockTimer;
-
     private void Awake()
     {
         instance = this;
     }
 
-    private void Update()
-    {
-        unlockTimer = Mathf.Max(0f, unlockTimer - Time.deltaTime);
-    }
-
     public void Unlock(float _time)
     {
-        unlockTimer = Mathf.Max(unlockTimer, _time);
     }
 }
 

@@ -20,7 +20,6 @@ public class MenuPage : MonoBehaviour
 {
     public MenuPageIndex menuPageIndex;
     public bool addedPageOnTop;
-    public string menuHeaderName = "";
 
     /// <summary>Builds a menu button (RectTransform, MenuButton, Button, label) under this page.</summary>
     protected MenuButton MakeButton(string label, Vector3 localPosition, UnityEngine.Events.UnityAction onClick)
@@ -346,28 +345,17 @@ public class MenuCursor : MonoBehaviour
 {
     public static MenuCursor instance;
 
-    public float overrideHideTimer;
-
-    public bool Hidden => overrideHideTimer > 0f;
-
     private void Awake()
     {
         instance = this;
     }
 
-    private void Update()
-    {
-        overrideHideTimer = Mathf.Max(0f, overrideHideTimer - Time.deltaTime);
-    }
-
     public void OverrideHide(float time)
     {
-        overrideHideTimer = Mathf.Max(overrideHideTimer, time);
     }
 
     public void OverrideHideReset()
     {
-        overrideHideTimer = 0f;
     }
 }
 
@@ -375,24 +363,13 @@ public class CameraAim : MonoBehaviour
 {
     public static CameraAim Instance;
 
-    /// <summary>True on frames where something asked the view to stop following the mouse.</summary>
-    public bool aimStopped;
-    private int _stopFrame = -1;
-
     private void Awake()
     {
         Instance = this;
     }
 
-    private void Update()
-    {
-        aimStopped = _stopFrame >= Time.frameCount - 1;
-    }
-
     public void OverrideAimStop()
     {
-        _stopFrame = Time.frameCount;
-        aimStopped = true;
     }
 }
 
@@ -409,8 +386,6 @@ public class Aim : MonoBehaviour
 
     public static Aim instance;
 
-    public State currentState = State.Default;
-
     private void Awake()
     {
         instance = this;
@@ -418,6 +393,5 @@ public class Aim : MonoBehaviour
 
     public void SetState(State _state)
     {
-        currentState = _state;
     }
 }

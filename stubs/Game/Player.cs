@@ -181,13 +181,7 @@ public class PlayerDeathHead : MonoBehaviour
 
 public class PlayerTumble : MonoBehaviour
 {
-    public PlayerAvatar playerAvatar;
     public bool isTumbling;
-
-    public void TumbleSet(bool _isTumbling)
-    {
-        isTumbling = _isTumbling;
-    }
 }
 
 public class PlayerController : MonoBehaviour
@@ -239,16 +233,9 @@ public class PlayerAvatarRightArm : MonoBehaviour
 {
     public Transform rightArmTransform;
     public Transform rightArmParentTransform;
-    public float poseOverrideTimer;
-
-    private void Update()
-    {
-        poseOverrideTimer = Mathf.Max(0f, poseOverrideTimer - Time.deltaTime);
-    }
 
     public void GrabberPoseOverride(float _time)
     {
-        poseOverrideTimer = Mathf.Max(poseOverrideTimer, _time);
     }
 }
 

@@ -13,9 +13,6 @@ public class TTSVoice : MonoBehaviour
     public Speech[] voices;
     public bool isSpeaking;
     public string currentText = "";
-    public string currentLocale = "";
-    /// <summary>Every line spoken, in order.</summary>
-    public List<string> spokenLines = new List<string>();
 
     private float _until;
     private Speech _voice;
@@ -28,8 +25,6 @@ public class TTSVoice : MonoBehaviour
             return;
         }
         currentText = text;
-        currentLocale = locale ?? "";
-        spokenLines.Add(text);
         isSpeaking = true;
         _until = Time.time + text.Length * SecondsPerCharacter;
         if (voices != null && voices.Length > 0)

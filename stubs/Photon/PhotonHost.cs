@@ -73,7 +73,7 @@ namespace Photon.Pun
                 byte[] frame;
                 do
                 {
-                    frame = ReadFrame(_stream) ?? throw new IOException("relay closed the connection");
+                    frame = Frames.Read(_stream) ?? throw new IOException("relay closed the connection");
                     Handle(frame);
                 }
                 while (frame[0] != MsgReady);
@@ -362,7 +362,7 @@ namespace Photon.Pun
             try
             {
                 byte[] frame;
-                while ((frame = ReadFrame(stream)) != null && ReferenceEquals(stream, _stream))
+                while ((frame = Frames.Read(stream)) != null && ReferenceEquals(stream, _stream))
                 {
                     Inbox.Enqueue(frame);
                 }
@@ -374,38 +374,6 @@ namespace Photon.Pun
             {
                 Inbox.Enqueue(Closed);
             }
-        }
-
-        /// <summary>One frame's payload, or null at the end of the stream.</summary>
-        private static byte[] ReadFrame(Stream s)
-        {
-            byte[] head = ReadExactly(s, 4);
-            if (head == null)
-            {
-                return null;
-            }
-            int len = BitConverter.ToInt32(head, 0);
-            if (len <= 0 || len > 64 << 20)
-            {
-                throw new InvalidDataException("bad frame length " + len);
-            }
-            return ReadExactly(s, len) ?? throw new EndOfStreamException();
-        }
-
-        private static byte[] ReadExactly(Stream s, int n)
-        {
-            var buf = new byte[n];
-            int got = 0;
-            while (got < n)
-            {
-                int k = s.Read(buf, got, n - got);
-                if (k <= 0)
-                {
-                    return null;
-                }
-                got += k;
-            }
-            return buf;
         }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the engine's animation objects (UnityEngine.Animator, RuntimeAnimatorController,
-// AnimatorControllerParameter, AnimatorStateInfo, Avatar, AnimationCurve, Keyframe, HumanBodyBones).
+// AnimatorControllerParameter, AnimatorStateInfo, AnimationCurve, Keyframe).
 // The animator keeps its parameters for real and runs a small state list: the current state is the first state
 // whose condition parameter holds (or the default state), and its normalized time advances with game time * speed.
 using System;
@@ -13,20 +13,6 @@ namespace UnityEngine
         Int = 3,
         Bool = 4,
         Trigger = 9
-    }
-
-    public enum AnimatorCullingMode
-    {
-        AlwaysAnimate = 0,
-        CullUpdateTransforms = 1,
-        CullCompletely = 2
-    }
-
-    public enum AnimatorUpdateMode
-    {
-        Normal = 0,
-        AnimatePhysics = 1,
-        UnscaledTime = 2
     }
 
     public enum WrapMode
@@ -46,7 +32,6 @@ namespace UnityEngine
         public float defaultFloat { get; set; }
         public int defaultInt { get; set; }
         public bool defaultBool { get; set; }
-        public int nameHash => Animator.StringToHash(name);
     }
 
     /// <summary>
@@ -91,84 +76,19 @@ namespace UnityEngine
         {
             States.Add(new StateDef { Name = name, Length = length, When = when, Layer = layer });
         }
-
-        public AnimationClip[] animationClips
-        {
-            get
-            {
-                var list = new List<AnimationClip>();
-                foreach (var s in States) list.Add(new AnimationClip { name = s.Name, length = s.Length });
-                return list.ToArray();
-            }
-        }
-    }
-
-    public partial class AnimationClip : Object
-    {
-        public float length { get; set; } = 1f;
-        public float frameRate { get; set; } = 60f;
-        public WrapMode wrapMode { get; set; }
-        public bool legacy { get; set; }
-    }
-
-    public partial class Avatar : Object
-    {
-        public bool isHuman { get; set; }
-        public bool isValid { get; set; } = true;
     }
 
     public struct AnimatorStateInfo
     {
         internal string Name;
         internal float Norm;
-        internal float Len;
-        internal float Speed;
 
         public bool IsName(string name)
         {
             return name != null && Name != null && (name == Name || name.EndsWith("." + Name, StringComparison.Ordinal));
         }
 
-        public bool IsTag(string tag) => false;
         public float normalizedTime => Norm;
-        public float length => Len;
-        public float speed => Speed;
-        public float speedMultiplier => 1f;
-        public bool loop => true;
-        public int shortNameHash => Animator.StringToHash(Name ?? "");
-        public int fullPathHash => Animator.StringToHash("Base Layer." + (Name ?? ""));
-        public int nameHash => fullPathHash;
-        public int tagHash => 0;
-    }
-
-    public enum HumanBodyBones
-    {
-        Hips = 0,
-        LeftUpperLeg = 1,
-        RightUpperLeg = 2,
-        LeftLowerLeg = 3,
-        RightLowerLeg = 4,
-        LeftFoot = 5,
-        RightFoot = 6,
-        Spine = 7,
-        Chest = 8,
-        Neck = 9,
-        Head = 10,
-        LeftShoulder = 11,
-        RightShoulder = 12,
-        LeftUpperArm = 13,
-        RightUpperArm = 14,
-        LeftLowerArm = 15,
-        RightLowerArm = 16,
-        LeftHand = 17,
-        RightHand = 18,
-        LeftToes = 19,
-        RightToes = 20,
-        LeftEye = 21,
-        RightEye = 22,
-        Jaw = 23,
-        UpperChest = 54,
-        LastBone = 55
     }
 
     /// <summary>The animator: parameter values, layer weights, speed and the current state per layer.</summary>
@@ -180,7 +100,6 @@ namespace UnityEngine
         private Dictionary<string, bool> _bools = new Dictionary<string, bool>();
         private Dictionary<int, float> _layerWeights = new Dictionary<int, float>();
         private Dictionary<int, Layer> _layers = new Dictionary<int, Layer>();
-        private Dictionary<HumanBodyBones, Transform> _bones = new Dictionary<HumanBodyBones, Transform>();
         private float _speed = 1f;
         private int _owner;
 
@@ -202,7 +121,6 @@ namespace UnityEngine
             _ints = new Dictionary<string, int>(_ints);
             _bools = new Dictionary<string, bool>(_bools);
             _layerWeights = new Dictionary<int, float>(_layerWeights);
-            _bones = new Dictionary<HumanBodyBones, Transform>(_bones);
             var layers = new Dictionary<int, Layer>();
             foreach (var kv in _layers)
             {
@@ -219,21 +137,6 @@ namespace UnityEngine
             internal float Norm;
             internal double Last = double.NaN;
             internal bool Forced;
-        }
-
-        public static int StringToHash(string name)
-        {
-            // FNV-1a: a stable hash per name.
-            unchecked
-            {
-                uint h = 2166136261;
-                foreach (char c in name ?? "")
-                {
-                    h ^= c;
-                    h *= 16777619;
-                }
-                return (int)h;
-            }
         }
 
         public RuntimeAnimatorController runtimeAnimatorController
@@ -259,19 +162,8 @@ namespace UnityEngine
             }
         }
 
-        public Avatar avatar { get; set; }
-        public bool applyRootMotion { get; set; }
-        public AnimatorCullingMode cullingMode { get; set; }
-        public AnimatorUpdateMode updateMode { get; set; }
-        public bool keepAnimatorStateOnDisable { get; set; }
-        public bool isHuman => avatar != null && avatar.isHuman;
-        public bool hasBoundPlayables => _controller != null;
-        public bool isInitialized => _controller != null;
-
         public AnimatorControllerParameter[] parameters =>
             _controller != null ? _controller.Parameters.ToArray() : new AnimatorControllerParameter[0];
-
-        public int parameterCount => _controller != null ? _controller.Parameters.Count : 0;
 
         public int layerCount
         {
@@ -306,16 +198,6 @@ namespace UnityEngine
             return null;
         }
 
-        private string NameOf(int id)
-        {
-            if (_controller == null) return null;
-            foreach (var p in _controller.Parameters)
-            {
-                if (StringToHash(p.name) == id) return p.name;
-            }
-            return null;
-        }
-
         // ---- parameters ----
 
         public void SetFloat(string name, float value)
@@ -326,22 +208,9 @@ namespace UnityEngine
             else if (p.type == AnimatorControllerParameterType.Float) _floats[name] = value;
         }
 
-        public void SetFloat(int id, float value) => SetFloat(NameOf(id), value);
-        public void SetFloat(string name, float value, float dampTime, float deltaTime) => SetFloat(name, value);
         public float GetFloat(string name) => Owned && name != null && _floats.TryGetValue(name, out var v) ? v : 0f;
-        public float GetFloat(int id) => GetFloat(NameOf(id));
 
-        public void SetInteger(string name, int value)
-        {
-            var p = Param(name);
-            if (p == null) return;
-            if (p.type == AnimatorControllerParameterType.Float) _floats[name] = value;
-            else if (p.type == AnimatorControllerParameterType.Int) _ints[name] = value;
-        }
-
-        public void SetInteger(int id, int value) => SetInteger(NameOf(id), value);
         public int GetInteger(string name) => Owned && name != null && _ints.TryGetValue(name, out var v) ? v : 0;
-        public int GetInteger(int id) => GetInteger(NameOf(id));
 
         public void SetBool(string name, bool value)
         {
@@ -350,9 +219,7 @@ namespace UnityEngine
             _bools[name] = value;
         }
 
-        public void SetBool(int id, bool value) => SetBool(NameOf(id), value);
         public bool GetBool(string name) => Owned && name != null && _bools.TryGetValue(name, out var v) && v;
-        public bool GetBool(int id) => GetBool(NameOf(id));
 
         public void SetTrigger(string name)
         {
@@ -361,43 +228,12 @@ namespace UnityEngine
             _bools[name] = true;
         }
 
-        public void SetTrigger(int id) => SetTrigger(NameOf(id));
-
-        public void ResetTrigger(string name)
-        {
-            var p = Param(name);
-            if (p == null || p.type != AnimatorControllerParameterType.Trigger) return;
-            _bools[name] = false;
-        }
-
-        public void ResetTrigger(int id) => ResetTrigger(NameOf(id));
-
-        /// <summary>Host-facing: whether a trigger is still set (not yet consumed by a state).</summary>
-        public bool IsTriggerSet(string name) => GetBool(name);
-
-        public bool IsParameterControlledByCurve(string name) => false;
-
         // ---- layers ----
 
         public void SetLayerWeight(int layerIndex, float weight)
         {
             Own();
             _layerWeights[layerIndex] = weight;
-        }
-
-        public float GetLayerWeight(int layerIndex)
-        {
-            Own();
-            return _layerWeights.TryGetValue(layerIndex, out var w) ? w : layerIndex == 0 ? 1f : 0f;
-        }
-
-        public string GetLayerName(int layerIndex) => layerIndex == 0 ? "Base Layer" : "Layer " + layerIndex;
-
-        public int GetLayerIndex(string layerName)
-        {
-            if (layerName == "Base Layer") return 0;
-            if (layerName != null && layerName.StartsWith("Layer ") && int.TryParse(layerName.Substring(6), out int i)) return i;
-            return -1;
         }
 
         // ---- states ----
@@ -474,84 +310,8 @@ namespace UnityEngine
             var l = LayerOf(layerIndex);
             Advance(layerIndex, l);
             Choose(layerIndex, l);
-            return new AnimatorStateInfo { Name = l.State, Norm = l.Norm, Len = l.Length, Speed = _speed };
+            return new AnimatorStateInfo { Name = l.State, Norm = l.Norm };
         }
-
-        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => new AnimatorStateInfo();
-        public bool IsInTransition(int layerIndex) => false;
-
-        public void Play(string stateName, int layer = -1, float normalizedTime = 0f)
-        {
-            int index = Math.Max(0, layer);
-            var l = LayerOf(index);
-            Advance(index, l);
-            l.State = stateName;
-            l.Norm = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
-            l.Forced = true;
-            l.Length = 1f;
-            if (_controller != null)
-            {
-                foreach (var s in _controller.States)
-                {
-                    if (s.Name == stateName && s.Layer == index) l.Length = s.Length;
-                }
-            }
-        }
-
-        public void CrossFade(string stateName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = 0f)
-        {
-            Play(stateName, layer, normalizedTimeOffset);
-        }
-
-        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f)
-        {
-            Play(stateName, layer, 0f);
-        }
-
-        /// <summary>Host-facing: lets the state list choose the state again after Play.</summary>
-        public void ReleaseState(int layer = 0)
-        {
-            LayerOf(layer).Forced = false;
-        }
-
-        public void Rebind()
-        {
-            Own();
-            _layers.Clear();
-        }
-
-        public void Update(float deltaTime)
-        {
-            Own();
-            foreach (var kv in _layers)
-            {
-                Advance(kv.Key, kv.Value);
-                if (kv.Value.Length > 0f) kv.Value.Norm += deltaTime * _speed / kv.Value.Length;
-            }
-        }
-
-        // ---- humanoid bones ----
-
-        /// <summary>Host-facing: names the transform of a human bone.</summary>
-        public void SetBoneTransform(HumanBodyBones bone, Transform t)
-        {
-            Own();
-            _bones[bone] = t;
-        }
-
-        public Transform GetBoneTransform(HumanBodyBones humanBoneId)
-        {
-            Own();
-            return _bones.TryGetValue(humanBoneId, out var t) ? t : null;
-        }
-    }
-
-    public enum WeightedMode
-    {
-        None = 0,
-        In = 1,
-        Out = 2,
-        Both = 3
     }
 
     public struct Keyframe
@@ -560,20 +320,6 @@ namespace UnityEngine
         public float value;
         public float inTangent;
         public float outTangent;
-        public float inWeight;
-        public float outWeight;
-        public WeightedMode weightedMode;
-
-        public Keyframe(float time, float value)
-        {
-            this.time = time;
-            this.value = value;
-            inTangent = 0f;
-            outTangent = 0f;
-            inWeight = 1f / 3f;
-            outWeight = 1f / 3f;
-            weightedMode = WeightedMode.None;
-        }
 
         public Keyframe(float time, float value, float inTangent, float outTangent)
         {
@@ -581,9 +327,6 @@ namespace UnityEngine
             this.value = value;
             this.inTangent = inTangent;
             this.outTangent = outTangent;
-            inWeight = 1f / 3f;
-            outWeight = 1f / 3f;
-            weightedMode = WeightedMode.None;
         }
     }
 
@@ -606,57 +349,11 @@ namespace UnityEngine
         public WrapMode preWrapMode { get; set; } = WrapMode.Clamp;
         public WrapMode postWrapMode { get; set; } = WrapMode.Clamp;
 
-        public Keyframe[] keys
-        {
-            get => _keys.ToArray();
-            set
-            {
-                _keys = new List<Keyframe>(value ?? new Keyframe[0]);
-                Sort();
-            }
-        }
-
         public int length => _keys.Count;
-
-        public Keyframe this[int index] => _keys[index];
 
         private void Sort()
         {
             _keys.Sort((a, b) => a.time.CompareTo(b.time));
-        }
-
-        public int AddKey(float time, float value)
-        {
-            return AddKey(new Keyframe(time, value));
-        }
-
-        public int AddKey(Keyframe key)
-        {
-            foreach (var k in _keys)
-            {
-                if (k.time == key.time) return -1;
-            }
-            _keys.Add(key);
-            Sort();
-            return _keys.IndexOf(key);
-        }
-
-        public int MoveKey(int index, Keyframe key)
-        {
-            _keys.RemoveAt(index);
-            _keys.Add(key);
-            Sort();
-            return _keys.IndexOf(key);
-        }
-
-        public void RemoveKey(int index)
-        {
-            _keys.RemoveAt(index);
-        }
-
-        public void ClearKeys()
-        {
-            _keys.Clear();
         }
 
         public float Evaluate(float time)
@@ -711,11 +408,6 @@ namespace UnityEngine
         {
             float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
         }
 
         public static AnimationCurve Constant(float timeStart, float timeEnd, float value)

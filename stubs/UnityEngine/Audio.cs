@@ -1,5 +1,5 @@
 // Stand-in for the engine's audio objects (UnityEngine.AudioClip, AudioSource, AudioListener, AudioLowPassFilter,
-// UnityEngine.Audio.AudioMixer/AudioMixerGroup). Clips keep their samples; a source "plays" a clip for its length
+// UnityEngine.Audio.AudioMixerGroup). Clips keep their samples; a source "plays" a clip for its length
 // in game time (Time.time), scaled by its pitch, and GetOutputData reads the samples at the play position.
 using System;
 using System.Collections.Generic;
@@ -30,14 +30,6 @@ namespace UnityEngine
         Custom = 2
     }
 
-    public enum AudioDataLoadState
-    {
-        Unloaded = 0,
-        Loading = 1,
-        Loaded = 2,
-        Failed = 3
-    }
-
     /// <summary>A clip of PCM samples, interleaved by channel, kept as floats.</summary>
     public partial class AudioClip : Object
     {
@@ -60,30 +52,10 @@ namespace UnityEngine
             return clip;
         }
 
-        /// <summary>Frames (samples per channel).</summary>
-        public int samples => _samples;
-        public int channels => _channels;
         public int frequency => _frequency;
         /// <summary>Seconds.</summary>
         public float length => _frequency > 0 ? (float)_samples / _frequency : 0f;
-        public AudioDataLoadState loadState => AudioDataLoadState.Loaded;
-        public bool preloadAudioData => true;
-        public bool LoadAudioData() => true;
-        public bool UnloadAudioData() => true;
 
-        /// <summary>Copies interleaved samples out, starting at the frame offsetSamples.</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) return false;
-            if (_data.Length == 0) return false;
-            int start = Math.Max(0, offsetSamples) * _channels;
-            for (int i = 0; i < data.Length; i++)
-            {
-                // The clip wraps around, like the engine's looping read.
-                data[i] = _data[(start + i) % _data.Length];
-            }
-            return true;
-        }
 
         /// <summary>Copies interleaved samples in, starting at the frame offsetSamples.</summary>
         public bool SetData(float[] data, int offsetSamples)
@@ -152,16 +124,6 @@ namespace UnityEngine
         public float minDistance { get; set; } = 1f;
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; } = AudioRolloffMode.Logarithmic;
-        public float dopplerLevel { get; set; } = 1f;
-        public float spread { get; set; }
-        public int priority { get; set; } = 128;
-        public float panStereo { get; set; }
-        public float reverbZoneMix { get; set; } = 1f;
-        public bool bypassEffects { get; set; }
-        public bool bypassListenerEffects { get; set; }
-        public bool bypassReverbZones { get; set; }
-        public bool ignoreListenerPause { get; set; }
-        public bool ignoreListenerVolume { get; set; }
         public UnityEngine.Audio.AudioMixerGroup outputAudioMixerGroup { get; set; }
 
         private static double Now => Time.time;
@@ -229,41 +191,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Seconds into the main clip.</summary>
-        public float time
-        {
-            get
-            {
-                if (_main == null || _main.Clip == null) return 0f;
-                double p = Position(_main, _paused ? _pausedAt : Now);
-                double len = _main.Clip.length;
-                if (loop && len > 0) p %= len;
-                return (float)Math.Max(0, Math.Min(p, len));
-            }
-            set
-            {
-                Own();
-                if (_main == null)
-                {
-                    if (clip == null) return;
-                    _main = new Voice { Clip = clip, Mark = Now, Offset = 0 };
-                    _paused = true;
-                    _pausedAt = Now;
-                }
-                _main.Offset = Math.Max(0, value);
-                _main.Mark = _paused ? _pausedAt : Now;
-            }
-        }
-
-        public int timeSamples
-        {
-            get => _main != null && _main.Clip != null ? (int)(time * _main.Clip.frequency) : 0;
-            set
-            {
-                if (clip != null) time = (float)value / clip.frequency;
-            }
-        }
-
         public void Play()
         {
             if (clip == null) return;
@@ -271,55 +198,10 @@ namespace UnityEngine
             _main = new Voice { Clip = clip, Mark = Now, Offset = 0 };
         }
 
-        public void Play(ulong delay)
-        {
-            // delay is in samples at 44.1 kHz, as in the engine's old overload.
-            PlayDelayed(delay / 44100f);
-        }
-
-        public void PlayDelayed(float delay)
-        {
-            if (clip == null) return;
-            _paused = false;
-            // A negative offset means "not started yet"; Alive treats it as silent.
-            _main = new Voice { Clip = clip, Mark = Now, Offset = -Math.Max(0f, delay) * _pitch };
-        }
-
-        public void PlayOneShot(AudioClip clip)
-        {
-            PlayOneShot(clip, 1f);
-        }
-
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip == null) return;
-            double now = Now;
-            _shots.RemoveAll(v => !Alive(v, now));
-            _shots.Add(new Voice { Clip = clip, Scale = volumeScale, Mark = now, Offset = 0, OneShot = true });
-        }
-
         public void Stop()
         {
             _main = null;
             _shots.Clear();
-            _paused = false;
-        }
-
-        public void Pause()
-        {
-            if (_paused) return;
-            _paused = true;
-            _pausedAt = Now;
-        }
-
-        public void UnPause()
-        {
-            if (!_paused) return;
-            Own();
-            double now = Now;
-            double gap = now - _pausedAt;
-            if (_main != null) _main.Mark += gap;
-            foreach (var v in _shots) v.Mark += gap;
             _paused = false;
         }
 
@@ -358,101 +240,26 @@ namespace UnityEngine
                 samples[i] += c.Sample(frame, channel) * volume * scale;
             }
         }
-
-        public void GetSpectrumData(float[] samples, int channel, FFTWindow window)
-        {
-            // Plain magnitude spectrum (DFT) of the current output, one bin per entry.
-            if (samples == null) return;
-            int n = samples.Length * 2;
-            var buf = new float[n];
-            GetOutputData(buf, channel);
-            for (int k = 0; k < samples.Length; k++)
-            {
-                double re = 0, im = 0;
-                for (int i = 0; i < n; i++)
-                {
-                    double a = -2 * Math.PI * k * i / n;
-                    re += buf[i] * Math.Cos(a);
-                    im += buf[i] * Math.Sin(a);
-                }
-                samples[k] = (float)(Math.Sqrt(re * re + im * im) / n);
-            }
-        }
     }
 
-    public enum FFTWindow
-    {
-        Rectangular = 0,
-        Triangle = 1,
-        Hamming = 2,
-        Hanning = 3,
-        Blackman = 4,
-        BlackmanHarris = 5
-    }
-
-    /// <summary>The listener (only kept as a component and a global volume).</summary>
+    /// <summary>The listener (only kept as a component).</summary>
     public partial class AudioListener : Behaviour
     {
-        public static float volume { get; set; } = 1f;
-        public static bool pause { get; set; }
     }
 
-    /// <summary>A low-pass filter component (kept as data).</summary>
+    /// <summary>A low-pass filter component.</summary>
     public partial class AudioLowPassFilter : Behaviour
     {
-        public float cutoffFrequency { get; set; } = 5000f;
-        public float lowpassResonanceQ { get; set; } = 1f;
     }
 }
 
 namespace UnityEngine.Audio
 {
-    /// <summary>A mixer asset (named data only).</summary>
-    public partial class AudioMixer : UnityEngine.Object
-    {
-        private readonly System.Collections.Generic.Dictionary<string, float> _floats =
-            new System.Collections.Generic.Dictionary<string, float>();
-
-        public AudioMixer()
-        {
-        }
-
-        public AudioMixer(string name)
-        {
-            this.name = name;
-        }
-
-        public bool SetFloat(string name, float value)
-        {
-            _floats[name] = value;
-            return true;
-        }
-
-        public bool GetFloat(string name, out float value)
-        {
-            return _floats.TryGetValue(name, out value);
-        }
-
-        public bool ClearFloat(string name)
-        {
-            return _floats.Remove(name);
-        }
-    }
-
-    /// <summary>A mixer group that sources route to (named data only).</summary>
+    /// <summary>A mixer group that sources route to.</summary>
     public partial class AudioMixerGroup : UnityEngine.Object
     {
         public AudioMixerGroup()
         {
         }
-
-        /// <summary>Host-facing: a group with a name, optionally in a mixer.</summary>
-        public AudioMixerGroup(string name, AudioMixer mixer = null)
-        {
-            this.name = name;
-            audioMixer = mixer;
-        }
-
-        public AudioMixer audioMixer { get; set; }
     }
 }

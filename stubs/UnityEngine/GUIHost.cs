@@ -23,26 +23,20 @@ namespace UnityEngine
             public string Kind;
             /// <summary>The text as shown (rich-text tags removed when the style has richText; masked for password fields).</summary>
             public string Text;
-            /// <summary>The text as passed in.</summary>
-            public string Raw;
             /// <summary>Screen rect (top-left origin, y down) after GUI.matrix and group/scroll/window offsets.</summary>
             public Rect Rect;
             /// <summary>Effective text colour (GUI.color * GUI.contentColor * style text colour) or tint for textures.</summary>
             public Color Color;
-            public int FontSize;
             public bool Enabled;
             /// <summary>True when the rect lies wholly outside the enclosing group / scroll view.</summary>
             public bool Clipped;
             public bool Focused;
             /// <summary>Toggle state (Toggle, toolbar cell selected).</summary>
             public bool On;
-            /// <summary>Name given by GUI.SetNextControlName, if any.</summary>
-            public string Name;
             /// <summary>Texture name for "Texture" items.</summary>
             public string Texture;
             /// <summary>Value for sliders.</summary>
             public float Value;
-            public int Depth;
 
             public override string ToString()
             {
@@ -67,29 +61,15 @@ namespace UnityEngine
 
         static readonly HashSet<KeyCode> Held = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
-        static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
         static readonly List<List<Action>> Future = new List<List<Action>>();
         static readonly List<Event> FrameEvents = new List<Event>();
-        static readonly StringBuilder Typed = new StringBuilder();
         static Vector2 _mouse = new Vector2(960f, 540f);
         static Vector2 _scroll;
-        static string _inputString = "";
 
         internal static Vector2 MouseGui => _mouse;
         internal static Vector2 ScrollThisFrame => _scroll;
-        internal static string InputStringThisFrame => _inputString;
-        internal static string Composition;
         internal static bool IsHeld(KeyCode k) => Held.Contains(k);
         internal static bool WentDown(KeyCode k) => Down.Contains(k);
-        internal static bool WentUp(KeyCode k) => Up.Contains(k);
-        internal static bool AnyHeld => Held.Count > 0;
-        internal static bool AnyDown => Down.Count > 0;
-
-        /// <summary>The mouse position in GUI coordinates (top-left origin, y down).</summary>
-        public static Vector2 MousePosition => _mouse;
-
-        /// <summary>Number of OnGUI passes run so far (all event types).</summary>
-        public static int Passes { get; private set; }
 
         static void Schedule(int frameOffset, Action a)
         {
@@ -149,8 +129,8 @@ namespace UnityEngine
         }
 
         /// <summary>
-        /// Types text in the next frame: each character is an IMGUI KeyDown event with that character (keyCode None)
-        /// and is appended to Input.inputString. '\b' is a Backspace key event, '\n' / '\r' a Return key event,
+        /// Types text in the next frame: each character is an IMGUI KeyDown event with that character (keyCode None).
+        /// '\b' is a Backspace key event, '\n' / '\r' a Return key event,
         /// '\t' a Tab key event. Typing does not press keys for Input.GetKey.
         /// </summary>
         public static void TypeText(string s)
@@ -161,7 +141,6 @@ namespace UnityEngine
             {
                 foreach (char c in copy)
                 {
-                    Typed.Append(c == '\r' ? '\n' : c);
                     KeyCode code = c == '\b' ? KeyCode.Backspace : c == '\n' || c == '\r' ? KeyCode.Return : c == '\t' ? KeyCode.Tab : KeyCode.None;
                     var e = new Event { type = EventType.KeyDown, keyCode = code, character = c == '\r' ? '\n' : c };
                     e.SetScreenMouse(_mouse);
@@ -180,27 +159,6 @@ namespace UnityEngine
             Schedule(1, () => { MoveNow(p); MouseUpNow(button); });
         }
 
-        /// <summary>Presses a mouse button at (x, y) in the next frame and keeps it down (drag with MoveMouse).</summary>
-        public static void PressMouse(float x, float y, int button = 0)
-        {
-            var p = new Vector2(x, y);
-            Schedule(0, () => { MoveNow(p); MouseDownNow(button); });
-        }
-
-        /// <summary>Releases a mouse button at (x, y) in the next frame.</summary>
-        public static void ReleaseMouse(float x, float y, int button = 0)
-        {
-            var p = new Vector2(x, y);
-            Schedule(0, () => { MoveNow(p); MouseUpNow(button); });
-        }
-
-        /// <summary>Moves the mouse in the next frame (a MouseDrag event while a button is down).</summary>
-        public static void MoveMouse(float x, float y)
-        {
-            var p = new Vector2(x, y);
-            Schedule(0, () => MoveNow(p));
-        }
-
         /// <summary>
         /// Turns the wheel by dy notches in the next frame; dy &gt; 0 scrolls down (towards later content).
         /// IMGUI gets a ScrollWheel event with delta.y = 3 * dy; Input.mouseScrollDelta.y is -dy.
@@ -216,30 +174,16 @@ namespace UnityEngine
             });
         }
 
-        /// <summary>Sets the input method's composition string (Input.compositionString).</summary>
-        public static void SetComposition(string s) => Composition = s;
-
-        /// <summary>Sets Screen.width/height.</summary>
-        public static void SetScreenSize(int width, int height) => Screen.SetSize(width, height);
-
         /// <summary>Whether Keyboard.current is present (default true).</summary>
         public static bool KeyboardPresent { get; set; } = true;
-
-        /// <summary>Releases every held key and button (next frame reports them as up).</summary>
-        public static void ReleaseAll()
-        {
-            foreach (var k in new List<KeyCode>(Held)) Up.Add(k);
-            Held.Clear();
-        }
 
         /// <summary>Forgets all queued input, held keys and IMGUI focus (for tests).</summary>
         public static void Reset()
         {
-            Held.Clear(); Down.Clear(); Up.Clear(); Future.Clear(); FrameEvents.Clear(); Typed.Clear();
-            _scroll = Vector2.zero; _inputString = ""; Composition = null;
+            Held.Clear(); Down.Clear(); Future.Clear(); FrameEvents.Clear();
+            _scroll = Vector2.zero;
             _mouse = new Vector2(Screen.width / 2f, Screen.height / 2f);
             Drawn = new List<DrawItem>();
-            Passes = 0;
             Input.imeCompositionMode = IMECompositionMode.Auto;
             KeyboardPresent = true;
             GUI.ResetHostState();
@@ -257,7 +201,7 @@ namespace UnityEngine
 
         static void KeyUpNow(KeyCode k)
         {
-            if (Held.Remove(k)) Up.Add(k);
+            Held.Remove(k);
             var e = new Event { type = EventType.KeyUp, keyCode = k };
             e.SetScreenMouse(_mouse);
             FrameEvents.Add(e);
@@ -287,7 +231,7 @@ namespace UnityEngine
         {
             var k = KeyCode.Mouse0 + button;
             if (Held.Add(k)) Down.Add(k);
-            var e = new Event { type = EventType.MouseDown, button = button, clickCount = 1 };
+            var e = new Event { type = EventType.MouseDown, button = button };
             e.SetScreenMouse(_mouse);
             FrameEvents.Add(e);
         }
@@ -295,8 +239,8 @@ namespace UnityEngine
         static void MouseUpNow(int button)
         {
             var k = KeyCode.Mouse0 + button;
-            if (Held.Remove(k)) Up.Add(k);
-            var e = new Event { type = EventType.MouseUp, button = button, clickCount = 1 };
+            Held.Remove(k);
+            var e = new Event { type = EventType.MouseUp, button = button };
             e.SetScreenMouse(_mouse);
             FrameEvents.Add(e);
         }
@@ -307,9 +251,7 @@ namespace UnityEngine
         public static void BeginFrame()
         {
             Down.Clear();
-            Up.Clear();
             FrameEvents.Clear();
-            Typed.Clear();
             _scroll = Vector2.zero;
             if (Future.Count > 0)
             {
@@ -317,7 +259,6 @@ namespace UnityEngine
                 Future.RemoveAt(0);
                 foreach (var a in now) a();
             }
-            _inputString = Typed.ToString();
         }
 
         /// <summary>
@@ -360,7 +301,6 @@ namespace UnityEngine
             var prev = Event.s_current;
             Event.s_current = e;
             GUI.BeginPass();
-            Passes++;
             try
             {
                 invokeOnGui?.Invoke();

@@ -31,19 +31,6 @@ namespace UnityEngine
         MouseLeaveWindow = 21,
     }
 
-    [Flags]
-    public enum EventModifiers
-    {
-        None = 0,
-        Shift = 1,
-        Control = 2,
-        Alt = 4,
-        Command = 8,
-        Numeric = 16,
-        CapsLock = 32,
-        FunctionKey = 64,
-    }
-
     public enum FocusType
     {
         Keyboard = 1,
@@ -100,7 +87,6 @@ namespace UnityEngine
         public static Event current
         {
             get => s_current;
-            set => s_current = value ?? new Event { type = EventType.Ignore };
         }
 
         EventType _type;
@@ -109,14 +95,6 @@ namespace UnityEngine
 
         public Event()
         {
-        }
-
-        public Event(Event other)
-        {
-            if (other == null) return;
-            _type = other._type; _raw = other._raw; ScreenMouse = other.ScreenMouse; delta = other.delta;
-            button = other.button; modifiers = other.modifiers; keyCode = other.keyCode; character = other.character;
-            clickCount = other.clickCount; commandName = other.commandName;
         }
 
         public EventType type
@@ -130,41 +108,21 @@ namespace UnityEngine
         public Vector2 mousePosition
         {
             get => GUI.ScreenToLocal(ScreenMouse);
-            set => ScreenMouse = GUI.LocalToScreen(value);
         }
 
         internal void SetScreenMouse(Vector2 p) => ScreenMouse = p;
 
         public Vector2 delta { get; set; }
         public int button { get; set; }
-        public EventModifiers modifiers { get; set; }
         public KeyCode keyCode { get; set; }
         public char character { get; set; }
-        public int clickCount { get; set; }
-        public string commandName { get; set; } = "";
-        public float pressure => button >= 0 && isMouse ? 1f : 0f;
-
-        public bool shift => (modifiers & EventModifiers.Shift) != 0;
-        public bool control => (modifiers & EventModifiers.Control) != 0;
-        public bool alt => (modifiers & EventModifiers.Alt) != 0;
-        public bool command => (modifiers & EventModifiers.Command) != 0;
-        public bool capsLock => (modifiers & EventModifiers.CapsLock) != 0;
-        public bool numeric => (modifiers & EventModifiers.Numeric) != 0;
-        public bool functionKey => (modifiers & EventModifiers.FunctionKey) != 0;
 
         public bool isKey => _type == EventType.KeyDown || _type == EventType.KeyUp;
-        public bool isMouse => _type == EventType.MouseDown || _type == EventType.MouseUp || _type == EventType.MouseMove || _type == EventType.MouseDrag || _type == EventType.ContextClick;
-        public bool isScrollWheel => _type == EventType.ScrollWheel;
 
         /// <summary>Marks the event as used: later controls see EventType.Used.</summary>
         public void Use()
         {
             _type = EventType.Used;
-        }
-
-        public static Event KeyboardEvent(string key)
-        {
-            return new Event { type = EventType.KeyDown, keyCode = GUIHost.ParseKeyName(key) };
         }
 
         public override string ToString() => "Event:" + _type + (isKey ? " " + keyCode + " '" + character + "'" : "");
@@ -186,9 +144,6 @@ namespace UnityEngine
         public int horizontal => left + right;
         public int vertical => top + bottom;
 
-        public Rect Add(Rect rect) => new Rect(rect.x - left, rect.y - top, rect.width + horizontal, rect.height + vertical);
-        public Rect Remove(Rect rect) => new Rect(rect.x + left, rect.y + top, rect.width - horizontal, rect.height - vertical);
-
         internal RectOffset Copy() => new RectOffset(left, right, top, bottom);
 
         public override string ToString() => $"RectOffset (l:{left} r:{right} t:{top} b:{bottom})";
@@ -206,34 +161,20 @@ namespace UnityEngine
             this.name = name;
         }
 
-        public string[] fontNames { get; set; } = new string[0];
         public int fontSize { get; set; }
-        public bool dynamic { get; private set; }
-        public int lineHeight => Mathf.RoundToInt((fontSize > 0 ? fontSize : 13) * 1.2f);
-
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size)
-        {
-            return CreateDynamicFontFromOSFont(new[] { fontname }, size);
-        }
 
         public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size)
         {
             var names = fontnames ?? new string[0];
-            var f = new Font(names.Length > 0 ? names[0] : "Arial") { fontNames = (string[])names.Clone(), fontSize = size };
-            f.dynamic = true;
+            var f = new Font(names.Length > 0 ? names[0] : "Arial") { fontSize = size };
             return f;
         }
-
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
-
-        public bool HasCharacter(char c) => true;
     }
 
     public sealed partial class GUIContent
     {
         public string text { get; set; } = "";
         public Texture image { get; set; }
-        public string tooltip { get; set; } = "";
 
         public GUIContent()
         {
@@ -244,50 +185,17 @@ namespace UnityEngine
             this.text = text ?? "";
         }
 
-        public GUIContent(Texture image)
-        {
-            this.image = image;
-        }
-
-        public GUIContent(string text, Texture image)
-        {
-            this.text = text ?? ""; this.image = image;
-        }
-
-        public GUIContent(string text, string tooltip)
-        {
-            this.text = text ?? ""; this.tooltip = tooltip ?? "";
-        }
-
-        public GUIContent(Texture image, string tooltip)
-        {
-            this.image = image; this.tooltip = tooltip ?? "";
-        }
-
-        public GUIContent(string text, Texture image, string tooltip)
-        {
-            this.text = text ?? ""; this.image = image; this.tooltip = tooltip ?? "";
-        }
-
-        public GUIContent(GUIContent src)
-        {
-            if (src == null) return;
-            text = src.text; image = src.image; tooltip = src.tooltip;
-        }
-
         public static GUIContent none { get; } = new GUIContent("");
 
         internal static GUIContent Of(string s) => new GUIContent(s ?? "");
-        internal static GUIContent Of(Texture t) => new GUIContent(t);
     }
 
     public sealed partial class GUIStyleState
     {
         public Texture2D background { get; set; }
-        public Texture2D[] scaledBackgrounds { get; set; } = new Texture2D[0];
         public Color textColor { get; set; } = new Color(0f, 0f, 0f, 1f);
 
-        internal GUIStyleState Copy() => new GUIStyleState { background = background, scaledBackgrounds = scaledBackgrounds, textColor = textColor };
+        internal GUIStyleState Copy() => new GUIStyleState { background = background, textColor = textColor };
     }
 
     /// <summary>How a control looks; measures text from font size and character count.</summary>
@@ -303,9 +211,7 @@ namespace UnityEngine
         public GUIStyleState onActive { get; set; } = new GUIStyleState();
         public GUIStyleState onFocused { get; set; } = new GUIStyleState();
         public RectOffset border { get; set; } = new RectOffset();
-        public RectOffset margin { get; set; } = new RectOffset();
         public RectOffset padding { get; set; } = new RectOffset();
-        public RectOffset overflow { get; set; } = new RectOffset();
         public Font font { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
@@ -314,11 +220,8 @@ namespace UnityEngine
         public bool richText { get; set; }
         public TextClipping clipping { get; set; }
         public ImagePosition imagePosition { get; set; }
-        public Vector2 contentOffset { get; set; }
         public float fixedWidth { get; set; }
         public float fixedHeight { get; set; }
-        public bool stretchWidth { get; set; } = true;
-        public bool stretchHeight { get; set; }
 
         public GUIStyle()
         {
@@ -330,22 +233,15 @@ namespace UnityEngine
             name = other.name;
             normal = other.normal.Copy(); hover = other.hover.Copy(); active = other.active.Copy(); focused = other.focused.Copy();
             onNormal = other.onNormal.Copy(); onHover = other.onHover.Copy(); onActive = other.onActive.Copy(); onFocused = other.onFocused.Copy();
-            border = other.border.Copy(); margin = other.margin.Copy(); padding = other.padding.Copy(); overflow = other.overflow.Copy();
+            border = other.border.Copy(); padding = other.padding.Copy();
             font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
             wordWrap = other.wordWrap; richText = other.richText; clipping = other.clipping; imagePosition = other.imagePosition;
-            contentOffset = other.contentOffset; fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
-            stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
+            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight;
         }
 
         static GUIStyle s_none;
 
         public static GUIStyle none => s_none ?? (s_none = new GUIStyle { name = "none" });
-
-        public static implicit operator GUIStyle(string str)
-        {
-            var s = GUI.skin.FindStyle(str);
-            return s ?? new GUIStyle { name = str };
-        }
 
         /// <summary>The font size used for measuring: fontSize, else the font's size, else 13.</summary>
         internal int EffectiveSize
@@ -360,8 +256,6 @@ namespace UnityEngine
         }
 
         public float lineHeight => Mathf.Round(EffectiveSize * 1.2f);
-
-        public bool isHeightDependantOnWidth => fixedHeight == 0 && wordWrap && imagePosition != ImagePosition.ImageOnly;
 
         static readonly Regex Tags = new Regex("</?(b|i|size|color|material|quad)(=[^>]*)?>", RegexOptions.IgnoreCase);
 
@@ -484,24 +378,6 @@ namespace UnityEngine
             return Mathf.Ceil(lines * lineHeight) + padding.vertical;
         }
 
-        public Vector2 CalcScreenSize(Vector2 contentSize) => new Vector2(contentSize.x + padding.horizontal, contentSize.y + padding.vertical);
-
-        public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth)
-        {
-            var size = CalcSize(content);
-            maxWidth = size.x;
-            if (wordWrap)
-            {
-                float longest = 0;
-                foreach (var word in Shown(content?.text).Split(' ', '\n')) longest = Math.Max(longest, TextWidth(word));
-                minWidth = Mathf.Ceil(longest) + padding.horizontal;
-            }
-            else
-            {
-                minWidth = maxWidth;
-            }
-        }
-
         internal GUIStyleState StateFor(bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
         {
             if (on)
@@ -517,48 +393,12 @@ namespace UnityEngine
             return normal;
         }
 
-        public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
-        {
-            GUI.RecordStyle("Draw", position, GUIContent.none, this, isHover, isActive, on, hasKeyboardFocus);
-        }
-
-        public void Draw(Rect position, string text, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
-        {
-            GUI.RecordStyle("Draw", position, GUIContent.Of(text), this, isHover, isActive, on, hasKeyboardFocus);
-        }
-
-        public void Draw(Rect position, Texture image, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
-        {
-            GUI.RecordStyle("Draw", position, GUIContent.Of(image), this, isHover, isActive, on, hasKeyboardFocus);
-        }
-
         public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus)
         {
             GUI.RecordStyle("Draw", position, content, this, isHover, isActive, on, hasKeyboardFocus);
         }
 
-        public void Draw(Rect position, GUIContent content, int controlID)
-        {
-            Draw(position, content, controlID, false);
-        }
-
-        public void Draw(Rect position, GUIContent content, int controlID, bool on)
-        {
-            bool hover = GUI.HitLocal(position);
-            GUI.RecordStyle("Draw", position, content, this, hover, GUIUtility.hotControl == controlID && controlID != 0, on,
-                GUIUtility.keyboardControl == controlID && controlID != 0);
-        }
-
         public override string ToString() => "GUIStyle '" + name + "'";
-    }
-
-    public sealed partial class GUISettings
-    {
-        public bool doubleClickSelectsWord { get; set; } = true;
-        public bool tripleClickSelectsLine { get; set; } = true;
-        public Color cursorColor { get; set; } = new Color(1f, 1f, 1f, 1f);
-        public float cursorFlashSpeed { get; set; } = -1f;
-        public Color selectionColor { get; set; } = new Color(0.24f, 0.49f, 0.91f, 1f);
     }
 
     public sealed partial class GUISkin : ScriptableObject
@@ -567,19 +407,7 @@ namespace UnityEngine
         public GUIStyle box { get; set; }
         public GUIStyle label { get; set; }
         public GUIStyle textField { get; set; }
-        public GUIStyle textArea { get; set; }
-        public GUIStyle button { get; set; }
-        public GUIStyle toggle { get; set; }
-        public GUIStyle window { get; set; }
-        public GUIStyle horizontalSlider { get; set; }
-        public GUIStyle horizontalSliderThumb { get; set; }
-        public GUIStyle verticalSlider { get; set; }
-        public GUIStyle verticalSliderThumb { get; set; }
-        public GUIStyle horizontalScrollbar { get; set; }
-        public GUIStyle verticalScrollbar { get; set; }
         public GUIStyle scrollView { get; set; }
-        public GUIStyle[] customStyles { get; set; } = new GUIStyle[0];
-        public GUISettings settings { get; } = new GUISettings();
 
         public GUISkin()
         {
@@ -593,52 +421,15 @@ namespace UnityEngine
             }
             label = S("label", TextAnchor.UpperLeft, new RectOffset(2, 2, 1, 2), true, light);
             box = S("box", TextAnchor.UpperCenter, new RectOffset(4, 4, 4, 4), true, light);
-            button = S("button", TextAnchor.MiddleCenter, new RectOffset(6, 6, 3, 3), false, light);
-            toggle = S("toggle", TextAnchor.UpperLeft, new RectOffset(15, 0, 3, 0), false, light);
             textField = S("textfield", TextAnchor.UpperLeft, new RectOffset(3, 3, 3, 3), false, light);
             textField.clipping = TextClipping.Clip;
-            textArea = S("textarea", TextAnchor.UpperLeft, new RectOffset(3, 3, 3, 3), true, light);
-            textArea.clipping = TextClipping.Clip;
-            window = S("window", TextAnchor.UpperCenter, new RectOffset(8, 8, 20, 8), false, light);
-            horizontalSlider = S("horizontalslider", TextAnchor.UpperLeft, new RectOffset(-1, -1, 0, 0), false, light);
-            horizontalSliderThumb = S("horizontalsliderthumb", TextAnchor.UpperLeft, new RectOffset(7, 7, 0, 0), false, light);
-            verticalSlider = S("verticalslider", TextAnchor.UpperLeft, new RectOffset(0, 0, -1, -1), false, light);
-            verticalSliderThumb = S("verticalsliderthumb", TextAnchor.UpperLeft, new RectOffset(0, 0, 7, 7), false, light);
-            horizontalScrollbar = S("horizontalscrollbar", TextAnchor.UpperLeft, new RectOffset(), false, light);
-            verticalScrollbar = S("verticalscrollbar", TextAnchor.UpperLeft, new RectOffset(), false, light);
             scrollView = S("scrollview", TextAnchor.UpperLeft, new RectOffset(), false, light);
-        }
-
-        public GUIStyle GetStyle(string styleName)
-        {
-            return FindStyle(styleName) ?? GUIStyle.none;
-        }
-
-        public GUIStyle FindStyle(string styleName)
-        {
-            if (string.IsNullOrEmpty(styleName)) return null;
-            foreach (var s in All())
-                if (s != null && string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            return null;
-        }
-
-        IEnumerable<GUIStyle> All()
-        {
-            yield return box; yield return label; yield return textField; yield return textArea; yield return button;
-            yield return toggle; yield return window; yield return horizontalSlider; yield return horizontalSliderThumb;
-            yield return verticalSlider; yield return verticalSliderThumb; yield return horizontalScrollbar;
-            yield return verticalScrollbar; yield return scrollView;
-            if (customStyles != null) foreach (var s in customStyles) yield return s;
         }
     }
 }
 
 namespace UnityEngine
 {
-    public sealed class ExitGUIException : Exception
-    {
-    }
-
     /// <summary>Control ids, hot and keyboard control, and GUI/screen point conversion.</summary>
     public static partial class GUIUtility
     {
@@ -648,54 +439,15 @@ namespace UnityEngine
         /// <summary>The control with keyboard focus; 0 for none.</summary>
         public static int keyboardControl { get; set; }
 
-        public static string systemCopyBuffer { get; set; } = "";
-        public static bool hasModalWindow => false;
-
         public static int GetControlID(FocusType focus) => GUI.NextId();
-        public static int GetControlID(int hint, FocusType focus) => GUI.NextId();
-        public static int GetControlID(GUIContent contents, FocusType focus) => GUI.NextId();
-        public static int GetControlID(FocusType focus, Rect position) => GUI.NextId();
-        public static int GetControlID(int hint, FocusType focus, Rect position) => GUI.NextId();
-        public static int GetControlID(GUIContent contents, FocusType focus, Rect position) => GUI.NextId();
 
         /// <summary>A point in the current GUI space to screen pixels (top-left origin).</summary>
         public static Vector2 GUIToScreenPoint(Vector2 guiPoint) => GUI.LocalToScreen(guiPoint);
-
-        public static Vector2 ScreenToGUIPoint(Vector2 screenPoint) => GUI.ScreenToLocal(screenPoint);
-
-        public static Rect GUIToScreenRect(Rect guiRect) => GUI.LocalToScreenRect(guiRect);
-
-        public static Rect ScreenToGUIRect(Rect screenRect)
-        {
-            var a = GUI.ScreenToLocal(new Vector2(screenRect.x, screenRect.y));
-            var b = GUI.ScreenToLocal(new Vector2(screenRect.x + screenRect.width, screenRect.y + screenRect.height));
-            return GUI.MinMax(a, b);
-        }
-
-        public static void ScaleAroundPivot(Vector2 scale, Vector2 pivotPoint)
-        {
-            var p = GUI.LocalToScreen(pivotPoint);
-            var t = new Vector3(p.x, p.y, 0f);
-            GUI.matrix = Matrix4x4.TRS(t, Quaternion.identity, new Vector3(scale.x, scale.y, 1f)) *
-                         Matrix4x4.TRS(-t, Quaternion.identity, Vector3.one) * GUI.matrix;
-        }
-
-        public static void RotateAroundPivot(float angle, Vector2 pivotPoint)
-        {
-            var p = GUI.LocalToScreen(pivotPoint);
-            var t = new Vector3(p.x, p.y, 0f);
-            GUI.matrix = Matrix4x4.TRS(t, Quaternion.Euler(0f, 0f, angle), Vector3.one) *
-                         Matrix4x4.TRS(-t, Quaternion.identity, Vector3.one) * GUI.matrix;
-        }
-
-        public static void ExitGUI() => throw new ExitGUIException();
     }
 
     /// <summary>The immediate-mode controls. Everything drawn in the Repaint pass is recorded in GUIHost.Drawn.</summary>
     public static partial class GUI
     {
-        public delegate void WindowFunction(int id);
-
         // ------------------------------------------------------------ state
 
         static readonly Color White = new Color(1f, 1f, 1f, 1f);
@@ -706,14 +458,10 @@ namespace UnityEngine
         public static Color backgroundColor { get; set; } = new Color(1f, 1f, 1f, 1f);
         public static Color contentColor { get; set; } = new Color(1f, 1f, 1f, 1f);
         public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
-        public static int depth { get; set; }
-        public static string tooltip { get; set; } = "";
 
         public static GUISkin skin
         {
             get => s_skin ?? (s_skin = DefaultSkin);
-            set => s_skin = value ?? DefaultSkin;
         }
 
         static GUISkin DefaultSkin => s_defaultSkin ?? (s_defaultSkin = new GUISkin { name = "DefaultSkin" });
@@ -725,8 +473,6 @@ namespace UnityEngine
             public bool Scroll;
             public int Id;
             public Rect Position;
-            public int WindowId;
-            public Vector2 WindowDelta;
         }
 
         static readonly Rect Everywhere = new Rect(-1e7f, -1e7f, 2e7f, 2e7f);
@@ -739,10 +485,7 @@ namespace UnityEngine
         static readonly Dictionary<string, int> s_nameToId = new Dictionary<string, int>();
         static readonly Dictionary<int, string> s_idToName = new Dictionary<int, string>();
         static int s_cursorId, s_cursor;
-        static int s_toolbarCell = -1;
         static readonly Dictionary<int, Vector2> s_pendingScroll = new Dictionary<int, Vector2>();
-        static int s_windowId = -1;
-        static Vector2 s_windowDelta;
 
         internal static void BeginPass()
         {
@@ -751,15 +494,11 @@ namespace UnityEngine
             backgroundColor = White;
             contentColor = White;
             enabled = true;
-            changed = false;
-            depth = 0;
             s_clips.Clear();
             s_offset = Vector2.zero;
             s_visible = Everywhere;
             s_idCounter = 0;
             s_nextName = null;
-            s_windowId = -1;
-            s_windowDelta = Vector2.zero;
         }
 
         internal static void EndPass()
@@ -778,7 +517,6 @@ namespace UnityEngine
             s_idToName.Clear();
             s_pendingFocus = null;
             s_cursorId = 0;
-            s_toolbarCell = -1;
             s_pendingScroll.Clear();
             BeginPass();
         }
@@ -865,7 +603,6 @@ namespace UnityEngine
             s_clips.Add(new ClipFrame
             {
                 Offset = s_offset, Visible = s_visible, Scroll = scroll, Id = id, Position = positionLocal,
-                WindowId = s_windowId, WindowDelta = s_windowDelta,
             });
             var root = LocalToRoot(positionLocal);
             s_visible = Intersect(s_visible, root);
@@ -896,20 +633,19 @@ namespace UnityEngine
             var st = style.StateFor(isHover, isActive, on, hasKeyboardFocus);
             string raw = content?.text ?? "";
             var c = raw.Length > 0 ? Mul(Mul(color, contentColor), st.textColor) : Mul(color, backgroundColor);
-            var d = Record(kind, position, style.Shown(raw), raw, c);
-            d.FontSize = style.EffectiveSize;
+            var d = Record(kind, position, style.Shown(raw), c);
             d.On = on;
             d.Focused = hasKeyboardFocus;
             if (content?.image != null) d.Texture = content.image.name;
             return d;
         }
 
-        static GUIHost.DrawItem Record(string kind, Rect position, string text, string raw, Color c)
+        static GUIHost.DrawItem Record(string kind, Rect position, string text, Color c)
         {
             var d = new GUIHost.DrawItem
             {
-                Kind = kind, Text = text ?? "", Raw = raw ?? "", Rect = LocalToScreenRect(position), Color = c,
-                Enabled = enabled, Clipped = !Touches(LocalToRoot(position), s_visible), Depth = depth,
+                Kind = kind, Text = text ?? "", Rect = LocalToScreenRect(position), Color = c,
+                Enabled = enabled, Clipped = !Touches(LocalToRoot(position), s_visible),
             };
             GUIHost.Record(d);
             return d;
@@ -917,22 +653,14 @@ namespace UnityEngine
 
         // ------------------------------------------------------------ labels, boxes, textures
 
-        public static void Label(Rect position, string text) => Label(position, GUIContent.Of(text), skin.label);
-        public static void Label(Rect position, Texture image) => Label(position, GUIContent.Of(image), skin.label);
-        public static void Label(Rect position, GUIContent content) => Label(position, content, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Label(position, GUIContent.Of(text), style);
-        public static void Label(Rect position, Texture image, GUIStyle style) => Label(position, GUIContent.Of(image), style);
 
         public static void Label(Rect position, GUIContent content, GUIStyle style)
         {
             RecordStyle("Label", position, content, style, false, false, false, false);
         }
 
-        public static void Box(Rect position, string text) => Box(position, GUIContent.Of(text), skin.box);
-        public static void Box(Rect position, Texture image) => Box(position, GUIContent.Of(image), skin.box);
-        public static void Box(Rect position, GUIContent content) => Box(position, content, skin.box);
         public static void Box(Rect position, string text, GUIStyle style) => Box(position, GUIContent.Of(text), style);
-        public static void Box(Rect position, Texture image, GUIStyle style) => Box(position, GUIContent.Of(image), style);
 
         public static void Box(Rect position, GUIContent content, GUIStyle style)
         {
@@ -941,7 +669,6 @@ namespace UnityEngine
 
         public static void DrawTexture(Rect position, Texture image) => DrawTexture(position, image, ScaleMode.StretchToFill, true, 0f);
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) => DrawTexture(position, image, scaleMode, true, 0f);
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) => DrawTexture(position, image, scaleMode, alphaBlend, 0f);
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend, float imageAspect)
         {
@@ -965,312 +692,21 @@ namespace UnityEngine
                     }
                 }
             }
-            var d = Record("Texture", r, "", "", color);
+            var d = Record("Texture", r, "", color);
             d.Texture = image.name;
-        }
-
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords) => DrawTexture(position, image);
-        public static void DrawTextureWithTexCoords(Rect position, Texture image, Rect texCoords, bool alphaBlend) => DrawTexture(position, image);
-
-        // ------------------------------------------------------------ buttons and toggles
-
-        public static bool Button(Rect position, string text) => Button(position, GUIContent.Of(text), skin.button);
-        public static bool Button(Rect position, Texture image) => Button(position, GUIContent.Of(image), skin.button);
-        public static bool Button(Rect position, GUIContent content) => Button(position, content, skin.button);
-        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, GUIContent.Of(text), style);
-        public static bool Button(Rect position, Texture image, GUIStyle style) => Button(position, GUIContent.Of(image), style);
-
-        /// <summary>True in the pass of the MouseUp that ends a press which started on this button, with the mouse still over it.</summary>
-        public static bool Button(Rect position, GUIContent content, GUIStyle style)
-        {
-            int id = GUIUtility.GetControlID(FocusType.Passive);
-            var e = Event.current;
-            switch (e.type)
-            {
-                case EventType.MouseDown:
-                    if (enabled && e.button == 0 && HitLocal(position))
-                    {
-                        GUIUtility.hotControl = id;
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseDrag:
-                    if (GUIUtility.hotControl == id) e.Use();
-                    break;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        e.Use();
-                        if (HitLocal(position))
-                        {
-                            changed = true;
-                            return true;
-                        }
-                    }
-                    break;
-                case EventType.Repaint:
-                    RecordStyle("Button", position, content, style, enabled && HitLocal(position), GUIUtility.hotControl == id, false, false);
-                    break;
-            }
-            return false;
-        }
-
-        public static bool RepeatButton(Rect position, string text) => RepeatButton(position, GUIContent.Of(text), skin.button);
-        public static bool RepeatButton(Rect position, Texture image) => RepeatButton(position, GUIContent.Of(image), skin.button);
-        public static bool RepeatButton(Rect position, GUIContent content) => RepeatButton(position, content, skin.button);
-        public static bool RepeatButton(Rect position, string text, GUIStyle style) => RepeatButton(position, GUIContent.Of(text), style);
-        public static bool RepeatButton(Rect position, Texture image, GUIStyle style) => RepeatButton(position, GUIContent.Of(image), style);
-
-        /// <summary>True on the press and in every later pass while the press lasts and the mouse is over the button.</summary>
-        public static bool RepeatButton(Rect position, GUIContent content, GUIStyle style)
-        {
-            int id = GUIUtility.GetControlID(FocusType.Passive);
-            var e = Event.current;
-            switch (e.type)
-            {
-                case EventType.MouseDown:
-                    if (enabled && e.button == 0 && HitLocal(position))
-                    {
-                        GUIUtility.hotControl = id;
-                        e.Use();
-                        return true;
-                    }
-                    return false;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        e.Use();
-                    }
-                    return false;
-                case EventType.Repaint:
-                    RecordStyle("Button", position, content, style, enabled && HitLocal(position), GUIUtility.hotControl == id, false, false);
-                    return GUIUtility.hotControl == id && HitLocal(position);
-                default:
-                    return GUIUtility.hotControl == id && HitLocal(position);
-            }
-        }
-
-        public static bool Toggle(Rect position, bool value, string text) => Toggle(position, value, GUIContent.Of(text), skin.toggle);
-        public static bool Toggle(Rect position, bool value, Texture image) => Toggle(position, value, GUIContent.Of(image), skin.toggle);
-        public static bool Toggle(Rect position, bool value, GUIContent content) => Toggle(position, value, content, skin.toggle);
-        public static bool Toggle(Rect position, bool value, string text, GUIStyle style) => Toggle(position, value, GUIContent.Of(text), style);
-        public static bool Toggle(Rect position, bool value, Texture image, GUIStyle style) => Toggle(position, value, GUIContent.Of(image), style);
-
-        /// <summary>Flips on the MouseUp that ends a press which started on the toggle, with the mouse still over it.</summary>
-        public static bool Toggle(Rect position, bool value, GUIContent content, GUIStyle style)
-        {
-            int id = GUIUtility.GetControlID(FocusType.Passive);
-            var e = Event.current;
-            switch (e.type)
-            {
-                case EventType.MouseDown:
-                    if (enabled && e.button == 0 && HitLocal(position))
-                    {
-                        GUIUtility.hotControl = id;
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseDrag:
-                    if (GUIUtility.hotControl == id) e.Use();
-                    break;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        e.Use();
-                        if (HitLocal(position))
-                        {
-                            changed = true;
-                            value = !value;
-                        }
-                    }
-                    break;
-                case EventType.Repaint:
-                    RecordStyle("Toggle", position, content, style, enabled && HitLocal(position), GUIUtility.hotControl == id, value, false);
-                    break;
-            }
-            return value;
-        }
-
-        public static int Toolbar(Rect position, int selected, string[] texts) => Toolbar(position, selected, Contents(texts), skin.button);
-        public static int Toolbar(Rect position, int selected, Texture[] images) => Toolbar(position, selected, Contents(images), skin.button);
-        public static int Toolbar(Rect position, int selected, GUIContent[] contents) => Toolbar(position, selected, contents, skin.button);
-        public static int Toolbar(Rect position, int selected, string[] texts, GUIStyle style) => Toolbar(position, selected, Contents(texts), style);
-        public static int Toolbar(Rect position, int selected, Texture[] images, GUIStyle style) => Toolbar(position, selected, Contents(images), style);
-
-        public static int Toolbar(Rect position, int selected, GUIContent[] contents, GUIStyle style) =>
-            Grid(position, selected, contents, contents?.Length ?? 0, style, "Toolbar");
-
-        public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount) => Grid(position, selected, Contents(texts), xCount, skin.button, "Toolbar");
-        public static int SelectionGrid(Rect position, int selected, GUIContent[] content, int xCount) => Grid(position, selected, content, xCount, skin.button, "Toolbar");
-        public static int SelectionGrid(Rect position, int selected, string[] texts, int xCount, GUIStyle style) => Grid(position, selected, Contents(texts), xCount, style, "Toolbar");
-        public static int SelectionGrid(Rect position, int selected, GUIContent[] contents, int xCount, GUIStyle style) => Grid(position, selected, contents, xCount, style, "Toolbar");
-
-        static GUIContent[] Contents(string[] texts)
-        {
-            var list = new GUIContent[texts?.Length ?? 0];
-            for (int i = 0; i < list.Length; i++) list[i] = GUIContent.Of(texts[i]);
-            return list;
-        }
-
-        static GUIContent[] Contents(Texture[] images)
-        {
-            var list = new GUIContent[images?.Length ?? 0];
-            for (int i = 0; i < list.Length; i++) list[i] = GUIContent.Of(images[i]);
-            return list;
-        }
-
-        static Rect Cell(Rect position, int i, int count, int xCount)
-        {
-            xCount = Math.Max(1, xCount);
-            int rows = Math.Max(1, (count + xCount - 1) / xCount);
-            float w = position.width / xCount, h = position.height / rows;
-            return new Rect(position.x + (i % xCount) * w, position.y + (i / xCount) * h, w, h);
-        }
-
-        static int CellAt(Rect position, int count, int xCount)
-        {
-            for (int i = 0; i < count; i++)
-                if (HitLocal(Cell(position, i, count, xCount))) return i;
-            return -1;
-        }
-
-        static int Grid(Rect position, int selected, GUIContent[] contents, int xCount, GUIStyle style, string kind)
-        {
-            int id = GUIUtility.GetControlID(FocusType.Passive);
-            int count = contents?.Length ?? 0;
-            if (count == 0) return selected;
-            var e = Event.current;
-            switch (e.type)
-            {
-                case EventType.MouseDown:
-                    if (enabled && e.button == 0)
-                    {
-                        int i = CellAt(position, count, xCount);
-                        if (i >= 0)
-                        {
-                            GUIUtility.hotControl = id;
-                            s_toolbarCell = i;
-                            e.Use();
-                        }
-                    }
-                    break;
-                case EventType.MouseDrag:
-                    if (GUIUtility.hotControl == id) e.Use();
-                    break;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        e.Use();
-                        int i = CellAt(position, count, xCount);
-                        if (i >= 0 && i == s_toolbarCell && i != selected)
-                        {
-                            changed = true;
-                            selected = i;
-                        }
-                        s_toolbarCell = -1;
-                    }
-                    break;
-                case EventType.Repaint:
-                    for (int i = 0; i < count; i++)
-                    {
-                        var cell = Cell(position, i, count, xCount);
-                        RecordStyle(kind, cell, contents[i], style, enabled && HitLocal(cell), false, i == selected, false);
-                    }
-                    break;
-            }
-            return selected;
-        }
-
-        // ------------------------------------------------------------ sliders
-
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue) =>
-            Slider(position, value, leftValue, rightValue, skin.horizontalSlider, true, "HorizontalSlider");
-
-        public static float HorizontalSlider(Rect position, float value, float leftValue, float rightValue, GUIStyle slider, GUIStyle thumb) =>
-            Slider(position, value, leftValue, rightValue, slider, true, "HorizontalSlider");
-
-        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue) =>
-            Slider(position, value, topValue, bottomValue, skin.verticalSlider, false, "VerticalSlider");
-
-        public static float VerticalSlider(Rect position, float value, float topValue, float bottomValue, GUIStyle slider, GUIStyle thumb) =>
-            Slider(position, value, topValue, bottomValue, slider, false, "VerticalSlider");
-
-        public static float Slider(Rect position, float value, float size, float start, float end, GUIStyle slider, GUIStyle thumb, bool horiz, int id) =>
-            Slider(position, value, start, end, slider, horiz, horiz ? "HorizontalSlider" : "VerticalSlider");
-
-        /// <summary>A press on the slider jumps the value to the mouse; dragging follows it; the release ends the drag.</summary>
-        static float Slider(Rect position, float value, float start, float end, GUIStyle style, bool horiz, string kind)
-        {
-            int id = GUIUtility.GetControlID(FocusType.Passive);
-            var e = Event.current;
-            float FromMouse()
-            {
-                var m = e.mousePosition;
-                float t = horiz
-                    ? (position.width > 0 ? (m.x - position.x) / position.width : 0f)
-                    : (position.height > 0 ? (m.y - position.y) / position.height : 0f);
-                return start + Mathf.Clamp01(t) * (end - start);
-            }
-            float before = value;
-            switch (e.type)
-            {
-                case EventType.MouseDown:
-                    if (enabled && e.button == 0 && HitLocal(position))
-                    {
-                        GUIUtility.hotControl = id;
-                        value = FromMouse();
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseDrag:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        value = FromMouse();
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        e.Use();
-                    }
-                    break;
-                case EventType.Repaint:
-                    var d = RecordStyle(kind, position, GUIContent.none, style, enabled && HitLocal(position), GUIUtility.hotControl == id, false, false);
-                    if (d != null) d.Value = value;
-                    break;
-            }
-            if (value != before) changed = true;
-            return value;
         }
 
         // ------------------------------------------------------------ text
 
-        public static string TextField(Rect position, string text) => TextField(position, text, -1, skin.textField);
-        public static string TextField(Rect position, string text, int maxLength) => TextField(position, text, maxLength, skin.textField);
         public static string TextField(Rect position, string text, GUIStyle style) => TextField(position, text, -1, style);
 
         public static string TextField(Rect position, string text, int maxLength, GUIStyle style) =>
             DoText(position, text, maxLength, style, false, '\0', "TextField");
 
-        public static string TextArea(Rect position, string text) => TextArea(position, text, -1, skin.textArea);
-        public static string TextArea(Rect position, string text, int maxLength) => TextArea(position, text, maxLength, skin.textArea);
         public static string TextArea(Rect position, string text, GUIStyle style) => TextArea(position, text, -1, style);
 
         public static string TextArea(Rect position, string text, int maxLength, GUIStyle style) =>
             DoText(position, text, maxLength, style, true, '\0', "TextArea");
-
-        public static string PasswordField(Rect position, string password, char maskChar) => PasswordField(position, password, maskChar, -1, skin.textField);
-        public static string PasswordField(Rect position, string password, char maskChar, int maxLength) => PasswordField(position, password, maskChar, maxLength, skin.textField);
-        public static string PasswordField(Rect position, string password, char maskChar, GUIStyle style) => PasswordField(position, password, maskChar, -1, style);
-
-        public static string PasswordField(Rect position, string password, char maskChar, int maxLength, GUIStyle style) =>
-            DoText(position, password, maxLength, style, false, maskChar == '\0' ? '*' : maskChar, "PasswordField");
 
         /// <summary>
         /// A press inside takes keyboard focus. While focused, KeyDown events edit the text at the cursor (which starts
@@ -1316,7 +752,6 @@ namespace UnityEngine
                             if (edited != null && edited != text)
                             {
                                 text = edited;
-                                changed = true;
                             }
                         }
                         break;
@@ -1326,8 +761,7 @@ namespace UnityEngine
             if (e.type == EventType.Repaint)
             {
                 string shown = mask != '\0' ? new string(mask, text.Length) : text;
-                var d = RecordStyle(kind, position, GUIContent.Of(shown), style, enabled && HitLocal(position), GUIUtility.hotControl == id, false, focused);
-                if (d != null && s_idToName.TryGetValue(id, out var n)) d.Name = n;
+                RecordStyle(kind, position, GUIContent.Of(shown), style, enabled && HitLocal(position), GUIUtility.hotControl == id, false, focused);
             }
             return text;
         }
@@ -1428,51 +862,7 @@ namespace UnityEngine
             }
         }
 
-        public static void UnfocusWindow()
-        {
-        }
-
-        public static void FocusWindow(int windowID)
-        {
-        }
-
-        public static void BringWindowToFront(int windowID)
-        {
-        }
-
-        public static void BringWindowToBack(int windowID)
-        {
-        }
-
-        // ------------------------------------------------------------ groups, scroll views, windows
-
-        public static void BeginGroup(Rect position) => BeginGroup(position, GUIContent.none, GUIStyle.none);
-        public static void BeginGroup(Rect position, string text) => BeginGroup(position, GUIContent.Of(text), GUIStyle.none);
-        public static void BeginGroup(Rect position, Texture image) => BeginGroup(position, GUIContent.Of(image), GUIStyle.none);
-        public static void BeginGroup(Rect position, GUIContent content) => BeginGroup(position, content, GUIStyle.none);
-        public static void BeginGroup(Rect position, GUIStyle style) => BeginGroup(position, GUIContent.none, style);
-        public static void BeginGroup(Rect position, string text, GUIStyle style) => BeginGroup(position, GUIContent.Of(text), style);
-        public static void BeginGroup(Rect position, Texture image, GUIStyle style) => BeginGroup(position, GUIContent.Of(image), style);
-
-        /// <summary>Later controls are placed relative to position's corner and clipped to it until EndGroup.</summary>
-        public static void BeginGroup(Rect position, GUIContent content, GUIStyle style)
-        {
-            GUIUtility.GetControlID(FocusType.Passive);
-            if (content != null && (!string.IsNullOrEmpty(content.text) || content.image != null))
-                RecordStyle("Group", position, content, style, false, false, false, false);
-            PushClip(position, Vector2.zero, false, 0);
-        }
-
-        public static void EndGroup() => PopClip();
-
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect) =>
-            BeginScrollView(position, scrollPosition, viewRect, false, false, skin.horizontalScrollbar, skin.verticalScrollbar, skin.scrollView);
-
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical) =>
-            BeginScrollView(position, scrollPosition, viewRect, alwaysShowHorizontal, alwaysShowVertical, skin.horizontalScrollbar, skin.verticalScrollbar, skin.scrollView);
-
-        public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar) =>
-            BeginScrollView(position, scrollPosition, viewRect, false, false, horizontalScrollbar, verticalScrollbar, skin.scrollView);
+        // ------------------------------------------------------------ scroll views
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect, bool alwaysShowHorizontal, bool alwaysShowVertical,
             GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar) =>
@@ -1510,85 +900,6 @@ namespace UnityEngine
                 s_pendingScroll.TryGetValue(f.Id, out var p);
                 s_pendingScroll[f.Id] = p + e.delta * 20f;
                 e.Use();
-            }
-        }
-
-        public static void ScrollTo(Rect position)
-        {
-        }
-
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, GUIContent.Of(text), skin.window);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, Texture image) => Window(id, clientRect, func, GUIContent.Of(image), skin.window);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content) => Window(id, clientRect, func, content, skin.window);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => Window(id, clientRect, func, GUIContent.Of(text), style);
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, Texture image, GUIStyle style) => Window(id, clientRect, func, GUIContent.Of(image), style);
-
-        /// <summary>Draws the window frame, runs func with controls relative to the window, and returns the rect moved by any DragWindow drag.</summary>
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style)
-        {
-            RecordStyle("Window", clientRect, content, style, false, false, false, false);
-            PushClip(clientRect, Vector2.zero, false, 0);
-            s_windowId = id;
-            s_windowDelta = Vector2.zero;
-            Vector2 moved;
-            var oldColor = color;
-            var oldEnabled = enabled;
-            var oldMatrix = matrix;
-            try
-            {
-                func?.Invoke(id);
-            }
-            finally
-            {
-                moved = s_windowDelta;
-                var f = PopClip();
-                s_windowId = f.WindowId;
-                s_windowDelta = f.WindowDelta;
-                color = oldColor;
-                enabled = oldEnabled;
-                matrix = oldMatrix;
-            }
-            return new Rect(clientRect.x + moved.x, clientRect.y + moved.y, clientRect.width, clientRect.height);
-        }
-
-        public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text) => Window(id, clientRect, func, text);
-        public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, GUIContent content) => Window(id, clientRect, func, content);
-        public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => Window(id, clientRect, func, text, style);
-        public static Rect ModalWindow(int id, Rect clientRect, WindowFunction func, GUIContent content, GUIStyle style) => Window(id, clientRect, func, content, style);
-
-        public static void DragWindow() => DragWindow(new Rect(0f, 0f, 10000f, 10000f));
-
-        /// <summary>Inside a window function: a press in position (window space) starts a drag that moves the window.</summary>
-        public static void DragWindow(Rect position)
-        {
-            int id = GUIUtility.GetControlID(FocusType.Passive);
-            var e = Event.current;
-            if (s_windowId < 0) return;
-            switch (e.type)
-            {
-                case EventType.MouseDown:
-                    if (e.button == 0 && HitLocal(position))
-                    {
-                        GUIUtility.hotControl = id;
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseDrag:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        var now = ScreenToRoot(e.ScreenMouse);
-                        var before = ScreenToRoot(e.ScreenMouse - e.delta);
-                        s_windowDelta += now - before;
-                        e.Use();
-                    }
-                    break;
-                case EventType.MouseUp:
-                    if (GUIUtility.hotControl == id)
-                    {
-                        GUIUtility.hotControl = 0;
-                        e.Use();
-                    }
-                    break;
             }
         }
     }

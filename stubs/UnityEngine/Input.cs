@@ -1,6 +1,5 @@
-// Stand-in for the engine's legacy input manager, screen and cursor (UnityEngine.Input, KeyCode, Screen, Cursor).
+// Stand-in for the engine's legacy input manager and screen (UnityEngine.Input, KeyCode, Screen).
 // All state is driven by the host through GUIHost (PressKey, HoldKey, TypeText, Click, ...).
-using System;
 
 namespace UnityEngine
 {
@@ -180,36 +179,11 @@ namespace UnityEngine
         Off = 2,
     }
 
-    public enum CursorLockMode
-    {
-        None = 0,
-        Locked = 1,
-        Confined = 2,
-    }
-
-    public enum CursorMode
-    {
-        Auto = 0,
-        ForceSoftware = 1,
-    }
-
     /// <summary>Keyboard and mouse state of the current frame, latched by GUIHost.BeginFrame.</summary>
     public static partial class Input
     {
         public static bool GetKey(KeyCode key) => GUIHost.IsHeld(key);
         public static bool GetKeyDown(KeyCode key) => GUIHost.WentDown(key);
-        public static bool GetKeyUp(KeyCode key) => GUIHost.WentUp(key);
-
-        public static bool GetKey(string name) => GetKey(GUIHost.ParseKeyName(name));
-        public static bool GetKeyDown(string name) => GetKeyDown(GUIHost.ParseKeyName(name));
-        public static bool GetKeyUp(string name) => GetKeyUp(GUIHost.ParseKeyName(name));
-
-        public static bool GetMouseButton(int button) => GUIHost.IsHeld(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GUIHost.WentDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GUIHost.WentUp(KeyCode.Mouse0 + button);
-
-        public static bool anyKey => GUIHost.AnyHeld;
-        public static bool anyKeyDown => GUIHost.AnyDown;
 
         /// <summary>Screen pixels, origin at the bottom left (GUI space flipped in y).</summary>
         public static Vector3 mousePosition => new Vector3(GUIHost.MouseGui.x, Screen.height - GUIHost.MouseGui.y, 0f);
@@ -217,19 +191,7 @@ namespace UnityEngine
         /// <summary>Wheel notches this frame; y positive when the wheel turns away from the user (scrolling up).</summary>
         public static Vector2 mouseScrollDelta => GUIHost.ScrollThisFrame;
 
-        public static bool mousePresent => true;
-
-        /// <summary>The characters typed this frame.</summary>
-        public static string inputString => GUIHost.InputStringThisFrame;
-
         public static IMECompositionMode imeCompositionMode { get; set; } = IMECompositionMode.Auto;
-
-        /// <summary>Text being composed by the input method (host-set via GUIHost.SetComposition).</summary>
-        public static string compositionString => GUIHost.Composition ?? "";
-
-        public static Vector2 compositionCursorPos { get; set; }
-
-        public static bool imeIsSelected => imeCompositionMode == IMECompositionMode.On;
 
         /// <summary>Named axes: "Horizontal"/"Vertical" from arrows and WASD, "Mouse ScrollWheel" from the wheel.</summary>
         public static float GetAxis(string axisName) => GetAxisRaw(axisName);
@@ -248,35 +210,12 @@ namespace UnityEngine
                     return 0f;
             }
         }
-
-        public static void ResetInputAxes() => GUIHost.ReleaseAll();
     }
 
-    /// <summary>Screen size; 1920x1080 unless the host or SetResolution changes it.</summary>
+    /// <summary>Screen size; 1920x1080 unless the host changes it.</summary>
     public static partial class Screen
     {
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
-        public static float dpi => 96f;
-
-        public static void SetResolution(int width, int height, bool fullscreen)
-        {
-            Screen.width = Math.Max(1, width);
-            Screen.height = Math.Max(1, height);
-            fullScreen = fullscreen;
-        }
-
-        internal static void SetSize(int w, int h)
-        {
-            width = Math.Max(1, w);
-            height = Math.Max(1, h);
-        }
-    }
-
-    public static partial class Cursor
-    {
-        public static bool visible { get; set; } = true;
-        public static CursorLockMode lockState { get; set; } = CursorLockMode.None;
     }
 }

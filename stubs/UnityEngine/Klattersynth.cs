@@ -2,7 +2,6 @@
 // "speaking" builds a plain buzzing tone with one syllable-like swell per letter, at the voice's base frequency,
 // whose length follows the text length, and plays it on an AudioSource (its own, or one on a parent).
 using System;
-using System.Text;
 using UnityEngine;
 
 namespace Strobotnik.Klattersynth
@@ -30,9 +29,6 @@ namespace Strobotnik.Klattersynth
 
         private AudioClip _last;
         private AudioSource _playing;
-
-        /// <summary>The clip made by the last speak/pregenerate call.</summary>
-        public AudioClip lastClip => _last;
 
         /// <summary>How long the text takes to say, in seconds.</summary>
         public float DurationOf(string text)
@@ -110,37 +106,10 @@ namespace Strobotnik.Klattersynth
             _playing = source;
         }
 
-        /// <summary>Plays a clip made earlier by pregenerate.</summary>
-        public void speakPregenerated(AudioSource source, AudioClip clip)
-        {
-            if (source == null || clip == null) return;
-            source.Stop();
-            source.clip = clip;
-            source.Play();
-            _playing = source;
-        }
-
-        /// <summary>True while the last spoken clip is still playing.</summary>
-        public bool isTalking()
-        {
-            return _playing != null && _last != null && _playing.clip == _last && _playing.isPlaying;
-        }
-
         public void stop()
         {
             if (_playing != null && _playing.clip == _last) _playing.Stop();
             _playing = null;
-        }
-
-        /// <summary>The text with everything but letters, digits, spaces and basic punctuation removed.</summary>
-        public static string Clean(string text)
-        {
-            var sb = new StringBuilder();
-            foreach (char c in text ?? "")
-            {
-                if (char.IsLetterOrDigit(c) || c == ' ' || c == '.' || c == ',' || c == '!' || c == '?') sb.Append(c);
-            }
-            return sb.ToString();
         }
     }
 }

@@ -17,21 +17,12 @@ namespace UnityEngine
         public static float deltaTime => EngineHost.s_InFixedStep ? fixedDeltaTime : s_DeltaTime;
         public static float unscaledTime => (float)s_UnscaledTime;
         public static float unscaledDeltaTime => EngineHost.s_InFixedStep ? fixedUnscaledDeltaTime : s_UnscaledDeltaTime;
-        public static float smoothDeltaTime => s_DeltaTime;
         public static float fixedTime => (float)s_FixedTime;
-        public static float fixedUnscaledTime => (float)s_FixedUnscaledTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)s_Realtime;
-        public static double realtimeSinceStartupAsDouble => s_Realtime;
-        public static double timeAsDouble => s_Time;
         public static double unscaledTimeAsDouble => s_UnscaledTime;
-        public static double fixedTimeAsDouble => s_FixedTime;
-        public static float timeSinceLevelLoad => (float)(s_Time - s_LevelLoadTime);
-        public static bool inFixedTimeStep => EngineHost.s_InFixedStep;
 
         internal static float s_DeltaTime;
         internal static float s_UnscaledDeltaTime;
@@ -79,68 +70,10 @@ namespace UnityEngine
         public virtual void Reset() { }
     }
 
-    public partial class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        private double m_WaitUntil = -1;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (m_WaitUntil < 0) m_WaitUntil = Time.s_Realtime + waitTime;
-                bool wait = Time.s_Realtime < m_WaitUntil - 1e-6;
-                if (!wait) m_WaitUntil = -1;
-                return wait;
-            }
-        }
-        public override void Reset() { m_WaitUntil = -1; }
-    }
-
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitUntil(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => !m_Predicate();
-    }
-
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        private readonly Func<bool> m_Predicate;
-        public WaitWhile(Func<bool> predicate) { m_Predicate = predicate; }
-        public override bool keepWaiting => m_Predicate();
-    }
-
     /// <summary>Base of asynchronous operations a coroutine can wait for (yield return op waits until isDone).</summary>
     public partial class AsyncOperation : YieldInstruction
     {
-        private Action<AsyncOperation> m_Completed;
-        private bool m_CompletedRaised;
-
         public virtual bool isDone { get; protected set; }
-        public virtual float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (isDone) value?.Invoke(this);
-                else m_Completed += value;
-            }
-            remove { m_Completed -= value; }
-        }
-
-        /// <summary>Marks the operation done and raises completed once (for engine parts that finish operations).</summary>
-        protected internal void InvokeCompletionEvent()
-        {
-            if (m_CompletedRaised) return;
-            m_CompletedRaised = true;
-            var c = m_Completed;
-            m_Completed = null;
-            c?.Invoke(this);
-        }
     }
 
     /// <summary>A running coroutine; yield it to wait until it finishes.</summary>
@@ -148,7 +81,6 @@ namespace UnityEngine
     {
         internal MonoBehaviour m_Owner;
         internal IEnumerator m_Root;
-        internal string m_MethodName;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal object m_Wait;
         internal int m_WaitFrame;
@@ -165,8 +97,6 @@ namespace UnityEngine
             m_Owner?.m_Coroutines.Remove(this);
             EngineHost.s_Coroutines.Remove(this);
         }
-
-        internal bool IsDone => m_Done;
     }
 
     /// <summary>
@@ -180,16 +110,7 @@ namespace UnityEngine
         /// <summary>Raised before each frame's script phases (after Time advanced).</summary>
         public static event Action<float> BeforeFrame;
 
-        /// <summary>Raised after Update and coroutines, before LateUpdate (engine parts that advance per frame, e.g. audio).</summary>
-        public static event Action<float> AfterUpdate;
-
-        /// <summary>Raised at the very end of a frame.</summary>
-        public static event Action<float> EndOfFrame;
-
-        /// <summary>Raised for every Debug.Log* line: (level, text). Level is "Log", "Warning", "Error", "Exception".</summary>
-        public static event Action<string, string> LogMessage;
-
-        /// <summary>When false, Debug.Log* lines are not written to the console (LogMessage still fires).</summary>
+        /// <summary>When false, Debug.Log* lines are not written to the console.</summary>
         public static bool EchoLogToConsole { get; set; } = true;
 
         internal static bool s_InFixedStep;
@@ -215,12 +136,6 @@ namespace UnityEngine
 
         /// <summary>All live game objects (not destroyed), in creation order.</summary>
         public static IEnumerable<GameObject> AllObjects => LiveGameObjects().ToArray();
-
-        /// <summary>Live game objects without a parent, in creation order.</summary>
-        public static IEnumerable<GameObject> RootObjects => LiveGameObjects().Where(g => g.transform.parent == null).ToArray();
-
-        /// <summary>Number of frames run so far (same as Time.frameCount).</summary>
-        public static int FrameCount => Time.frameCount;
 
         internal static IEnumerable<GameObject> LiveGameObjects()
         {
@@ -553,8 +468,6 @@ namespace UnityEngine
             return mi;
         }
 
-        internal static bool HasMethod(MonoBehaviour mb, string name) => FindMethod(mb.GetType(), name, 0) != null;
-
         internal static void CallLifecycle(MonoBehaviour mb, string name)
         {
             MethodInfo m = FindMethod(mb.GetType(), name, 0);
@@ -793,18 +706,10 @@ namespace UnityEngine
 
         // ---- invoke ----
 
-        internal static void ScheduleInvoke(MonoBehaviour mb, string method, float time, float repeat)
-        {
-            s_Invokes.Add(new InvokeEntry { Target = mb, Method = method, Due = Time.s_Time + Math.Max(0f, time), Repeat = repeat });
-        }
-
         internal static void CancelInvoke(MonoBehaviour mb, string method)
         {
             s_Invokes.RemoveAll(e => ReferenceEquals(e.Target, mb) && (method == null || e.Method == method));
         }
-
-        internal static bool IsInvoking(MonoBehaviour mb, string method)
-            => s_Invokes.Any(e => ReferenceEquals(e.Target, mb) && (method == null || e.Method == method));
 
         private static void RunInvokes()
         {
@@ -870,27 +775,15 @@ namespace UnityEngine
             RunPhase("Update", true);
             RunInvokes();
             RunCoroutines(Phase.Update);
-            try { AfterUpdate?.Invoke(Time.s_DeltaTime); } catch (Exception e) { Debug.LogException(e); }
 
             RunPhase("LateUpdate", true);
 
             GUIHost.RunFrame(InvokeAllOnGUI);
 
             RunCoroutines(Phase.EndOfFrame);
-            try { EndOfFrame?.Invoke(Time.s_DeltaTime); } catch (Exception e) { Debug.LogException(e); }
 
             ProcessPendingDestroys();
         }
-
-        /// <summary>Runs frames of dt until seconds of game time have passed.</summary>
-        public static void Run(float seconds, float dt = 1f / 60f)
-        {
-            int frames = Math.Max(1, (int)Math.Round(seconds / dt));
-            for (int i = 0; i < frames; i++) Step(dt);
-        }
-
-        /// <summary>Processes pending Object.Destroy calls now (without running a frame).</summary>
-        public static void FlushDestroys() => ProcessPendingDestroys();
 
         /// <summary>Destroys every object and resets Time and the loop's state (between tests).</summary>
         public static void Reset()
@@ -917,10 +810,5 @@ namespace UnityEngine
 
         /// <summary>Raised at the end of Reset so other engine parts can clear their static state.</summary>
         public static event Action ResetHooks;
-
-        internal static void RaiseLog(string level, string text)
-        {
-            try { LogMessage?.Invoke(level, text); } catch { }
-        }
     }
 }

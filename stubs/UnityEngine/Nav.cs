@@ -40,14 +40,6 @@ namespace UnityEngine.AI
             get { return (Vector3[])m_Corners.Clone(); }
         }
 
-        public int GetCornersNonAlloc(Vector3[] results)
-        {
-            if (results == null) return 0;
-            int n = Math.Min(results.Length, m_Corners.Length);
-            Array.Copy(m_Corners, results, n);
-            return n;
-        }
-
         public void ClearCorners()
         {
             m_Corners = new Vector3[0];
@@ -117,31 +109,6 @@ namespace UnityEngine.AI
                 hit = false,
             };
             return false;
-        }
-
-        /// <summary>A straight walk over the ground meets no edge: false unless an end is off the ground.</summary>
-        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
-        {
-            if (!SamplePosition(sourcePosition, out NavMeshHit start, pathEndReach, areaMask))
-            {
-                hit = new NavMeshHit { position = sourcePosition, distance = 0f, hit = true };
-                return true;
-            }
-            Vector3 end = new Vector3(targetPosition.x, 0f, targetPosition.z);
-            hit = new NavMeshHit
-            {
-                position = end,
-                normal = Vector3.zero,
-                distance = (end - start.position).magnitude,
-                mask = WalkableMask,
-                hit = false,
-            };
-            return false;
-        }
-
-        public static int GetAreaFromName(string areaName)
-        {
-            return areaName == "Walkable" ? 0 : (areaName == "Not Walkable" ? 1 : (areaName == "Jump" ? 2 : -1));
         }
     }
 }

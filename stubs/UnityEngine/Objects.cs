@@ -33,12 +33,6 @@ namespace UnityEngine
         Include = 1
     }
 
-    public enum SendMessageOptions
-    {
-        RequireReceiver = 0,
-        DontRequireReceiver = 1
-    }
-
     public partial class Object
     {
         private static int s_NextInstanceId = 1;
@@ -75,8 +69,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object x, Object y) => !(x == y);
-
-        public static implicit operator bool(Object exists) => !IsDead(exists);
 
         public override bool Equals(object other)
         {
@@ -127,37 +119,13 @@ namespace UnityEngine
             return copy;
         }
 
-        internal static int NextInstanceId() => s_NextInstanceId++;
-
         // ---- instantiate ----
-
-        public static Object Instantiate(Object original) => InstantiateCore(original, null, false, Vector3.zero, Quaternion.identity, false);
-
-        public static Object Instantiate(Object original, Transform parent) => InstantiateCore(original, parent, false, Vector3.zero, Quaternion.identity, false);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace)
-            => InstantiateCore(original, parent, false, Vector3.zero, Quaternion.identity, instantiateInWorldSpace);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
-            => InstantiateCore(original, null, true, position, rotation, true);
-
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent)
-            => InstantiateCore(original, parent, true, position, rotation, true);
 
         public static T Instantiate<T>(T original) where T : Object
             => (T)InstantiateCore(original, null, false, Vector3.zero, Quaternion.identity, false);
 
         public static T Instantiate<T>(T original, Transform parent) where T : Object
             => (T)InstantiateCore(original, parent, false, Vector3.zero, Quaternion.identity, false);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object
-            => (T)InstantiateCore(original, parent, false, Vector3.zero, Quaternion.identity, worldPositionStays);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
-            => (T)InstantiateCore(original, null, true, position, rotation, true);
-
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-            => (T)InstantiateCore(original, parent, true, position, rotation, true);
 
         private static Object InstantiateCore(Object original, Transform parent, bool setPose, Vector3 position, Quaternion rotation, bool worldStays)
         {
@@ -335,24 +303,7 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include, sortMode);
 
-        public static Object[] FindObjectsByType(Type type, FindObjectsSortMode sortMode)
-            => FindAll(type, false, sortMode);
-
-        public static Object[] FindObjectsByType(Type type, FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode)
-            => FindAll(type, findObjectsInactive == FindObjectsInactive.Include, sortMode);
-
-        public static T FindObjectOfType<T>() where T : Object => FindAll<T>(false, FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive, FindObjectsSortMode.InstanceID).FirstOrDefault();
         public static T FindFirstObjectByType<T>() where T : Object => FindAll<T>(false, FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-            => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include, FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static T FindAnyObjectByType<T>() where T : Object => FindAll<T>(false, FindObjectsSortMode.None).FirstOrDefault();
-        public static T FindAnyObjectByType<T>(FindObjectsInactive findObjectsInactive) where T : Object
-            => FindAll<T>(findObjectsInactive == FindObjectsInactive.Include, FindObjectsSortMode.None).FirstOrDefault();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false, FindObjectsSortMode.InstanceID);
-        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object => FindAll<T>(includeInactive, FindObjectsSortMode.InstanceID);
-        public static Object FindObjectOfType(Type type) => FindAll(type, false, FindObjectsSortMode.InstanceID).FirstOrDefault();
-        public static Object[] FindObjectsOfType(Type type) => FindAll(type, false, FindObjectsSortMode.InstanceID);
 
         internal static T[] FindAll<T>(bool includeInactive, FindObjectsSortMode sortMode) where T : Object
             => FindAll(typeof(T), includeInactive, sortMode).Cast<T>().ToArray();
@@ -389,22 +340,12 @@ namespace UnityEngine
         internal bool m_DontDestroyOnLoad;
         internal bool m_ActivationDelivered;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
             var t = new Transform();
             InstallTransform(t);
             EngineHost.RegisterGameObject(this);
-        }
-
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            if (components == null) return;
-            foreach (Type type in components) AddComponent(type);
         }
 
         /// <summary>Builds an unregistered object for Instantiate (registered after the copy is complete).</summary>
@@ -483,8 +424,6 @@ namespace UnityEngine
 
         public bool isStatic { get; set; }
 
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
-
         public void SetActive(bool value)
         {
             if (m_Destroyed || m_ActiveSelf == value) return;
@@ -534,34 +473,7 @@ namespace UnityEngine
             return null;
         }
 
-        public Component GetComponent(string type)
-        {
-            foreach (Component c in m_Components)
-            {
-                if (!c.m_Destroyed && (c.GetType().Name == type || c.GetType().FullName == type)) return c;
-            }
-            return null;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !(component is Object o && IsDead(o));
-        }
-
-        public bool TryGetComponent(Type type, out Component component)
-        {
-            component = GetComponent(type);
-            return component != null;
-        }
-
         public T[] GetComponents<T>() => GetComponents(typeof(T)).Cast<T>().ToArray();
-
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponents<T>());
-        }
 
         public Component[] GetComponents(Type type)
         {
@@ -582,8 +494,6 @@ namespace UnityEngine
             return c == null ? default : (T)(object)c;
         }
 
-        public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
-
         public Component GetComponentInChildren(Type type, bool includeInactive)
         {
             foreach (GameObject go in Walk(includeInactive))
@@ -598,16 +508,6 @@ namespace UnityEngine
 
         public T[] GetComponentsInChildren<T>(bool includeInactive)
             => GetComponentsInChildren(typeof(T), includeInactive).Cast<T>().ToArray();
-
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results)
-        {
-            results.Clear();
-            results.AddRange(GetComponentsInChildren<T>(includeInactive));
-        }
-
-        public Component[] GetComponentsInChildren(Type type) => GetComponentsInChildren(type, false);
 
         public Component[] GetComponentsInChildren(Type type, bool includeInactive)
         {
@@ -624,8 +524,6 @@ namespace UnityEngine
             return c == null ? default : (T)(object)c;
         }
 
-        public Component GetComponentInParent(Type type) => GetComponentInParent(type, false);
-
         public Component GetComponentInParent(Type type, bool includeInactive)
         {
             for (Transform t = m_Transform; t != null; t = t.m_Parent)
@@ -636,23 +534,6 @@ namespace UnityEngine
                 if (c != null) return c;
             }
             return null;
-        }
-
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-
-        public T[] GetComponentsInParent<T>(bool includeInactive)
-            => GetComponentsInParent(typeof(T), includeInactive).Cast<T>().ToArray();
-
-        public Component[] GetComponentsInParent(Type type, bool includeInactive = false)
-        {
-            var list = new List<Component>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-            {
-                GameObject go = t.m_GameObject;
-                if (!includeInactive && !go.activeInHierarchy) continue;
-                list.AddRange(go.GetComponents(type));
-            }
-            return list.ToArray();
         }
 
         /// <summary>This object and its descendants, depth first; inactive branches skipped unless includeInactive.</summary>
@@ -670,31 +551,6 @@ namespace UnityEngine
                 yield return t.m_GameObject;
                 for (int i = t.m_Children.Count - 1; i >= 0; i--) stack.Push(t.m_Children[i]);
             }
-        }
-
-        // ---- messages ----
-
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-
-        public void SendMessage(string methodName, object value, SendMessageOptions options)
-        {
-            bool any = false;
-            foreach (Component c in m_Components.ToArray())
-            {
-                if (c is MonoBehaviour mb && !mb.m_Destroyed)
-                {
-                    if (EngineHost.InvokeMessage(mb, methodName, value)) any = true;
-                }
-            }
-            if (!any && options == SendMessageOptions.RequireReceiver)
-                Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (GameObject go in Walk(true).ToArray()) go.SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
         }
 
         // ---- find ----
@@ -722,20 +578,6 @@ namespace UnityEngine
             }
             return null;
         }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in EngineHost.LiveGameObjects())
-            {
-                if (go.m_Tag == tag && go.activeInHierarchy) return go;
-            }
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-            => EngineHost.LiveGameObjects().Where(go => go.m_Tag == tag && go.activeInHierarchy).ToArray();
     }
 
     public partial class Component : Object
@@ -762,12 +604,6 @@ namespace UnityEngine
             }
         }
 
-        public string tag
-        {
-            get => m_GameObject.tag;
-            set => m_GameObject.tag = value;
-        }
-
         public bool CompareTag(string tag) => m_GameObject.CompareTag(tag);
 
         /// <summary>Whether the component counts as enabled (Behaviour overrides).</summary>
@@ -781,34 +617,12 @@ namespace UnityEngine
 
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
-        public Component GetComponent(string type) => m_GameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
-        public bool TryGetComponent(Type type, out Component component) => m_GameObject.TryGetComponent(type, out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_GameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_GameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => m_GameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_GameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type t) => m_GameObject.GetComponentInChildren(t);
-        public Component GetComponentInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentInChildren(t, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_GameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(List<T> results) => m_GameObject.GetComponentsInChildren(results);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_GameObject.GetComponentsInChildren(includeInactive, results);
-        public Component[] GetComponentsInChildren(Type t) => m_GameObject.GetComponentsInChildren(t);
-        public Component[] GetComponentsInChildren(Type t, bool includeInactive) => m_GameObject.GetComponentsInChildren(t, includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
-        public T GetComponentInParent<T>(bool includeInactive) => m_GameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type t) => m_GameObject.GetComponentInParent(t);
-        public T[] GetComponentsInParent<T>() => m_GameObject.GetComponentsInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive) => m_GameObject.GetComponentsInParent<T>(includeInactive);
-
-        public void SendMessage(string methodName) => m_GameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => m_GameObject.SendMessage(methodName, value);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => m_GameObject.SendMessage(methodName, value, options);
-        public void SendMessage(string methodName, SendMessageOptions options) => m_GameObject.SendMessage(methodName, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-            => m_GameObject.BroadcastMessage(methodName, parameter, options);
     }
 
     public partial class Behaviour : Component
@@ -835,10 +649,6 @@ namespace UnityEngine
     {
         internal readonly List<Coroutine> m_Coroutines = new List<Coroutine>();
 
-        public bool useGUILayout { get; set; } = true;
-
-        public static void print(object message) => Debug.Log(message);
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -850,57 +660,11 @@ namespace UnityEngine
             return EngineHost.StartCoroutine(this, routine);
         }
 
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            MethodInfo m = EngineHost.FindMethod(GetType(), methodName, value == null ? 0 : 1);
-            if (m == null) return null;
-            var e = m.Invoke(this, value == null ? null : new[] { value }) as IEnumerator;
-            if (e == null) return null;
-            Coroutine co = StartCoroutine(e);
-            if (co != null) co.m_MethodName = methodName;
-            return co;
-        }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.Stop();
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine c in m_Coroutines.ToArray())
-            {
-                if (c.m_Root == routine) c.Stop();
-            }
-        }
-
-        public void StopCoroutine(string methodName)
-        {
-            foreach (Coroutine c in m_Coroutines.ToArray())
-            {
-                if (c.m_MethodName == methodName) c.Stop();
-            }
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in m_Coroutines.ToArray()) c.Stop();
             m_Coroutines.Clear();
         }
-
-        public void Invoke(string methodName, float time) => EngineHost.ScheduleInvoke(this, methodName, time, -1f);
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => EngineHost.ScheduleInvoke(this, methodName, time, repeatRate);
-
-        public void CancelInvoke() => EngineHost.CancelInvoke(this, null);
-
-        public void CancelInvoke(string methodName) => EngineHost.CancelInvoke(this, methodName);
-
-        public bool IsInvoking() => EngineHost.IsInvoking(this, null);
-
-        public bool IsInvoking(string methodName) => EngineHost.IsInvoking(this, methodName);
 
         internal override void EngineAwake() => EngineHost.CallLifecycle(this, "Awake");
         internal override void EngineOnEnable() => EngineHost.CallLifecycle(this, "OnEnable");
@@ -921,11 +685,6 @@ namespace UnityEngine
     }
 
     [AttributeUsage(AttributeTargets.Class, Inherited = false)]
-    public sealed class DisallowMultipleComponent : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
     public sealed class DefaultExecutionOrder : Attribute
     {
         public DefaultExecutionOrder(int order) { this.order = order; }
@@ -934,11 +693,6 @@ namespace UnityEngine
 
     [AttributeUsage(AttributeTargets.Field, Inherited = true)]
     public sealed class SerializeField : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field | AttributeTargets.Property, Inherited = true)]
-    public sealed class HideInInspector : Attribute
     {
     }
 }

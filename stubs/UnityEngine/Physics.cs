@@ -82,16 +82,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get { return m_Collider; } }
-        public Transform transform
-        {
-            get
-            {
-                Rigidbody rb = rigidbody;
-                if (rb != null) return rb.transform;
-                return m_Collider != null ? m_Collider.transform : null;
-            }
-        }
-        public Rigidbody rigidbody { get { return m_Collider != null ? m_Collider.attachedRigidbody : null; } }
     }
 
     public struct ContactPoint
@@ -102,13 +92,6 @@ namespace UnityEngine
         internal float m_Separation;
         internal Collider m_This;
         internal Collider m_Other;
-
-        public Vector3 point { get { return m_Point; } }
-        public Vector3 normal { get { return m_Normal; } }
-        public Vector3 impulse { get { return m_Impulse; } }
-        public float separation { get { return m_Separation; } }
-        public Collider thisCollider { get { return m_This; } }
-        public Collider otherCollider { get { return m_Other; } }
     }
 
     /// <summary>What one side of a contact is told: the other side's collider and body.</summary>
@@ -122,41 +105,7 @@ namespace UnityEngine
 
         public Collider collider { get { return m_Collider; } }
         public Rigidbody rigidbody { get { return m_Rigidbody; } }
-        public GameObject gameObject { get { return m_Collider != null ? m_Collider.gameObject : null; } }
-        public Transform transform
-        {
-            get
-            {
-                if (m_Rigidbody != null) return m_Rigidbody.transform;
-                return m_Collider != null ? m_Collider.transform : null;
-            }
-        }
         public Vector3 relativeVelocity { get { return m_RelativeVelocity; } }
-        public Vector3 impulse { get { return m_Impulse; } }
-        public ContactPoint[] contacts { get { return (ContactPoint[])m_Contacts.Clone(); } }
-        public int contactCount { get { return m_Contacts.Length; } }
-        public ContactPoint GetContact(int index) { return m_Contacts[index]; }
-
-        public int GetContacts(ContactPoint[] contacts)
-        {
-            int n = Math.Min(contacts.Length, m_Contacts.Length);
-            Array.Copy(m_Contacts, contacts, n);
-            return n;
-        }
-
-        public int GetContacts(List<ContactPoint> contacts)
-        {
-            contacts.Clear();
-            contacts.AddRange(m_Contacts);
-            return m_Contacts.Length;
-        }
-    }
-
-    public partial class PhysicMaterial : Object
-    {
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
     }
 
     public partial class Collider : Component
@@ -177,13 +126,6 @@ namespace UnityEngine
         internal override bool EngineEnabled => m_Enabled;
 
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
-        public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material
-        {
-            get { return sharedMaterial ?? (sharedMaterial = new PhysicMaterial()); }
-            set { sharedMaterial = value; }
-        }
 
         /// <summary>The nearest Rigidbody on this object or up its parents.</summary>
         public Rigidbody attachedRigidbody
@@ -220,26 +162,6 @@ namespace UnityEngine
             return PhysicsWorld.Closest(PhysicsWorld.ShapeOf(this), position);
         }
 
-        public Vector3 ClosestPointOnBounds(Vector3 position)
-        {
-            Bounds b = bounds;
-            Vector3 min = b.min, max = b.max;
-            return new Vector3(
-                Mathf.Clamp(position.x, min.x, max.x),
-                Mathf.Clamp(position.y, min.y, max.y),
-                Mathf.Clamp(position.z, min.z, max.z));
-        }
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default;
-            if (!PhysicsWorld.Usable(this)) return false;
-            Vector3 d = ray.direction;
-            if (d.sqrMagnitude < 1e-12f) return false;
-            d = d.normalized;
-            return PhysicsWorld.RayShape(this, PhysicsWorld.ShapeOf(this), ray.origin, d, maxDistance, out hitInfo);
-        }
-
         internal bool m_IsGround;
     }
 
@@ -267,7 +189,6 @@ namespace UnityEngine
     /// <summary>Treated as the box of its local bounds (set from the mesh when there is one).</summary>
     public partial class MeshCollider : Collider
     {
-        public bool convex { get; set; }
         public Mesh sharedMesh { get; set; }
 
         /// <summary>Local box the collider stands for: the mesh's bounds, or a unit box without a mesh.</summary>
@@ -279,30 +200,6 @@ namespace UnityEngine
 
     /// <summary>Joints are only kept as components here (they do not constrain bodies).</summary>
     public partial class Joint : Component
-    {
-        public Rigidbody connectedBody { get; set; }
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
-    }
-
-    public partial class HingeJoint : Joint
-    {
-    }
-
-    public partial class FixedJoint : Joint
-    {
-    }
-
-    public partial class ConfigurableJoint : Joint
-    {
-    }
-
-    public partial class CharacterJoint : Joint
-    {
-    }
-
-    public partial class SpringJoint : Joint
     {
     }
 
@@ -334,19 +231,12 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public float linearDamping { get; set; }
         public float angularDamping { get; set; } = 0.05f;
-        public float drag { get { return linearDamping; } set { linearDamping = value; } }
-        public float angularDrag { get { return angularDamping; } set { angularDamping = value; } }
         public float maxAngularVelocity { get; set; } = 50f;
         public float maxLinearVelocity { get; set; } = 1e16f;
-        public float maxDepenetrationVelocity { get; set; } = 1e16f;
         public float sleepThreshold { get; set; } = 0.005f;
         public bool detectCollisions { get; set; } = true;
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public int solverIterations { get; set; } = 6;
-        public int solverVelocityIterations { get; set; } = 1;
-        public Vector3 inertiaTensor { get; set; } = new Vector3(1f, 1f, 1f);
-        public Quaternion inertiaTensorRotation { get; set; } = Quaternion.identity;
 
         public bool isKinematic
         {
@@ -370,12 +260,6 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 velocity
-        {
-            get { return linearVelocity; }
-            set { linearVelocity = value; }
-        }
-
         public Vector3 angularVelocity
         {
             get { return m_AngularVelocity; }
@@ -392,26 +276,11 @@ namespace UnityEngine
             set { m_Constraints = value; }
         }
 
-        public bool freezeRotation
-        {
-            get { return (m_Constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; }
-            set
-            {
-                if (value) m_Constraints |= RigidbodyConstraints.FreezeRotation;
-                else m_Constraints &= ~RigidbodyConstraints.FreezeRotation;
-            }
-        }
-
         /// <summary>Relative to the body's position and rotation; by default the middle of its colliders.</summary>
         public Vector3 centerOfMass
         {
             get { return m_CenterOfMass ?? PhysicsWorld.AutoCenterOfMass(this); }
             set { m_CenterOfMass = value; }
-        }
-
-        public void ResetCenterOfMass()
-        {
-            m_CenterOfMass = null;
         }
 
         public Vector3 worldCenterOfMass
@@ -437,22 +306,6 @@ namespace UnityEngine
                 transform.rotation = value;
                 WakeUp();
             }
-        }
-
-        public void MovePosition(Vector3 position)
-        {
-            this.position = position;
-        }
-
-        public void MoveRotation(Quaternion rot)
-        {
-            rotation = rot;
-        }
-
-        public void Move(Vector3 position, Quaternion rotation)
-        {
-            this.position = position;
-            this.rotation = rotation;
         }
 
         public void Sleep()
@@ -483,16 +336,6 @@ namespace UnityEngine
             WakeUp();
         }
 
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(new Vector3(x, y, z), mode);
-        }
-
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            AddForce(rotation * force, mode);
-        }
-
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
             if (m_IsKinematic) return;
@@ -502,38 +345,10 @@ namespace UnityEngine
             WakeUp();
         }
 
-        public void AddTorque(float x, float y, float z, ForceMode mode = ForceMode.Force)
-        {
-            AddTorque(new Vector3(x, y, z), mode);
-        }
-
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
-        {
-            AddTorque(rotation * torque, mode);
-        }
-
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
         {
             AddForce(force, mode);
             AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
-        }
-
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius,
-            float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            Vector3 com = worldCenterOfMass;
-            Vector3 from = explosionPosition - Vector3.up * upwardsModifier;
-            Vector3 d = com - from;
-            float dist = d.magnitude;
-            if (explosionRadius > 0f && dist > explosionRadius) return;
-            float scale = explosionRadius > 0f ? 1f - dist / explosionRadius : 1f;
-            Vector3 dir = dist > 1e-5f ? d / dist : Vector3.up;
-            AddForce(dir * (explosionForce * scale), mode);
-        }
-
-        public Vector3 GetPointVelocity(Vector3 worldPoint)
-        {
-            return m_Velocity + Vector3.Cross(m_AngularVelocity, worldPoint - worldCenterOfMass);
         }
 
         internal void SetVelocityRaw(Vector3 v, Vector3 w)
@@ -545,7 +360,6 @@ namespace UnityEngine
 
     public static partial class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
 
@@ -558,15 +372,6 @@ namespace UnityEngine
         }
 
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static float bounceThreshold { get; set; } = 2f;
-        public static float defaultContactOffset { get; set; } = 0.01f;
-        public static float sleepThreshold { get; set; } = 0.005f;
-
-        public static void SyncTransforms()
-        {
-        }
 
         // ---- rays ----
 
@@ -583,46 +388,10 @@ namespace UnityEngine
             return PhysicsWorld.Nearest(hits, out hitInfo);
         }
 
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(ray.origin, ray.direction, out RaycastHit _, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return PhysicsWorld.RayAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction).ToArray();
-        }
-
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastAll(ray.origin, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return PhysicsWorld.Fill(PhysicsWorld.RayAll(origin, direction, maxDistance, layerMask, queryTriggerInteraction), results);
-        }
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return Linecast(start, end, out RaycastHit _, layerMask, queryTriggerInteraction);
         }
 
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
@@ -647,51 +416,13 @@ namespace UnityEngine
             return CapsuleCast(origin, origin, radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         }
 
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CapsuleCast(ray.origin, ray.origin, radius, ray.direction, out RaycastHit _, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CapsuleCast(ray.origin, ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = Mathf.Infinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return PhysicsWorld.SweepAll(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
         }
 
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return SphereCastAll(ray.origin, radius, ray.direction, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results,
-            float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return PhysicsWorld.Fill(PhysicsWorld.SweepAll(origin, origin, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
-        }
-
-        public static int SphereCastNonAlloc(Ray ray, float radius, RaycastHit[] results, float maxDistance = Mathf.Infinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return SphereCastNonAlloc(ray.origin, radius, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
         // ---- capsule casts ----
-
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction,
-            float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CapsuleCast(point1, point2, radius, direction, out RaycastHit _, maxDistance, layerMask, queryTriggerInteraction);
-        }
 
         public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo,
             float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
@@ -700,13 +431,6 @@ namespace UnityEngine
             // Single casts do not report colliders the shape already overlaps at the start.
             List<RaycastHit> hits = PhysicsWorld.SweepAll(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, false);
             return PhysicsWorld.Nearest(hits, out hitInfo);
-        }
-
-        public static RaycastHit[] CapsuleCastAll(Vector3 point1, Vector3 point2, float radius, Vector3 direction,
-            float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return PhysicsWorld.SweepAll(point1, point2, radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
         }
 
         public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results,
@@ -718,58 +442,10 @@ namespace UnityEngine
 
         // ---- overlaps ----
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return PhysicsWorld.OverlapRound(position, position, radius, layerMask, queryTriggerInteraction).ToArray();
-        }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return PhysicsWorld.Fill(PhysicsWorld.OverlapRound(position, position, radius, layerMask, queryTriggerInteraction), results);
-        }
-
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return PhysicsWorld.OverlapRound(point0, point1, radius, layerMask, queryTriggerInteraction).ToArray();
-        }
-
         public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results,
             int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             return PhysicsWorld.Fill(PhysicsWorld.OverlapRound(point0, point1, radius, layerMask, queryTriggerInteraction), results);
-        }
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default,
-            int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return PhysicsWorld.OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).ToArray();
-        }
-
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default,
-            int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return PhysicsWorld.Fill(PhysicsWorld.OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction), results);
-        }
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return PhysicsWorld.OverlapRound(position, position, radius, layerMask, queryTriggerInteraction).Count > 0;
-        }
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return PhysicsWorld.OverlapRound(start, end, radius, layerMask, queryTriggerInteraction).Count > 0;
-        }
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return PhysicsWorld.OverlapBox(center, halfExtents, orientation, layerMask, queryTriggerInteraction).Count > 0;
         }
 
         /// <summary>
@@ -794,11 +470,6 @@ namespace UnityEngine
             PhysicsWorld.SetIgnorePair(collider1, collider2, ignore);
         }
 
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
-        {
-            return PhysicsWorld.IsIgnoredPair(collider1, collider2);
-        }
-
         public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
         {
             PhysicsWorld.SetIgnoreLayers(layer1, layer2, ignore);
@@ -807,18 +478,6 @@ namespace UnityEngine
         public static bool GetIgnoreLayerCollision(int layer1, int layer2)
         {
             return PhysicsWorld.IgnoresLayers(layer1, layer2);
-        }
-
-        /// <summary>Host-facing: runs one simulation step now (normally driven by EngineHost.AfterFixedUpdate).</summary>
-        public static void Simulate(float step)
-        {
-            PhysicsWorld.Step(step);
-        }
-
-        /// <summary>Host-facing: the ground's collider (hidden static "Ground" object at y = 0, layer 0).</summary>
-        public static Collider groundCollider
-        {
-            get { return PhysicsWorld.Ground(); }
         }
     }
 
@@ -998,12 +657,6 @@ namespace UnityEngine
             else s_IgnoredPairs.Remove(p);
         }
 
-        internal static bool IsIgnoredPair(Collider a, Collider b)
-        {
-            if (Object.IsDead(a) || Object.IsDead(b)) return false;
-            return s_IgnoredPairs.Contains(new Pair(a, b));
-        }
-
         /// <summary>An unordered pair of colliders compared by reference.</summary>
         internal readonly struct Pair : IEquatable<Pair>
         {
@@ -1101,12 +754,6 @@ namespace UnityEngine
                     break;
             }
             return s;
-        }
-
-        internal static Shape BoxShape(Vector3 center, Vector3 halfExtents, Quaternion rot)
-        {
-            rot = Norm(rot);
-            return new Shape { kind = Kind.Box, c = center, h = Abs(halfExtents), r = rot, inv = Quaternion.Inverse(rot) };
         }
 
         private static Quaternion Norm(Quaternion q)
@@ -1552,24 +1199,6 @@ namespace UnityEngine
                 ShapeBounds(s, out Vector3 bmin, out Vector3 bmax);
                 if (!BoundsOverlap(qmin, qmax, bmin, bmax)) continue;
                 if (SegDist(s, p1, p2, out _) <= radius) list.Add(c);
-            }
-            return list;
-        }
-
-        internal static List<Collider> OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int mask, QueryTriggerInteraction q)
-        {
-            var list = new List<Collider>();
-            Shape box = BoxShape(center, halfExtents, orientation);
-            ShapeBounds(box, out Vector3 qmin, out Vector3 qmax);
-            if (GroundInMask(mask) && qmin.y <= 0f) list.Add(Ground());
-            foreach (Collider c in Live())
-            {
-                if (!Passes(c, mask, q)) continue;
-                Shape s = ShapeOf(c);
-                ShapeBounds(s, out Vector3 bmin, out Vector3 bmax);
-                if (!BoundsOverlap(qmin, qmax, bmin, bmax)) continue;
-                bool hit = s.kind == Kind.Box ? BoxBox(box, s, out _, out _, true) : SegDist(box, s.a, s.b, out _) <= s.radius;
-                if (hit) list.Add(c);
             }
             return list;
         }

@@ -37,50 +37,6 @@ namespace UnityEngine.Rendering
         OneMinusSrcAlpha = 10
     }
 
-    public enum CompareFunction
-    {
-        Disabled = 0,
-        Never = 1,
-        Less = 2,
-        Equal = 3,
-        LessEqual = 4,
-        Greater = 5,
-        NotEqual = 6,
-        GreaterEqual = 7,
-        Always = 8
-    }
-
-    public enum CullMode
-    {
-        Off = 0,
-        Front = 1,
-        Back = 2
-    }
-
-    public enum LightShadowResolution
-    {
-        FromQualitySettings = -1,
-        Low = 0,
-        Medium = 1,
-        High = 2,
-        VeryHigh = 3
-    }
-
-    public enum LightProbeUsage
-    {
-        Off = 0,
-        BlendProbes = 1,
-        UseProxyVolume = 2,
-        CustomProvided = 4
-    }
-
-    public enum ReflectionProbeUsage
-    {
-        Off = 0,
-        BlendProbes = 1,
-        BlendProbesAndSkybox = 2,
-        Simple = 3
-    }
 }
 
 namespace UnityEngine
@@ -167,13 +123,6 @@ namespace UnityEngine
         Soft = 2
     }
 
-    public enum LightRenderMode
-    {
-        Auto = 0,
-        ForcePixel = 1,
-        ForceVertex = 2
-    }
-
     public enum LineTextureMode
     {
         Stretch = 0,
@@ -227,8 +176,6 @@ namespace UnityEngine
         {
             internal float Weight;
             internal Vector3[] Vertices;
-            internal Vector3[] Normals;
-            internal Vector3[] Tangents;
         }
 
         private sealed class Shape
@@ -239,9 +186,7 @@ namespace UnityEngine
 
         private Vector3[] _vertices = new Vector3[0];
         private Vector3[] _normals = new Vector3[0];
-        private Vector4[] _tangents = new Vector4[0];
         private Vector2[] _uv = new Vector2[0];
-        private Vector2[] _uv2 = new Vector2[0];
         private Color[] _colors = new Color[0];
         private BoneWeight[] _boneWeights = new BoneWeight[0];
         private Matrix4x4[] _bindposes = new Matrix4x4[0];
@@ -255,7 +200,6 @@ namespace UnityEngine
         }
 
         public IndexFormat indexFormat { get; set; } = IndexFormat.UInt16;
-        public bool isReadable => true;
 
         public int vertexCount => _vertices.Length;
 
@@ -275,45 +219,16 @@ namespace UnityEngine
             set => _normals = Checked(value, "normals");
         }
 
-        public Vector4[] tangents
-        {
-            get => (Vector4[])_tangents.Clone();
-            set => _tangents = Checked(value, "tangents");
-        }
-
         public Vector2[] uv
         {
             get => (Vector2[])_uv.Clone();
             set => _uv = Checked(value, "uv");
         }
 
-        public Vector2[] uv2
-        {
-            get => (Vector2[])_uv2.Clone();
-            set => _uv2 = Checked(value, "uv2");
-        }
-
         public Color[] colors
         {
             get => (Color[])_colors.Clone();
             set => _colors = Checked(value, "colors");
-        }
-
-        public Color32[] colors32
-        {
-            get
-            {
-                var r = new Color32[_colors.Length];
-                for (int i = 0; i < r.Length; i++) r[i] = _colors[i];
-                return r;
-            }
-            set
-            {
-                if (value == null) { _colors = new Color[0]; return; }
-                var c = new Color[value.Length];
-                for (int i = 0; i < c.Length; i++) c[i] = value[i];
-                colors = c;
-            }
         }
 
         public BoneWeight[] boneWeights
@@ -392,15 +307,6 @@ namespace UnityEngine
             return r;
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            if (submesh < 0 || submesh >= _subMeshes.Count) throw new IndexOutOfRangeException("submesh");
-            return (int[])_subMeshes[submesh].Clone();
-        }
-
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
-        public MeshTopology GetTopology(int submesh) => _topology[submesh];
-        public uint GetIndexCount(int submesh) => (uint)_subMeshes[submesh].Length;
 
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
 
@@ -431,27 +337,6 @@ namespace UnityEngine
             if (calculateBounds) RecalculateBounds();
         }
 
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh)
-        {
-            if (submesh < 0 || submesh >= _subMeshes.Count) throw new IndexOutOfRangeException("submesh");
-            _subMeshes[submesh] = CheckIndices(indices);
-            _topology[submesh] = topology;
-            RecalculateBounds();
-        }
-
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices?.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals?.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs)
-        {
-            if (channel == 0) uv = uvs?.ToArray();
-            else if (channel == 1) uv2 = uvs?.ToArray();
-        }
-
-        public void GetVertices(List<Vector3> list)
-        {
-            list.Clear();
-            list.AddRange(_vertices);
-        }
 
         public Bounds bounds
         {
@@ -496,33 +381,13 @@ namespace UnityEngine
             _normals = n;
         }
 
-        public void RecalculateTangents()
-        {
-            _tangents = new Vector4[_vertices.Length];
-            for (int i = 0; i < _tangents.Length; i++) _tangents[i] = new Vector4(1f, 0f, 0f, 1f);
-        }
-
-        public void Optimize()
-        {
-        }
-
-        public void MarkDynamic()
-        {
-        }
-
-        public void UploadMeshData(bool markNoLongerReadable)
-        {
-        }
-
         public void Clear() => Clear(true);
 
         public void Clear(bool keepVertexLayout)
         {
             _vertices = new Vector3[0];
             _normals = new Vector3[0];
-            _tangents = new Vector4[0];
             _uv = new Vector2[0];
-            _uv2 = new Vector2[0];
             _colors = new Color[0];
             _boneWeights = new BoneWeight[0];
             _subMeshes = new List<int[]> { new int[0] };
@@ -558,9 +423,7 @@ namespace UnityEngine
             s.Frames.Add(new ShapeFrame
             {
                 Weight = frameWeight,
-                Vertices = (Vector3[])deltaVertices.Clone(),
-                Normals = (Vector3[])deltaNormals?.Clone(),
-                Tangents = (Vector3[])deltaTangents?.Clone()
+                Vertices = (Vector3[])deltaVertices.Clone()
             });
         }
 
@@ -568,58 +431,6 @@ namespace UnityEngine
         {
             if (shapeIndex < 0 || shapeIndex >= _shapes.Count) throw new ArgumentOutOfRangeException(nameof(shapeIndex));
             return _shapes[shapeIndex].Name;
-        }
-
-        public int GetBlendShapeIndex(string blendShapeName) => _shapes.FindIndex(x => x.Name == blendShapeName);
-
-        public int GetBlendShapeFrameCount(int shapeIndex) => _shapes[shapeIndex].Frames.Count;
-
-        public float GetBlendShapeFrameWeight(int shapeIndex, int frameIndex) => _shapes[shapeIndex].Frames[frameIndex].Weight;
-
-        public void GetBlendShapeFrameVertices(int shapeIndex, int frameIndex, Vector3[] deltaVertices, Vector3[] deltaNormals, Vector3[] deltaTangents)
-        {
-            var f = _shapes[shapeIndex].Frames[frameIndex];
-            if (deltaVertices != null) Array.Copy(f.Vertices, deltaVertices, Math.Min(deltaVertices.Length, f.Vertices.Length));
-            if (deltaNormals != null && f.Normals != null) Array.Copy(f.Normals, deltaNormals, Math.Min(deltaNormals.Length, f.Normals.Length));
-            if (deltaTangents != null && f.Tangents != null) Array.Copy(f.Tangents, deltaTangents, Math.Min(deltaTangents.Length, f.Tangents.Length));
-        }
-
-        public void ClearBlendShapes()
-        {
-            _shapes.Clear();
-        }
-
-        /// <summary>The vertices with blend-shape weights (0..100 per frame weight) applied; used by BakeMesh.</summary>
-        internal Vector3[] Blended(IDictionary<int, float> weights)
-        {
-            var v = (Vector3[])_vertices.Clone();
-            if (weights == null) return v;
-            foreach (var kv in weights)
-            {
-                if (kv.Key < 0 || kv.Key >= _shapes.Count || kv.Value == 0f) continue;
-                var frames = _shapes[kv.Key].Frames;
-                if (frames.Count == 0) continue;
-                // Linear from zero to the first frame, then between neighbouring frames (extrapolated past the last).
-                float w = kv.Value;
-                for (int i = 0; i < v.Length; i++) v[i] += FrameDelta(frames, i, w);
-            }
-            return v;
-        }
-
-        private static Vector3 FrameDelta(List<ShapeFrame> frames, int i, float w)
-        {
-            ShapeFrame f0 = frames[0];
-            if (frames.Count == 1 || w <= f0.Weight) return f0.Weight != 0f ? f0.Vertices[i] * (w / f0.Weight) : f0.Vertices[i];
-            for (int k = 0; k + 1 < frames.Count; k++)
-            {
-                ShapeFrame a = frames[k], b = frames[k + 1];
-                if (w <= b.Weight || k + 2 == frames.Count)
-                {
-                    float t = (w - a.Weight) / (b.Weight - a.Weight);
-                    return Vector3.LerpUnclamped(a.Vertices[i], b.Vertices[i], t);
-                }
-            }
-            return frames[frames.Count - 1].Vertices[i];
         }
 
         internal override Object EngineClone()
@@ -634,9 +445,7 @@ namespace UnityEngine
             m.indexFormat = indexFormat;
             m._vertices = (Vector3[])_vertices.Clone();
             m._normals = (Vector3[])_normals.Clone();
-            m._tangents = (Vector4[])_tangents.Clone();
             m._uv = (Vector2[])_uv.Clone();
-            m._uv2 = (Vector2[])_uv2.Clone();
             m._colors = (Color[])_colors.Clone();
             m._boneWeights = (BoneWeight[])_boneWeights.Clone();
             m._bindposes = (Matrix4x4[])_bindposes.Clone();
@@ -753,21 +562,6 @@ namespace UnityEngine
         }
 
         public int renderQueue => Queue;
-        public bool isSupported => true;
-        public int maximumLOD { get; set; } = 600;
-
-        public int FindPropertyIndex(string propertyName)
-        {
-            int i = 0;
-            foreach (var p in Properties)
-            {
-                if (p == propertyName) return i;
-                i++;
-            }
-            return -1;
-        }
-
-        public int GetPropertyCount() => Properties.Count;
 
         public static void EnableKeyword(string keyword)
         {
@@ -777,13 +571,6 @@ namespace UnityEngine
         {
         }
 
-        public static void SetGlobalFloat(string name, float value)
-        {
-        }
-
-        public static void SetGlobalColor(string name, Color value)
-        {
-        }
     }
 
     /// <summary>Shader property values by name, keywords and tags.</summary>
@@ -794,8 +581,6 @@ namespace UnityEngine
         private Dictionary<string, Color> _colors = new Dictionary<string, Color>();
         private Dictionary<string, Vector4> _vectors = new Dictionary<string, Vector4>();
         private Dictionary<string, Texture> _textures = new Dictionary<string, Texture>();
-        private Dictionary<string, Vector2> _scales = new Dictionary<string, Vector2>();
-        private Dictionary<string, Vector2> _offsets = new Dictionary<string, Vector2>();
         private Dictionary<string, string> _tags = new Dictionary<string, string>();
         private HashSet<string> _keywords = new HashSet<string>();
         private int _renderQueue = -1;
@@ -816,14 +601,10 @@ namespace UnityEngine
             _colors = new Dictionary<string, Color>(source._colors);
             _vectors = new Dictionary<string, Vector4>(source._vectors);
             _textures = new Dictionary<string, Texture>(source._textures);
-            _scales = new Dictionary<string, Vector2>(source._scales);
-            _offsets = new Dictionary<string, Vector2>(source._offsets);
             _tags = new Dictionary<string, string>(source._tags);
             _keywords = new HashSet<string>(source._keywords);
             _renderQueue = source._renderQueue;
             globalIlluminationFlags = source.globalIlluminationFlags;
-            enableInstancing = source.enableInstancing;
-            doubleSidedGI = source.doubleSidedGI;
         }
 
         internal override Object EngineClone()
@@ -847,9 +628,6 @@ namespace UnityEngine
         }
 
         public MaterialGlobalIlluminationFlags globalIlluminationFlags { get; set; } = MaterialGlobalIlluminationFlags.EmissiveIsBlack;
-        public bool enableInstancing { get; set; }
-        public bool doubleSidedGI { get; set; }
-        public int passCount => 1;
 
         public Color color
         {
@@ -863,29 +641,8 @@ namespace UnityEngine
             set => SetTexture("_MainTex", value);
         }
 
-        public Vector2 mainTextureScale
-        {
-            get => GetTextureScale("_MainTex");
-            set => SetTextureScale("_MainTex", value);
-        }
-
-        public Vector2 mainTextureOffset
-        {
-            get => GetTextureOffset("_MainTex");
-            set => SetTextureOffset("_MainTex", value);
-        }
-
-        public string[] shaderKeywords
-        {
-            get => new List<string>(_keywords).ToArray();
-            set => _keywords = new HashSet<string>(value ?? new string[0]);
-        }
-
         public bool HasProperty(string name) => _shader != null && name != null && _shader.Properties.Contains(name);
         public bool HasProperty(int nameID) => HasProperty(Shader.NameOf(nameID));
-        public bool HasFloat(string name) => HasProperty(name);
-        public bool HasColor(string name) => HasProperty(name);
-        public bool HasTexture(string name) => HasProperty(name);
 
         public void SetFloat(string name, float value) => _floats[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
@@ -894,32 +651,16 @@ namespace UnityEngine
 
         public void SetInt(string name, int value) => _floats[name] = value;
         public void SetInt(int nameID, int value) => SetInt(Shader.NameOf(nameID), value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => GetInt(Shader.NameOf(nameID));
-        public void SetInteger(string name, int value) => SetInt(name, value);
-        public int GetInteger(string name) => GetInt(name);
 
         public void SetColor(string name, Color value) => _colors[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
         public Color GetColor(string name) => _colors.TryGetValue(name, out var v) ? v : name == "_Color" ? Color.white : new Color(0f, 0f, 0f, 0f);
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
 
-        public void SetVector(string name, Vector4 value) => _vectors[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
-        public Vector4 GetVector(string name) => _vectors.TryGetValue(name, out var v) ? v : Vector4.zero;
-        public Vector4 GetVector(int nameID) => GetVector(Shader.NameOf(nameID));
 
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out var t) ? t : null;
-        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
 
-        public void SetTextureScale(string name, Vector2 value) => _scales[name] = value;
-        public Vector2 GetTextureScale(string name) => _scales.TryGetValue(name, out var v) ? v : Vector2.one;
-        public void SetTextureOffset(string name, Vector2 value) => _offsets[name] = value;
-        public Vector2 GetTextureOffset(string name) => _offsets.TryGetValue(name, out var v) ? v : Vector2.zero;
-
-        public string[] GetTexturePropertyNames() => new List<string>(_textures.Keys).ToArray();
 
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
@@ -927,25 +668,6 @@ namespace UnityEngine
 
         public void SetOverrideTag(string tag, string val) => _tags[tag] = val;
 
-        public string GetTag(string tag, bool searchFallbacks) => GetTag(tag, searchFallbacks, "");
-
-        public string GetTag(string tag, bool searchFallbacks, string defaultValue)
-        {
-            return _tags.TryGetValue(tag, out var v) ? v : defaultValue;
-        }
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            if (mat == null) return;
-            foreach (var kv in mat._floats) _floats[kv.Key] = kv.Value;
-            foreach (var kv in mat._colors) _colors[kv.Key] = kv.Value;
-            foreach (var kv in mat._vectors) _vectors[kv.Key] = kv.Value;
-            foreach (var kv in mat._textures) _textures[kv.Key] = kv.Value;
-        }
-
-        public void SetPass(int pass)
-        {
-        }
     }
 
     /// <summary>Per-renderer property overrides.</summary>
@@ -955,8 +677,6 @@ namespace UnityEngine
         internal readonly Dictionary<string, Color> Colors = new Dictionary<string, Color>();
         internal readonly Dictionary<string, Vector4> Vectors = new Dictionary<string, Vector4>();
         internal readonly Dictionary<string, Texture> Textures = new Dictionary<string, Texture>();
-
-        public bool isEmpty => Floats.Count == 0 && Colors.Count == 0 && Vectors.Count == 0 && Textures.Count == 0;
 
         public void Clear()
         {
@@ -972,20 +692,10 @@ namespace UnityEngine
         public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
         public void SetInt(string name, int value) => Floats[name] = value;
         public void SetInt(int nameID, int value) => SetInt(Shader.NameOf(nameID), value);
-        public int GetInt(string name) => (int)GetFloat(name);
-        public int GetInt(int nameID) => GetInt(Shader.NameOf(nameID));
         public void SetColor(string name, Color value) => Colors[name] = value;
         public void SetColor(int nameID, Color value) => SetColor(Shader.NameOf(nameID), value);
-        public Color GetColor(string name) => Colors.TryGetValue(name, out var v) ? v : new Color(0f, 0f, 0f, 0f);
-        public Color GetColor(int nameID) => GetColor(Shader.NameOf(nameID));
-        public void SetVector(string name, Vector4 value) => Vectors[name] = value;
-        public void SetVector(int nameID, Vector4 value) => SetVector(Shader.NameOf(nameID), value);
-        public Vector4 GetVector(string name) => Vectors.TryGetValue(name, out var v) ? v : Vector4.zero;
-        public Vector4 GetVector(int nameID) => GetVector(Shader.NameOf(nameID));
         public void SetTexture(string name, Texture value) => Textures[name] = value;
         public void SetTexture(int nameID, Texture value) => SetTexture(Shader.NameOf(nameID), value);
-        public Texture GetTexture(string name) => Textures.TryGetValue(name, out var v) ? v : null;
-        public Texture GetTexture(int nameID) => GetTexture(Shader.NameOf(nameID));
 
         internal void CopyFrom(MaterialPropertyBlock o)
         {
@@ -1019,13 +729,6 @@ namespace UnityEngine
 
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public TextureWrapMode wrapModeU { get => wrapMode; set => wrapMode = value; }
-        public TextureWrapMode wrapModeV { get => wrapMode; set => wrapMode = value; }
-        public int anisoLevel { get; set; } = 1;
-        public float mipMapBias { get; set; }
-        public virtual int mipmapCount => 1;
-        public virtual bool isReadable => true;
-        public Vector2 texelSize => new Vector2(m_Width > 0 ? 1f / m_Width : 0f, m_Height > 0 ? 1f / m_Height : 0f);
     }
 
     /// <summary>A picture of RGBA pixels, rows bottom first, kept in memory.</summary>
@@ -1034,7 +737,7 @@ namespace UnityEngine
         private Color32[] _pixels;
         private TextureFormat _format;
         private bool _mipChain;
-        private static Texture2D _white, _black, _gray;
+        private static Texture2D _white;
 
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
         {
@@ -1066,11 +769,6 @@ namespace UnityEngine
         }
 
         public static Texture2D whiteTexture => _white ?? (_white = Solid(new Color32(255, 255, 255, 255), "UnityWhite"));
-        public static Texture2D blackTexture => _black ?? (_black = Solid(new Color32(0, 0, 0, 255), "UnityBlack"));
-        public static Texture2D grayTexture => _gray ?? (_gray = Solid(new Color32(128, 128, 128, 255), "UnityGrey"));
-        public static Texture2D normalTexture => Solid(new Color32(128, 128, 255, 255), "UnityNormalMap");
-        public static Texture2D linearGrayTexture => grayTexture;
-        public static Texture2D redTexture => Solid(new Color32(255, 0, 0, 255), "UnityRed");
 
         public override int width
         {
@@ -1092,24 +790,6 @@ namespace UnityEngine
         }
 
         public TextureFormat format => _format;
-
-        public override int mipmapCount
-        {
-            get
-            {
-                if (!_mipChain) return 1;
-                int n = 1, s = Math.Max(m_Width, m_Height);
-                while (s > 1)
-                {
-                    s >>= 1;
-                    n++;
-                }
-                return n;
-            }
-        }
-
-        /// <summary>Host-facing: how many times Apply was called (a texture is "uploaded" by Apply).</summary>
-        public int ApplyCount { get; private set; }
 
         public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
         public Color32[] GetPixels32(int miplevel) => GetPixels32();
@@ -1133,43 +813,6 @@ namespace UnityEngine
                     SetPixel(x + i, y + j, colors[j * blockWidth + i]);
         }
 
-        public Color[] GetPixels() => GetPixels(0);
-
-        public Color[] GetPixels(int miplevel)
-        {
-            var r = new Color[_pixels.Length];
-            for (int i = 0; i < r.Length; i++) r[i] = _pixels[i];
-            return r;
-        }
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var r = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    r[j * blockWidth + i] = GetPixel(x + i, y + j);
-            return r;
-        }
-
-        public void SetPixels(Color[] colors) => SetPixels(colors, 0);
-
-        public void SetPixels(Color[] colors, int miplevel)
-        {
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            if (colors.Length != _pixels.Length)
-            {
-                throw new ArgumentException("Texture2D.SetPixels: size of data to be filled was larger than the size of data available");
-            }
-            for (int i = 0; i < colors.Length; i++) _pixels[i] = colors[i];
-        }
-
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++)
-                    SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-        }
-
         private int Index(int x, int y)
         {
             if (m_Width == 0 || m_Height == 0) return -1;
@@ -1186,25 +829,6 @@ namespace UnityEngine
             return y * m_Width + x;
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            int i = Index(x, y);
-            return i < 0 ? new Color(0f, 0f, 0f, 0f) : (Color)_pixels[i];
-        }
-
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-
-        public Color GetPixelBilinear(float u, float v)
-        {
-            if (m_Width == 0 || m_Height == 0) return new Color(0f, 0f, 0f, 0f);
-            float x = u * m_Width - 0.5f, y = v * m_Height - 0.5f;
-            int x0 = (int)Math.Floor(x), y0 = (int)Math.Floor(y);
-            float fx = x - x0, fy = y - y0;
-            Color a = Color.Lerp(GetPixel(x0, y0), GetPixel(x0 + 1, y0), fx);
-            Color b = Color.Lerp(GetPixel(x0, y0 + 1), GetPixel(x0 + 1, y0 + 1), fx);
-            return Color.Lerp(a, b, fy);
-        }
-
         public void SetPixel(int x, int y, Color color)
         {
             if (x < 0 || y < 0 || x >= m_Width || y >= m_Height) return;
@@ -1218,7 +842,6 @@ namespace UnityEngine
 
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
-            ApplyCount++;
         }
 
         /// <summary>Raw bytes in the texture's format (RGBA32, ARGB32, BGRA32, RGB24, R8/Alpha8 are read).</summary>
@@ -1245,27 +868,6 @@ namespace UnityEngine
             }
         }
 
-        public byte[] GetRawTextureData()
-        {
-            int bpp = BytesPerPixel(_format);
-            var data = new byte[_pixels.Length * bpp];
-            for (int i = 0; i < _pixels.Length; i++)
-            {
-                int o = i * bpp;
-                Color32 c = _pixels[i];
-                switch (_format)
-                {
-                    case TextureFormat.ARGB32: data[o] = c.a; data[o + 1] = c.r; data[o + 2] = c.g; data[o + 3] = c.b; break;
-                    case TextureFormat.BGRA32: data[o] = c.b; data[o + 1] = c.g; data[o + 2] = c.r; data[o + 3] = c.a; break;
-                    case TextureFormat.RGB24: data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; break;
-                    case TextureFormat.Alpha8: data[o] = c.a; break;
-                    case TextureFormat.R8: data[o] = c.r; break;
-                    default: data[o] = c.r; data[o + 1] = c.g; data[o + 2] = c.b; data[o + 3] = c.a; break;
-                }
-            }
-            return data;
-        }
-
         private static int BytesPerPixel(TextureFormat f)
         {
             switch (f)
@@ -1277,7 +879,6 @@ namespace UnityEngine
             }
         }
 
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, _format, _mipChain);
 
         public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
         {
@@ -1289,12 +890,7 @@ namespace UnityEngine
             return true;
         }
 
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
 
-        public void Compress(bool highQuality)
-        {
-        }
     }
 
     /// <summary>
@@ -1371,92 +967,6 @@ namespace UnityEngine
             return px;
         }
 
-        public static byte[] EncodeToPNG(this Texture2D tex)
-        {
-            if (tex == null) throw new ArgumentNullException(nameof(tex));
-            int w = tex.width, h = tex.height;
-            Color32[] px = tex.GetPixels32();
-            // Raw scanlines, top row first, filter byte 0.
-            var raw = new byte[h * (w * 4 + 1)];
-            int o = 0;
-            for (int y = h - 1; y >= 0; y--)
-            {
-                raw[o++] = 0;
-                for (int x = 0; x < w; x++)
-                {
-                    Color32 c = px[y * w + x];
-                    raw[o++] = c.r;
-                    raw[o++] = c.g;
-                    raw[o++] = c.b;
-                    raw[o++] = c.a;
-                }
-            }
-            var ms = new System.IO.MemoryStream();
-            ms.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 }, 0, 8);
-            var ihdr = new byte[13];
-            Be(ihdr, 0, (uint)w);
-            Be(ihdr, 4, (uint)h);
-            ihdr[8] = 8;
-            ihdr[9] = 6;
-            Chunk(ms, "IHDR", ihdr);
-            Chunk(ms, "IDAT", Zlib(raw));
-            Chunk(ms, "IEND", new byte[0]);
-            return ms.ToArray();
-        }
-
-        private static void Be(byte[] b, int at, uint v)
-        {
-            b[at] = (byte)(v >> 24);
-            b[at + 1] = (byte)(v >> 16);
-            b[at + 2] = (byte)(v >> 8);
-            b[at + 3] = (byte)v;
-        }
-
-        private static void Chunk(System.IO.Stream s, string type, byte[] data)
-        {
-            var len = new byte[4];
-            Be(len, 0, (uint)data.Length);
-            s.Write(len, 0, 4);
-            var body = new byte[4 + data.Length];
-            for (int i = 0; i < 4; i++) body[i] = (byte)type[i];
-            Array.Copy(data, 0, body, 4, data.Length);
-            s.Write(body, 0, body.Length);
-            var crc = new byte[4];
-            Be(crc, 0, Crc(body));
-            s.Write(crc, 0, 4);
-        }
-
-        private static uint Crc(byte[] data)
-        {
-            uint c = 0xFFFFFFFF;
-            foreach (byte b in data)
-            {
-                c ^= b;
-                for (int k = 0; k < 8; k++) c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
-            }
-            return c ^ 0xFFFFFFFF;
-        }
-
-        private static byte[] Zlib(byte[] raw)
-        {
-            var ms = new System.IO.MemoryStream();
-            ms.WriteByte(0x78);
-            ms.WriteByte(0x01);
-            using (var d = new System.IO.Compression.DeflateStream(ms, System.IO.Compression.CompressionLevel.Fastest, true))
-            {
-                d.Write(raw, 0, raw.Length);
-            }
-            uint a = 1, b = 0;
-            foreach (byte x in raw)
-            {
-                a = (a + x) % 65521;
-                b = (b + a) % 65521;
-            }
-            var adler = new byte[4];
-            Be(adler, 0, (b << 16) | a);
-            ms.Write(adler, 0, 4);
-            return ms.ToArray();
-        }
     }
 
     // ---- renderers --------------------------------------------------------------------------------
@@ -1471,19 +981,6 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-        public bool forceRenderingOff { get; set; }
-        public int sortingOrder { get; set; }
-        public int sortingLayerID { get; set; }
-        public string sortingLayerName { get; set; } = "Default";
-        public uint renderingLayerMask { get; set; } = 1;
-        public bool allowOcclusionWhenDynamic { get; set; } = true;
-        public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
-        public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; }
-        public Transform probeAnchor { get; set; }
-
-        /// <summary>Active, enabled and on an active object: what the engine would draw.</summary>
-        public bool isVisible => enabled && gameObject != null && gameObject.activeInHierarchy;
 
         public Material sharedMaterial
         {
@@ -1541,20 +1038,6 @@ namespace UnityEngine
             _instanced[i] = true;
         }
 
-        public void GetSharedMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(_materials);
-        }
-
-        public void GetMaterials(List<Material> m)
-        {
-            m.Clear();
-            m.AddRange(materials);
-        }
-
-        public bool HasPropertyBlock() => _block != null && !_block.isEmpty;
-
         public void SetPropertyBlock(MaterialPropertyBlock properties)
         {
             if (properties == null)
@@ -1593,14 +1076,6 @@ namespace UnityEngine
 
         internal virtual Transform BoxSpace => transform;
 
-        public virtual Bounds localBounds
-        {
-            get => LocalBox(out var b) ? b : new Bounds();
-            set
-            {
-            }
-        }
-
         /// <summary>World axis-aligned box of the mesh bounds' eight corners.</summary>
         public virtual Bounds bounds
         {
@@ -1616,16 +1091,8 @@ namespace UnityEngine
         }
     }
 
-    public enum MotionVectorGenerationMode
-    {
-        Camera = 0,
-        Object = 1,
-        ForceNoMotion = 2
-    }
-
     public partial class MeshRenderer : Renderer
     {
-        public Mesh additionalVertexStreams { get; set; }
     }
 
     public partial class MeshFilter : Component
@@ -1694,8 +1161,6 @@ namespace UnityEngine
         public Transform rootBone { get; set; }
         public SkinQuality quality { get; set; } = SkinQuality.Auto;
         public bool updateWhenOffscreen { get; set; }
-        public bool skinnedMotionVectors { get; set; } = true;
-        public bool forceMatrixRecalculationPerRender { get; set; }
 
         public float GetBlendShapeWeight(int index)
         {
@@ -1711,23 +1176,6 @@ namespace UnityEngine
                 return;
             }
             Weights[index] = value;
-        }
-
-        /// <summary>The mesh with the current blend-shape weights applied to its vertices (no skinning).</summary>
-        public void BakeMesh(Mesh mesh)
-        {
-            BakeMesh(mesh, false);
-        }
-
-        public void BakeMesh(Mesh mesh, bool useScale)
-        {
-            if (mesh == null || sharedMesh == null) return;
-            mesh.Clear();
-            mesh.vertices = sharedMesh.Blended(Weights);
-            mesh.normals = sharedMesh.normals;
-            mesh.uv = sharedMesh.uv;
-            mesh.subMeshCount = sharedMesh.subMeshCount;
-            for (int i = 0; i < sharedMesh.subMeshCount; i++) mesh.SetTriangles(sharedMesh.GetTriangles(i), i);
         }
 
         internal override bool LocalBox(out Bounds b)
@@ -1748,15 +1196,6 @@ namespace UnityEngine
 
         internal override Transform BoxSpace => rootBone != null ? rootBone : transform;
 
-        public override Bounds localBounds
-        {
-            get => LocalBox(out var b) ? b : new Bounds();
-            set
-            {
-                _localBounds = value;
-                _boundsSet = true;
-            }
-        }
     }
 
     /// <summary>A light: kind, colour, intensity, range, cone and shadows, on or off.</summary>
@@ -1766,42 +1205,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public float innerSpotAngle { get; set; } = 21.8f;
         public LightShadows shadows { get; set; } = LightShadows.None;
-        public float shadowStrength { get; set; } = 1f;
-        public float shadowBias { get; set; } = 0.05f;
-        public float shadowNormalBias { get; set; } = 0.4f;
-        public float shadowNearPlane { get; set; } = 0.2f;
-        public LightShadowResolution shadowResolution { get; set; } = LightShadowResolution.FromQualitySettings;
-        public float bounceIntensity { get; set; } = 1f;
-        public float colorTemperature { get; set; } = 6570f;
-        public bool useColorTemperature { get; set; }
-        public int cullingMask { get; set; } = -1;
-        public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
-        public Texture cookie { get; set; }
-        public float cookieSize { get; set; } = 10f;
-        public Flare flare { get; set; }
-
-        /// <summary>Host-facing: light reaching a world point from this light (0 when off or out of range).</summary>
-        public float IntensityAt(Vector3 point)
-        {
-            if (!isActiveAndEnabled) return 0f;
-            if (type == LightType.Directional) return intensity;
-            float d = Vector3.Distance(transform.position, point);
-            if (d >= range) return 0f;
-            if (type == LightType.Spot)
-            {
-                float ang = Vector3.Angle(transform.forward, point - transform.position);
-                if (ang > spotAngle * 0.5f) return 0f;
-            }
-            float k = 1f - d / range;
-            return intensity * k * k;
-        }
-    }
-
-    public partial class Flare : Object
-    {
     }
 
     public partial class Gradient
@@ -1947,13 +1351,11 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public int numCapVertices { get; set; }
-        public int numCornerVertices { get; set; }
         public LineTextureMode textureMode { get; set; } = LineTextureMode.Stretch;
         public LineAlignment alignment { get; set; } = LineAlignment.View;
         public AnimationCurve widthCurve { get; set; } = AnimationCurve.Constant(0f, 1f, 1f);
         public float widthMultiplier { get; set; } = 1f;
         public Gradient colorGradient { get; set; } = new Gradient();
-        public bool generateLightingData { get; set; }
 
         public int positionCount
         {
@@ -1976,27 +1378,6 @@ namespace UnityEngine
             _positions[index] = position;
         }
 
-        public Vector3 GetPosition(int index)
-        {
-            if (index < 0 || index >= _positions.Length) return Vector3.zero;
-            return _positions[index];
-        }
-
-        public void SetPositions(Vector3[] positions)
-        {
-            if (positions == null) return;
-            int n = Math.Min(positions.Length, _positions.Length);
-            Array.Copy(positions, _positions, n);
-        }
-
-        public int GetPositions(Vector3[] positions)
-        {
-            if (positions == null) return 0;
-            int n = Math.Min(positions.Length, _positions.Length);
-            Array.Copy(_positions, positions, n);
-            return n;
-        }
-
         public float startWidth
         {
             get => widthCurve.Evaluate(0f) * widthMultiplier;
@@ -2007,26 +1388,6 @@ namespace UnityEngine
         {
             get => widthCurve.Evaluate(1f) * widthMultiplier;
             set => widthCurve = AnimationCurve.Linear(0f, startWidth / Math.Max(1e-6f, widthMultiplier), 1f, value / Math.Max(1e-6f, widthMultiplier));
-        }
-
-        public Color startColor
-        {
-            get => colorGradient.Evaluate(0f);
-            set => SetEnds(value, endColor);
-        }
-
-        public Color endColor
-        {
-            get => colorGradient.Evaluate(1f);
-            set => SetEnds(startColor, value);
-        }
-
-        private void SetEnds(Color a, Color b)
-        {
-            var g = new Gradient();
-            g.SetKeys(new[] { new GradientColorKey(a, 0f), new GradientColorKey(b, 1f) },
-                new[] { new GradientAlphaKey(a.a, 0f), new GradientAlphaKey(b.a, 1f) });
-            colorGradient = g;
         }
 
         internal override bool LocalBox(out Bounds b)
@@ -2053,10 +1414,6 @@ namespace UnityEngine
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
-        public bool emitting { get; set; } = true;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public Gradient colorGradient { get; set; } = new Gradient();
         public void Clear()
         {
@@ -2069,9 +1426,6 @@ namespace UnityEngine
         private bool _playing;
 
         public bool isPlaying => _playing;
-        public bool isStopped => !_playing;
-        public bool isEmitting => _playing;
-        public int particleCount => 0;
 
         public void Play() => _playing = true;
         public void Play(bool withChildren) => _playing = true;
@@ -2082,13 +1436,6 @@ namespace UnityEngine
         {
         }
 
-        public void Emit(int count)
-        {
-        }
-    }
-
-    public partial class ParticleSystemRenderer : Renderer
-    {
     }
 
     // ---- asset bundles ----------------------------------------------------------------------------
@@ -2119,14 +1466,6 @@ namespace UnityEngine
             return null;
         }
 
-        public static AssetBundle LoadFromMemory(byte[] binary)
-        {
-            Debug.LogError("Failed to read data for the AssetBundle.");
-            return null;
-        }
-
-        public bool isStreamedSceneAssetBundle => false;
-
         public T[] LoadAllAssets<T>() where T : Object
         {
             var r = new List<T>();
@@ -2137,27 +1476,6 @@ namespace UnityEngine
             return r.ToArray();
         }
 
-        public Object[] LoadAllAssets() => _assets.ToArray();
-
-        public T LoadAsset<T>(string name) where T : Object
-        {
-            foreach (var a in _assets)
-            {
-                if (a is T t && string.Equals(a.name, name, StringComparison.OrdinalIgnoreCase)) return t;
-            }
-            return null;
-        }
-
-        public Object LoadAsset(string name) => LoadAsset<Object>(name);
-
-        public string[] GetAllAssetNames()
-        {
-            var r = new List<string>();
-            foreach (var a in _assets) r.Add(a.name);
-            return r.ToArray();
-        }
-
-        public bool Contains(string name) => LoadAsset<Object>(name) != null;
 
         public void Unload(bool unloadAllLoadedObjects)
         {

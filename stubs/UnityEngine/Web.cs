@@ -37,21 +37,6 @@ namespace UnityEngine
             _fields.Add(new Field { Name = fieldName, Data = (e ?? Encoding.UTF8).GetBytes(value ?? ""), MimeType = "text/plain; charset=\"utf-8\"" });
         }
 
-        public void AddField(string fieldName, int i)
-        {
-            AddField(fieldName, i.ToString(System.Globalization.CultureInfo.InvariantCulture));
-        }
-
-        public void AddBinaryData(string fieldName, byte[] contents)
-        {
-            AddBinaryData(fieldName, contents, null, null);
-        }
-
-        public void AddBinaryData(string fieldName, byte[] contents, string fileName)
-        {
-            AddBinaryData(fieldName, contents, fileName, null);
-        }
-
         public void AddBinaryData(string fieldName, byte[] contents, string fileName, string mimeType)
         {
             _files = true;
@@ -62,14 +47,6 @@ namespace UnityEngine
                 FileName = fileName ?? fieldName + ".dat",
                 MimeType = mimeType ?? "application/octet-stream"
             });
-        }
-
-        public Dictionary<string, string> headers
-        {
-            get
-            {
-                return new Dictionary<string, string> { { "Content-Type", ContentType } };
-            }
         }
 
         internal string ContentType => _files
@@ -119,9 +96,7 @@ namespace UnityEngine.Networking
     {
         internal byte[] Payload = new byte[0];
 
-        public byte[] data => Payload;
         public string contentType { get; set; }
-        public float progress { get; internal set; }
 
         public void Dispose()
         {
@@ -143,7 +118,6 @@ namespace UnityEngine.Networking
         public bool isDone { get; internal set; }
         public string error { get; internal set; }
 
-        public byte[] data => GetData();
         public string text => GetText();
 
         protected virtual byte[] GetData() => _data;
@@ -168,7 +142,6 @@ namespace UnityEngine.Networking
 
     public partial class DownloadHandlerBuffer : DownloadHandler
     {
-        public static string GetContent(UnityWebRequest www) => www?.downloadHandler?.text;
     }
 
     /// <summary>Decodes a WAV body into an AudioClip (other audio types are refused).</summary>
@@ -183,13 +156,6 @@ namespace UnityEngine.Networking
         {
             _type = audioType;
         }
-
-        public DownloadHandlerAudioClip(Uri uri, AudioType audioType) : this(uri?.ToString(), audioType)
-        {
-        }
-
-        public bool streamAudio { get; set; }
-        public bool compressed { get; set; }
 
         internal override void Complete(byte[] body)
         {
@@ -326,11 +292,7 @@ namespace UnityEngine.Networking
         }
 
         public const string kHttpVerbGET = "GET";
-        public const string kHttpVerbHEAD = "HEAD";
         public const string kHttpVerbPOST = "POST";
-        public const string kHttpVerbPUT = "PUT";
-        public const string kHttpVerbCREATE = "CREATE";
-        public const string kHttpVerbDELETE = "DELETE";
 
         private static readonly HttpClient Client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = true })
         {
@@ -343,7 +305,6 @@ namespace UnityEngine.Networking
         public static int Pending => Volatile.Read(ref s_Pending);
 
         private readonly Dictionary<string, string> _headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        private Dictionary<string, string> _responseHeaders;
         private Task<Reply> _task;
         private CancellationTokenSource _cts;
         private bool _finished;
@@ -357,21 +318,6 @@ namespace UnityEngine.Networking
             internal byte[] Body;
             internal string Error;
             internal Result Result;
-            internal Dictionary<string, string> Headers;
-        }
-
-        public UnityWebRequest()
-        {
-            method = kHttpVerbGET;
-        }
-
-        public UnityWebRequest(string url) : this()
-        {
-            this.url = url;
-        }
-
-        public UnityWebRequest(Uri uri) : this(uri?.ToString())
-        {
         }
 
         public UnityWebRequest(string url, string method)
@@ -387,11 +333,6 @@ namespace UnityEngine.Networking
             this.uploadHandler = uploadHandler;
         }
 
-        public static UnityWebRequest Get(string uri)
-        {
-            return new UnityWebRequest(uri, kHttpVerbGET, new DownloadHandlerBuffer(), null);
-        }
-
         public static UnityWebRequest Post(string uri, WWWForm formData)
         {
             var r = new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), null);
@@ -402,48 +343,16 @@ namespace UnityEngine.Networking
             return r;
         }
 
-        public static UnityWebRequest Post(string uri, string postData, string contentType)
-        {
-            var r = new UnityWebRequest(uri, kHttpVerbPOST, new DownloadHandlerBuffer(), null);
-            r.uploadHandler = new UploadHandlerRaw(Encoding.UTF8.GetBytes(postData ?? "")) { contentType = contentType };
-            return r;
-        }
-
-        public static UnityWebRequest PostWwwForm(string uri, string form)
-        {
-            return Post(uri, form, "application/x-www-form-urlencoded");
-        }
-
-        public static UnityWebRequest Put(string uri, byte[] bodyData)
-        {
-            return new UnityWebRequest(uri, kHttpVerbPUT, new DownloadHandlerBuffer(), new UploadHandlerRaw(bodyData));
-        }
-
-        public static UnityWebRequest Delete(string uri)
-        {
-            return new UnityWebRequest(uri, kHttpVerbDELETE);
-        }
-
         public string url { get; set; }
-        public Uri uri
-        {
-            get => new Uri(url);
-            set => url = value?.ToString();
-        }
 
         public string method { get; set; }
         public UploadHandler uploadHandler { get; set; }
         public DownloadHandler downloadHandler { get; set; }
         public int timeout { get; set; }
-        public int redirectLimit { get; set; } = 32;
-        public bool chunkedTransfer { get; set; }
-        public bool useHttpContinue { get; set; } = true;
         public bool disposeDownloadHandlerOnDispose { get; set; } = true;
         public bool disposeUploadHandlerOnDispose { get; set; } = true;
         public long responseCode { get; private set; }
         public string error { get; private set; }
-        public ulong downloadedBytes { get; private set; }
-        public ulong uploadedBytes { get; private set; }
 
         public Result result
         {
@@ -463,50 +372,11 @@ namespace UnityEngine.Networking
             }
         }
 
-        public bool isNetworkError => result == Result.ConnectionError;
-        public bool isHttpError => result == Result.ProtocolError;
-        public bool isModifiable => !_started;
-
-        public float downloadProgress
-        {
-            get
-            {
-                if (!_started) return -1f;
-                return isDone ? 1f : 0f;
-            }
-        }
-
-        public float uploadProgress
-        {
-            get
-            {
-                if (!_started) return -1f;
-                return isDone ? 1f : 0.5f;
-            }
-        }
-
         public void SetRequestHeader(string name, string value)
         {
             if (_started) throw new InvalidOperationException("UnityWebRequest has already been sent; its request headers cannot be altered");
             if (string.IsNullOrEmpty(name)) throw new ArgumentException("Cannot set a request header with a null or empty name");
             _headers[name] = value ?? "";
-        }
-
-        public string GetRequestHeader(string name)
-        {
-            return _headers.TryGetValue(name, out var v) ? v : null;
-        }
-
-        public string GetResponseHeader(string name)
-        {
-            Poll();
-            return _responseHeaders != null && _responseHeaders.TryGetValue(name, out var v) ? v : null;
-        }
-
-        public Dictionary<string, string> GetResponseHeaders()
-        {
-            Poll();
-            return _responseHeaders;
         }
 
         public UnityWebRequestAsyncOperation SendWebRequest()
@@ -554,7 +424,6 @@ namespace UnityEngine.Networking
                 string ct = contentType ?? uploadHandler.contentType ?? "application/octet-stream";
                 content.Headers.TryAddWithoutValidation("Content-Type", ct);
                 msg.Content = content;
-                uploadedBytes = (ulong)(uploadHandler.Payload?.Length ?? 0);
             }
             return msg;
         }
@@ -567,16 +436,12 @@ namespace UnityEngine.Networking
                 using (HttpResponseMessage resp = await Client.SendAsync(msg, HttpCompletionOption.ResponseContentRead, token).ConfigureAwait(false))
                 {
                     byte[] body = await resp.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
-                    var headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (var h in resp.Headers) headers[h.Key] = string.Join(", ", h.Value);
-                    foreach (var h in resp.Content.Headers) headers[h.Key] = string.Join(", ", h.Value);
                     int code = (int)resp.StatusCode;
                     bool ok = code >= 200 && code < 300;
                     return new Reply
                     {
                         Code = code,
                         Body = body,
-                        Headers = headers,
                         Result = ok ? Result.Success : Result.ProtocolError,
                         Error = ok ? null : "HTTP/1.1 " + code + " " + (resp.ReasonPhrase ?? "")
                     };
@@ -609,10 +474,8 @@ namespace UnityEngine.Networking
                 r = new Reply { Result = Result.ConnectionError, Error = "Request aborted" };
             }
             responseCode = r.Code;
-            _responseHeaders = r.Headers;
             _result = r.Result;
             error = r.Error;
-            downloadedBytes = (ulong)(r.Body?.Length ?? 0);
             if (downloadHandler != null && r.Body != null) downloadHandler.Complete(r.Body);
             else if (downloadHandler != null) downloadHandler.Complete(new byte[0]);
             _cts?.Dispose();
@@ -642,8 +505,5 @@ namespace UnityEngine.Networking
             if (disposeDownloadHandlerOnDispose) downloadHandler?.Dispose();
             if (disposeUploadHandlerOnDispose) uploadHandler?.Dispose();
         }
-
-        public static string EscapeURL(string s) => Uri.EscapeDataString(s ?? "");
-        public static string UnEscapeURL(string s) => Uri.UnescapeDataString(s ?? "");
     }
 }

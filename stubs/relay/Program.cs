@@ -71,7 +71,7 @@ internal static class Relay
         try
         {
             byte[] frame;
-            while ((frame = ReadFrame(c.Stream)) != null)
+            while ((frame = Frames.Read(c.Stream)) != null)
             {
                 var r = new BinaryReader(new MemoryStream(frame, 1, frame.Length - 1));
                 lock (Gate)
@@ -188,36 +188,5 @@ internal static class Relay
         {
             to.Stream.Close();   // its reader ends and removes it from the room
         }
-    }
-
-    private static byte[] ReadFrame(Stream s)
-    {
-        byte[] head = ReadExactly(s, 4);
-        if (head == null)
-        {
-            return null;
-        }
-        int len = BitConverter.ToInt32(head, 0);
-        if (len <= 0 || len > 64 << 20)
-        {
-            throw new InvalidDataException("bad frame length " + len);
-        }
-        return ReadExactly(s, len) ?? throw new EndOfStreamException();
-    }
-
-    private static byte[] ReadExactly(Stream s, int n)
-    {
-        var buf = new byte[n];
-        int got = 0;
-        while (got < n)
-        {
-            int k = s.Read(buf, got, n - got);
-            if (k <= 0)
-            {
-                return null;
-            }
-            got += k;
-        }
-        return buf;
     }
 }
