@@ -4,8 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using PetCompanion.Example;
 using UnityEngine;
@@ -24,27 +22,12 @@ namespace PetCompanion.Tests
         private Host H;
         private int _boots;
 
-        private static string Dotnet => Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
-
-        private static Process Start(params string[] args)
-        {
-            var psi = new ProcessStartInfo(Dotnet) { UseShellExecute = false, RedirectStandardOutput = true };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ai-server.dll"));
-            foreach (string a in args) psi.ArgumentList.Add(a);
-            return Process.Start(psi);
-        }
-
         /// <summary>Starts an AI service stand-in and returns its base URL.</summary>
         private string Server(params string[] options)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Process p = Start(new[] { port.ToString(CultureInfo.InvariantCulture), "--exit-after", "60" }.Concat(options).ToArray());
+            string url = Children.AiServer(out Process p, options);
             _servers.Add(p);
-            Assert.Contains("listening", p.StandardOutput.ReadLine());
-            return "http://127.0.0.1:" + port + "/v1";
+            return url;
         }
 
         /// <summary>A fresh host whose .cfg turns the AI on with the given [4.AI] lines.</summary>
@@ -98,7 +81,7 @@ namespace PetCompanion.Tests
         public void HeldTalkKeyRecordsTheMicrophoneAndTheReplyFollows()
         {
             string wav = _root + "-speech.wav";
-            Start("--say", "please dance for me", wav).WaitForExit();
+            Children.Start("ai-server.dll", false, "--say", "please dance for me", wav).WaitForExit();
             Boot("LLM base URL = " + Server());
             string o = Run("mic " + wav, "hold V", "wait 2", "release V", "wait 0.5");
             Assert.Contains("Pet AI heard: please dance for me", o);
@@ -148,11 +131,7 @@ namespace PetCompanion.Tests
         public void Dispose()
         {
             H?.Dispose();
-            foreach (Process p in _servers)
-            {
-                try { p.Kill(); p.WaitForExit(2000); } catch (InvalidOperationException) { }
-                p.Dispose();
-            }
+            _servers.ForEach(Children.Stop);
             for (int i = 1; i <= _boots; i++)
                 try { Directory.Delete(_root + "-" + i, true); } catch (IOException) { }
             try { File.Delete(_root + "-speech.wav"); } catch (IOException) { }

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using PetCompanion.Example;
 using UnityEngine;
 using Xunit;
@@ -44,7 +41,7 @@ namespace PetCompanion.Tests
         public void Dispose()
         {
             H?.Dispose();
-            if (_ai != null && !_ai.HasExited) _ai.Kill();
+            Children.Stop(_ai);
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
 
@@ -108,7 +105,7 @@ namespace PetCompanion.Tests
         [Fact]
         public void RigMovesWhileWalkingIdlingTalkingAndGesturing()
         {
-            Boot("zero.vrm", "[4.AI]\nAI pet = true\nLLM base URL = " + AiServer() + "\n");
+            Boot("zero.vrm", "[4.AI]\nAI pet = true\nLLM base URL = " + Children.AiServer(out _ai) + "\n");
             Transform wrap = GameObject.Find("Vrm_zero.vrm").transform;
             Transform Bone(string n) => wrap.GetComponentsInChildren<Transform>().First(t => t.name == n);
             Transform leg = Bone("LeftUpLeg"), arm = Bone("RightForeArm"), hair = Bone("Hair");
@@ -150,21 +147,6 @@ namespace PetCompanion.Tests
         }
 
         Process _ai;
-
-        // The AI service stand-in on a free port; it answers a chat line with the act and mood the line names.
-        string AiServer()
-        {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet") { UseShellExecute = false, RedirectStandardOutput = true };
-            foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "ai-server.dll"), port.ToString(CultureInfo.InvariantCulture), "--exit-after", "60" })
-                psi.ArgumentList.Add(a);
-            _ai = Process.Start(psi);
-            Assert.Contains("listening", _ai.StandardOutput.ReadLine());
-            return "http://127.0.0.1:" + port + "/v1";
-        }
 
         static string Center(string text)
         {

@@ -24,15 +24,6 @@ namespace PetCompanion.Tests
         private Process _relay, _bob;
         private Host _alice;
 
-        private static Process Start(string dll, params string[] args)
-        {
-            var psi = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-            { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
-            psi.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, dll));
-            foreach (string a in args) psi.ArgumentList.Add(a);
-            return Process.Start(psi);
-        }
-
         /// <summary>Runs a command in Bob's process and returns what it printed, then the room's players (which mark its end).</summary>
         private string Bob(string line)
         {
@@ -67,11 +58,11 @@ namespace PetCompanion.Tests
         [Fact]
         public void TwoClientsSeeEachOthersPetsThroughTheRelay()
         {
-            _relay = Start("relay.dll", "0", "--exit-after", "120");
+            _relay = Children.Start("relay.dll", true, "0", "--exit-after", "120");
             string at = _relay.StandardOutput.ReadLine().Split(' ').Last();   // "[relay] listening on 127.0.0.1:N"
             _alice = new Host(Path.Combine(_root, "alice"), "Alice", at);
             _alice.Run("wait 1");
-            _bob = Start("example.dll", "--root", Path.Combine(_root, "bob"), "--name", "Bob", "--join", at);
+            _bob = Children.Start("example.dll", true, "--root", Path.Combine(_root, "bob"), "--name", "Bob", "--join", at);
             _bob.OutputDataReceived += (s, e) => { lock (_bobOut) _bobOut.AppendLine(e.Data); };
             _bob.BeginOutputReadLine();
 
@@ -116,11 +107,8 @@ namespace PetCompanion.Tests
         public void Dispose()
         {
             _alice?.Dispose();
-            foreach (Process p in new[] { _bob, _relay }.Where(p => p != null))
-            {
-                try { p.Kill(); p.WaitForExit(2000); } catch (InvalidOperationException) { }
-                p.Dispose();
-            }
+            Children.Stop(_bob);
+            Children.Stop(_relay);
             try { Directory.Delete(_root, true); } catch (IOException) { }
         }
     }
