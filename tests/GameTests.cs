@@ -31,13 +31,17 @@ namespace PetCompanion.Tests
             string dir = Path.Combine(H.ConfigDir, "PetCompanion");
             Assert.Contains("cosmetics=3\n", File.ReadAllText(Path.Combine(dir, "outfits.txt")));
 
-            // A backup left by a crash during a session is put back.
+            // A backup left by a crash during a session is put back at the next start.
             string backup = Path.Combine(dir, "player_cosmetics_backup.txt");
             File.WriteAllText(backup, "petbackup=1\nequipped=1,6\ncolors=2,0,0,0,0,0,0,0,0\nfolder=CosmeticsPresets\n");
-            Assert.Contains("Recovered the player's cosmetics", Run("wait 0.2"));
-            Assert.Equal(new[] { 1, 6 }, MetaManager.instance.cosmeticEquipped);
-            Assert.Equal(2, MetaManager.instance.colorsEquipped[0]);
-            Assert.False(File.Exists(backup));
+            H.Dispose();
+            using (var again = new PetCompanion.Example.Host(H.Root))
+            {
+                Assert.Contains("Recovered the player's cosmetics", string.Join("\n", again.Log) + again.Run("wait 0.2"));
+                Assert.Equal(new[] { 1, 6 }, MetaManager.instance.cosmeticEquipped);
+                Assert.Equal(2, MetaManager.instance.colorsEquipped[0]);
+                Assert.False(File.Exists(backup));
+            }
         }
 
         [Fact]
