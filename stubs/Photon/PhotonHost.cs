@@ -334,25 +334,16 @@ namespace Photon.Pun
 
         private static void Write(byte type, Action<BinaryWriter> fill)
         {
-            using (var ms = new MemoryStream())
-            using (var w = new BinaryWriter(ms))
+            byte[] frame = Frames.Build(type, fill);
+            lock (WriteLock)
             {
-                w.Write(0);
-                w.Write(type);
-                fill(w);
-                w.Flush();
-                byte[] frame = ms.ToArray();
-                BitConverter.GetBytes(frame.Length - 4).CopyTo(frame, 0);
-                lock (WriteLock)
+                try
                 {
-                    try
-                    {
-                        _stream?.Write(frame, 0, frame.Length);
-                    }
-                    catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
-                    {
-                        Inbox.Enqueue(Closed);
-                    }
+                    _stream?.Write(frame, 0, frame.Length);
+                }
+                catch (Exception ex) when (ex is IOException || ex is ObjectDisposedException)
+                {
+                    Inbox.Enqueue(Closed);
                 }
             }
         }

@@ -5,6 +5,20 @@ using System.IO;
 
 internal static class Frames
 {
+    /// <summary>A whole frame: the length, the message type, then what fill writes.</summary>
+    internal static byte[] Build(byte type, Action<BinaryWriter> fill)
+    {
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        w.Write(0);
+        w.Write(type);
+        fill(w);
+        w.Flush();
+        byte[] frame = ms.ToArray();
+        BitConverter.GetBytes(frame.Length - 4).CopyTo(frame, 0);
+        return frame;
+    }
+
     /// <summary>One frame's payload, or null at the end of the stream.</summary>
     internal static byte[] Read(Stream s)
     {

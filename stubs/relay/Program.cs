@@ -172,14 +172,7 @@ internal static class Relay
 
     private static void Send(Client to, byte type, Action<BinaryWriter> fill)
     {
-        var ms = new MemoryStream();
-        var w = new BinaryWriter(ms);
-        w.Write(0);
-        w.Write(type);
-        fill(w);
-        w.Flush();
-        byte[] frame = ms.ToArray();
-        BitConverter.GetBytes(frame.Length - 4).CopyTo(frame, 0);
+        byte[] frame = Frames.Build(type, fill);
         try
         {
             to.Stream.Write(frame, 0, frame.Length);
