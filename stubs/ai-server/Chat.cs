@@ -95,30 +95,37 @@ internal static class Chat
         }));
         int promptWords = 0;
         foreach (var (_, text) in list) promptWords += text.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Length;
-        var body = Program.Json(w =>
+        var body = Completion(model, w => w.WriteString("content", content), w =>
         {
-            w.WriteStartObject();
-            w.WriteString("id", "chatcmpl-" + Stamp());
-            w.WriteString("object", "chat.completion");
-            w.WriteStartArray("choices");
-            w.WriteStartObject();
-            w.WriteNumber("index", 0);
-            w.WriteStartObject("message");
-            w.WriteString("role", "assistant");
-            w.WriteString("content", content);
-            w.WriteEndObject();
-            w.WriteString("finish_reason", "stop");
-            w.WriteEndObject();
-            w.WriteEndArray();
-            w.WriteString("model", model);
             w.WriteStartObject("usage");
             w.WriteNumber("prompt_tokens", promptWords);
             w.WriteNumber("completion_tokens", say.Split((char[])null, StringSplitOptions.RemoveEmptyEntries).Length);
             w.WriteEndObject();
-            w.WriteEndObject();
         });
         return Program.Ok(body, "model=" + model + " lang=" + lang + " user=\"" + Clip(user, 160) + "\" -> " + content);
     }
+
+    // A chat.completion reply with one assistant message; message writes the message's own members, tail the
+    // reply's members after the model.
+    static byte[] Completion(string model, Action<Utf8JsonWriter> message, Action<Utf8JsonWriter> tail) => Program.Json(w =>
+    {
+        w.WriteStartObject();
+        w.WriteString("id", "chatcmpl-" + Stamp());
+        w.WriteString("object", "chat.completion");
+        w.WriteStartArray("choices");
+        w.WriteStartObject();
+        w.WriteNumber("index", 0);
+        w.WriteStartObject("message");
+        w.WriteString("role", "assistant");
+        message(w);
+        w.WriteEndObject();
+        w.WriteString("finish_reason", "stop");
+        w.WriteEndObject();
+        w.WriteEndArray();
+        w.WriteString("model", model);
+        tail(w);
+        w.WriteEndObject();
+    });
 
     static string Stamp() => DateTime.UtcNow.Ticks.ToString("x", CultureInfo.InvariantCulture);
 
@@ -137,29 +144,15 @@ internal static class Chat
             return Program.Error(400, "audio.format " + format + " is not offered here (wav)", "unsupported_format");
         string voice = audio.ValueKind == JsonValueKind.Object && audio.TryGetProperty("voice", out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : "";
         var wav = Wav.Synth(text, 16000);
-        var body = Program.Json(w =>
+        var body = Completion(model, w =>
         {
-            w.WriteStartObject();
-            w.WriteString("id", "chatcmpl-" + Stamp());
-            w.WriteString("object", "chat.completion");
-            w.WriteStartArray("choices");
-            w.WriteStartObject();
-            w.WriteNumber("index", 0);
-            w.WriteStartObject("message");
-            w.WriteString("role", "assistant");
             w.WriteNull("content");
             w.WriteStartObject("audio");
             w.WriteString("id", "audio-" + Stamp());
             w.WriteString("data", Convert.ToBase64String(wav));
             w.WriteString("transcript", text);
             w.WriteEndObject();
-            w.WriteEndObject();
-            w.WriteString("finish_reason", "stop");
-            w.WriteEndObject();
-            w.WriteEndArray();
-            w.WriteString("model", model);
-            w.WriteEndObject();
-        });
+        }, w => { });
         return Program.Ok(body, "chat-style speech model=" + model + " voice=" + voice + " "
             + Wav.Seconds(text).ToString("0.00", CultureInfo.InvariantCulture) + " s for \"" + Clip(text, 60) + "\"");
     }
