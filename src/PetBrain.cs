@@ -265,16 +265,17 @@ internal class PetBrain : MonoBehaviour
 
     void Upgrades()
     {
-        // The first change Refresh reports only logs the starting stats; later changes are
+        // The first Refresh only takes and logs the starting stats; later changes are
         // announced.
-        if (!F.Stats.Refresh(F.Owner))
-        {
-            return;
-        }
+        bool changed = F.Stats.Refresh(F.Owner);
         if (!_upgradeInit)
         {
             _upgradeInit = true;
             Plugin.Log.LogInfo("Pet stats: " + F.Stats);
+            return;
+        }
+        if (!changed)
+        {
             return;
         }
         Plugin.Log.LogInfo("Pet stats changed: " + F.Stats);
@@ -567,7 +568,7 @@ internal class PetBrain : MonoBehaviour
             // valuable is tier 1 with a 45 s cooldown.
             int tier = val < 800f ? 0 : val < 2500f ? 1 : val < 6000f ? 2 : 3;
             float[] cd = { 60f, 45f, 30f, 20f };            // it says the value, no name needed
-            if (Say("v", "valuable_t" + tier, 1, cd[tier], Lang.T("valuable_generic"), Money(val)))
+            if (Say("v", "valuable_t" + tier, 1, cd[tier], Money(val)))
             {
                 // A valuable is marked seen only when its line was said, so one the gate held back
                 // stays eligible.

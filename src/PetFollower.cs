@@ -1454,7 +1454,8 @@ internal class PetFollower : MonoBehaviour
                 _interestT = 0f;
             }
         }
-        else if (_following && dist <= orbit)
+        // The walker stops up to 0.15 m short of its spot at orbit, so following ends there.
+        else if (_following && dist <= orbit + 0.15f)
         {
             _following = false;
             _calmT = 4f;

@@ -188,14 +188,15 @@ namespace PetCompanion
             // The clamp runs every frame, so a change in Reach takes effect at once.
             _dist = Mathf.Clamp(_dist, MinDist, Mathf.Min(Reach, MaxDist));
 
-            // a wall between camera and target (another pet does not count) pulls the target in front of it
+            // the nearest wall between camera and target (a pet or its tumble body does not count, nor what the camera starts in)
+            // pulls the target in front of it
             var cam = Cam.transform;
             var puller = _dist;
-            RaycastHit wall;
-            if (Physics.SphereCast(cam.position, 0.3f, cam.forward, out wall, _dist, PetPhysics.RayMask,
-                    QueryTriggerInteraction.Ignore)
-                && wall.collider.GetComponentInParent<PetFollower>() == null)
-                puller = Mathf.Max(0.5f, wall.distance - 0.05f);
+            foreach (var wall in Physics.SphereCastAll(cam.position, 0.3f, cam.forward, _dist, PetPhysics.RayMask,
+                    QueryTriggerInteraction.Ignore))
+                if (wall.distance > 0f && wall.collider.GetComponentInParent<PetFollower>() == null
+                    && wall.collider.GetComponentInParent<PetTumble>() == null)
+                    puller = Mathf.Min(puller, Mathf.Max(0.5f, wall.distance - 0.05f));
 
             _puller = cam.position + cam.forward * puller;
             // This smoothed velocity of the target point later becomes the release velocity. The

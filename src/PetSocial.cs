@@ -154,11 +154,10 @@ namespace PetCompanion
             // The delay is set before the roll, so a failed roll still waits a full gap.
             _quirkAt = Time.time + Random.Range(3f, 9f) / rate;
             if (rate < 1f && Random.value > rate) return;
-            // the model gets first call when it's wired; otherwise the rule-based moments run.
-            if (AiConfig.Ready && F.Ai != null)
+            // the model gets first call when it's wired; when it doesn't take the moment, the rule-based moments run.
+            if (AiConfig.Ready && F.Ai != null && F.Ai.Event("idle", "nothing is happening, do whatever you feel like"))
             {
                 _quirkAt = Time.time + Random.Range(25f, 45f) / rate;
-                F.Ai.Event("idle", "nothing is happening, do whatever you feel like");
                 return;
             }
             // Priority order: the first helper that starts something ends this moment.

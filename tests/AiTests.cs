@@ -58,10 +58,10 @@ namespace PetCompanion.Tests
             Boot("LLM base URL = " + Server());
             string o = Run("chat please dance, I am happy", "wait 0.5");
             Assert.Contains("Pet AI reply: say=You said \"please dance, I am happy\", Player. Doing dance! I feel happy. mood=happy act=dance", o);
-            Assert.Contains("Pet gesture: start Dance", o);
             string screen = Run("screen");
             Assert.Contains("Box 'You said \"please dance, I am happy\", Player. Doing dance! I feel happy.'", screen);
             Assert.Contains("\\nhappy  |  Player'", screen);
+            Assert.Contains("Pet gesture: start Dance", o + Run("wait 5"));      // once the idle act it is in ends
             o = Run("key T", "type wave to me", "key Return", "wait 0.5");
             Assert.Contains("Pet AI reply: say=You said \"wave to me\", Player. Doing wave! mood=neutral act=wave", o);
         }

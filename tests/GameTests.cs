@@ -52,16 +52,29 @@ namespace PetCompanion.Tests
             string enemy = Spoken(Run("enemy Robe 4 3", "chase", "wait 2"));
             Assert.Contains("Robe", enemy);
             Run("kill", "wait 8");
-            string loot = Spoken(Run("valuable Vase 1200 2 1", "wait 4"));
-            Assert.Matches("Ooh, |That one's got|look, |Good find|worth a bit|dinner's on us", loot);
+            string loot = Spoken(Run("valuable Vase 7000 2 1", "wait 4"));
+            Assert.Contains("$7,000", loot);                                  // the find names its value
         }
 
         [Fact]
         public void IdleActStarts()                                           // job 15
         {
             // The pet's own idle acts: spaz, roll-run and spin each say their line.
-            string said = Spoken(Run("wait 90"));
-            Assert.Matches("gonna fly|just have to run|I'm the wind|zoom!|must release|Charge!|roll, run|Parkour|Tumble run|my moves|spin|Round and round|a top now", said);
+            const string acts = "gonna fly|just have to run|I'm the wind|zoom!|must release|Charge!|roll, run|Parkour|Tumble run|my moves|spin|Round and round|a top now";
+            Assert.Matches(acts, Spoken(Run("wait 90")));
+            // Loot seen while following the owner: the pet looks at it, then goes back to its acts.
+            Assert.Contains("$1,200", Spoken(Run("walk 10 0", "valuable Vase 1200 11 2", "wait 5")));
+            Vector3 at = Pet.transform.position;
+            float moved = 0f;
+            for (int i = 0; i < 120; i++) { Run("wait 0.5"); moved += Vector3.Distance(at, at = Pet.transform.position); }
+            Assert.True(moved > 5f, "moved " + moved);
+            // With the AI set up, the idle moments it does not take ("Key events" leave out idle) still run them.
+            H.Dispose();
+            File.WriteAllText(Path.Combine(H.ConfigDir, "com.branonix.repo.petcompanion.cfg"),
+                "[2.Movement]\nWander when idle = false\n[4.AI]\nAI pet = true\nLLM base URL = " + Children.AiServer(out var ai) + "\n");
+            using (var again = new PetCompanion.Example.Host(H.Root))
+                Assert.Matches(acts, Spoken(again.Run("wait 90")));
+            Children.Stop(ai);
         }
 
         [Fact]
@@ -104,10 +117,11 @@ namespace PetCompanion.Tests
         [Fact]
         public void BoughtUpgradesLoggedByPetStats()                          // job 33
         {
-            Assert.Contains("Pet stats: spd1 jmp0 sta0 hp0", Run("wait 1", "upgrade speed"));
-            string second = Run("upgrade health");
-            Assert.Contains("Pet stats changed: spd1 jmp0 sta0 hp1", second);
-            Assert.Contains("(spd1 jmp0 sta0 hp1", second);                   // the pet says so
+            Assert.Contains("Pet stats: spd0 jmp0 sta0 hp0", Run("wait 1"));   // the starting stats, without a line
+            string first = Run("upgrade speed");
+            Assert.Contains("Pet stats changed: spd1 jmp0 sta0 hp0", first);  // the first purchase counts too
+            Assert.Contains("(spd1 jmp0 sta0 hp0", first);                    // the pet says so
+            Assert.Contains("Pet stats changed: spd1 jmp0 sta0 hp1", Run("upgrade health"));
             Assert.Equal(120, H.Player.playerHealth.maxHealth);
         }
     }

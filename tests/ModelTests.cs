@@ -111,7 +111,7 @@ namespace PetCompanion.Tests
             Transform leg = Bone("LeftUpLeg"), arm = Bone("RightForeArm"), hair = Bone("Hair");
             var face = wrap.GetComponentInChildren<SkinnedMeshRenderer>();
             // Walking after the player: the thigh swings and moves in every frame, and the hair springs along.
-            H.Run("walk 8 0");
+            H.Run("walk 16 0");
             Assert.True(Track(leg, 15, out bool each) > 15f && each);
             Assert.True(Track(hair, 15, out each) > 1f && each);
             // Standing: the body still moves a little in every frame.

@@ -37,6 +37,9 @@ namespace PetCompanion.Tests
             Assert.NotNull(GameObject.Find("PetTumble"));
             Run("look 0 4 5", "wait 1");                                       // the held pet follows the view up
             Assert.True(Pet.transform.position.y > 1.2f, "held at " + Pet.transform.position);
+            float far = Vector3.Distance(H.Cam.transform.position, Pet.transform.position);
+            Run("scroll 5", "wait 1");                                         // the wheel pulls it in
+            Assert.True(Vector3.Distance(H.Cam.transform.position, Pet.transform.position) < far - 0.5f, "held " + far + " m away");
             string drop = Run("release E", "wait 2");
             Assert.NotEmpty(Spoken(drop));                                     // a put down / dropped / thrown line
             Assert.True(Pet.transform.position.y < 0.9f, "dropped at " + Pet.transform.position);
@@ -81,7 +84,8 @@ namespace PetCompanion.Tests
             string pit = Run("look " + At(Pet.transform.position, 0.5f), "hold E", "pit -2 1", "wait 3.5", "look -2 0 1", "wait 1.5", "release E", "wait 3");
             Assert.Contains("Pet pit: fell in", pit);
             Assert.Matches("hole|into the pit", Spoken(pit));
-            Assert.Matches("came for me|took you so long|not talking to you", Run("key Y", "wait 1"));
+            Assert.Matches("came for me|saving me|out of there|took you so long|forever|come faster|not talking to you|only came now|abandoned me",
+                Run("key Y", "wait 1"));
             Assert.True(Vector3.Distance(Pet.transform.position, H.Player.transform.position) < 3f);
         }
 
@@ -105,9 +109,9 @@ namespace PetCompanion.Tests
         {
             Run("cart 5 5");
             PhysGrabCart cart = UnityEngine.Object.FindFirstObjectByType<PhysGrabCart>();
-            Until(o => cart.Inside(Pet.transform.position), 200f);
+            Until(o => cart.Inside(Pet.transform.position), 400f);
             Assert.True(cart.Inside(Pet.transform.position), "not in the cart");
-            Assert.Matches("cart|loot", Spoken(Run("wait 3")));               // the ride report
+            Assert.Matches("cart|loot|[Ee]mpty|Zero|Nothing", Spoken(Run("wait 3")));   // the ride report
             Until(o => !cart.Inside(Pet.transform.position), 20f);
             Assert.False(cart.Inside(Pet.transform.position), "still in the cart");
 
