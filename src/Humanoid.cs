@@ -583,6 +583,7 @@ internal sealed class Humanoid
         if (Skin != null && !Skin.Dead)
         {
             BuildMotion(inp);
+            Motion(inp);    // eases _hang, which SkinTick reads
             Face();
             SkinTick();
             return;

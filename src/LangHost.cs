@@ -178,12 +178,11 @@ namespace PetCompanion
                 if (table != null)
                 {
                     // The table is keyed by definition, so after renaming the old keys are stale
-                    // and it is filled again from scratch.
+                    // and every entry is put back under its current one: the renamed ones, the two
+                    // selectors, and those bound elsewhere under fixed names ([Players] Choices).
+                    var kept = new System.Collections.ArrayList(table.Values);
                     table.Clear();
-                    foreach (var e in Map.Values) { table[e.Definition] = e; }
-                    // The two selectors are ours too, and their strings live in table form.
-                    table[Lang.Cur.Definition] = Lang.Cur;
-                    table[Lang.UiCur.Definition] = Lang.UiCur;
+                    foreach (ConfigEntryBase e in kept) { table[e.Definition] = e; }
                 }
                 else { Plugin.Log.LogWarning("ConfigFile.Entries not found, config menu texts may not switch"); }
 

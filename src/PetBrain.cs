@@ -852,7 +852,7 @@ internal class PetBrain : MonoBehaviour
         // Measured against the haul goal, with 40000 standing in when no goal is set. A goal of
         // 20000 and money of 4000 gives 0.2, which lands in the low band.
         float frac = goal > 0f ? money / goal : money / 40000f;
-        string m = "$" + SemiFunc.DollarGetString(money) + "K";
+        string m = "$" + SemiFunc.DollarGetString(money);
         // No items or no money gets the empty line, whatever the fraction.
         if (items <= 0 || money <= 0)
         {
@@ -1115,7 +1115,7 @@ internal class PetBrain : MonoBehaviour
             }
             if (cheap[i] != best && best.value + cheap[i].value <= money)
             {
-                bool said2 = Say("shop", "shop_two", 1, 0f, ItemName(best), ItemName(cheap[i]), Dollars(best.value + cheap[i].value), has);
+                bool said2 = Say("shop", "shop_two", 1, 0f, ItemName(best), ItemName(cheap[i]), Dollars(best.value + cheap[i].value), Dollars(money - best.value - cheap[i].value));
                 if (said2)
                 {
                     F.GoLook(best.transform.position, 4f, 1.1f);    // walks over to the first one, the pair is in the line
@@ -1125,7 +1125,8 @@ internal class PetBrain : MonoBehaviour
         }
         // "Most of the money" means over 80% of the balance.
         bool most = best.value > money * 0.8f;
-        bool said = Say("shop", most ? "shop_most" : "shop_suggest", 1, 0f, ItemName(best), Dollars(best.value), has);
+        // shop_most says what would be left, shop_suggest what is held.
+        bool said = Say("shop", most ? "shop_most" : "shop_suggest", 1, 0f, ItemName(best), Dollars(best.value), most ? Dollars(money - best.value) : has);
         if (said)
         {
             F.GoLook(best.transform.position, 4f, 1.1f);            // walks over to it, pointing at it with every line

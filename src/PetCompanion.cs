@@ -315,9 +315,10 @@ namespace PetCompanion
             {
                 names.AddRange(Directory.GetFiles(_dir).Where(f => IsVrm(f)).Select(f => Path.GetFileName(f)).OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
                 string root = Path.GetFullPath(_dir);
-                // Subfolder .pmx files are listed relative to the folder with '/' separators, the
-                // form VrmPath converts back. Any path through a "previews" folder is skipped.
-                names.AddRange(Directory.GetFiles(_dir, "*.pmx", SearchOption.AllDirectories).Select(f => Path.GetFullPath(f)).Where(f => f.Length > root.Length + 1 && f.IndexOf(Path.DirectorySeparatorChar + "previews" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) < 0).Select(f => f.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar, '/').Replace(Path.DirectorySeparatorChar, '/')).OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
+                // Subfolder .pmx files (those at the top were listed above) are listed relative to
+                // the folder with '/' separators, the form VrmPath converts back. Any path through a
+                // "previews" folder is skipped.
+                names.AddRange(Directory.GetFiles(_dir, "*.pmx", SearchOption.AllDirectories).Select(f => Path.GetFullPath(f)).Where(f => f.Length > root.Length + 1 && f.IndexOf(Path.DirectorySeparatorChar, root.Length + 1) > 0 && f.IndexOf(Path.DirectorySeparatorChar + "previews" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) < 0).Select(f => f.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar, '/').Replace(Path.DirectorySeparatorChar, '/')).OrderBy(n => n, StringComparer.OrdinalIgnoreCase));
             }
             catch (Exception ex) { Plugin.Log.LogWarning("Character scan failed: " + ex.Message); }
             return names;

@@ -1361,11 +1361,7 @@ internal class PetFollower : MonoBehaviour
             MoodStep(dt, owner);
         }
         _body?.Face?.Tick(dt);
-        if (!IsPuppet)
-        {
-            FlashTick(dt);
-        }
-        // Remote copies stop here.
+        // Remote copies stop here. PuppetStep runs the hurt flash for every pet.
         if (PuppetStep(dt))
         {
             return;

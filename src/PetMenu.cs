@@ -523,7 +523,7 @@ namespace PetCompanion
         static void Sidebar(Rect side)
         {
             Ui.Text(new Rect(side.x + 24, side.y + 22, 170, 30), Lang.U("ui_title"), 21, Ui.Ink, TextAnchor.MiddleLeft, true);
-            Ui.Text(new Rect(side.x + 24, side.y + 50, 170, 20), "v0.6.0", 12, Ui.Dim, TextAnchor.MiddleLeft);
+            Ui.Text(new Rect(side.x + 24, side.y + 50, 170, 20), "v" + Plugin.Version, 12, Ui.Dim, TextAnchor.MiddleLeft);
 
             Rect r = new Rect();
             for (int i = 0; i < Tabs.Length; i++)

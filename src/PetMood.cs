@@ -11,16 +11,16 @@ internal sealed class PetMood
     private const int N = 9;
 
     private readonly float[] _level = new float[N];
-    private static readonly float[] Fade = { // per-second decay toward 0
+    private static readonly float[] Fade = { // per-second decay toward 0, in Mood order
         1f,    // Neutral, never decayed
         0.16f, // Happy
         0.14f, // Excited
-        0.07f, // Proud
-        0.14f, // Scared
-        0.18f, // Worried
-        0.55f, // Angry
         0.09f, // Sad
-        0.12f, // Confused
+        0.55f, // Angry
+        0.14f, // Scared
+        0.12f, // Surprised
+        0.18f, // Worried
+        0.07f, // Proud
     };
 
     private Mood _shown;
@@ -40,7 +40,7 @@ internal sealed class PetMood
         // adds the 1.20 cap. The stored level never exceeds 1.5.
         var add = Mathf.Clamp(0.35f + seconds * 0.12f, 0.35f, 1.20f);
         _level[(int)m] = Mathf.Min(1.5f, _level[(int)m] + add);
-        // Confused is not in this list, so it is never softened and never softens another mood.
+        // Surprised is not in this list, so it is never softened and never softens another mood.
         Soften(m, Mood.Happy, Mood.Excited, Mood.Proud, Mood.Scared, Mood.Sad, Mood.Worried, Mood.Angry);
         _lastEvent = Time.time;
     }

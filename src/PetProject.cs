@@ -383,7 +383,9 @@ namespace PetCompanion
             });
             if (clip == null)
             {
-                End(r, false, PetTest.Hint(err), err);
+                // Speech errors start with the bare status code, chat-style ones with "HTTP "; Hint
+                // reads the second form.
+                End(r, false, PetTest.Hint(err != null && err.Length > 0 && char.IsDigit(err[0]) ? "http " + err : err), err);
                 yield break;
             }
             // A single persistent 2D source is reused across tests and scenes. Stop cuts off a

@@ -316,9 +316,11 @@ namespace PetCompanion
             bool focused = GUI.GetNameOfFocusedControl() == name;
             // A focused field gets a darker well.
             Pill(r, focused ? new Color(0f, 0f, 0f, 0.55f) : Well, multi ? 12 : (int)(r.height / 2));
-            // A disabled field only shows its value.
+            // A disabled field only shows its value. It still takes the control id its text control
+            // would, so the fields after it keep theirs and the focus stays where it is.
             if (!GUI.enabled)
             {
+                GUIUtility.GetControlID(FocusType.Keyboard);
                 Text(new Rect(r.x + 12, r.y, r.width - 24, r.height),
                      secret ? new string('*', Mathf.Min((value ?? "").Length, 24)) : value, 14, Dim,
                      multi ? TextAnchor.UpperLeft : TextAnchor.MiddleLeft, false, multi);

@@ -56,6 +56,9 @@ namespace PetCompanion.Tests
         public void GameChatAndChatBarGetRepliesWithMoodAndAct()
         {
             Boot("LLM base URL = " + Server());
+            // Anger fades fast (0.55 a second): shown at once, calm again 2 s later.
+            Assert.Contains("\\nangry  |  Player'", Run("chat I am angry", "wait 0.5", "screen"));
+            Assert.Contains("\\ncalm  |  Player'", Run("wait 2", "screen"));
             string o = Run("chat please dance, I am happy", "wait 0.5");
             Assert.Contains("Pet AI reply: say=You said \"please dance, I am happy\", Player. Doing dance! I feel happy. mood=happy act=dance", o);
             string screen = Run("screen");
@@ -109,7 +112,8 @@ namespace PetCompanion.Tests
         [Fact] // job 28
         public void AiTabTestButtonShowsErrorWithHintThenOk()
         {
-            Boot("LLM base URL = " + Server("--key", "k1"));
+            string url = Server("--key", "k1");
+            Boot("LLM base URL = " + url + "\nCloud text to speech URL = " + url + "\nText to speech API key = k2");
             Run("key F4");
             Click("AI Brain");
             Click("AI chat");
@@ -123,6 +127,12 @@ namespace PetCompanion.Tests
             Run("type k1");
             Click("Test");
             Assert.Matches(@"Draw 'Works  \d\.\ds'", Run("wait 0.5", "screen"));
+            // The voice test's own key is wrong: its speech error gets the same hint.
+            Run("scroll 40");
+            Click("Cloud voice (text to speech)");
+            Run("scroll 40");
+            Click("Test");
+            Assert.Contains("'The API key is wrong, missing or has no permission'", Run("wait 2", "screen"));
             // Closing the menu keeps the key in this host's own keys.cfg, not in the profile.
             Run("key Escape", "key F4");
             Assert.Contains("LLM API key = k1", File.ReadAllText(Path.Combine(H.Root, "AppData", "PetCompanion", "keys.cfg")));

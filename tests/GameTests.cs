@@ -54,6 +54,8 @@ namespace PetCompanion.Tests
             Run("kill", "wait 8");
             string loot = Spoken(Run("valuable Vase 7000 2 1", "wait 4"));
             Assert.Contains("$7,000", loot);                                  // the find names its value
+            // Shop advice on a $9K gun with $10K held: what would be left.
+            Assert.Contains("$1K", Spoken(Run("level shop", "money 10", "item Gun gun 9 2 2", "wait 30")));
         }
 
         [Fact]

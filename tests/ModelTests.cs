@@ -28,6 +28,7 @@ namespace PetCompanion.Tests
             File.WriteAllBytes(Path.Combine(dir, "plain.glb"), ModelFiles.Glb(-1, null, null));
             File.WriteAllBytes(Path.Combine(dir, "broken.vrm"), ModelFiles.Glb(0, "Broken", "x").Take(400).ToArray());
             File.WriteAllBytes(Path.Combine(dir, "mini", "mini.pmx"), ModelFiles.Pmx("Mini Pmx", "tex\\skin.png"));
+            File.WriteAllBytes(Path.Combine(dir, "top.pmx"), ModelFiles.Pmx("Top Pmx", "skin.png"));
             File.WriteAllBytes(Path.Combine(dir, "mini", "tex", "skin.png"), ModelFiles.Png(1, 1, new byte[] { 250, 220, 200, 255 }));
             File.WriteAllBytes(Path.Combine(dir, "previews", "zero.png"), ModelFiles.Png(1, 2, new byte[] { 9, 9, 9, 255, 200, 9, 9, 255 }));
             File.WriteAllText(Path.Combine(cfg, "com.branonix.repo.petcompanion.cfg"), "[1.General]\n3D model = " + model + "\nUse a 3D model = true\n" + moreCfg);
@@ -63,6 +64,7 @@ namespace PetCompanion.Tests
             H.Run("scroll 30");
             string cards = H.Run("screen");
             foreach (string title in new[] { "'Zero Chan'", "'One Chan'", "'plain'", "'Mini Pmx'", "'broken'" }) Assert.Contains(title, cards);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(cards, "'Top Pmx'"));   // a .pmx at the top is listed once
             // Clicking a card wears that character.
             H.Run("click " + Center("One Chan"));
             H.Run("key F4");
@@ -82,9 +84,17 @@ namespace PetCompanion.Tests
         [Fact]
         public void PlainGlbIsWornByItsBoneNames()
         {
-            string log = Boot("plain.glb");
+            string log = Boot("plain.glb", "Pet talks = false\n");
             Assert.Contains("VRM bones: 0 finger bones bent, 0 eyes, 0 spring bones", log);
             Assert.Contains("Humanoid: wearing the character plain.glb", log);
+            // Held, the silent pet's mouth hangs open at 80 %.
+            Vector3 p = GameObject.Find("Pet_Player").transform.position;
+            H.Run(FormattableString.Invariant($"look {p.x} 0.5 {p.z}"));
+            H.Run("hold E");
+            var face = GameObject.Find("Vrm_plain.glb").GetComponentInChildren<SkinnedMeshRenderer>();
+            float most = 0f;
+            for (int i = 0; i < 60; i++) { H.Step(Host.FrameTime); most = Math.Max(most, face.GetBlendShapeWeight(1)); }
+            Assert.Equal(80f, most, 5f);
         }
 
         [Fact]

@@ -110,10 +110,15 @@ namespace PetCompanion.Tests
         {
             string open = Run("key F4", "screen");
             Assert.Contains("Draw 'Pet Companion'", open);
+            Assert.Contains("Draw 'v1.3.4'", open);                          // the plug-in's version under the title
             Assert.Contains("Draw 'Pet talks'", open);
             // Pet tab: the "Pet talks" row; AI tab: the master switch, then the model field below.
             Run("click 900 498", "click 600 526", "click 1000 360", "scroll 5", "click 1100 724", "type -test");
             Assert.Contains("TextField 'gpt-4o-mini-test'", Run("screen"));
+            // Emptied, the URL turns the chat field above it off; typing still goes into the URL.
+            Run("click 1177 612");
+            for (int i = 0; i < 25; i++) Run("key Backspace");
+            Assert.Contains("TextField 'http://127.0.0.1:8/v1'", Run("type http://127.0.0.1:8/v1", "screen"));
             Assert.Contains("Pet talks = true", Cfg);
             Run("key esc", "key F4");
             Assert.DoesNotContain("Draw 'Pet Companion'", Run("screen"));
@@ -121,6 +126,7 @@ namespace PetCompanion.Tests
             Assert.Contains("Pet talks = false", cfg);
             Assert.Contains("AI pet = true", cfg);
             Assert.Contains("LLM model = gpt-4o-mini-test", cfg);
+            Assert.Contains("LLM base URL = http://127.0.0.1:8/v1", cfg);
         }
 
         [Fact]
@@ -129,6 +135,7 @@ namespace PetCompanion.Tests
             // A lang file line overrides the built-in one; it is read at start, so the game restarts.
             File.WriteAllText(Path.Combine(H.PluginDir, "lang", "en.txt"), "# mine\nhello_level = Off we go to {1}!\n");
             H.Dispose();
+            File.WriteAllText(Path.Combine(H.ConfigDir, "com.branonix.repo.petcompanion.cfg"), "[Players]\nChoices = Bob=2;\n");
             using (var h = new Host(H.Root))
             {
                 h.Run("level level");
@@ -144,6 +151,7 @@ namespace PetCompanion.Tests
                 Assert.Contains("[2.移动]", cfg);
                 Assert.Contains("移动模式 = Follow", cfg);
                 Assert.DoesNotContain("[2.Movement]", cfg);
+                Assert.Contains("Choices = Bob=2;", cfg);                    // not renamed, kept through the switch
                 Assert.Matches(@"Pet voice speaks \[zh-CN\]: .*(关|Facility)", h.Run("level level") + h.Run("wait 4"));
             }
         }
