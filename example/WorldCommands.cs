@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace PetCompanion.Example
 {
-    // The game's part for the local player's health, grabbing and breaking loot, carts, extraction points,
+    // The game's part for the local player's health and tumble, grabbing and breaking loot, carts, extraction points,
     // hazards and death pits.
     public partial class Host
     {
@@ -15,6 +15,8 @@ namespace PetCompanion.Example
             _commands["hurt"] = a => { Player.playerHealth.Hurt(int.Parse(a[0], CultureInfo.InvariantCulture), false); return Health(); };
             _commands["die"] = a => { Player.PlayerDeath(-1); return Health(); };
             _commands["revive"] = a => { Player.Revive(false); return Health(); };
+            // tumble on|off: the local player starts or stops tumbling.
+            _commands["tumble"] = a => { Player.tumble.isTumbling = a[0] == "on"; return Player.tumble.isTumbling ? "tumbling" : "not tumbling"; };
             // grab: the player's grabber takes the valuable looked at, else the nearest in reach; drop lets go.
             _commands["grab"] = a =>
             {

@@ -63,6 +63,8 @@ namespace PetCompanion.Tests
             Run("wait 3", "enemy Duck 3 3", "wait 3");
             Assert.Contains("Duck", Spoken(Run("hurt 10", "wait 3")));
             Assert.Contains("Duck", Spoken(Run("kill", "wait 3")));
+            Assert.Matches("yourself|smooth moves|Gravity wins|okay\\?!|get up|looked painful|my turn|Tumble party|do that better|Nice landing|for style",
+                Spoken(Run("tumble on", "wait 2")));                          // an otumble_* line
         }
 
         [Fact]
@@ -102,6 +104,15 @@ namespace PetCompanion.Tests
             string given = Run("grab");                                       // the owner takes it from the pet
             Assert.Contains("holding Valuable Vase", given);
             Assert.Matches("Thanks for taking it|Handle it with care|it's yours now", given + Until(o => o.Contains("Pet voice speaks"), 3f));
+
+            // The extraction point has only the states the plug-in reads; the next carry, to the cart, stays in it.
+            Assert.Contains("bad command", Run("extraction 0 8", "extraction active"));
+            Run("drop", "cart 0 -6");
+            Assert.Contains("carry it to the cart", Until(o => o.Contains("Pet carry: started"), 200f));
+            Assert.Matches("in the cart|Cart loaded", Until(o => o.Contains("in the cart") || o.Contains("Cart loaded"), 30f));
+            Run("wait 3");
+            Vector3 vase = GameObject.Find("Valuable Vase").transform.position;
+            Assert.True(UnityEngine.Object.FindFirstObjectByType<PhysGrabCart>().Inside(vase), "vase at " + vase);
         }
 
         [Fact]

@@ -388,12 +388,20 @@ public static class GameHost
         return ia;
     }
 
-    /// <summary>A cart with its box (inCart) on top.</summary>
+    /// <summary>A cart: a floor with sides up to the rim of its box (inCart).</summary>
     public static PhysGrabCart CreateCart(Vector3 pos, bool small = false)
     {
         float s = small ? 0.5f : 1f;
         GameObject go = Grabbable(small ? "Pocket Cart" : "Cart", pos, new Vector3(1.2f * s, 0.3f, 1.8f * s), 20f);
         go.layer = LayerMask.NameToLayer("PhysGrabObjectCart");
+        // The sides stand on the floor's edges, on the cart's own object and layer, so what is let go in the cart stays in it.
+        for (int i = 0; i < 4; i++)
+        {
+            float sign = i % 2 == 0 ? 1f : -1f;
+            BoxCollider side = go.AddComponent<BoxCollider>();
+            side.center = i < 2 ? new Vector3(sign * (0.6f * s - 0.05f), 0.5f, 0f) : new Vector3(0f, 0.5f, sign * (0.9f * s - 0.05f));
+            side.size = i < 2 ? new Vector3(0.1f, 0.7f, 1.8f * s) : new Vector3(1.2f * s, 0.7f, 0.1f);
+        }
         PhysGrabCart c = go.AddComponent<PhysGrabCart>();
         c.isSmallCart = small;
         c.inCart = Child(go.transform, "In Cart", new Vector3(0f, 0.5f, 0f));

@@ -343,10 +343,6 @@ public class ExtractionPoint : MonoBehaviour
     public enum State
     {
         Idle,
-        Active,
-        Success,
-        Warning,
-        Cancel,
         PercentageDone,
         FinishedCountdownStarting,
         FinishedCountdown,
@@ -361,9 +357,7 @@ public class ExtractionPoint : MonoBehaviour
     public Vector3 areaHalfSize = new Vector3(1.5f, 2f, 1.5f);
 
     public bool IsActive =>
-        currentState == State.Active || currentState == State.PercentageDone
-        || currentState == State.FinishedCountdownStarting || currentState == State.FinishedCountdown
-        || currentState == State.Success || currentState == State.Warning;
+        currentState == State.PercentageDone || currentState == State.FinishedCountdownStarting || currentState == State.FinishedCountdown;
 
     public void StateSet(State newState)
     {
