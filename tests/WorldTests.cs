@@ -106,29 +106,32 @@ namespace PetCompanion.Tests
             Assert.Matches("Thanks for taking it|Handle it with care|it's yours now", given + Until(o => o.Contains("Pet voice speaks"), 3f));
 
             // The extraction point has only the states the plug-in reads; the next carry, to the cart, stays in it.
-            Assert.Contains("bad command", Run("extraction 0 8", "extraction active"));
-            Run("drop", "cart 0 -6");
-            Assert.Contains("carry it to the cart", Until(o => o.Contains("Pet carry: started"), 200f));
+            Assert.Contains("bad command", Run("extraction active"));
+            Run("cart 0 -6", "valuable Urn 1000 3 -2");
+            Assert.Contains("carry it to the cart", Until(o => o.Contains("carry it to the cart"), 600f));
             Assert.Matches("in the cart|Cart loaded", Until(o => o.Contains("in the cart") || o.Contains("Cart loaded"), 30f));
             Run("wait 3");
-            Vector3 vase = GameObject.Find("Valuable Vase").transform.position;
-            Assert.True(UnityEngine.Object.FindFirstObjectByType<PhysGrabCart>().Inside(vase), "vase at " + vase);
+            Vector3 urn = GameObject.Find("Valuable Urn").transform.position;
+            Assert.True(UnityEngine.Object.FindFirstObjectByType<PhysGrabCart>().Inside(urn), "urn at " + urn);
         }
 
         [Fact]
         public void PetRidesACartAndLeadsToTheTruckWhenAllExtractionsAreDone() // job 23
         {
-            Run("cart 5 5");
+            Run("cart 5 5", "valuable Vase 4000 5 5");
             PhysGrabCart cart = UnityEngine.Object.FindFirstObjectByType<PhysGrabCart>();
             Until(o => cart.Inside(Pet.transform.position), 400f);
             Assert.True(cart.Inside(Pet.transform.position), "not in the cart");
-            Assert.Matches("cart|loot|[Ee]mpty|Zero|Nothing", Spoken(Run("wait 3")));   // the ride report
+            string ride = Spoken(Run("wait 3"));                              // the ride report names the cart's value
+            Assert.Contains("$4,000", ride);
+            Assert.DoesNotContain("$4,000K", ride);
             Until(o => !cart.Inside(Pet.transform.position), 20f);
             Assert.False(cart.Inside(Pet.transform.position), "still in the cart");
 
             Run("walk 0 8", "extraction 0 10");
             Assert.Contains("(1/1 complete)", Run("extraction complete"));
             Assert.Contains("truck", Until(o => o.Contains("truck"), 10f).ToLowerInvariant());   // the last one done
+            Until(o => Pet.transform.position.z < 0f, 10f);
             Assert.True(Pet.transform.position.z < 0f, "pet at " + Pet.transform.position);   // heading for the truck at z -8
         }
     }

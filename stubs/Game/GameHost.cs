@@ -388,7 +388,7 @@ public static class GameHost
         return ia;
     }
 
-    /// <summary>A cart: a floor with sides up to the rim of its box (inCart).</summary>
+    /// <summary>A cart: a floor with sides a little above the rim of its box (inCart).</summary>
     public static PhysGrabCart CreateCart(Vector3 pos, bool small = false)
     {
         float s = small ? 0.5f : 1f;
@@ -399,8 +399,8 @@ public static class GameHost
         {
             float sign = i % 2 == 0 ? 1f : -1f;
             BoxCollider side = go.AddComponent<BoxCollider>();
-            side.center = i < 2 ? new Vector3(sign * (0.6f * s - 0.05f), 0.5f, 0f) : new Vector3(0f, 0.5f, sign * (0.9f * s - 0.05f));
-            side.size = i < 2 ? new Vector3(0.1f, 0.7f, 1.8f * s) : new Vector3(1.2f * s, 0.7f, 0.1f);
+            side.center = i < 2 ? new Vector3(sign * (0.6f * s - 0.05f), 0.55f, 0f) : new Vector3(0f, 0.55f, sign * (0.9f * s - 0.05f));
+            side.size = i < 2 ? new Vector3(0.1f, 0.8f, 1.8f * s) : new Vector3(1.2f * s, 0.8f, 0.1f);
         }
         PhysGrabCart c = go.AddComponent<PhysGrabCart>();
         c.isSmallCart = small;
