@@ -225,7 +225,14 @@ namespace PetCompanion.Example
             LogHost.LineLogged -= OnLog;
             StopNet();
             StopAi();
-            if (_guid != null) new Harmony(_guid).UnpatchAll(_guid);
+            // The patches are removed by owner. UnpatchAll removes each by its method, which Harmony finds
+            // again by module id and token; every host's copy of the plug-in has the same ones, so it may
+            // find another host's copy, remove nothing and leave this host's patch on for the next host.
+            if (_guid != null)
+            {
+                var harmony = new Harmony(_guid);
+                foreach (MethodBase m in harmony.GetPatchedMethods().ToList()) harmony.Unpatch(m, HarmonyPatchType.All, _guid);
+            }
             EngineHost.Reset();
         }
     }
