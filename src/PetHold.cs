@@ -188,8 +188,8 @@ namespace PetCompanion
             // The clamp runs every frame, so a change in Reach takes effect at once.
             _dist = Mathf.Clamp(_dist, MinDist, Mathf.Min(Reach, MaxDist));
 
-            // the nearest wall between camera and target (a pet or its tumble body does not count, nor what the camera starts in)
-            // pulls the target in front of it
+            // the nearest wall between camera and target (a pet or its tumble body does not count,
+            // nor what the camera starts in) pulls the target in front of it
             var cam = Cam.transform;
             var puller = _dist;
             foreach (var wall in Physics.SphereCastAll(cam.position, 0.3f, cam.forward, _dist, PetPhysics.RayMask,
