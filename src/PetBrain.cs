@@ -852,7 +852,7 @@ internal class PetBrain : MonoBehaviour
         // Measured against the haul goal, with 40000 standing in when no goal is set. A goal of
         // 20000 and money of 4000 gives 0.2, which lands in the low band.
         float frac = goal > 0f ? money / goal : money / 40000f;
-        string m = "$" + SemiFunc.DollarGetString(money);
+        string m = Money(money);
         // No items or no money gets the empty line, whatever the fraction.
         if (items <= 0 || money <= 0)
         {
