@@ -610,7 +610,7 @@ namespace PetCompanion
                 var p = o as Dictionary<string, object>;
                 // Mode 4 is triangles, and it is also the default when no mode is given.
                 if (Jx.I(p, "mode", 4) != 4) throw new InvalidDataException("only triangle meshes are supported");
-                Prim prim = new Prim { Mesh = Build(p, mesh.ToString() + meshIndex), Material = Jx.I(p, "material", -1) };
+                Prim prim = new Prim { Mesh = Build(p, Jx.S(mesh, "name") + meshIndex), Material = Jx.I(p, "material", -1) };
                 // NeedsBackFaces builds the material, and its textures with it, as a side effect.
                 if (NeedsBackFaces(prim.Material)) BothSides(prim.Mesh);
                 list.Add(prim);

@@ -3,13 +3,13 @@ using System.IO;
 
 namespace PetCompanion
 {
-    // Windows BMP to BGRA, rows the right way up.
+    // Windows BMP to RGBA, rows bottom first as the engine's textures take them.
     // 1-, 4-, 8-, 16-, 24- and 32-bit, uncompressed or BI_BITFIELDS (where a
     // 5-6-5 green mask is recognised for 16-bit). RLE is not supported.
     internal static class ImgBmp
     {
         /// <summary>
-        /// Returns w*h*4 bytes, top row first. Throws InvalidDataException for a broken file and
+        /// Returns w*h*4 bytes, bottom row first. Throws InvalidDataException for a broken file and
         /// NotSupportedException for kinds it cannot read.
         /// </summary>
         internal static byte[] Decode(byte[] d, out int w, out int h)

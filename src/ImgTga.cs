@@ -3,12 +3,12 @@ using System.IO;
 
 namespace PetCompanion
 {
-    // TGA to BGRA, rows the right way up.
+    // TGA to RGBA, rows bottom first as the engine's textures take them.
     // 8-bit grey, 15/16/24/32-bit colour, palettes, RLE.
     internal static class ImgTga
     {
         /// <summary>
-        /// Returns w*h*4 bytes, top row first, using the same byte order as ImgBmp.
+        /// Returns w*h*4 bytes, bottom row first, using the same byte order as ImgBmp.
         /// </summary>
         internal static byte[] Decode(byte[] d, out int w, out int h)
         {

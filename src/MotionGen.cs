@@ -285,14 +285,15 @@ namespace PetCompanion
             bool air = !m.Grounded && !m.Tumbling;
             // At speeds of 0.25 or less the character stands rather than walks.
             bool loco = m.Grounded && !m.Tumbling && m.Speed > 0.25f;
-            float dance = m.Gesture == GestureKind.Point ? m.GestW * 0.55f : 0f;
+            // GestureKind.Point carries Gest.Cower, which curls down into a partial crouch.
+            float cower = m.Gesture == GestureKind.Point ? m.GestW * 0.55f : 0f;
             _walk = Dmp(_walk, loco ? 1f : 0f, 9f);
             // Run weight follows the Run flag, or ramps from 0 at 2.2 to 1 at 4.4 leg lengths of
             // speed.
             _run = Dmp(_run, loco ? Mathf.Max(m.Run ? 1f : 0f, C01((_v / D.Leg - 2.2f) / 2.2f)) : 0f, 5f);
-            _crouch = Dmp(_crouch, m.Crouching || m.Crawling ? 1f : dance, 8f);
+            _crouch = Dmp(_crouch, m.Crouching || m.Crawling ? 1f : cower, 8f);
             _deep = Dmp(_deep, m.Crawling ? 1f : 0f, 6f);
-            _crawl = 0f;
+            _crawl = Dmp(_crawl, m.Crawling ? 1f : 0f, 8f);
             _air = Dmp(_air, air ? 1f : 0f, 10f);
             // Falling counts only while airborne and moving down faster than 1.
             _fall = Dmp(_fall, air && m.VerticalVel < -1f ? 1f : 0f, 8f);

@@ -456,7 +456,7 @@ namespace PetCompanion
         private static readonly System.Text.RegularExpressions.Regex SideToken = new System.Text.RegularExpressions.Regex(
             "(^|[^a-z])(l|r|left|right)(?=[^a-z]|$)", System.Text.RegularExpressions.RegexOptions.Compiled);
         private static readonly System.Text.RegularExpressions.Regex Prefix = new System.Text.RegularExpressions.Regex(
-            "^(mixamorig|jbip[clr]?|bip001|ccbase)", System.Text.RegularExpressions.RegexOptions.Compiled);
+            "^(mixamorig|jbipc?|bip001|ccbase)", System.Text.RegularExpressions.RegexOptions.Compiled);
 
         private static string Side(string raw)
         {

@@ -67,7 +67,7 @@ namespace PetCompanion {
     // The direction out of the palm. A hand without the knuckle bones, or whose knuckles give no
     // plane, falls back to down and outward.
     Vector3 Palm(string side) {
-      Vector3 outward = side == "left" ? R.right : -R.right;
+      Vector3 outward = side == "left" ? -R.right : R.right;
       Vector3 fallback = (-R.up + outward * 0.5f).normalized;
       Transform hand = _m.Bone(side + "Hand");
       Transform index = _m.Bone(side + "IndexProximal");

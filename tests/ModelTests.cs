@@ -137,6 +137,13 @@ namespace PetCompanion.Tests
             Assert.True(Track(arm, 15, out each) > 20f && each);
             Assert.Equal(70f, face.GetBlendShapeWeight(0), 1f);             // joy at the happy mood's 0.7
             Assert.True(mouth.Max() > 10f && mouth.Min() < mouth.Max());
+            // Under a low ceiling the pet crawls: the hips pitch well forward.
+            Quaternion hips = Bone("Hips").localRotation;
+            var ceiling = new GameObject("Low ceiling");
+            ceiling.transform.position = GameObject.Find("Pet_Player").transform.position + Vector3.up * 0.5f;
+            ceiling.AddComponent<BoxCollider>().size = new Vector3(6f, 0.1f, 6f);
+            H.Step(2f);
+            Assert.True(Quaternion.Angle(hips, Bone("Hips").localRotation) > 40f);
         }
 
         // How far the bone turned from its first pose over the frames, and whether it turned in every frame.
