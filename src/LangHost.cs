@@ -104,14 +104,15 @@ namespace PetCompanion
                     var def = kv.Key as ConfigDefinition;
                     if (def == null) { continue; }
                     // The key alone decides the match, against the legacy name and the name in
-                    // every language, so a value survives a change of section or language.
+                    // every language (stored as Safe made it), so a value survives a change of
+                    // section or language.
                     bool match = def.Key == r.Legacy;
-                    for (int t = 0; !match && t < r.Name.Length; t++) { match = def.Key == r.Name[t]; }
+                    for (int t = 0; !match && t < r.Name.Length; t++) { match = def.Key == Safe(r.Name[t]); }
                     if (!match) { continue; }
                     hit = kv.Value as string;
                     // An exact section and key match in the current language ends the search;
                     // otherwise the last match in enumeration order is kept.
-                    if (def.Section == r.Sec[Lang.Idx] && def.Key == r.Name[Lang.Idx]) { break; }
+                    if (def.Section == Safe(r.Sec[Lang.Idx]) && def.Key == Safe(r.Name[Lang.Idx])) { break; }
                 }
                 return hit;
             }

@@ -14,7 +14,7 @@ namespace PetCompanion
             {
                 // This key is merged on its own here. Its zh text is in the first zh carry block
                 // below.
-                Lang.Merge("en", "ui_carry_locked", "he host does not have this mod");
+                Lang.Merge("en", "ui_carry_locked", "The host does not have this mod");
             }
             {
                 // After the language code, the arguments alternate key then text, so they must
@@ -32,7 +32,7 @@ namespace PetCompanion
                 // Chinese counterparts of the keys above. Each key keeps the same placeholder
                 // numbers as its en text, so one argument list fits either language.
                 Lang.Merge("zh",
-                    "ui_carry_locked", "主没有安装这个模组",
+                    "ui_carry_locked", "房主没有安装这个模组",
                     "carry_start", "我来！把{0}举起来！|起！这个{0}归我了！|别动，我在搬{0}。",
                     "carry_abort", "唉，掉了。|行吧，被别人拿走了，算了。|不搬了，不搬了。",
                     "carry_extract", "{0}放进提取点了，轻松！|{0}送到了，我的奖章呢？|{0}稳稳放在该放的地方。",

@@ -32,15 +32,15 @@ namespace PetCompanion
             return false;
         }
 
-        // Plain asking the pet to come, read without the model. A stop word
-        // rules it out, and so does a question unless it also says please.
+        // Plain asking the pet to come, read without the model. A stop or carry
+        // word rules it out, and so does a question unless it also says please.
         internal static bool IsCome(string said)
         {
             if (string.IsNullOrEmpty(said)) return false;
             string s = said.ToLowerInvariant();
             // "Please" rescues a question. "can you come here please" is read as coming, but "can
             // you come here" is not.
-            return Has(s, ComeWords) && !Has(s, StopWords)
+            return Has(s, ComeWords) && !Has(s, StopWords) && !Has(s, CarryWords)
                 && (!Has(s, QuestionWords) || s.Contains("请") || s.Contains("please"));
         }
 

@@ -58,8 +58,8 @@ namespace PetCompanion
             return null;
         }
 
-        // Drain completed buffers into the PCM stream and requeue them.
-        internal void Pump()
+        // Drain completed buffers into the PCM stream and, unless told not to, requeue them.
+        internal void Pump(bool requeue = true)
         {
             if (_h == IntPtr.Zero) return;
             int hsz = Marshal.SizeOf(typeof(WaveHdr));
@@ -79,7 +79,7 @@ namespace PetCompanion
                     _pcm.Write(tmp, 0, tmp.Length);
                     w.Flags &= ~1u; w.BytesRecorded = 0;
                     Marshal.StructureToPtr(w, _hdr[i], false);
-                    waveInAddBuffer(_h, _hdr[i], hsz);
+                    if (requeue) waveInAddBuffer(_h, _hdr[i], hsz);
                 }
             }
         }
@@ -89,11 +89,12 @@ namespace PetCompanion
         {
             if (_h == IntPtr.Zero) return null;
             // The first Pump keeps buffers that were already complete. waveInReset then returns
-            // the partly filled ones as done, and the second Pump collects that tail.
+            // the partly filled ones as done, and the second Pump collects that tail without queueing
+            // them again, so none is left with the driver when they are unprepared and freed.
             Pump();
             int hsz = Marshal.SizeOf(typeof(WaveHdr));
             waveInReset(_h); // flushes the queued buffers as done
-            Pump();
+            Pump(false);
             for (int i = 0; i < Buffers; i++)
             {
                 // Headers are unprepared before their memory is freed, because the driver still

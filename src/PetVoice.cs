@@ -386,5 +386,9 @@ internal sealed class PetVoice
 		{
 			_tts.StopAndClearVoice();
 		}
+		if ((Object)(object)_cloud != (Object)null)
+		{
+			_cloud.Stop();
+		}
 	}
 }

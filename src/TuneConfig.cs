@@ -431,8 +431,8 @@ namespace PetCompanion
             int id = GUIUtility.GetControlID(FocusType.Passive);
             Anim.TryGetValue(id, out float t);
             // Unscaled time keeps the knob moving while the game is paused. At 9 per second, a
-            // full slide takes about 0.11 s.
-            t = Mathf.MoveTowards(t, on ? 1 : 0, Time.unscaledDeltaTime * 9f);
+            // full slide takes about 0.11 s; it moves on the repaint only, once a frame.
+            if (Event.current.type == EventType.Repaint) t = Mathf.MoveTowards(t, on ? 1 : 0, Time.unscaledDeltaTime * 9f);
             Anim[id] = t;
             // The returned value flips at once, and the knob catches up over the next frames.
             if (Click(hit)) on = !on;

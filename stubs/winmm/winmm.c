@@ -310,22 +310,8 @@ EXPORT int waveInUnprepareHeader(void *hwi, WAVEHDR *h, int size)
 {
     if (!hwi) return MMSYSERR_INVALHANDLE;
     if (!h || size < (int)sizeof(WAVEHDR)) return MMSYSERR_INVALPARAM;
-    Dev *d = hwi;
     pthread_mutex_lock(&lock);
-    int busy = (h->dwFlags & WHDR_INQUEUE) != 0;
-    if (busy && !d->started)
-    {
-        /* queued again after waveInReset (MicRec's last Pump does this): a stopped device lets go */
-        for (int i = 0; i < d->qn; i++)
-            if (d->queue[i] == h)
-            {
-                memmove(d->queue + i, d->queue + i + 1, sizeof(WAVEHDR *) * (d->qn - i - 1));
-                d->qn--;
-                break;
-            }
-        h->dwFlags &= ~WHDR_INQUEUE;
-        busy = 0;
-    }
+    int busy = (h->dwFlags & WHDR_INQUEUE) != 0;   /* a queued buffer must be returned first */
     if (!busy) h->dwFlags &= ~WHDR_PREPARED;
     pthread_mutex_unlock(&lock);
     return busy ? WAVERR_STILLPLAYING : MMSYSERR_NOERROR;
@@ -401,9 +387,8 @@ EXPORT int waveInClose(void *hwi)
     if (!d) return MMSYSERR_INVALHANDLE;
     stop_thread(d);
     pthread_mutex_lock(&lock);
-    /* While recording, buffers must be returned first (waveInReset); a stopped device's queue
-       is dropped without touching the headers, whose memory may already be freed. */
-    int busy = d->started && d->qn > 0;
+    /* Queued buffers must be returned first (waveInReset). */
+    int busy = d->qn > 0;
     if (!busy)
     {
         if (the_dev == d) the_dev = NULL;
