@@ -17,6 +17,7 @@ namespace PetCompanion
         /// </summary>
         private int _phase = 0;  // -1 no ledge, 1 walk over, 2 leap up, 3 up there, 4 down
         private float _phaseT;
+        private float _stay;     // how long to stand up there, rolled on arrival
 
         protected override void OnBegin() { _start = F.transform.position; _phase = FindLedge() ? 1 : -1; }
 
@@ -72,7 +73,7 @@ namespace PetCompanion
                     if (_phaseT > 0.25f && F.Grounded)
                     {
                         if (F.transform.position.y <= _start.y + 0.35f) return false; // missed — bale out rather than stand here wrongly
-                        _phase = 3; F.Brain?.OnClimbed(); _phaseT = 0f;
+                        _phase = 3; F.Brain?.OnClimbed(); _phaseT = 0f; _stay = Random.Range(3f, 5f);
                     }
                     else if (_phaseT > 3f) return false;
                     break;
@@ -80,7 +81,7 @@ namespace PetCompanion
                     Dest = null;
                     Speed = 0f;
                     FaceAt = null;
-                    if (_phaseT > Random.Range(3f, 5f)) { _phase = 4; _phaseT = 0f; }
+                    if (_phaseT > _stay) { _phase = 4; _phaseT = 0f; }
                     break;
                 default: // go back down and walk off
                     Dest = _start;

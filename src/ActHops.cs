@@ -17,7 +17,9 @@ namespace PetCompanion
             Speed = 0f;
             // _next starts at 0, so the first hop fires at once.
             if (T >= _next) { F.Jump(0.7f); _next = T + 0.75f; _left--; }
-            if (_left > 0 || !F.Grounded) return true;
+            // The 0.25 s grace after the last hop keeps the grounded state at take-off from
+            // counting as the landing.
+            if (_left > 0 || !F.Grounded || T < _next - 0.5f) return true;
             return false;
         }
     }

@@ -14,6 +14,7 @@ namespace PetCompanion
         private readonly GameObject _go;
         private readonly LineRenderer _line;
         private readonly Transform _origin;
+        private readonly Material _own;     // the fallback line's material, made here
         private bool _fresh = true;
         private Vector3 _smooth;
 
@@ -35,7 +36,7 @@ namespace PetCompanion
             // Shares the game beam's material rather than copying it. Without one, a plain purple
             // line is used.
             if (src != null) { _line.sharedMaterial = src.sharedMaterial; _line.widthCurve = src.widthCurve; _line.widthMultiplier = src.widthMultiplier; _line.textureMode = src.textureMode; _line.colorGradient = src.colorGradient; }
-            else { _line.widthMultiplier = 0.05f; _line.material = new Material(Shader.Find("Sprites/Default")) { color = new Color(0.7f, 0.4f, 1f, 0.9f) }; }
+            else { _line.widthMultiplier = 0.05f; _line.material = _own = new Material(Shader.Find("Sprites/Default")) { color = new Color(0.7f, 0.4f, 1f, 0.9f) }; }
             _line.enabled = false;
         }
 
@@ -72,7 +73,7 @@ namespace PetCompanion
         /// After this, Show does nothing, because the destroyed LineRenderer compares equal to
         /// null.
         /// </summary>
-        internal void Destroy() { if (_go != null) { Object.Destroy(_go); } }
+        internal void Destroy() { if (_go != null) { Object.Destroy(_go); } if (_own != null) { Object.Destroy(_own); } }
 
         private static Vector3 Bezier(float t, Vector3 a, Vector3 b, Vector3 c)
         {

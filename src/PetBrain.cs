@@ -763,6 +763,7 @@ internal class PetBrain : MonoBehaviour
     bool BeginCarry(float range, PetCarry.Kind prefer, out string result)
     {
         result = "refused: nothing to carry";
+        _lastRefuse = "carry_none";
         Transform owner = F.OwnerTransform();
         if (owner == null)
         {

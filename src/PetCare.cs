@@ -163,8 +163,8 @@ namespace PetCompanion
                 F.EndAct();
                 F.Stay(body, 0.9f);
                 F.Feel(Mood.Worried, 1f);
-                // Kneels for 0.45 s of every 0.9 s, a pumping motion.
-                F.Kneel(Mathf.Repeat(_phaseT, 0.9f) < 0.45f);
+                // Kneels for 0.45 s of every 0.9 s, a pumping motion, until the CPR time is up.
+                F.Kneel(_phaseT < _cprLen && Mathf.Repeat(_phaseT, 0.9f) < 0.45f);
                 _workT += Time.deltaTime;
                 // A work line every 2.4 s, but none in the final 0.8 s before the end.
                 if (_workT >= 2.4f && _phaseT < _cprLen - 0.8f)

@@ -10,6 +10,7 @@ internal sealed class PetChain
 {
     private readonly GameObject _go;
     private readonly LineRenderer _line;
+    private readonly Material _mat;
     private const int Points = 18;
 
     internal PetChain()
@@ -28,7 +29,7 @@ internal sealed class PetChain
                  Shader.Find("Unlit/Color");
         if (sh != null)
         {
-            _line.material = new Material(sh);
+            _line.material = _mat = new Material(sh);
         }
 
         var g = new Gradient();
@@ -86,6 +87,11 @@ internal sealed class PetChain
         if (_go != null)
         {
             Object.Destroy(_go);
+        }
+
+        if (_mat != null)
+        {
+            Object.Destroy(_mat);
         }
     }
 }

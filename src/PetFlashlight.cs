@@ -246,6 +246,9 @@ internal sealed class PetFlashlight : MonoBehaviour
         if (!wanted && quick && _st > St.Hidden && _st < St.Idle)
         {
             _st = St.Idle;
+            // The cut swing and light curve start from their beginning next time.
+            _introRot = 0f;
+            _lightOn = 0f;
         }
 
         Step(wanted, quick, dt);

@@ -2253,6 +2253,8 @@ internal class PetFollower : MonoBehaviour
 
     private void UpdateAnimators(float planar)
     {
+        // Read once, so every animator gets the falling trigger.
+        bool wasFalling = _wasFalling;
         foreach (KeyValuePair<Animator, Dictionary<string, AnimatorControllerParameterType>> parameters in _anims)
         {
             Animator a = parameters.Key;
@@ -2274,7 +2276,7 @@ internal class PetFollower : MonoBehaviour
             SetBool(a, ps, "Crouching", ducked || crawling);
             SetBool(a, ps, "Crawling", crawling);
             bool falling = !Grounded && _vy < -1f;
-            if (falling && !_wasFalling && ps.TryGetValue("FallingImpulse", out AnimatorControllerParameterType ft) && ft == AnimatorControllerParameterType.Trigger)
+            if (falling && !wasFalling && ps.TryGetValue("FallingImpulse", out AnimatorControllerParameterType ft) && ft == AnimatorControllerParameterType.Trigger)
             {
                 a.SetTrigger("FallingImpulse");
             }
@@ -3358,10 +3360,12 @@ internal class PetFollower : MonoBehaviour
     private bool PickRoam(Vector3 pos)
     {
         Transform owner = Owner != null ? Owner.transform : null;
+        // The spot just visited is kept out of this pick.
+        Interests.Spot last = _roamSpot;
         _roamSpot = null;
         if (Random.value < 0.3f)
         {
-            Interests.Spot spot = Interests.Pick(pos, 25f, false, transform, owner, _roamSpot);
+            Interests.Spot spot = Interests.Pick(pos, 25f, false, transform, owner, last);
             if (spot != null)
             {
                 float away = spot.Kind == 2 || spot.Kind == 3 ? 1.6f : 2.2f;

@@ -105,8 +105,8 @@ internal sealed class PetMood
 
     private void Lift(Mood m, float to, float dt)
     {
-        // Raises the level by 0.12 per second of dt and stops at `to`. It never lowers a level
-        // that is already higher.
-        if (_level[(int)m] < to) _level[(int)m] = Mathf.Min(to, _level[(int)m] + dt * 0.12f);
+        // Raises the level by 0.12 per second of dt on top of what Tick's decay took, and stops at
+        // `to`. It never lowers a level that is already higher.
+        if (_level[(int)m] < to) _level[(int)m] = Mathf.Min(to, _level[(int)m] + dt * (0.12f + Fade[(int)m]));
     }
 }

@@ -82,7 +82,8 @@ internal static class PetPit
         {
             if (h == null || !h.isActiveAndEnabled) continue;
             var c = h.GetComponent<Collider>();
-            if (c == null) continue;
+            // A disabled collider has empty bounds at the origin.
+            if (c == null || !c.enabled) continue;
             var b = c.bounds;
             Vector3 f = b.center;
             // Uses x/z Manhattan distance to the bounds centre. An offset of (2, 2) measures 4.

@@ -46,7 +46,9 @@ namespace PetCompanion
                     F.Brain.OnHeldLook();
                 }
             }
-            if (_held == null) return;
+            // A plain reference test: the engine's == calls a destroyed item null, and that one
+            // still has its loss to report below.
+            if ((object)_held == null) return;
             // After release the item is watched for up to 6s, so a hit right after dropping it
             // still counts.
             if (cur != _held && Time.time - _heldAt > 6f) { _held = null; return; }

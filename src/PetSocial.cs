@@ -78,7 +78,7 @@ namespace PetCompanion
             // stretch the arm a little when the head is further away
             float gap = Mathf.Clamp01((Vector3.Distance(cam.transform.position, target) - 0.8f) / 2f);
             float reach = gap * 0.5f;
-            bone.localScale = new Vector3(1f, 1f, bone.localScale.z + reach * weight);
+            bone.localScale = new Vector3(1f, 1f, 1f + reach * weight);
         }
 
         private void Held()

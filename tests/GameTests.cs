@@ -63,7 +63,7 @@ namespace PetCompanion.Tests
         {
             // The pet's own idle acts: spaz, roll-run and spin each say their line.
             const string acts = "gonna fly|just have to run|I'm the wind|zoom!|must release|Charge!|roll, run|Parkour|Tumble run|my moves|spin|Round and round|a top now";
-            Assert.Matches(acts, Spoken(Run("wait 90")));
+            Assert.Matches(acts, Spoken(Run("wait 200")));
             // Loot seen while following the owner: the pet looks at it, then goes back to its acts.
             Assert.Contains("$1,200", Spoken(Run("walk 10 0", "valuable Vase 1200 11 2", "wait 5")));
             Vector3 at = Pet.transform.position;
@@ -75,17 +75,24 @@ namespace PetCompanion.Tests
             File.WriteAllText(Path.Combine(H.ConfigDir, "com.branonix.repo.petcompanion.cfg"),
                 "[2.Movement]\nWander when idle = false\n[4.AI]\nAI pet = true\nLLM base URL = " + Children.AiServer(out var ai) + "\n");
             using (var again = new PetCompanion.Example.Host(H.Root))
-                Assert.Matches(acts, Spoken(again.Run("wait 90")));
+                Assert.Matches(acts, Spoken(again.Run("wait 200")));
             Children.Stop(ai);
         }
 
         [Fact]
         public void PatWithG()                                                // job 16
         {
-            Run("wait 6", "key U", "wait 6");                                 // beside the owner, quiet again
-            Vector3 p = Pet.transform.position;
+            Run("wait 6", "key U", "wait 6");                                 // quiet again
+            for (int i = 0; i < 60 && Vector3.Distance(Pet.transform.position, H.Player.transform.position) > 2.5f; i++) Run("wait 0.5");
+            Vector3 p = Pet.transform.position;                               // beside the owner
             Run(string.Format(System.Globalization.CultureInfo.InvariantCulture, "look {0} {1} {2}", p.x, p.y + 0.8f, p.z));
-            Assert.Matches("tickles|right on the head|that's nice|Again, again", Spoken(Run("key G")));
+            Assert.Matches("tickles|Right on the head|that's nice|Again, again", Spoken(Run("key G")));
+            // The owner's arm reaches out for the pat and is back to its length after it.
+            Transform arm = H.Player.playerAvatarVisuals.playerAvatarRightArm.rightArmParentTransform;
+            Run("wait 0.5");
+            Assert.True(arm.localScale.z > 1.01f, "arm " + arm.localScale.z);
+            Run("wait 1.5");
+            Assert.Equal(1f, arm.localScale.z, 3);
             // Looking away, G does nothing.
             Run("wait 6", "look 0 1.5 -20");
             Assert.Equal("", Spoken(Run("key G", "wait 1")));

@@ -80,7 +80,8 @@ namespace PetCompanion.Tests
         [Fact]
         public void F8HidesAndShowsTheInfoTags()
         {
-            Assert.Matches(@"Box 'Player  \d+m\\n\w+  \|  Player'", Run("wait 1", "screen"));
+            // Quiet company beside the owner shows as happy.
+            Assert.Matches(@"Box 'Player  \d+m\\nhappy  \|  Player'", Run("wait 2", "screen"));
             string off = Run("key F8", "screen");
             Assert.Contains("Label 'Pet labels: off'", off);
             Assert.DoesNotContain("Box 'Player  ", off);

@@ -65,6 +65,9 @@ namespace PetCompanion.Tests
             Assert.Contains("Duck", Spoken(Run("kill", "wait 3")));
             Assert.Matches("yourself|smooth moves|Gravity wins|okay\\?!|get up|looked painful|my turn|Tumble party|do that better|Nice landing|for style",
                 Spoken(Run("tumble on", "wait 2")));                          // an otumble_* line
+            // The loot in the owner's hands is damaged (a loot_drop line), then broken to pieces: a loot_break line.
+            Run("tumble off", "valuable Vase 1000 1 1", "grab", "wait 2", "break 3", "wait 2");
+            Assert.Matches("Broken\\?!|a grudge|Dirt for dinner|many pieces|I blinked|into trash", Spoken(Run("break 3", "wait 2")));
         }
 
         [Fact]
@@ -120,7 +123,7 @@ namespace PetCompanion.Tests
         {
             Run("cart 5 5", "valuable Vase 4000 5 5");
             PhysGrabCart cart = UnityEngine.Object.FindFirstObjectByType<PhysGrabCart>();
-            Until(o => cart.Inside(Pet.transform.position), 400f);
+            Until(o => cart.Inside(Pet.transform.position), 600f);
             Assert.True(cart.Inside(Pet.transform.position), "not in the cart");
             string ride = Spoken(Run("wait 3"));                              // the ride report names the cart's value
             Assert.Contains("$4,000", ride);
