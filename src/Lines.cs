@@ -1,7 +1,7 @@
 namespace PetCompanion
 {
     /// <summary>Player-facing lines, in English and Chinese.</summary>
-    internal static class Lines
+    internal static partial class Lines
     {
         /// <summary>
         /// Each call merges keys for one language code. Looking runs after English and Chinese,
@@ -18,22 +18,22 @@ namespace PetCompanion
             MoreEnglish();
             MoreChinese();
             Looking();
-            // The numbered catalogs are registered in numeric order, after this file's own lines.
-            Lines2.Register();
-            Lines3.Register();
-            Lines4.Register();
-            Lines5.Register();
-            Lines6.Register();
-            Lines7.Register();
-            Lines8.Register();
-            Lines9.Register();
-            Lines10.Register();
-            Lines11.Register();
-            Lines12.Register();
-            Lines13.Register();
-            Lines14.Register();
-            Lines15.Register();
-            Lines16.Register();
+            // The other catalogs follow, after this file's own lines, in this order.
+            RegisterReactions();
+            RegisterFindHoldMood();
+            RegisterHurt();
+            RegisterEvents();
+            RegisterMenu();
+            RegisterCartShop();
+            RegisterCarryChat();
+            RegisterCallWarp();
+            RegisterHandover();
+            RegisterSmash();
+            RegisterOutfit();
+            RegisterPit();
+            RegisterSettingsMonsters();
+            RegisterModels();
+            RegisterPlayers();
         }
 
         private static void Looking()

@@ -1,13 +1,13 @@
 namespace PetCompanion;
 
 // Reaction and bond lines.
-internal static class Lines2
+internal static partial class Lines
 {
     /// <summary>
     /// Runs the first Chinese batch, the English batch, then a second Chinese batch. The two
     /// Chinese batches register different keys, so neither batch's order decides a shared key.
     /// </summary>
-    internal static void Register()
+    internal static void RegisterReactions()
     {
         ReactionsZh();
         ReactionsEn();

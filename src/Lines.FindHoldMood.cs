@@ -1,13 +1,13 @@
 namespace PetCompanion;
 
 // Carry / valuable / mood-HUD lines.
-internal static class Lines3
+internal static partial class Lines
 {
     /// <summary>
     /// Runs finds, then carrying, then labels. No key repeats across these batches within one
     /// language.
     /// </summary>
-    internal static void Register()
+    internal static void RegisterFindHoldMood()
     {
         FindZh();
         FindEn();

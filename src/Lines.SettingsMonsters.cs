@@ -3,12 +3,12 @@ using BepInEx.Configuration;
 namespace PetCompanion;
 
 // Language, move-mode and AI chat menu lines, plus lines for playing with monsters.
-internal static class Lines14
+internal static partial class Lines
 {
     /// <summary>
     /// Menu text, movement-mode text and AI-chat text share this method with the monster lines.
     /// </summary>
-    internal static void Register()
+    internal static void RegisterSettingsMonsters()
     {
         // Several pairs share one line, as with "ui_t6", "Settings", "ui_uilang", "Menu language".
         // A dropped or extra string shifts every later pair, turning keys into text and text into

@@ -3,12 +3,12 @@ using BepInEx.Configuration;
 namespace PetCompanion;
 
 // Dialogue and menu text for the 3D-model (TV) feature.
-internal static class Lines15
+internal static partial class Lines
 {
     /// <summary>
     /// 3D-model menu text plus the line shown when a character fails to load.
     /// </summary>
-    internal static void Register()
+    internal static void RegisterModels()
     {
         // vrm_fail takes the character in {0}. ui_vrm_none lists the accepted kinds: .vrm, .glb
         // and a folder holding a .pmx with its pictures.

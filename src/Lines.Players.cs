@@ -3,12 +3,12 @@ using BepInEx.Configuration;
 namespace PetCompanion;
 
 // Lines for the players list and the model groups.
-internal static class Lines16
+internal static partial class Lines
 {
     /// <summary>
     /// Player-list text and the labels for the two model groups.
     /// </summary>
-    internal static void Register()
+    internal static void RegisterPlayers()
     {
         // ui_pl_you and ui_aichat_you are separate keys with the same text, so changing one leaves
         // the other as it is.

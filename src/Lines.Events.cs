@@ -4,7 +4,7 @@ namespace PetCompanion;
 /// idle and panic chatter, crates, tumbles and greetings. One language may be merged in several
 /// batches, as zh is here.
 /// </summary>
-internal static class Lines5 { internal static void Register() {
+internal static partial class Lines { internal static void RegisterEvents() {
  // Each array alternates key and text, so a missing or doubled entry shifts every later text onto
  // the wrong key. Inside a text, '|' separates the alternatives, so no line can hold a literal
  // '|'. <n> is a plain token, not a numbered slot, so string.Format leaves it untouched.

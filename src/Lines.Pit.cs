@@ -3,13 +3,13 @@ using BepInEx.Configuration;
 namespace PetCompanion;
 
 // Dialogue for the pit trap, in English and Chinese.
-internal static class Lines13
+internal static partial class Lines
 {
     /// <summary>
     /// Registers the same seven pit keys in both languages, so any one of them can be looked up in
     /// either language.
     /// </summary>
-    internal static void Register()
+    internal static void RegisterPit()
     {
         // Arguments after the language code alternate key, then text. Each text holds several
         // lines separated by '|', so a line itself must not contain '|'. Pieces joined with + keep

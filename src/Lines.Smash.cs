@@ -3,9 +3,9 @@ namespace PetCompanion
     /// <summary>
     /// Template catalog only: one line with a pool of variants for each throw.
     /// </summary>
-    internal static class Lines11
+    internal static partial class Lines
     {
-        internal static void Register()
+        internal static void RegisterSmash()
         {
             // One key with three variants, one used per throw, with "<n>" as in the other carry
             // lines.

@@ -1,12 +1,12 @@
 namespace PetCompanion;
 
 // Hurt lines.
-internal static class Lines4
+internal static partial class Lines
 {
     /// <summary>
     /// Registers English, then Chinese, and each batch holds the same six keys.
     /// </summary>
-    internal static void Register()
+    internal static void RegisterHurt()
     {
         HurtEn();
         HurtZh();

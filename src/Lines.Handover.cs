@@ -3,9 +3,9 @@ namespace PetCompanion
     /// <summary>
     /// Template catalog only: lines for handing carried loot to a player.
     /// </summary>
-    internal static class Lines10
+    internal static partial class Lines
     {
-        internal static void Register()
+        internal static void RegisterHandover()
         {
             // "<n>" is a separate token from the {0} placeholders used in other lines; keep it
             // exactly as written in both languages. The third carry_ground variant states ten

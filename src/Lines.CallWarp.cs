@@ -3,13 +3,13 @@ using UnityEngine;
 namespace PetCompanion
 {
     // 召唤（call）和传送（warp）的台词（英文与中文），合并进语言表。
-    internal static class Lines9
+    internal static partial class Lines
     {
         /// <summary>
         /// Adds the call (summon) and warp (teleport) lines for "en" and "zh". Every text here has
         /// four variants split by '|'.
         /// </summary>
-        internal static void Register()
+        internal static void RegisterCallWarp()
         {
             {
                 // Only call_ok and call_arrive contain the token <n>, and they use it instead of a

@@ -2,7 +2,7 @@ namespace PetCompanion;
 /// <summary>
 /// Settings menu labels. They are not spoken, so they contain no '|' alternatives and no &lt;n&gt;.
 /// </summary>
-internal static class Lines6 { internal static void Register() {
+internal static partial class Lines { internal static void RegisterMenu() {
  // Numbered suffixes mark positions. ui_t0 to ui_t5 are the six tabs in order, and ui_m0 to ui_m2
  // are the three event modes, so swapping texts moves labels. In ui_foot, {0} is the menu key's
  // name. In ui_t_played, {0} is the clip length in seconds. ui_h_other ends in a colon because the

@@ -3,9 +3,9 @@ namespace PetCompanion
     /// <summary>
     /// Template catalog only: lines for the pet's own outfit page.
     /// </summary>
-    internal static class Lines12
+    internal static partial class Lines
     {
-        internal static void Register()
+        internal static void RegisterOutfit()
         {
             // Menu text, each key a single variant with no '|'. The "_d" key is the description
             // shown for ui_outfit_row. ui_outfit_wait is the message for when the page cannot open

@@ -3,7 +3,7 @@ namespace PetCompanion;
 /// Cart and shop remarks. Because the slots are numbered, a translation can reorder values; the zh
 /// cart_mid puts {1} before {0}.
 /// </summary>
-internal static class Lines7 { internal static void Register() {
+internal static partial class Lines { internal static void RegisterCartShop() {
  // In cart lines, {0} is the value held and {1} the item count. By the wording, shop_short takes
  // the item, the shortfall and the money held: an item costing 5000 with 3000 held gives {1} =
  // 2000. shop_two takes two items, their total and what remains: items of 1200 and 800 with 5000

@@ -3,13 +3,13 @@ using UnityEngine;
 namespace PetCompanion
 {
     // 搬运、碰撞、凝视和宠物聊天的台词（英文与中文），合并进语言表。
-    internal static class Lines8
+    internal static partial class Lines
     {
         /// <summary>
         /// Adds the carrying, staring and pet-chat texts for "en" and "zh". Each bare block wraps
         /// one Merge call. The blocks only group the calls and share no state.
         /// </summary>
-        internal static void Register()
+        internal static void RegisterCarryChat()
         {
             {
                 // This key is merged on its own here. Its zh text is in the first zh carry block
