@@ -186,10 +186,9 @@ namespace PetCompanion
             // Lookup order is the Lang.TryGet entry, then the row's own text when inPicker, else
             // English. With Japanese selected, the interface not in Japanese and no entry found,
             // the English text is shown.
-            object t = Lang.TryGet(prefix + r.Id)
-                ?? (inPicker ? (object)own[lang]
-                             : (object)own[0]);
-            return (string)t;
+            return Lang.TryGet(prefix + r.Id)
+                ?? (inPicker ? own[lang]
+                             : own[0]);
         }
 
         /// <summary>
