@@ -344,14 +344,14 @@ namespace PetCompanion
             if (focused) Ime.Want(r);
             // This must come directly before the TextField or TextArea call that takes the name.
             GUI.SetNextControlName(name);
-            var value2 = multi ? GUI.TextArea(r, value ?? "", style) : GUI.TextField(r, value ?? "", style);
+            var edited = multi ? GUI.TextArea(r, value ?? "", style) : GUI.TextField(r, value ?? "", style);
             var e = Event.current;
             // Only single-line fields submit on Enter, because a text area needs Enter for new
             // lines. Dropping focus ends typing, and using the event stops anything else from
             // reacting to it.
             if (!multi && focused && e.type == EventType.KeyDown && (e.keyCode == KeyCode.Return || e.keyCode == KeyCode.KeypadEnter))
             { Submitted = name; GUI.FocusControl(null); e.Use(); }
-            return value2;
+            return edited;
         }
 
         /// <summary>Click, then press a key to bind it: Escape keeps the old one, Backspace or Delete clears it.</summary>
