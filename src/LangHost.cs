@@ -20,7 +20,7 @@ namespace PetCompanion
         /// <summary>
         /// Null until Init runs; Apply returns at once while it is null.
         /// </summary>
-        private static ConfigFile _c;
+        private static ConfigFile _cfg;
         /// <summary>
         /// Maps a setting id to the entry B bound for it. Apply renames only these entries, and
         /// binding the same id again replaces the tracked entry.
@@ -37,7 +37,7 @@ namespace PetCompanion
         /// <summary>Call before any B() so orphaned values are still readable.</summary>
         public static void Init(ConfigFile c)
         {
-            _c = c;
+            _cfg = c;
             // The selectors use a fixed key under section text 0, so their names never depend on
             // the language and Apply never renames them.
             Lang.Cur = c.Bind(ConfigText.LanguageSection[0], "Language", "Auto",
@@ -74,7 +74,7 @@ namespace PetCompanion
             // Looked up before Bind, because binding removes the orphan stored under the exact
             // current name.
             var saved = FindSaved(r);
-            var e = _c.Bind(Safe(r.Sec[lang]), Safe(r.Name[lang]), def, new ConfigDescription(r.Desc[lang], range));
+            var e = _cfg.Bind(Safe(r.Sec[lang]), Safe(r.Name[lang]), def, new ConfigDescription(r.Desc[lang], range));
             Map[id] = e;
             // A stored string that does not parse for T is ignored, and the entry keeps its value.
             if (saved != null) { try { e.SetSerializedValue(saved); } catch { } }
@@ -96,7 +96,7 @@ namespace PetCompanion
         {
             try
             {
-                var orphans = GetMember(_c, "OrphanedEntries") as System.Collections.IDictionary;
+                var orphans = GetMember(_cfg, "OrphanedEntries") as System.Collections.IDictionary;
                 if (orphans == null) { return null; }
                 string hit = null;
                 foreach (DictionaryEntry kv in orphans)
@@ -124,11 +124,11 @@ namespace PetCompanion
         {
             try
             {
-                var orphans = GetMember(_c, "OrphanedEntries") as System.Collections.IDictionary;
+                var orphans = GetMember(_cfg, "OrphanedEntries") as System.Collections.IDictionary;
                 // Emptied before Save so names in other languages and legacy names are not written
                 // back. After this, FindSaved and Saved find nothing.
                 if (orphans != null) { orphans.Clear(); }
-                _c.Save();
+                _cfg.Save();
             }
             catch (Exception e) { Plugin.Log.LogWarning("Config cleanup: " + e.Message); }
         }
@@ -154,7 +154,7 @@ namespace PetCompanion
 
         private static void Apply()
         {
-            if (_c == null) { return; }
+            if (_cfg == null) { return; }
             try
             {
                 // Recorded first, so Tick does not call Apply again for this index even when a
@@ -175,7 +175,7 @@ namespace PetCompanion
 
                 // Rebuild the settings table under the new definitions
                 // (REPO reads entries from there).
-                var table = GetMember(_c, "Entries") as System.Collections.IDictionary;
+                var table = GetMember(_cfg, "Entries") as System.Collections.IDictionary;
                 if (table != null)
                 {
                     // The table is keyed by definition, so after renaming the old keys are stale
@@ -187,14 +187,14 @@ namespace PetCompanion
                 }
                 else { Plugin.Log.LogWarning("ConfigFile.Entries not found, config menu texts may not switch"); }
 
-                var orphans = GetMember(_c, "OrphanedEntries") as System.Collections.IDictionary;
+                var orphans = GetMember(_cfg, "OrphanedEntries") as System.Collections.IDictionary;
                 if (orphans != null)
                 {
                     // Drops values stored under the previous names, so Save writes each setting
                     // once, under its new name.
                     orphans.Clear();
                 }
-                _c.Save();
+                _cfg.Save();
 
                 // Rebuild the page, but not now: ApplyInternal clears _config.Entries
                 // and rebinds the same keys, and sorting the list while it is being
