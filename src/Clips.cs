@@ -46,16 +46,16 @@ namespace PetCompanion
                 c.Fps = br.ReadSingle();
                 c.Speed = br.ReadSingle();
                 c.Frames = br.ReadInt32();
-                c.F = new float[c.Frames * 46];
+                c.F = new float[c.Frames * Clip.N];
                 for (int i = 0; i < c.F.Length; i++) c.F[i] = br.ReadSingle();
                 // derived: the mean hips offset and the mean foot spacing
                 float sx = 0, sd = 0;
                 for (int i = 0; i < c.Frames; i++)
                 {
-                    sx += c.F[i * 46 + 1];
+                    sx += c.F[i * Clip.N + 1];
                     // Half the gap between values 18 and 21, so 0.1 and -0.1 give 0.1.
-                    sd += (c.F[i * 46 + 18]
-                         - c.F[i * 46 + 21]) * 0.5f;
+                    sd += (c.F[i * Clip.N + 18]
+                         - c.F[i * Clip.N + 21]) * 0.5f;
                 }
                 // With zero frames both means come out NaN, since float division by zero does not
                 // throw.
