@@ -15,7 +15,7 @@ namespace PetCompanion
         internal float HipsMean  = 1f;
         internal float FootX     = 0.05f;
         internal int Frames;
-        internal float[] F;
+        internal float[] Values;
 
         internal float Duration { get { return this.Frames / this.Fps; } }
 
@@ -41,7 +41,7 @@ namespace PetCompanion
             }
             for (int i = 0; i < N; i++)
             {
-                to[i] = this.F[a * N + i] + (this.F[b * N + i] - this.F[a * N + i]) * f;
+                to[i] = this.Values[a * N + i] + (this.Values[b * N + i] - this.Values[a * N + i]) * f;
             }
         }
     }

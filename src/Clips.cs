@@ -46,21 +46,21 @@ namespace PetCompanion
                 c.Fps = br.ReadSingle();
                 c.Speed = br.ReadSingle();
                 c.Frames = br.ReadInt32();
-                c.F = new float[c.Frames * Clip.N];
-                for (int i = 0; i < c.F.Length; i++) c.F[i] = br.ReadSingle();
+                c.Values = new float[c.Frames * Clip.N];
+                for (int i = 0; i < c.Values.Length; i++) c.Values[i] = br.ReadSingle();
                 // derived: the mean hips offset and the mean foot spacing
-                float sx = 0, sd = 0;
+                float hipsSum = 0, footSum = 0;
                 for (int i = 0; i < c.Frames; i++)
                 {
-                    sx += c.F[i * Clip.N + 1];
+                    hipsSum += c.Values[i * Clip.N + 1];
                     // Half the gap between values 18 and 21, so 0.1 and -0.1 give 0.1.
-                    sd += (c.F[i * Clip.N + 18]
-                         - c.F[i * Clip.N + 21]) * 0.5f;
+                    footSum += (c.Values[i * Clip.N + 18]
+                         - c.Values[i * Clip.N + 21]) * 0.5f;
                 }
                 // With zero frames both means come out NaN, since float division by zero does not
                 // throw.
-                c.HipsMean = sx / c.Frames;
-                c.FootX = sd / c.Frames;
+                c.HipsMean = hipsSum / c.Frames;
+                c.FootX = footSum / c.Frames;
                 // A repeated name keeps the later clip.
                 _all[c.Name] = c;
             }
