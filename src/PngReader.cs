@@ -40,18 +40,18 @@ namespace PetCompanion
             Info info = Parse(d);
             w = info != null ? info.W : 0;
             h = info != null ? info.H : 0;
-            int bpp = info != null ? Channels(info.Type) : 0;
+            int channels = info != null ? Channels(info.Type) : 0;
             // The 8192 limit keeps sizes within int. At 16-bit RGBA the stride is 65536 bytes, so
             // the raw buffer is (65536 + 1) * 8192, about 537 million. Palettes are only accepted
             // at 8 bits, and IDAT must hold more than its 2-byte zlib header.
-            if (bpp == 0 || w <= 0 || h <= 0 || w > 8192 || h > 8192
+            if (channels == 0 || w <= 0 || h <= 0 || w > 8192 || h > 8192
                 || (info.Depth != 8 && info.Depth != 16) || (info.Type == 3 && info.Depth != 8)
                 || info.Idat.Length < 3)
             {
                 return null;
             }
             // Bytes per pixel; for example, 16-bit RGBA gives 4 * 16 / 8 = 8.
-            int bytes = bpp * info.Depth / 8;
+            int bytes = channels * info.Depth / 8;
             int stride = w * bytes;
             // Each row is preceded by its filter-type byte.
             byte[] raw = new byte[(stride + 1) * h];
