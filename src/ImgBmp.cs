@@ -31,7 +31,7 @@ namespace PetCompanion
                 throw new NotSupportedException("this kind of BMP (compression " + comp
                     + ", " + w + "x" + h + ")");
             // the green mask right after a 40-byte header says 5-6-5
-            bool mask = comp == 3 && d.Length >= 66 &&
+            bool green6 = comp == 3 && d.Length >= 66 &&
                 BitConverter.ToInt32(d, 58) == 0x07E0;
             int[] pal = Palette(d, 14 + dib, bpp, used);
             // Rows are padded to whole 4-byte words. For example, w=3 at 24 bits gives
@@ -48,7 +48,7 @@ namespace PetCompanion
                 int row = at + (signedH < 0 ? h - 1 - y : y) * stride;
                 for (int x = 0; x < w; x++)
                 {
-                    int c = Pixel(d, row, x, bpp, pal, mask);
+                    int c = Pixel(d, row, x, bpp, pal, green6);
                     int o = (y * w + x) * 4;
                     px[o] = (byte)(c >> 16); px[o + 1] = (byte)(c >> 8); px[o + 2] = (byte)c;
                     px[o + 3] = (byte)(c >> 24);
@@ -87,9 +87,9 @@ namespace PetCompanion
                 case 16: int p = row + x * 2, v = d[p] | d[p + 1] << 8;
                         // Each 5-bit channel is stretched to 0..255: 31 gives 255 and 16 gives
                         // 131. Without the 5-6-5 mask the layout is read as 5-5-5.
-                        int g = green6 ? (v >> 11 & 31) * 255 / 31 : (v >> 10 & 31) * 255 / 31;
-                        int gg = green6 ? (v >> 5 & 63) * 255 / 63 : (v >> 5 & 31) * 255 / 31;
-                        return unchecked((int)0xFF000000) | g << 16 | gg << 8 | (v & 31) * 255 / 31;
+                        int red = green6 ? (v >> 11 & 31) * 255 / 31 : (v >> 10 & 31) * 255 / 31;
+                        int green = green6 ? (v >> 5 & 63) * 255 / 63 : (v >> 5 & 31) * 255 / 31;
+                        return unchecked((int)0xFF000000) | red << 16 | green << 8 | (v & 31) * 255 / 31;
                 case 24: int q = row + x * 3;
                         return unchecked((int)0xFF000000) | d[q + 2] << 16 | d[q + 1] << 8 | d[q];
                 case 32: int r = row + x * 4;
