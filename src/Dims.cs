@@ -14,7 +14,7 @@ namespace PetCompanion
         internal float Leg { get { return L1 + L2; } }
 
         internal float HipsY = 0.97f, AnkleY = 0.06f, ThighY = 0.92f, L1 = 0.43f, L2 = 0.43f,
-                       HipHalf = 0.09f, FootHalf = 0.1f, U = 0.30f, F = 0.30f, ShHalf = 0.17f,
+                       HipHalf = 0.09f, FootHalf = 0.1f, UpperArmLen = 0.30f, ForearmLen = 0.30f, ShHalf = 0.17f,
                        ShoulderY = 1.45f, TorsoLen = 0.60f;
     }
 }

@@ -244,8 +244,8 @@ namespace PetCompanion {
         L1 = (Dist("rightUpperLeg", "rightLowerLeg") + Dist("leftUpperLeg", "leftLowerLeg")) * .5f,
         L2 = (Dist("rightLowerLeg", "rightFoot") + Dist("leftLowerLeg", "leftFoot")) * .5f,
         HipHalf = Mathf.Max(.02f, Mathf.Abs(rHip.x - lHip.x) * .5f),
-        U = (Dist("rightUpperArm", "rightLowerArm") + Dist("leftUpperArm", "leftLowerArm")) * .5f,
-        F = (Dist("rightLowerArm", "rightHand") + Dist("leftLowerArm", "leftHand")) * .5f,
+        UpperArmLen = (Dist("rightUpperArm", "rightLowerArm") + Dist("leftUpperArm", "leftLowerArm")) * .5f,
+        ForearmLen = (Dist("rightLowerArm", "rightHand") + Dist("leftLowerArm", "leftHand")) * .5f,
       };
       // Each companion gets its own seed, so two of them do not move in step.
       _mg = new MotionGen(_dims, UnityEngine.Random.Range(1, 99999));
@@ -262,7 +262,7 @@ namespace PetCompanion {
         _palmRest[side] = R.InverseTransformDirection(Palm(side == 0 ? "right" : "left"));
       CacheBones();
       Plugin.Log.LogInfo("Motion: legs " + _dims.L1.ToString("F2") + "+" + _dims.L2.ToString("F2")
-        + ", arms " + _dims.U.ToString("F2") + "+" + _dims.F.ToString("F2")
+        + ", arms " + _dims.UpperArmLen.ToString("F2") + "+" + _dims.ForearmLen.ToString("F2")
         + ", hip height " + _dims.HipsY.ToString("F2") + " (rig units)");
     }
     Quaternion RestRot(string n) { Quaternion q; return _rest.TryGetValue(n, out q) ? q : Quaternion.identity; }
