@@ -32,7 +32,7 @@ namespace PetCompanion {
     MotionGen _mg;
     Dims _dims;
     Vector3 _origin, _hipsRest, _ankleOff0, _ankleOff1;
-    readonly Vector3[] _dUp = new Vector3[2], _dLo = new Vector3[2], _dTh = new Vector3[2], _dSh = new Vector3[2];
+    readonly Vector3[] _dUp = new Vector3[2], _dLo = new Vector3[2], _dThigh = new Vector3[2], _dShin = new Vector3[2];
     readonly Vector3[] _palmRest = new Vector3[2];
     // Bones cached once instead of looked up every frame.
     readonly Transform[] _bSh = new Transform[2], _bUa = new Transform[2], _bLa = new Transform[2];
@@ -83,14 +83,14 @@ namespace PetCompanion {
     static bool Bend(Transform b, Transform prev, Transform next, Vector3 palm, float deg) {
       // The direction is taken toward the next segment, else from the previous one; the tip has no
       // next, so it uses the previous one.
-      Vector3 c = next != null ? next.position - b.position : prev != null ? b.position - prev.position : Vector3.zero;
-      Vector3 target = Vector3.Cross(c, palm);
-      if (deg <= 0f || c.sqrMagnitude < 1e-10f || target.sqrMagnitude < 1e-8f) return false;
-      target.Normalize();
+      Vector3 dir = next != null ? next.position - b.position : prev != null ? b.position - prev.position : Vector3.zero;
+      Vector3 axis = Vector3.Cross(dir, palm);
+      if (deg <= 0f || dir.sqrMagnitude < 1e-10f || axis.sqrMagnitude < 1e-8f) return false;
+      axis.Normalize();
       // A cross has no sign of its own: take the one that turns down into the palm.
-      if (Vector3.Dot(Quaternion.AngleAxis(10f, target) * c, palm) < Vector3.Dot(c, palm)) target = -target;
+      if (Vector3.Dot(Quaternion.AngleAxis(10f, axis) * dir, palm) < Vector3.Dot(dir, palm)) axis = -axis;
       // The world axis is moved into the bone's own frame because it multiplies localRotation.
-      b.localRotation *= Quaternion.AngleAxis(deg, Quaternion.Inverse(b.rotation) * target);
+      b.localRotation *= Quaternion.AngleAxis(deg, Quaternion.Inverse(b.rotation) * axis);
       return true;
     }
     // Records each eye's rest rotation and the rig's up and right axes in its own frame.
@@ -166,15 +166,15 @@ namespace PetCompanion {
     void Adopt() {
       // Only models without Pmx are regrouped.
       if (_m.Pmx != null) return;
-      var raised = new List<Transform>();
-      foreach (string k in Names) { Transform t = _m.Bone(k); if (t != null) raised.Add(t); }
+      var humanBones = new List<Transform>();
+      foreach (string k in Names) { Transform t = _m.Bone(k); if (t != null) humanBones.Add(t); }
       foreach (Transform tr in _m.Nodes) {
         Transform p = tr.parent;
-        if (p == null || !raised.Contains(p) || raised.Contains(tr) ||
+        if (p == null || !humanBones.Contains(p) || humanBones.Contains(tr) ||
             tr.childCount == 0 || tr.GetComponentInChildren<Renderer>() != null) continue;
         Transform best = p;
         float bestd = (Local(tr) - Local(p)).magnitude, hang = bestd;
-        foreach (Transform r in raised) {
+        foreach (Transform r in humanBones) {
           float d = (Local(tr) - Local(r)).magnitude;
           if (d < bestd) { bestd = d; best = r; }
         }
@@ -217,8 +217,8 @@ namespace PetCompanion {
       if (b == null || joint == null) return;
       // Both rests are stored relative to the root's rotation so they stay right when the rig
       // turns.
-      Quaternion work = Quaternion.Inverse(R.rotation);
-      var l = new Link { Bone = b, Joint = joint, RigRest = work * joint.rotation, ModelRest = work * b.rotation };
+      Quaternion invRoot = Quaternion.Inverse(R.rotation);
+      var l = new Link { Bone = b, Joint = joint, RigRest = invRoot * joint.rotation, ModelRest = invRoot * b.rotation };
       Transform c = child == null ? null : _m.Bone(child);
       if (c != null && rigChild != null) {
         Vector3 dRig = Local(rigChild) - Local(joint), dModel = Local(c) - Local(b);
@@ -255,8 +255,8 @@ namespace PetCompanion {
       for (int i = 0; i < 2; i++) {
         _dUp[i] = Dir(Side(i, "UpperArm"), Side(i, "LowerArm"));
         _dLo[i] = Dir(Side(i, "LowerArm"), Side(i, "Hand"));
-        _dTh[i] = Dir(Side(i, "UpperLeg"), Side(i, "LowerLeg"));
-        _dSh[i] = Dir(Side(i, "LowerLeg"), Side(i, "Foot"));
+        _dThigh[i] = Dir(Side(i, "UpperLeg"), Side(i, "LowerLeg"));
+        _dShin[i] = Dir(Side(i, "LowerLeg"), Side(i, "Foot"));
       }
       for (int side = 0; side < 2; side++)
         _palmRest[side] = R.InverseTransformDirection(Palm(side == 0 ? "right" : "left"));
@@ -311,26 +311,26 @@ namespace PetCompanion {
     void Drive(MotionIn m) {
       _mg.Update(m);
       Pose p = _mg.P;
-      Quaternion RR = R.rotation;
+      Quaternion rr = R.rotation;
       Quaternion hipsRot = Eu(p.HipsRot);
       // The generator gives hip height in absolute rig units, so its own HipsY is subtracted and
       // the remainder is added to the model's rest hips.
       _bHips.position = R.TransformPoint(_hipsRest + new Vector3(p.HipsPos.X, p.HipsPos.Y - _dims.HipsY, p.HipsPos.Z));
-      _bHips.rotation = RR * hipsRot * _qHips;
+      _bHips.rotation = rr * hipsRot * _qHips;
       Quaternion cum = hipsRot * Eu(p.Spine);
-      if (_bSpine != null) _bSpine.rotation = RR * cum * _qSpine;
+      if (_bSpine != null) _bSpine.rotation = rr * cum * _qSpine;
       cum = cum * Eu(p.Chest);
-      if (_bChest != null) _bChest.rotation = RR * cum * _qChest;
+      if (_bChest != null) _bChest.rotation = rr * cum * _qChest;
       // The upper chest takes the same rotation as the chest, with no bend of its own.
-      if (_bUpChest != null) _bUpChest.rotation = RR * cum * _qUpChest;
+      if (_bUpChest != null) _bUpChest.rotation = rr * cum * _qUpChest;
       // Saved before the neck and head are added, so the arms follow the chest and not the head.
       Quaternion cumChest = cum;
       cum = cum * Eu(p.Neck);
-      if (_bNeck != null) _bNeck.rotation = RR * cum * _qNeck;
+      if (_bNeck != null) _bNeck.rotation = rr * cum * _qNeck;
       cum = cum * Eu(p.Head);
       // Hips and head are not checked for null, because Create has already required them.
-      _bHead.rotation = RR * cum * _qHead;
-      for (int i = 0; i < 2; i++) { Arm(i, p, cumChest, RR); Leg(i, p, hipsRot, RR); }
+      _bHead.rotation = rr * cum * _qHead;
+      for (int i = 0; i < 2; i++) { Arm(i, p, cumChest, rr); Leg(i, p, hipsRot, rr); }
     }
     void Arm(int i, Pose p, Quaternion cumChest, Quaternion rr) {
       // Mirrors the shoulder lift so one value raises both shoulders.
@@ -358,8 +358,8 @@ namespace PetCompanion {
       Vector3 uDir, lDir;
       // The knee direction turns with the hips so the knees face where the pelvis faces.
       Ik(Local(_bUl[i]), ankle, _dims.L1, _dims.L2, cumHips * V(p.KneeDir[i]), out uDir, out lDir);
-      _bUl[i].rotation = rr * (Quaternion.FromToRotation(_dTh[i], uDir) * _qUl[i]);
-      _bLl[i].rotation = rr * (Quaternion.FromToRotation(_dSh[i], lDir) * _qLl[i]);
+      _bUl[i].rotation = rr * (Quaternion.FromToRotation(_dThigh[i], uDir) * _qUl[i]);
+      _bLl[i].rotation = rr * (Quaternion.FromToRotation(_dShin[i], lDir) * _qLl[i]);
       Quaternion foot = Quaternion.AngleAxis(p.FootYaw[i], Vector3.up) * Quaternion.AngleAxis(p.FootPitch[i], Vector3.right);
       // The foot turns with the rig only, not with the hips.
       _bFt[i].rotation = rr * (foot * _qFt[i]);
