@@ -17,7 +17,7 @@ namespace PetCompanion
             }
             List<SpringBone> list = new List<SpringBone>();
             HashSet<Transform> seen = new HashSet<Transform>();
-            Dictionary<string, object> ext = Jx.O(m.G.Json, "extensions");
+            Dictionary<string, object> ext = Jx.O(m.Gltf.Json, "extensions");
             Zero(m, Jx.O(Jx.O(ext, "VRM"), "secondaryAnimation"), list, seen);
             One(m, Jx.O(ext, "VRMC_springBone"), list, seen);
             return list;

@@ -60,7 +60,7 @@ namespace PetCompanion
         private int _cur;
         private float _openW;
 
-        internal Gltf G;
+        internal Gltf Gltf;
         internal PmxAsset Pmx;
 
         // Each primitive of a node's mesh gets its own child object: a plain
@@ -74,11 +74,11 @@ namespace PetCompanion
             Matrix4x4[] bind = null;
             Transform root = null;
             if (sk >= 0) Skin(sk, out bones, out bind, out root);
-            foreach (var p in G.Primitives(m))
+            foreach (var p in Gltf.Primitives(m))
             {
                 var go = new GameObject("prim");
                 go.transform.SetParent(Nodes[ni], false);
-                var mat = G.Mat(p.Material);
+                var mat = Gltf.Mat(p.Material);
                 // A node without a skin, a skin with no joints, or a primitive without bone
                 // weights gets a plain mesh renderer.
                 if (bones == null || bones.Length == 0 || p.Mesh.boneWeights.Length == 0)
@@ -114,7 +114,7 @@ namespace PetCompanion
 
         private void Skin(int si, out Transform[] bones, out Matrix4x4[] bind, out Transform root)
         {
-            var skin = Jx.At(Jx.A(G.Json, "skins"), si);
+            var skin = Jx.At(Jx.A(Gltf.Json, "skins"), si);
             var joints = Jx.A(skin, "joints");
             bones = new Transform[joints.Count];
             bind = new Matrix4x4[joints.Count];
@@ -127,7 +127,7 @@ namespace PetCompanion
             int ibm = Jx.I(skin, "inverseBindMatrices", -1);
             if (ibm >= 0)
             {
-                var acc = G.Accessor(ibm);
+                var acc = Gltf.Accessor(ibm);
                 for (int j = 0; j < joints.Count; j++)
                 {
                     var m = new Matrix4x4();
@@ -152,7 +152,7 @@ namespace PetCompanion
         // bind by node).
         private void Expressions()
         {
-            var ext = Jx.O(G.Json, "extensions");
+            var ext = Jx.O(Gltf.Json, "extensions");
             var g0 = Jx.O(Jx.O(ext, "VRM"), "blendShapeMaster");
             foreach (var gr in Jx.A(g0, "blendShapeGroups"))
             {
@@ -220,7 +220,7 @@ namespace PetCompanion
         {
             if (Pmx != null) return _hb;       // filled in FillPmx
             var d = new Dictionary<string, int>();
-            var ext = Jx.O(G.Json, "extensions");
+            var ext = Jx.O(Gltf.Json, "extensions");
             foreach (var b in Jx.A(Jx.O(Jx.O(ext, "VRM"), "humanoid"), "humanBones"))
             {
                 var bone = Jx.S(b, "bone"); int node = Jx.I(b, "node", -1);
@@ -247,7 +247,7 @@ namespace PetCompanion
 
         internal static VrmModel Spawn(Gltf g, string name)
         {
-            var m = new VrmModel { G = g };
+            var m = new VrmModel { Gltf = g };
             m.Wrap = new GameObject("Vrm_" + name).transform;
             // On failure the wrapper is destroyed along with every node and mesh holder already
             // under it, and the exception is rethrown.
@@ -257,7 +257,7 @@ namespace PetCompanion
 
         private void Fill()
         {
-            var nodes = Jx.A(G.Json, "nodes");
+            var nodes = Jx.A(Gltf.Json, "nodes");
             Nodes = new Transform[nodes.Count];
             for (int i = 0; i < nodes.Count; i++)
             {
@@ -391,7 +391,7 @@ namespace PetCompanion
 
         private List<object> TargetNames(int mesh)
         {
-            var m = Jx.At(Jx.A(G.Json, "meshes"), mesh);
+            var m = Jx.At(Jx.A(Gltf.Json, "meshes"), mesh);
             var names = Jx.A(Jx.O(m, "extras"), "targetNames");
             // Falls back to the first primitive's extras when the mesh lists no target names.
             if (names.Count == 0) names = Jx.A(Jx.O(Jx.At(Jx.A(m, "primitives"), 0), "extras"), "targetNames");
