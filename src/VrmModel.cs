@@ -51,11 +51,11 @@ namespace PetCompanion
         internal readonly Dictionary<int, List<SkinnedMeshRenderer>> ByMesh = new Dictionary<int, List<SkinnedMeshRenderer>>();
         internal readonly Dictionary<int, List<SkinnedMeshRenderer>> ByNode = new Dictionary<int, List<SkinnedMeshRenderer>>();
         private readonly List<Bind>[] _face = { new List<Bind>(), new List<Bind>(), new List<Bind>(), new List<Bind>(), new List<Bind>() };
-        private readonly float[] _fw = new float[5];
+        private readonly float[] _faceW = new float[5];
         private readonly List<Bind>[] _vowel = { new List<Bind>(), new List<Bind>(), new List<Bind>(), new List<Bind>(), new List<Bind>() };
         private readonly List<Bind> _open = new List<Bind>();
-        private readonly float[] _vw = new float[5];
-        private Dictionary<string, int> _hb;
+        private readonly float[] _vowelW = new float[5];
+        private Dictionary<string, int> _humanBones;
         private float _clock;
         private int _cur;
         private float _openW;
@@ -218,7 +218,7 @@ namespace PetCompanion
         // still accepted and walked by what its nodes are called.
         internal Dictionary<string, int> HumanBones()
         {
-            if (Pmx != null) return _hb;       // filled in FillPmx
+            if (Pmx != null) return _humanBones;       // filled in FillPmx
             var d = new Dictionary<string, int>();
             var ext = Jx.O(Gltf.Json, "extensions");
             foreach (var b in Jx.A(Jx.O(Jx.O(ext, "VRM"), "humanoid"), "humanBones"))
@@ -235,14 +235,14 @@ namespace PetCompanion
             Fill(d);
             Core(d);
             // Bone reads this cache, so for a glTF model it returns null until HumanBones has run.
-            _hb = d;
+            _humanBones = d;
             return d;
         }
 
         internal Transform Bone(string name)
         {
             int n;
-            return _hb != null && _hb.TryGetValue(name, out n) && n >= 0 && n < Nodes.Length ? Nodes[n] : null;
+            return _humanBones != null && _humanBones.TryGetValue(name, out n) && n >= 0 && n < Nodes.Length ? Nodes[n] : null;
         }
 
         internal static VrmModel Spawn(Gltf g, string name)
@@ -361,8 +361,8 @@ namespace PetCompanion
             {
                 // Every slot other than the target eases toward zero, so a mood change
                 // cross-fades.
-                _fw[i] = Mathf.Lerp(_fw[i], i == slot ? w : 0f, k);
-                Set(_face[i], _fw[i]);
+                _faceW[i] = Mathf.Lerp(_faceW[i], i == slot ? w : 0f, k);
+                Set(_face[i], _faceW[i]);
             }
         }
 
@@ -493,11 +493,11 @@ namespace PetCompanion
                     .Replace("left", "").Replace("right", "");
                 part = Prefix.Replace(part, "");
 
-                string team = Key(part, side);
+                string bone = Key(part, side);
                 // A bone already present, from the file or an earlier node, is kept.
-                if (team == null || found.ContainsKey(team)) continue;
-                found[team] = i;
-                Plugin.Log.LogInfo("VRM: bone " + team + " taken from the node name " + Nodes[i].name);
+                if (bone == null || found.ContainsKey(bone)) continue;
+                found[bone] = i;
+                Plugin.Log.LogInfo("VRM: bone " + bone + " taken from the node name " + Nodes[i].name);
             }
 
             Chain(found);
@@ -613,9 +613,9 @@ namespace PetCompanion
                 // the origin.
                 Nodes[i].localPosition = Pmx.Rest[i] - (parented ? Pmx.Rest[p] : Vector3.zero);
             }
-            // _hb must be set before the renderer and the passes below, because Bone, Appends and
+            // _humanBones must be set before the renderer and the passes below, because Bone, Appends and
             // Iks all read it. Its values are bone indices, which equal indices into Nodes.
-            _hb = new Dictionary<string, int>(Pmx.Human);
+            _humanBones = new Dictionary<string, int>(Pmx.Human);
 
             var r = new GameObject("prim").AddComponent<SkinnedMeshRenderer>();
             r.transform.SetParent(Wrap, false);
@@ -686,7 +686,7 @@ namespace PetCompanion
         private void Appends()
         {
             var bs = Pmx.F.Bones;
-            var claimed = new HashSet<int>(_hb.Values);
+            var claimed = new HashSet<int>(_humanBones.Values);
             var order = new List<int>();
             for (int i = 0; i < bs.Length; i++)
                 if (bs[i].From >= 0 && bs[i].From < bs.Length && bs[i].From != i && !claimed.Contains(i)) order.Add(i);
@@ -711,7 +711,7 @@ namespace PetCompanion
         private void Iks()
         {
             var bs = Pmx.F.Bones;
-            var claimed = new HashSet<int>(_hb.Values);
+            var claimed = new HashSet<int>(_humanBones.Values);
             for (int i = 0; i < bs.Length; i++)
             {
                 var bone = bs[i];
@@ -739,7 +739,7 @@ namespace PetCompanion
         private bool FollowsBody(PmxBone[] bs, int i, HashSet<int> driven)
         {
             int hips;
-            int body = _hb.TryGetValue("hips", out hips) ? hips : -1;
+            int body = _humanBones.TryGetValue("hips", out hips) ? hips : -1;
             int p = bs[i].Parent;
             for (int n = 0; n < bs.Length; n++)
             {
@@ -828,8 +828,8 @@ namespace PetCompanion
             for (int i = 0; i < 5; i++)
             {
                 float w = talk && i == _cur ? level : 0f;
-                _vw[i] = Mathf.Lerp(_vw[i], w, k);
-                Set(_vowel[i], _vw[i]);
+                _vowelW[i] = Mathf.Lerp(_vowelW[i], w, k);
+                Set(_vowel[i], _vowelW[i]);
             }
             _openW = Mathf.Lerp(_openW, level, k);
             // _openW tracks the level either way, but the open shape is driven only when no vowel
