@@ -75,7 +75,7 @@ namespace PetCompanion
             float t = _clock;
             float ph = (float)System.Math.PI * 2f * _phase;
             float swing = Lerp(22f, 46f, _run);
-            float norm = RestW;
+            float rest = RestW;
             float balance = Noise(t * 0.5f, _seed + 3f);
             float breath = Noise(t * 0.45f, _seed + 9f);
             float breath1 = (float)System.Math.Sin(t * 1.8f);
@@ -85,38 +85,38 @@ namespace PetCompanion
                 int side = i == 0 ? 1 : -1;
                 float swingFwd = -side * swing * (float)System.Math.Cos(ph);
                 float swingOut = -side * (float)System.Math.Cos(ph - 0.45f);
-                float outA = Lerp(2f + side * balance * 4f * norm, swingFwd, _walk);
-                float pitA = Lerp(8f + breath1 * 1.2f + breath * 3f, 6f + 5f * _run, _walk) + 6f * _crouch;
-                float rollA = Lerp(14f - 3f * balance * norm,
+                float fwdA = Lerp(2f + side * balance * 4f * rest, swingFwd, _walk);
+                float outA = Lerp(8f + breath1 * 1.2f + breath * 3f, 6f + 5f * _run, _walk) + 6f * _crouch;
+                float flexA = Lerp(14f - 3f * balance * rest,
                     Lerp(10f + 16f * Mathf.Max(0f, swingOut), 75f + 22f * Mathf.Max(0f, swingOut),
                         _run), _walk);
                 float wave = (float)System.Math.Sin(_clock * 11.0 + i * 2);
                 // Each layer blends over the previous one: walk, then air, crawl and tuck. Crouch
                 // adds unless tucked, and carry is applied last so it wins.
-                outA = Lerp(outA, -15f + 10f * wave, _air);
-                pitA = Lerp(pitA, 55f + 15f * wave, _air);
-                rollA = Lerp(rollA, 25f, _air);
-                outA = Lerp(outA, 70f + 14f * (float)System.Math.Sin(ph + System.Math.PI * i) * _walk,
+                fwdA = Lerp(fwdA, -15f + 10f * wave, _air);
+                outA = Lerp(outA, 55f + 15f * wave, _air);
+                flexA = Lerp(flexA, 25f, _air);
+                fwdA = Lerp(fwdA, 70f + 14f * (float)System.Math.Sin(ph + System.Math.PI * i) * _walk,
                     _crawl);
-                pitA = Lerp(pitA, 8f, _crawl);
-                rollA = Lerp(rollA, 15f, _crawl);
-                outA = Lerp(outA, 25f + 25f * (float)System.Math.Sin(t * 6.0 + i * 1.7), _tuck);
-                pitA = Lerp(pitA, 55f + 30f * (float)System.Math.Sin(t * 5.5 + i * 2.4), _tuck);
-                rollA = Lerp(rollA, 35f + 25f * (float)System.Math.Sin(t * 7.0 + i * 0.9), _tuck);
-                outA += 20f * _crouch * (1f - _tuck);
-                rollA += 30f * _crouch * (1f - _tuck);
-                outA = Lerp(outA, 150f, _carry);
-                pitA = Lerp(pitA, 14f, _carry);
-                rollA = Lerp(rollA, 20f, _carry);
+                outA = Lerp(outA, 8f, _crawl);
+                flexA = Lerp(flexA, 15f, _crawl);
+                fwdA = Lerp(fwdA, 25f + 25f * (float)System.Math.Sin(t * 6.0 + i * 1.7), _tuck);
+                outA = Lerp(outA, 55f + 30f * (float)System.Math.Sin(t * 5.5 + i * 2.4), _tuck);
+                flexA = Lerp(flexA, 35f + 25f * (float)System.Math.Sin(t * 7.0 + i * 0.9), _tuck);
+                fwdA += 20f * _crouch * (1f - _tuck);
+                flexA += 30f * _crouch * (1f - _tuck);
+                fwdA = Lerp(fwdA, 150f, _carry);
+                outA = Lerp(outA, 14f, _carry);
+                flexA = Lerp(flexA, 20f, _carry);
                 // Per-arm fwd, out and flex angles, consumed by Dir and Bend in FinishArms.
-                _fw[i] = outA; _ou[i] = pitA; _fx[i] = rollA;
+                _fw[i] = fwdA; _ou[i] = outA; _fx[i] = flexA;
                 // The lower-arm override and the extra shoulder lift reset every frame; gestures
                 // set them.
                 _lw[i] = 0f; _sg[i] = 0f;
                 _pdir[i] = new V3(-side, -0.15f, 0.3f).Norm();
                 _pwt[i] = 0.7f;
                 float fold = -side * (float)System.Math.Cos(ph) * Lerp(14f, 22f, _run) * _walk;
-                P.HandPitch[i] = fold + breath * 4f * norm;
+                P.HandPitch[i] = fold + breath * 4f * rest;
                 P.HandRoll[i] = 0f;
             }
         }
