@@ -336,8 +336,8 @@ namespace PetCompanion
             float u = _phase + 0.5f * i;
             u -= (float)Math.Floor(u);
             float sA = _stride * beta;
-            float yy = D.AnkleY, roll = 0f;
-            float z, pitch, yaw;
+            float y = D.AnkleY, sway = 0f;
+            float z, pitch, toes;
             // Stance: the foot slides from +sA/2 to -sA/2 at ankle height and lifts its heel over
             // the last 35%.
             if (u < beta)
@@ -345,9 +345,9 @@ namespace PetCompanion
                 float tt = u / beta;
                 float lift = Sm((tt - 0.65f) / 0.35f);
                 z = sA * (0.5f - tt);
-                yy += 0.03f * D.Leg * lift;
+                y += 0.03f * D.Leg * lift;
                 pitch = Lerp(-10f, 0f, C01(tt / 0.25f)) + 28f * lift;
-                yaw = -30f * lift;
+                toes = -30f * lift;
             }
             else
             {
@@ -356,16 +356,16 @@ namespace PetCompanion
                 float tt = (u - beta) / (1f - beta);
                 float arc = Lerp(0.10f, 0.22f, _run) * D.Leg;
                 z = sA * (-0.5f + Sm(tt));
-                yy += 0.03f * D.Leg * (1f - Sm(tt)) + arc * (float)Math.Sin(Math.PI * tt);
+                y += 0.03f * D.Leg * (1f - Sm(tt)) + arc * (float)Math.Sin(Math.PI * tt);
                 pitch = Lerp(28f, -10f, Sm(tt));
-                yaw = Lerp(-30f, 8f, Sm(tt * 2f));
-                roll = -side * 0.012f * (float)Math.Sin(Math.PI * tt);
+                toes = Lerp(-30f, 8f, Sm(tt * 2f));
+                sway = -side * 0.012f * (float)Math.Sin(Math.PI * tt);
             }
             // Blends from a still foot beside the hips to the gait foot by _walk.
-            P.FootPos[i] = V3.Lerp(new V3(x, D.AnkleY, 0f), new V3(x + roll, yy, z), _walk);
+            P.FootPos[i] = V3.Lerp(new V3(x, D.AnkleY, 0f), new V3(x + sway, y, z), _walk);
             P.FootPitch[i] = pitch * _walk;
             P.FootYaw[i] = side * Lerp(3f, -2f, _walk);
-            P.ToesPitch[i] = yaw * _walk;
+            P.ToesPitch[i] = toes * _walk;
             P.KneeDir[i] = new V3(side * 0.12f, 0f, 1f).Norm();
         }
 
@@ -383,26 +383,26 @@ namespace PetCompanion
             // Crouch replaces the bobbing height, and _deep lowers it further.
             hips = Lerp(hips - bob, D.HipsY - D.Leg * (1f - Lerp(0.6f, 0.46f, _deep)), _crouch);
 
-            float roll = 0.012f * D.Leg * (1f - 0.5f * _run) *
+            float sway = 0.012f * D.Leg * (1f - 0.5f * _run) *
                          (float)System.Math.Cos(ph - System.Math.PI * beta) * _walk;
-            float pitch = Lerp(5.5f, 9f, _run) * _walk;
-            float yaw = -pitch * (float)System.Math.Cos(ph);
+            float yawAmp = Lerp(5.5f, 9f, _run) * _walk;
+            float yaw = -yawAmp * (float)System.Math.Cos(ph);
             float twist = -2.5f * _walk *
                           (float)System.Math.Cos(ph - System.Math.PI * (1f + beta));
             // Forward lean grows with running and with forward acceleration; the acceleration
             // share is clamped to -6..9 degrees.
             float fwd = (Lerp(2f, 13f, _run) + Cl(_ax * 0.5f, -6f, 9f)) * _walk +
                         (18f + 14f * _deep) * _crouch;
-            float crt = pitch * 0.9f * (float)System.Math.Cos(ph);
+            float counter = yawAmp * 0.9f * (float)System.Math.Cos(ph);
             float chestT = (float)System.Math.Sin(2.0 * ph + 0.5) * 0.8f * _walk;
 
-            P.HipsPos = new V3(roll, hips, 0f);
+            P.HipsPos = new V3(sway, hips, 0f);
             P.HipsRot = new V3(0f, yaw, twist + _lean * 0.25f * _walk);
-            P.Spine = new V3(fwd * 0.45f + chestT * 0.5f, crt, -twist * 0.5f - _lean * 0.5f * _walk);
-            P.Chest = new V3(fwd * 0.55f + chestT * 0.5f, crt, -twist * 0.3f - _lean * 0.4f * _walk);
+            P.Spine = new V3(fwd * 0.45f + chestT * 0.5f, counter, -twist * 0.5f - _lean * 0.5f * _walk);
+            P.Chest = new V3(fwd * 0.55f + chestT * 0.5f, counter, -twist * 0.3f - _lean * 0.4f * _walk);
             float neckPit = -fwd * 0.7f;
-            P.Neck = new V3(neckPit * 0.4f, -(yaw + crt * 2f) * 0.35f, 0f);
-            P.Head = new V3(neckPit * 0.6f - chestT * 0.8f, -(yaw + crt * 2f) * 0.35f, -_lean * 0.5f * _walk);
+            P.Neck = new V3(neckPit * 0.4f, -(yaw + counter * 2f) * 0.35f, 0f);
+            P.Head = new V3(neckPit * 0.6f - chestT * 0.8f, -(yaw + counter * 2f) * 0.35f, -_lean * 0.5f * _walk);
 
             Look(m);
         }
