@@ -6,8 +6,8 @@ namespace PetCompanion
     internal sealed class MotionGen
     {
         private float _deep;
-        private float _ly;
-        private float _lp;
+        private float _lookYaw;
+        private float _lookPitch;
         private float _shift;
         private float _shiftTo;
         private float _shiftT;
@@ -33,14 +33,14 @@ namespace PetCompanion
         private float _phase;
         private float _v;
         private float _stride;
-        private float _fe;
+        private float _cadence;
         private float _ax;
         private float _lean;
         private float _prevYawRate;
         internal const float Rad = Mathf.Deg2Rad;
-        private float _mc;
-        private float _mh;
-        private float _mz;
+        private float _mChest;
+        private float _mHead;
+        private float _mHeadZ;
         private Clip _cWalk;
         private Clip _cWalkA;
         private Clip _cRun;
@@ -319,10 +319,10 @@ namespace PetCompanion
             float smax = Mathf.Min(D.Leg * Lerp(1.15f, 2.4f, _run), 0.8f * D.Leg / beta) *
                          Lerp(1f, 0.7f, _crouch);
             _stride = Cl(_v / f, 0.05f, smax);
-            _fe = Mathf.Min(_v / Mathf.Max(_stride, 0.05f), fmax * 1.15f);
+            _cadence = Mathf.Min(_v / Mathf.Max(_stride, 0.05f), fmax * 1.15f);
             // Phase advances only while walking and reaches full rate once _walk is 1/3, so the
             // feet freeze in place when the character stops.
-            _phase += _fe * _dt * C01(_walk * 3f);
+            _phase += _cadence * _dt * C01(_walk * 3f);
             // Wraps phase into [0, 1).
             _phase -= (float)Math.Floor(_phase);
         }
@@ -413,10 +413,10 @@ namespace PetCompanion
             // 40/60 between neck and head.
             float gy = m.HasLook ? Cl(m.LookYaw, -65f, 65f) : 0f;
             float gp = m.HasLook ? Cl(m.LookPitch, -30f, 35f) : 0f;
-            _ly = Dmp(_ly, gy, 8f);
-            _lp = Dmp(_lp, gp, 8f);
-            P.Neck += new V3(_lp * 0.4f, _ly * 0.4f, 0f);
-            P.Head += new V3(_lp * 0.6f, _ly * 0.6f, 0f);
+            _lookYaw = Dmp(_lookYaw, gy, 8f);
+            _lookPitch = Dmp(_lookPitch, gp, 8f);
+            P.Neck += new V3(_lookPitch * 0.4f, _lookYaw * 0.4f, 0f);
+            P.Head += new V3(_lookPitch * 0.6f, _lookYaw * 0.6f, 0f);
         }
 
         private readonly float[] _fw = new float[2], _ou = new float[2], _fx = new float[2];
@@ -655,12 +655,12 @@ namespace PetCompanion
                 case 7: chest = 4f; head = 8f; tilt = 5f; break;
                 case 8: chest = -6f; head = -6f; break;
             }
-            _mc = Dmp(_mc, chest, 3f);
-            _mh = Dmp(_mh, head, 3f);
-            _mz = Dmp(_mz, tilt, 3f);
+            _mChest = Dmp(_mChest, chest, 3f);
+            _mHead = Dmp(_mHead, head, 3f);
+            _mHeadZ = Dmp(_mHeadZ, tilt, 3f);
             float w = 1f - Mathf.Max(Mathf.Max(_tuck, _held), _crawl);
-            P.Chest += new V3(_mc * w, 0f, 0f);
-            P.Head += new V3(_mh * w, 0f, _mz * w);
+            P.Chest += new V3(_mChest * w, 0f, 0f);
+            P.Head += new V3(_mHead * w, 0f, _mHeadZ * w);
             // The bounce shows only in the idle pose.
             P.HipsPos += new V3(0f, bounce * Mathf.Abs(Mathf.Sin(_clock * 5f)) * 0.012f * D.Leg * RestW, 0f);
         }
@@ -696,8 +696,8 @@ namespace PetCompanion
             P.Spine = V3.Lerp(P.Spine, new V3(_sc[6], _sc[7], _sc[8]), w);
             P.Chest = V3.Lerp(P.Chest, new V3(_sc[9], _sc[10], _sc[11]), w);
             // Look offsets are added back because the clip replaces the neck and head.
-            P.Neck = V3.Lerp(P.Neck, new V3(_sc[12] + _lp * 0.4f, _sc[13] + _ly * 0.4f, _sc[14]), w);
-            P.Head = V3.Lerp(P.Head, new V3(_sc[15] + _lp * 0.6f, _sc[16] + _ly * 0.6f, _sc[17]), w);
+            P.Neck = V3.Lerp(P.Neck, new V3(_sc[12] + _lookPitch * 0.4f, _sc[13] + _lookYaw * 0.4f, _sc[14]), w);
+            P.Head = V3.Lerp(P.Head, new V3(_sc[15] + _lookPitch * 0.6f, _sc[16] + _lookYaw * 0.6f, _sc[17]), w);
             for (int i = 0; i < 2; i++)
             {
                 float side = i == 0 ? 1f : -1f;
