@@ -148,7 +148,7 @@ namespace PetCompanion
             _pwt[i] = Lerp(_pwt[i], 1f, w);
         }
 
-        private void Mixa(int i, float fw, float ou, float fx, float w)
+        private void MixArm(int i, float fw, float ou, float fx, float w)
         {
             _fw[i] = Lerp(_fw[i], fw, w);
             _ou[i] = Lerp(_ou[i], ou, w);
@@ -198,7 +198,7 @@ namespace PetCompanion
             switch (g)
             {
                 case GestureKind.Wave:
-                    Mixa(0, -15f, 140f, 20f, w);
+                    MixArm(0, -15f, 140f, 20f, w);
                     _lw[0] = w; _lf[0] = -5f;
                     _lo[0] = 150f + 28f * (float)System.Math.Sin(t * 13.0);
                     P.Head += new V3(0f, 0f, 4f * w);
@@ -211,15 +211,15 @@ namespace PetCompanion
                     P.Head += new V3(0f, (float)System.Math.Sin(t * 10.0) * 30f * w, 0f);
                     break;
                 case GestureKind.Laugh:
-                    Mixa(0, 4f, 30f, 80f, w);
-                    Mixa(1, 4f, 30f, 80f, w);
+                    MixArm(0, 4f, 30f, 80f, w);
+                    MixArm(1, 4f, 30f, 80f, w);
                     _sg[0] = _sg[1] = 12f * w;
                     P.Chest += new V3(-4f * w, 0f, 0f);
                     P.Head += new V3(0f, 0f, 6f * w);
                     break;
                 case GestureKind.Cheer:
-                    Mixa(0, -20f, 160f + 12f * (float)System.Math.Sin(t * 16.0), 10f, w);
-                    Mixa(1, -20f, 160f - 12f * (float)System.Math.Sin(t * 16.0), 10f, w);
+                    MixArm(0, -20f, 160f + 12f * (float)System.Math.Sin(t * 16.0), 10f, w);
+                    MixArm(1, -20f, 160f - 12f * (float)System.Math.Sin(t * 16.0), 10f, w);
                     P.Head += new V3(-10f * w, 0f, 0f);
                     Hop((float)System.Math.Abs(System.Math.Sin(t * 8.0)) * w, 0.04f);
                     break;
@@ -228,39 +228,39 @@ namespace PetCompanion
                     P.Chest += new V3(25f * w, 0f, 0f);
                     P.Head += new V3(10f * w, 0f, 0f);
                     P.HipsPos += new V3(0f, 0f, -0.04f * D.Leg * w);
-                    Mixa(0, 18f, 6f, 20f, w);
-                    Mixa(1, 18f, 6f, 20f, w);
+                    MixArm(0, 18f, 6f, 20f, w);
+                    MixArm(1, 18f, 6f, 20f, w);
                     break;
                 case GestureKind.Shrug:
                     Palm(0, new V3(-0.5f, 0.5f, 0.6f), w);
-                    Mixa(0, 55f, -10f, 130f, w);
-                    Mixa(1, 30f, -8f, 100f, w);
+                    MixArm(0, 55f, -10f, 130f, w);
+                    MixArm(1, 30f, -8f, 100f, w);
                     P.Head += new V3(6f * w, 0f, 8f * w);
                     break;
                 case GestureKind.Point:
                     P.Spine += new V3(20f * w, 0f, 0f);
                     P.Chest += new V3(15f * w, 0f, 0f);
-                    Mixa(0, 70f, 20f, 110f, w);
-                    Mixa(1, 70f, 20f, 110f, w);
+                    MixArm(0, 70f, 20f, 110f, w);
+                    MixArm(1, 70f, 20f, 110f, w);
                     P.HipsRot += new V3(0f, 0f, (float)System.Math.Sin(t * 38.0) * 2.5f * w);
                     break;
                 case GestureKind.Dance:
                     P.HipsRot += new V3(0f, sine * 14f * w, sine * 6f * w);
                     P.Spine += new V3(0f, -sine * 14f * w, 0f);
                     // Each arm's weight follows the sine, so one rises while the other drops.
-                    Mixa(0, -20f, 110f + 50f * sine, 15f, w * C01(0.5f + sine));
-                    Mixa(1, -20f, 110f - 50f * sine, 15f, w * C01(0.5f - sine));
+                    MixArm(0, -20f, 110f + 50f * sine, 15f, w * C01(0.5f + sine));
+                    MixArm(1, -20f, 110f - 50f * sine, 15f, w * C01(0.5f - sine));
                     Hop((float)System.Math.Abs(sine) * w, 0.03f);
                     break;
                 case GestureKind.Clap:
                     Palm(0, new V3(-1f, 0f, 0.1f), w);
                     Palm(1, new V3(1f, 0f, 0.1f), w);
-                    Mixa(0, 70f, 12f + 10f * (float)System.Math.Sin(t * 14.0), 70f, w);
-                    Mixa(1, 70f, 12f + 10f * (float)System.Math.Sin(t * 14.0), 70f, w);
+                    MixArm(0, 70f, 12f + 10f * (float)System.Math.Sin(t * 14.0), 70f, w);
+                    MixArm(1, 70f, 12f + 10f * (float)System.Math.Sin(t * 14.0), 70f, w);
                     break;
                 case GestureKind.Think:
-                    Mixa(0, 0f, 170f, 5f, w);
-                    Mixa(1, 0f, 170f, 5f, w);
+                    MixArm(0, 0f, 170f, 5f, w);
+                    MixArm(1, 0f, 170f, 5f, w);
                     P.Spine += new V3(-8f * w, 0f, 0f);
                     P.Chest += new V3(-8f * w, 0f, 0f);
                     P.Head += new V3(-10f * w, 0f, 0f);
