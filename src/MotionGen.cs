@@ -112,7 +112,7 @@ namespace PetCompanion
                 _fw[i] = fwdA; _ou[i] = outA; _fx[i] = flexA;
                 // The lower-arm override and the extra shoulder lift reset every frame; gestures
                 // set them.
-                _lw[i] = 0f; _sg[i] = 0f;
+                _lw[i] = 0f; _shrug[i] = 0f;
                 _pdir[i] = new V3(-side, -0.15f, 0.3f).Norm();
                 _pwt[i] = 0.7f;
                 float fold = -side * (float)System.Math.Cos(ph) * Lerp(14f, 22f, _run) * _walk;
@@ -176,7 +176,7 @@ namespace PetCompanion
                 // within its domain despite rounding. Example: a hanging arm gives 0 lift, a
                 // horizontal one 90 * 0.14 = 12.6, and the lift is capped at 14.
                 float asc = (float)System.Math.Acos(Cl(-up.Y, -1f, 1f)) / Rad;
-                P.ShoulderLift[i] = Cl(asc * 0.14f, 0f, 14f) + _sg[i];
+                P.ShoulderLift[i] = Cl(asc * 0.14f, 0f, 14f) + _shrug[i];
             }
         }
 
@@ -213,7 +213,7 @@ namespace PetCompanion
                 case GestureKind.Laugh:
                     MixArm(0, 4f, 30f, 80f, w);
                     MixArm(1, 4f, 30f, 80f, w);
-                    _sg[0] = _sg[1] = 12f * w;
+                    _shrug[0] = _shrug[1] = 12f * w;
                     P.Chest += new V3(-4f * w, 0f, 0f);
                     P.Head += new V3(0f, 0f, 6f * w);
                     break;
@@ -421,7 +421,7 @@ namespace PetCompanion
 
         private readonly float[] _fw = new float[2], _ou = new float[2], _fx = new float[2];
         private readonly float[] _lw = new float[2], _lf = new float[2], _lo = new float[2];
-        private readonly float[] _sg = new float[2];
+        private readonly float[] _shrug = new float[2];
         private readonly V3[] _pdir = new V3[2];
         private readonly float[] _pwt = new float[2];
         internal readonly Pose P = new Pose();
