@@ -8,11 +8,11 @@ namespace PetCompanion;
 internal sealed class Humanoid
 {
     // Foot height when standing: up the shin, to the pelvis drop, up the thigh.
-    internal const float Th = 0.43f,
-        Sh = 0.43f,
+    internal const float ThighLen = 0.43f,
+        ShinLen = 0.43f,
         Ankle = 0.06f, // foot joint above the floor once the toe is flat
         HipDrop = 0.05f,
-        StandY = Th + Sh + Ankle + HipDrop;
+        StandY = ThighLen + ShinLen + Ankle + HipDrop;
 
     internal GameObject Root;
     internal Transform Hips, Spine, Chest, Neck, Head;
@@ -532,8 +532,8 @@ internal sealed class Humanoid
         float s = right ? 1f : -1f;
         // The -0.05 drop equals HipDrop, which StandY counts on.
         var th = Joint(Hips, "Thigh", new Vector3(s * 0.09f, -0.05f, 0f));
-        var kn = Joint(th, "Knee", new Vector3(0f, -Th, 0f));
-        var ft = Joint(kn, "Ankle", new Vector3(0f, -Sh, 0f));
+        var kn = Joint(th, "Knee", new Vector3(0f, -ThighLen, 0f));
+        var ft = Joint(kn, "Ankle", new Vector3(0f, -ShinLen, 0f));
         if (right)
             { ThR = th; KnR = kn; FtR = ft; }
         else
@@ -665,7 +665,7 @@ internal sealed class Humanoid
         ft.localRotation = Q(ankX, 0f, 0f);
         // Vertical reach of the hip-to-ankle chain. For example, hip 0° and knee 4° give 0.43 +
         // 0.43*cos 4° ≈ 0.859.
-        return Th * Mathf.Cos(hipX * Mathf.Deg2Rad) + Sh * Mathf.Cos((hipX + knX) * Mathf.Deg2Rad);
+        return ThighLen * Mathf.Cos(hipX * Mathf.Deg2Rad) + ShinLen * Mathf.Cos((hipX + knX) * Mathf.Deg2Rad);
     }
 
     // The leg that is planted this frame has to lift the whole body over itself,
