@@ -530,8 +530,8 @@ internal sealed class Humanoid
     void BuildLeg(bool right)
     {
         float s = right ? 1f : -1f;
-        // The -0.05 drop equals HipDrop, which StandY counts on.
-        var th = Joint(Hips, "Thigh", new Vector3(s * 0.09f, -0.05f, 0f));
+        // The drop is HipDrop, which StandY counts on.
+        var th = Joint(Hips, "Thigh", new Vector3(s * 0.09f, -HipDrop, 0f));
         var kn = Joint(th, "Knee", new Vector3(0f, -ThighLen, 0f));
         var ft = Joint(kn, "Ankle", new Vector3(0f, -ShinLen, 0f));
         if (right)
