@@ -492,9 +492,8 @@ internal sealed class Humanoid
             // 0° is straight ahead of the body, positive to its right. The pitch is negated, so a
             // target above gives a negative, head-up angle.
             mi.LookYaw = Mathf.Atan2(ld.x, ld.z) * Mathf.Rad2Deg;
-            float lh = ld.y;
             flat = new Vector2(ld.x, ld.z);
-            mi.LookPitch = -Mathf.Atan2(lh, flat.magnitude) * Mathf.Rad2Deg;
+            mi.LookPitch = -Mathf.Atan2(ld.y, flat.magnitude) * Mathf.Rad2Deg;
         }
         Mi = mi;
     }
@@ -718,9 +717,8 @@ internal sealed class Humanoid
             Vector3 ld = Root.transform.InverseTransformDirection(inp.LookAt.Value - Head.position);
             // The head turns at most 65° either way. It looks at most 35° up and 30° down.
             yaw = Mathf.Clamp(Mathf.Atan2(ld.x, ld.z) * Mathf.Rad2Deg, -65f, 65f);
-            float lh = ld.y;
             Vector2 flat = new Vector2(ld.x, ld.z);
-            pitch = Mathf.Clamp(-Mathf.Atan2(lh, flat.magnitude) * Mathf.Rad2Deg, -35f, 30f);
+            pitch = Mathf.Clamp(-Mathf.Atan2(ld.y, flat.magnitude) * Mathf.Rad2Deg, -35f, 30f);
         }
         _yaw = D(_yaw, yaw, 8f);
         _pit = D(_pit, pitch, 8f);
