@@ -47,7 +47,7 @@ internal sealed class Humanoid
     Vector3 _v,
         _lastV,
         _acc,
-        _pv;
+        _lastLocalV;
     float _ax,
         _lean,
         _yawRate,
@@ -235,7 +235,7 @@ internal sealed class Humanoid
 
     void HangLeg(Transform th, Transform kn, Transform ft, Quaternion q, float amp, float t, float ph)
     {
-        Quaternion lt =
+        Quaternion thighRot =
             q
             * Q(
                 Mathf.Sin(t * 7f + ph) * 22f * amp,
@@ -243,9 +243,9 @@ internal sealed class Humanoid
                 Mathf.Sin(t * 5.3f + ph) * 14f * amp
             );
         // The knee stays bent past fully straight so it never goes backwards.
-        float lk = Mathf.Max(2f, 28f + Mathf.Sin(t * 9f + ph) * 24f * amp);
-        Mix(th, lt, _hang);
-        Mix(kn, Q(lk, 0f, 0f), _hang);
+        float kneeBend = Mathf.Max(2f, 28f + Mathf.Sin(t * 9f + ph) * 24f * amp);
+        Mix(th, thighRot, _hang);
+        Mix(kn, Q(kneeBend, 0f, 0f), _hang);
         Mix(ft, Q(Mathf.Sin(t * 8f + ph) * 20f * amp, 0f, 0f), _hang);
     }
 
@@ -275,8 +275,8 @@ internal sealed class Humanoid
             _seed = UnityEngine.Random.Range(1f, 90f);
         Vector3 lv = Root.transform.InverseTransformDirection(inp.WorldVelocity);
         // Forward acceleration in the body's own frame, clamped to ±25.
-        _ax = D(_ax, Mathf.Clamp((lv.z - _pv.z) / dt, -25f, 25f), 7f);
-        _pv = lv;
+        _ax = D(_ax, Mathf.Clamp((lv.z - _lastLocalV.z) / dt, -25f, 25f), 7f);
+        _lastLocalV = lv;
         float heading = inp.Heading.eulerAngles.y;
         // DeltaAngle wraps across 0/360, so turning through north doesn't read as a 360° spin. The
         // rate is capped at ±400°/s.
@@ -364,17 +364,17 @@ internal sealed class Humanoid
     {
         // A mouth open below 0.12 counts as silence.
         _talk = D(_talk, MouthOpen > 0.12f ? 1f : 0f, 6f);
-        float t = _talk * free;
-        if (t <= 0.002f)
+        float talk = _talk * free;
+        if (talk <= 0.002f)
             return;
         float time = Time.time;
         Plus(
             Head,
-            -t * 2.6f * Mathf.Sin(time * 5.3f), // down on the beats
-            t * 3.2f * Mathf.Sin(time * 3.1f), // turn mostly side to side,
-            t * 1.6f * Mathf.Sin(time * 2.3f) // tilt a little with the voice
+            -talk * 2.6f * Mathf.Sin(time * 5.3f), // down on the beats
+            talk * 3.2f * Mathf.Sin(time * 3.1f), // turn mostly side to side,
+            talk * 1.6f * Mathf.Sin(time * 2.3f) // tilt a little with the voice
         );
-        Plus(Chest, t * 1.4f * Mathf.Sin(time * 5.3f + 0.6f), t * 2f * Mathf.Sin(time * 3.1f), 0f);
+        Plus(Chest, talk * 1.4f * Mathf.Sin(time * 5.3f + 0.6f), talk * 2f * Mathf.Sin(time * 3.1f), 0f);
         // Gestures are what make it read as speaking, and they only turn up when
         // there is
         // a voice to go with.
@@ -382,7 +382,7 @@ internal sealed class Humanoid
             h2 = 0.5f + 0.5f * Mathf.Sin(time * 1.3f + 2f);
         // Hand gestures while talking need an idle body. Head and chest motion only need it to be
         // free.
-        float g = idle * t;
+        float g = idle * talk;
         Plus(ShR, -g * 14f * h1, 0f, g * 7f * h1);
         Plus(ElR, -g * 34f * h1, 0f, 0f);
         Plus(ShL, -g * 8f * h2, 0f, -g * 5f * h2);
@@ -457,7 +457,7 @@ internal sealed class Humanoid
         Vector3 loc = Root.transform.InverseTransformDirection(_mvAcc);
         float heading = inp.Heading.eulerAngles.y;
         // Unlike Lively, this turn rate is not smoothed or capped.
-        float yaw = Mathf.DeltaAngle(_mvYaw, heading) / Mathf.Max(_dt, 0.005f);
+        float yawRate = Mathf.DeltaAngle(_mvYaw, heading) / Mathf.Max(_dt, 0.005f);
         _mvYaw = heading;
         var mi = new MotionIn
         {
@@ -479,7 +479,7 @@ internal sealed class Humanoid
             GestW = GestW,
             Mood = Mood,
             Mouth = MouthOpen,
-            YawRate = yaw,
+            YawRate = yawRate,
             Acc = new V3(loc.x, loc.y, loc.z),
         };
         if (inp.LookAt.HasValue && !inp.Tumbling)
