@@ -18,8 +18,8 @@ namespace PetCompanion
             List<SpringBone> list = new List<SpringBone>();
             HashSet<Transform> seen = new HashSet<Transform>();
             Dictionary<string, object> ext = Jx.O(m.Gltf.Json, "extensions");
-            Zero(m, Jx.O(Jx.O(ext, "VRM"), "secondaryAnimation"), list, seen);
-            One(m, Jx.O(ext, "VRMC_springBone"), list, seen);
+            Springs0(m, Jx.O(Jx.O(ext, "VRM"), "secondaryAnimation"), list, seen);
+            Springs1(m, Jx.O(ext, "VRMC_springBone"), list, seen);
             return list;
         }
 
@@ -111,7 +111,7 @@ namespace PetCompanion
         }
 
         // VRM 0.x: bone groups with their roots and collider groups.
-        private static void Zero(VrmModel m, Dictionary<string, object> sa, List<SpringBone> l, HashSet<Transform> seen)
+        private static void Springs0(VrmModel m, Dictionary<string, object> sa, List<SpringBone> l, HashSet<Transform> seen)
         {
             if (sa == null)
             {
@@ -152,7 +152,7 @@ namespace PetCompanion
 
         // VRM 1.0: springs as joint lists, each joint hanging toward the next; only sphere
         // colliders are used.
-        private static void One(VrmModel m, Dictionary<string, object> sb, List<SpringBone> l, HashSet<Transform> seen)
+        private static void Springs1(VrmModel m, Dictionary<string, object> sb, List<SpringBone> l, HashSet<Transform> seen)
         {
             if (sb == null)
             {
