@@ -45,7 +45,7 @@ internal sealed class PetFace
         return f;
     }
 
-    private float G(string k, float target, float dt) => SemiFunc.SpringFloatGet(Sp(k), target, dt);
+    private float Sprung(string k, float target, float dt) => SemiFunc.SpringFloatGet(Sp(k), target, dt);
 
     private SpringFloat Sp(string k)
     {
@@ -169,16 +169,16 @@ internal sealed class PetFace
 
         var l = Blend(true);
         var r = Blend(false);
-        Rot(_upXL, G("ul", l.upperLidClosedPercent, dt), 0f, 0f);
-        Rot(_loXL, G("ll", l.lowerLidClosedPercent, dt), 0f, 0f);
-        Rot(_upXR, G("ur", r.upperLidClosedPercent, dt), 0f, 0f);
-        Rot(_loXR, G("lr", r.lowerLidClosedPercent, dt), 0f, 0f);
-        Rot(_upZL, 0f, 0f, G("zul", l.upperLidAngle, dt));
-        Rot(_upZR, 0f, 0f, G("zur", r.upperLidAngle, dt));
-        Rot(_loZL, 0f, 0f, G("zll", l.lowerLidAngle, dt));
-        Rot(_loZR, 0f, 0f, G("zlr", r.lowerLidAngle, dt));
-        Pupil(_pupilL, G("pl", l.pupilSize, dt));
-        Pupil(_pupilR, G("pr", r.pupilSize, dt));
+        Rot(_upXL, Sprung("ul", l.upperLidClosedPercent, dt), 0f, 0f);
+        Rot(_loXL, Sprung("ll", l.lowerLidClosedPercent, dt), 0f, 0f);
+        Rot(_upXR, Sprung("ur", r.upperLidClosedPercent, dt), 0f, 0f);
+        Rot(_loXR, Sprung("lr", r.lowerLidClosedPercent, dt), 0f, 0f);
+        Rot(_upZL, 0f, 0f, Sprung("zul", l.upperLidAngle, dt));
+        Rot(_upZR, 0f, 0f, Sprung("zur", r.upperLidAngle, dt));
+        Rot(_loZL, 0f, 0f, Sprung("zll", l.lowerLidAngle, dt));
+        Rot(_loZR, 0f, 0f, Sprung("zlr", r.lowerLidAngle, dt));
+        Pupil(_pupilL, Sprung("pl", l.pupilSize, dt));
+        Pupil(_pupilR, Sprung("pr", r.pupilSize, dt));
     }
 
     private static void Rot(Transform t, float x, float y, float z)
