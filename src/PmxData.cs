@@ -236,25 +236,24 @@ namespace PetCompanion
 
         // The first bone that the spine and the left leg share as an ancestor; without a
         // spine, a leg or a shared ancestor, the center bone, else -1.
-        private static int Common(PmxBone[] bones, Dictionary<string, int> d)
+        private static int Common(PmxBone[] bones, Dictionary<string, int> map)
         {
-            int chest;
-            // chest holds the spine bone.
-            if (!d.TryGetValue("spine", out chest) || !d.TryGetValue("leftUpperLeg", out int prox))
+            int spine;
+            if (!map.TryGetValue("spine", out spine) || !map.TryGetValue("leftUpperLeg", out int leg))
             {
                 int center;
-                return d.TryGetValue("center", out center) ? center : -1;
+                return map.TryGetValue("center", out center) ? center : -1;
             }
             HashSet<int> onSpine = new HashSet<int>();
             // The step counter allows at most one step per bone, so a parent cycle cannot loop
             // forever. An out-of-range parent ends the chain. The spine bone itself is included.
-            for (int b = chest, i = 0; b >= 0 && b < bones.Length && i < bones.Length; b = bones[b].Parent, i++)
+            for (int b = spine, i = 0; b >= 0 && b < bones.Length && i < bones.Length; b = bones[b].Parent, i++)
             {
                 onSpine.Add(b);
             }
             // Walking up from the left upper leg, the first bone also on the spine's chain is the
             // nearest shared ancestor.
-            for (int b = prox, i = 0; b >= 0 && b < bones.Length && i < bones.Length; b = bones[b].Parent, i++)
+            for (int b = leg, i = 0; b >= 0 && b < bones.Length && i < bones.Length; b = bones[b].Parent, i++)
             {
                 if (onSpine.Contains(b))
                 {
@@ -262,7 +261,7 @@ namespace PetCompanion
                 }
             }
             int cen;
-            return d.TryGetValue("center", out cen) ? cen : -1;
+            return map.TryGetValue("center", out cen) ? cen : -1;
         }
     }
 }
