@@ -317,13 +317,13 @@ internal sealed class PmxFile
             }
             else
             {
-                r.Skip(Other(m.Kind, count));
+                r.Skip(SkipSize(m.Kind, count));
             }
         }
     }
 
     // The size of the entries of a morph that is not kept, for skipping them
-    int Other(int kind, int n)
+    int SkipSize(int kind, int n)
     {
         long each;
         // Entry sizes: a bone morph has an index, a move of 12 and a rotation of 16. A UV morph
