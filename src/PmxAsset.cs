@@ -116,7 +116,7 @@ internal sealed class PmxAsset
 
             // Only an ordinary coat is judged by what is painted on it. A see-through one by the alpha of its colour
             string mode = m.A < 0.99f ? "BLEND"
-                : tex == null || Clear(tex, first, m.Count) < 0.04f ? "OPAQUE" : "MASK";
+                : tex == null || HoleShare(tex, first, m.Count) < 0.04f ? "OPAQUE" : "MASK";
             // first advances for every material, blended ones included, so the next run starts
             // after this one.
             first += m.Count;
@@ -150,7 +150,7 @@ internal sealed class PmxAsset
     // How much of the faces a cut-out coat punches, read by what is painted where they land
     readonly Dictionary<Texture2D, Color32[]> _px = new Dictionary<Texture2D, Color32[]>();
 
-    float Clear(Texture2D tex, int first, int count)
+    float HoleShare(Texture2D tex, int first, int count)
     {
         try
         {
@@ -294,7 +294,7 @@ internal sealed class PmxAsset
         {
             v[i]  = new Vector3(F.Pos[i * 3], F.Pos[i * 3 + 1], F.Pos[i * 3 + 2]) * Unit;
             nr[i] = new Vector3(F.Nor[i * 3], F.Nor[i * 3 + 1], F.Nor[i * 3 + 2]);
-            // V is mirrored as 1 - v, matching the lookup in Clear.
+            // V is mirrored as 1 - v, matching the lookup in HoleShare.
             uv[i] = new Vector2(F.Uv[i * 2], 1f - F.Uv[i * 2 + 1]);
             bw[i] = Skin(i, nb);
         }
@@ -331,12 +331,12 @@ internal sealed class PmxAsset
         var gmats = new List<Material>();
         for (int i = 0; i < Mats.Length; i++)
         {
-            var q = Mats[i];
+            var mat = Mats[i];
             // The texture's instance id stands for the picture, so two texture entries that loaded
             // the same file separately stay apart.
-            string sig = (q.mainTexture != null ? q.mainTexture.GetInstanceID() : 0) + "|" + q.shader.name + "|" + Back[i] + "|" + q.renderQueue + "|" + q.color;
+            string sig = (mat.mainTexture != null ? mat.mainTexture.GetInstanceID() : 0) + "|" + mat.shader.name + "|" + Back[i] + "|" + mat.renderQueue + "|" + mat.color;
             int g;
-            if (!key.TryGetValue(sig, out g)) { key[sig] = g = groups.Count; groups.Add(new List<int>()); gmats.Add(q); }
+            if (!key.TryGetValue(sig, out g)) { key[sig] = g = groups.Count; groups.Add(new List<int>()); gmats.Add(mat); }
             groups[g].Add(i);
         }
 
@@ -445,10 +445,10 @@ internal sealed class PmxAsset
             var p = s.Split('|');
             for (int i = 1; i < p.Length; i++)
             {
-                int mo = FindMorph(p[i]);
-                var add = mo < 0 ? null : new Vector3[n];
+                int morph = FindMorph(p[i]);
+                var add = morph < 0 ? null : new Vector3[n];
                 // A missing morph, or one that moves no vertex, moves on to the next name.
-                if (add == null || !Offsets(F.Morphs[mo], 0, 1f, add)) continue;
+                if (add == null || !Offsets(F.Morphs[morph], 0, 1f, add)) continue;
                 // One frame at weight 100 holds the full offset.
                 m.AddBlendShapeFrame(p[0], 100f, add, null, null);
                 Shapes[p[0]] = m.blendShapeCount - 1;
