@@ -121,8 +121,8 @@ namespace PetCompanion
                     list.Add(new SpringBone.Ball
                     {
                         Node = m.Nodes[r.Bone],
-                        Offset = new Vector3(r.X, r.Y, r.Z) * 0.08f - a.Rest[r.Bone],
-                        Radius = r.Size * 0.08f,
+                        Offset = new Vector3(r.X, r.Y, r.Z) * PmxAsset.Unit - a.Rest[r.Bone],
+                        Radius = r.Size * PmxAsset.Unit,
                     });
                 }
             }
