@@ -83,7 +83,7 @@ namespace PetCompanion
         private static Transform Child(VrmModel m, int bone, HashSet<int> have)
         {
             PmxBone[] bs = m.Pmx.F.Bones;
-            Transform local = null;
+            Transform first = null;
             for (int i = 0; i < bs.Length; i++)
             {
                 // A bone listed as its own parent is not its own child. With no child at all, null
@@ -94,13 +94,13 @@ namespace PetCompanion
                     {
                         return m.Nodes[i];
                     }
-                    if (local == null)
+                    if (first == null)
                     {
-                        local = m.Nodes[i];
+                        first = m.Nodes[i];
                     }
                 }
             }
-            return local;
+            return first;
         }
 
         // Sphere and capsule bodies that follow their bone (mode 0) on the humanoid chains,
@@ -111,8 +111,8 @@ namespace PetCompanion
             foreach (PmxBody r in a.F.Bodies)
             {
                 // A capsule is taken as a sphere of its Size radius.
-                bool whole = r.Shape == 0 || r.Shape == 2;
-                if (r.Mode == 0 && whole && r.Size > 0f && r.Bone >= 0 && r.Bone < m.Nodes.Length
+                bool round = r.Shape == 0 || r.Shape == 2;
+                if (r.Mode == 0 && round && r.Size > 0f && r.Bone >= 0 && r.Bone < m.Nodes.Length
                     && body.Contains(r.Bone) && list.Count < 16)
                 {
                     // Positions are scaled by 0.08 from file units and made relative to the bone's
