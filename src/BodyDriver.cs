@@ -146,8 +146,7 @@ namespace PetCompanion
                 if (_turnDifference > 1f) { steer = _turnDifference * 5f * (0f - _turnDirection); }
                 steer = Mathf.Clamp(steer, -100f, 100f);
                 _headSideSteer = Mathf.Lerp(_headSideSteer, steer, 20f * dt);
-                var look2 = _v.headLookAtTransform.localRotation;
-                var yaw = Quaternion.Euler(0f, look2.eulerAngles.y + _headSideSteer, 0f);
+                var yaw = Quaternion.Euler(0f, _v.headLookAtTransform.localRotation.eulerAngles.y + _headSideSteer, 0f);
                 yaw = Quaternion.Slerp(Quaternion.identity, yaw, 0.5f);
                 var sider = SemiFunc.SpringQuaternionGet(_v.lookSideSpring, yaw, dt);
                 _v.headSideTransform.localRotation = sider;
@@ -171,8 +170,7 @@ namespace PetCompanion
                 _tiltTarget = _tiltSprinting ? _leanPrevious * 2f : lean * 3f;
                 _tiltSprinting = _animSprinting;
             }
-            var look3 = _v.headLookAtTransform.localRotation;
-            float sideYaw = look3.eulerAngles.y;
+            float sideYaw = _v.headLookAtTransform.localRotation.eulerAngles.y;
             if (sideYaw > 180f) { sideYaw -= 360f; }
             // The head turning drags the lean a little.
             lean = new Vector3(lean.x + pitch * 0.05f, lean.y, lean.z + sideYaw * 0.03f);
