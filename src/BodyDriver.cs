@@ -73,8 +73,8 @@ namespace PetCompanion
             TickFrame = Time.frameCount;
             var t = _v.transform;
             // Flat speed, with a lower threshold to stop moving than to start.
-            Vector3 mv = new Vector3(i.WorldVelocity.x, 0f, i.WorldVelocity.z);
-            float speed = mv.magnitude;
+            Vector3 flat = new Vector3(i.WorldVelocity.x, 0f, i.WorldVelocity.z);
+            float speed = flat.magnitude;
             _movingNow = _movingNow ? speed > 0.1f : speed > 0.25f;
             bool moving = _movingNow && !i.Tumbling;
             bool sprinting = speed > 4.5f && !i.Crouching && !i.Crawling && !i.Tumbling;
@@ -148,16 +148,16 @@ namespace PetCompanion
                 _headSideSteer = Mathf.Lerp(_headSideSteer, steer, 20f * dt);
                 var yaw = Quaternion.Euler(0f, _v.headLookAtTransform.localRotation.eulerAngles.y + _headSideSteer, 0f);
                 yaw = Quaternion.Slerp(Quaternion.identity, yaw, 0.5f);
-                var sider = SemiFunc.SpringQuaternionGet(_v.lookSideSpring, yaw, dt);
-                _v.headSideTransform.localRotation = sider;
-                _v.bodyTopSideTransform.localRotation = Quaternion.Slerp(Quaternion.identity, sider, 0.5f);
+                var headSide = SemiFunc.SpringQuaternionGet(_v.lookSideSpring, yaw, dt);
+                _v.headSideTransform.localRotation = headSide;
+                _v.bodyTopSideTransform.localRotation = Quaternion.Slerp(Quaternion.identity, headSide, 0.5f);
             }
 
             // Lean into the local movement axes.
             Vector3 lean = Vector3.zero;
             if (speed > 0.1f)
             {
-                Vector3 d = mv.normalized;
+                Vector3 d = flat.normalized;
                 float fwd = Vector3.Dot(d, t.forward), side = Vector3.Dot(d, t.right);
                 if (fwd < -0.5f) { lean.x = -3f; }
                 if (fwd > 0.5f) { lean.x = 3f; }
@@ -191,7 +191,7 @@ namespace PetCompanion
             {
                 twistOn = true;
                 twistSpeed = 10f; twistDamping = 0.7f;
-                twistDir = t.InverseTransformDirection(mv.normalized);
+                twistDir = t.InverseTransformDirection(flat.normalized);
                 twistDir.y = 0f;
             }
             if (_legTwistActive != twistOn)
