@@ -99,16 +99,16 @@ internal static class BodyClone
         Transform flashAnchor = null;
         try
         {
-            var fl = src.flashlightController;
-            if (fl != null && fl.FollowTransformClient != null)
-                flashAnchor = Map(fl.FollowTransformClient, srcRoot, cloneRoot);
+            var flashlight = src.flashlightController;
+            if (flashlight != null && flashlight.FollowTransformClient != null)
+                flashAnchor = Map(flashlight.FollowTransformClient, srcRoot, cloneRoot);
         }
         catch { }
 
         var parents = new List<PlayerCosmetics.CosmeticParent>();
         foreach (var p in srcCosmetics.cosmeticParents)
         {
-            var np = new PlayerCosmetics.CosmeticParent
+            var cloneParent = new PlayerCosmetics.CosmeticParent
             {
                 cosmeticType = p.cosmeticType,
                 resetTransform = p.resetTransform,
@@ -122,10 +122,10 @@ internal static class BodyClone
             };
             if (p.springImpulse != null)
             {
-                var sm = Map(p.springImpulse.transform, srcRoot, cloneRoot);
-                np.springImpulse = sm != null ? sm.GetComponent<PlayerSpringImpulse>() : null;
+                var spring = Map(p.springImpulse.transform, srcRoot, cloneRoot);
+                cloneParent.springImpulse = spring != null ? spring.GetComponent<PlayerSpringImpulse>() : null;
             }
-            parents.Add(np);
+            parents.Add(cloneParent);
         }
 
         // The game's own UI on a living player (a health heart above the
