@@ -278,14 +278,14 @@ namespace PetCompanion
             return r;
         }
 
-        internal static string Write(PlayerBackup k)
+        internal static string Write(PlayerBackup backup)
         {
             StringBuilder b = new StringBuilder("petbackup=1\n");
-            Put(b, "equipped", k.equipped);
-            Put(b, "colors", k.colors);
-            b.Append("folder=").Append((k.cacheFolder ?? "").Replace("\n", " ")).Append('\n');
-            PutPresets(b, "cp", k.cosmeticPresets);
-            PutPresets(b, "kp", k.colorPresets);
+            Put(b, "equipped", backup.equipped);
+            Put(b, "colors", backup.colors);
+            b.Append("folder=").Append((backup.cacheFolder ?? "").Replace("\n", " ")).Append('\n');
+            PutPresets(b, "cp", backup.cosmeticPresets);
+            PutPresets(b, "kp", backup.colorPresets);
             return b.ToString();
         }
 
