@@ -3,7 +3,6 @@ using System.Collections;
 using BepInEx.Configuration;
 using Strobotnik.Klattersynth;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace PetCompanion;
 
@@ -47,8 +46,7 @@ internal sealed class PetVoice
 	{
 		get
 		{
-			Dyn? now = _now;
-			if (now.HasValue)
+			if (_now.HasValue)
 			{
 				return _now.Value.Volume;
 			}
@@ -60,8 +58,7 @@ internal sealed class PetVoice
 	{
 		get
 		{
-			Dyn? now = _now;
-			if (now.HasValue)
+			if (_now.HasValue)
 			{
 				return _now.Value.Speed;
 			}
@@ -73,8 +70,7 @@ internal sealed class PetVoice
 	{
 		get
 		{
-			Dyn? now = _now;
-			if (now.HasValue)
+			if (_now.HasValue)
 			{
 				return _now.Value.Pitch;
 			}
@@ -93,7 +89,7 @@ internal sealed class PetVoice
 	/// </summary>
 	private bool Build()
 	{
-		if ((Object)(object)_tts != (Object)null)
+		if (_tts != null)
 		{
 			return true;
 		}
@@ -107,7 +103,7 @@ internal sealed class PetVoice
 			// The object stays inactive until the voices are assigned, so TTSVoice only wakes with
 			// its voices already in place.
 			val.SetActive(false);
-			val.transform.SetParent(((Component)_f).transform, false);
+			val.transform.SetParent(_f.transform, false);
 			val.transform.localPosition = Vector3.up * 0.8f;
 			AudioSource val2 = val.AddComponent<AudioSource>();
 			val2.playOnAwake = false;
@@ -117,7 +113,7 @@ internal sealed class PetVoice
 			val2.rolloffMode = AudioRolloffMode.Linear;
 			val2.pitch = 1f;
 			val2.volume = 1f;
-			if ((Object)(object)AudioManager.instance != (Object)null && (Object)(object)AudioManager.instance.TTSSoundGroup != (Object)null)
+			if (AudioManager.instance != null && AudioManager.instance.TTSSoundGroup != null)
 			{
 				val2.outputAudioMixerGroup = AudioManager.instance.TTSSoundGroup;
 			}
@@ -137,13 +133,13 @@ internal sealed class PetVoice
 			val.SetActive(true);
 			_tts = val4;
 			_src = val2;
-			Plugin.Log.LogInfo((object)"Pet voice ready (built by hand)");
+			Plugin.Log.LogInfo("Pet voice ready (built by hand)");
 			return true;
 		}
 		catch (Exception ex)
 		{
 			_failed = true;
-			Plugin.Log.LogWarning((object)("Pet voice build failed: " + ex));
+			Plugin.Log.LogWarning("Pet voice build failed: " + ex);
 			return false;
 		}
 	}
@@ -250,7 +246,7 @@ internal sealed class PetVoice
 
 	private void Tune()
 	{
-		if (!((Object)(object)_src == (Object)null))
+		if (!(_src == null))
 		{
 			// Speed is applied as the AudioSource pitch, which also raises the tone. The base
 			// frequency is divided by speed to offset that: Pit 1.0 at Spd 1.25 gives
@@ -262,7 +258,7 @@ internal sealed class PetVoice
 			Speech[] voices = _tts.voices;
 			foreach (Speech val in voices)
 			{
-				if ((Object)(object)val != (Object)null)
+				if (val != null)
 				{
 					val.voiceBaseFrequency = num2;
 				}
@@ -282,7 +278,7 @@ internal sealed class PetVoice
 		{
 			_now = dyn;
 		}
-		else if (AiConfig.Ready && TuneConfig.AiVoice.Value && (Object)(object)_f != (Object)null)
+		else if (AiConfig.Ready && TuneConfig.AiVoice.Value && _f != null)
 		{
 			_now = Compute(text, mood ?? _f.VoiceMood ?? _f.CurrentMood);
 		}
@@ -292,7 +288,7 @@ internal sealed class PetVoice
 		}
 		Last = _now;
 		// When a cloud URL is set the local synth is skipped, unless the cloud request fails.
-		if (!string.IsNullOrWhiteSpace(AiConfig.TtsUrl.Value) && (Object)(object)_f != (Object)null)
+		if (!string.IsNullOrWhiteSpace(AiConfig.TtsUrl.Value) && _f != null)
 		{
 			_f.StartCoroutine(Cloud(text));
 			return;
@@ -309,25 +305,25 @@ internal sealed class PetVoice
 			clip = c;
 			err = e;
 		});
-		if ((Object)(object)clip == (Object)null)
+		if (clip == null)
 		{
-			Plugin.Log.LogWarning((object)("Pet cloud voice: " + err));
+			Plugin.Log.LogWarning("Pet cloud voice: " + err);
 			// If the cloud request fails, the line is spoken by the local synth in the current
 			// game language.
 			SpeakGame(text, null);
 			yield break;
 		}
-		if ((Object)(object)_cloud == (Object)null)
+		if (_cloud == null)
 		{
 			GameObject val = new GameObject("PetCloudVoice");
-			val.transform.SetParent(((Component)_f).transform, false);
+			val.transform.SetParent(_f.transform, false);
 			val.transform.localPosition = Vector3.up * 0.8f;
 			_cloud = val.AddComponent<AudioSource>();
 			_cloud.spatialBlend = 0.85f;
 			_cloud.minDistance = 2f;
 			_cloud.maxDistance = 22f;
 			_cloud.rolloffMode = AudioRolloffMode.Linear;
-			if ((Object)(object)AudioManager.instance != (Object)null && (Object)(object)AudioManager.instance.TTSSoundGroup != (Object)null)
+			if (AudioManager.instance != null && AudioManager.instance.TTSSoundGroup != null)
 			{
 				_cloud.outputAudioMixerGroup = AudioManager.instance.TTSSoundGroup;
 			}
@@ -360,11 +356,11 @@ internal sealed class PetVoice
 				string text4 = TTSPronunciation.ResolveLocale(ref text3, text2);
 				_tts.TTSSpeakNow(text3, false, text4);
 				_checkAt = Time.time + 1.5f;
-				Plugin.Log.LogInfo((object)("Pet voice speaks [" + text4 + "]: " + text3));
+				Plugin.Log.LogInfo("Pet voice speaks [" + text4 + "]: " + text3);
 			}
 			catch (Exception ex)
 			{
-				Plugin.Log.LogWarning((object)("Pet voice speak: " + ex.Message));
+				Plugin.Log.LogWarning("Pet voice speak: " + ex.Message);
 			}
 		}
 	}
@@ -373,20 +369,20 @@ internal sealed class PetVoice
 	{
 		// This is a one-shot diagnostic fired about 1.5 s after speaking. Resetting _checkAt to 0
 		// keeps it from repeating.
-		if (!(_checkAt <= 0f) && !(Time.time < _checkAt) && !((Object)(object)_src == (Object)null))
+		if (!(_checkAt <= 0f) && !(Time.time < _checkAt) && !(_src == null))
 		{
 			_checkAt = 0f;
-			Plugin.Log.LogInfo((object)("Pet voice check: playing=" + _src.isPlaying + " volume=" + _src.volume + " mixer=" + (((Object)(object)_src.outputAudioMixerGroup != (Object)null) ? ((Object)_src.outputAudioMixerGroup).name : "none") + " active=" + ((Component)_src).gameObject.activeInHierarchy + " speaking=" + ((Object)(object)_tts != (Object)null && _tts.isSpeaking)));
+			Plugin.Log.LogInfo("Pet voice check: playing=" + _src.isPlaying + " volume=" + _src.volume + " mixer=" + ((_src.outputAudioMixerGroup != null) ? _src.outputAudioMixerGroup.name : "none") + " active=" + _src.gameObject.activeInHierarchy + " speaking=" + (_tts != null && _tts.isSpeaking));
 		}
 	}
 
 	internal void Stop()
 	{
-		if ((Object)(object)_tts != (Object)null)
+		if (_tts != null)
 		{
 			_tts.StopAndClearVoice();
 		}
-		if ((Object)(object)_cloud != (Object)null)
+		if (_cloud != null)
 		{
 			_cloud.Stop();
 		}
