@@ -99,40 +99,40 @@ internal sealed class PetVoice
 		}
 		try
 		{
-			GameObject val = new GameObject("PetVoice");
+			GameObject go = new GameObject("PetVoice");
 			// The object stays inactive until the voices are assigned, so TTSVoice only wakes with
 			// its voices already in place.
-			val.SetActive(false);
-			val.transform.SetParent(_f.transform, false);
-			val.transform.localPosition = Vector3.up * 0.8f;
-			AudioSource val2 = val.AddComponent<AudioSource>();
-			val2.playOnAwake = false;
-			val2.spatialBlend = 0.85f;
-			val2.minDistance = 2f;
-			val2.maxDistance = 22f;
-			val2.rolloffMode = AudioRolloffMode.Linear;
-			val2.pitch = 1f;
-			val2.volume = 1f;
+			go.SetActive(false);
+			go.transform.SetParent(_f.transform, false);
+			go.transform.localPosition = Vector3.up * 0.8f;
+			AudioSource src = go.AddComponent<AudioSource>();
+			src.playOnAwake = false;
+			src.spatialBlend = 0.85f;
+			src.minDistance = 2f;
+			src.maxDistance = 22f;
+			src.rolloffMode = AudioRolloffMode.Linear;
+			src.pitch = 1f;
+			src.volume = 1f;
 			if (AudioManager.instance != null && AudioManager.instance.TTSSoundGroup != null)
 			{
-				val2.outputAudioMixerGroup = AudioManager.instance.TTSSoundGroup;
+				src.outputAudioMixerGroup = AudioManager.instance.TTSSoundGroup;
 			}
-			Speech[] array = new Speech[2];
+			Speech[] voices = new Speech[2];
 			for (int i = 0; i < 2; i++)
 			{
-				GameObject val3 = new GameObject("Voice" + i);
-				val3.transform.SetParent(val.transform, false);
-				Speech obj = val3.AddComponent<Speech>();
-				obj.voiceBaseFrequency = 330;
+				GameObject child = new GameObject("Voice" + i);
+				child.transform.SetParent(go.transform, false);
+				Speech speech = child.AddComponent<Speech>();
+				speech.voiceBaseFrequency = 330;
 				// Voice 0 has voicingSource off and voice 1 has it on.
-				obj.voicingSource = i != 0;
-				array[i] = obj;
+				speech.voicingSource = i != 0;
+				voices[i] = speech;
 			}
-			TTSVoice val4 = val.AddComponent<TTSVoice>();
-			val4.voices = array;
-			val.SetActive(true);
-			_tts = val4;
-			_src = val2;
+			TTSVoice tts = go.AddComponent<TTSVoice>();
+			tts.voices = voices;
+			go.SetActive(true);
+			_tts = tts;
+			_src = src;
 			Plugin.Log.LogInfo("Pet voice ready (built by hand)");
 			return true;
 		}
@@ -151,96 +151,95 @@ internal sealed class PetVoice
 	/// </summary>
 	internal static Dyn Compute(string text, Mood mood)
 	{
-		float num = 0.7f;
-		float num2 = 0.95f;
-		float num3 = 1f;
+		float volume = 0.7f;
+		float speed = 0.95f;
+		float pitch = 1f;
 		switch (mood)
 		{
 		case Mood.Excited:
-			num += 0.25f;
-			num2 += 0.2f;
-			num3 += 0.1f;
+			volume += 0.25f;
+			speed += 0.2f;
+			pitch += 0.1f;
 			break;
 		case Mood.Happy:
-			num += 0.1f;
-			num2 += 0.08f;
-			num3 += 0.05f;
+			volume += 0.1f;
+			speed += 0.08f;
+			pitch += 0.05f;
 			break;
 		case Mood.Angry:
-			num += 0.3f;
-			num2 += 0.1f;
-			num3 -= 0.1f;
+			volume += 0.3f;
+			speed += 0.1f;
+			pitch -= 0.1f;
 			break;
 		case Mood.Sad:
-			num -= 0.25f;
-			num2 -= 0.2f;
-			num3 -= 0.1f;
+			volume -= 0.25f;
+			speed -= 0.2f;
+			pitch -= 0.1f;
 			break;
 		case Mood.Worried:
-			num -= 0.1f;
-			num2 += 0.05f;
-			num3 += 0.05f;
+			volume -= 0.1f;
+			speed += 0.05f;
+			pitch += 0.05f;
 			break;
 		case Mood.Scared:
-			num += 0.1f;
-			num2 += 0.2f;
-			num3 += 0.15f;
+			volume += 0.1f;
+			speed += 0.2f;
+			pitch += 0.15f;
 			break;
 		case Mood.Surprised:
-			num += 0.2f;
-			num2 -= 0.05f;
-			num3 += 0.15f;
+			volume += 0.2f;
+			speed -= 0.05f;
+			pitch += 0.15f;
 			break;
 		case Mood.Proud:
-			num += 0.1f;
-			num2 -= 0.08f;
-			num3 -= 0.03f;
+			volume += 0.1f;
+			speed -= 0.08f;
+			pitch -= 0.03f;
 			break;
 		}
 		string value = text ?? "";
-		int num4 = 0;
-		int num5 = 0;
-		int num6 = 0;
-		string text2 = value;
-		foreach (char c in text2)
+		int bangs = 0;
+		int letters = 0;
+		int upper = 0;
+		foreach (char c in value)
 		{
 			if (c == '!' || c == '\uff01')
 			{
-				num4++;
+				bangs++;
 			}
 			else if (char.IsLetter(c))
 			{
-				num5++;
+				letters++;
 				if (char.IsUpper(c))
 				{
-					num6++;
+					upper++;
 				}
 			}
 		}
 		// Each '!' adds 0.1, capped at 0.3, so three or more marks all count the same.
-		num += Mathf.Min(0.3f, 0.1f * (float)num4);
+		volume += Mathf.Min(0.3f, 0.1f * (float)bangs);
 		if (value.Contains("...") || value.Contains("\u2026"))
 		{
-			num2 -= 0.1f;
+			speed -= 0.1f;
 		}
 		if (value.Contains("?") || value.Contains("\uff1f"))
 		{
-			num3 += 0.05f;
+			pitch += 0.05f;
 		}
 		// Counts as shouting only with at least 4 letters, more than half of them upper case.
-		if (num5 >= 4 && (float)num6 > (float)num5 * 0.5f)
+		if (letters >= 4 && (float)upper > (float)letters * 0.5f)
 		{
-			num += 0.15f;
+			volume += 0.15f;
 		}
 		if (value.Length > 60)
 		{
-			num2 += 0.05f;
+			speed += 0.05f;
 		}
 		return new Dyn
 		{
-			Volume = Mathf.Clamp(num, 0.25f, 1.5f),
-			Speed = Mathf.Clamp(num2, 0.6f, 1.4f),
-			Pitch = Mathf.Clamp(num3, 0.7f, 1.5f)
+			Volume = Mathf.Clamp(volume, 0.25f, 1.5f),
+			Speed = Mathf.Clamp(speed, 0.6f, 1.4f),
+			Pitch = Mathf.Clamp(pitch, 0.7f, 1.5f)
 		};
 	}
 
@@ -251,16 +250,15 @@ internal sealed class PetVoice
 			// Speed is applied as the AudioSource pitch, which also raises the tone. The base
 			// frequency is divided by speed to offset that: Pit 1.0 at Spd 1.25 gives
 			// 250/1.25=200.
-			float num = Spd;
+			float speed = Spd;
 			_src.volume = Vol;
-			_src.pitch = num;
-			int num2 = Mathf.RoundToInt(250f * Pit / num);
-			Speech[] voices = _tts.voices;
-			foreach (Speech val in voices)
+			_src.pitch = speed;
+			int freq = Mathf.RoundToInt(250f * Pit / speed);
+			foreach (Speech voice in _tts.voices)
 			{
-				if (val != null)
+				if (voice != null)
 				{
-					val.voiceBaseFrequency = num2;
+					voice.voiceBaseFrequency = freq;
 				}
 			}
 		}
@@ -315,10 +313,10 @@ internal sealed class PetVoice
 		}
 		if (_cloud == null)
 		{
-			GameObject val = new GameObject("PetCloudVoice");
-			val.transform.SetParent(_f.transform, false);
-			val.transform.localPosition = Vector3.up * 0.8f;
-			_cloud = val.AddComponent<AudioSource>();
+			GameObject go = new GameObject("PetCloudVoice");
+			go.transform.SetParent(_f.transform, false);
+			go.transform.localPosition = Vector3.up * 0.8f;
+			_cloud = go.AddComponent<AudioSource>();
 			_cloud.spatialBlend = 0.85f;
 			_cloud.minDistance = 2f;
 			_cloud.maxDistance = 22f;
@@ -344,19 +342,19 @@ internal sealed class PetVoice
 			return;
 		}
 		Tune();
-		string text2 = (string.IsNullOrEmpty(lang) ? Lang.CurrentCode() : lang);
+		string code = (string.IsNullOrEmpty(lang) ? Lang.CurrentCode() : lang);
 		// Language codes starting with "vi" produce no local speech at all.
-		if (!text2.StartsWith("vi"))
+		if (!code.StartsWith("vi"))
 		{
 			try
 			{
-				string text3 = text;
-				// ResolveLocale may rewrite the text through ref, so the rewritten text3 is what
+				string spoken = text;
+				// ResolveLocale may rewrite spoken through ref, so the rewritten text is what
 				// gets spoken and logged.
-				string text4 = TTSPronunciation.ResolveLocale(ref text3, text2);
-				_tts.TTSSpeakNow(text3, false, text4);
+				string locale = TTSPronunciation.ResolveLocale(ref spoken, code);
+				_tts.TTSSpeakNow(spoken, false, locale);
 				_checkAt = Time.time + 1.5f;
-				Plugin.Log.LogInfo("Pet voice speaks [" + text4 + "]: " + text3);
+				Plugin.Log.LogInfo("Pet voice speaks [" + locale + "]: " + spoken);
 			}
 			catch (Exception ex)
 			{
