@@ -399,8 +399,8 @@ public class Plugin : BaseUnityPlugin
     {
         if (f.Owner != null && !f.Owner.isLocal && PetPrefs.Has(PetPrefs.KeyOf(f.Owner), 4))
             return null;                                             // 别人的宠物被屏蔽 → 不冒泡
-        bool localDriven = f.Ai != null && f.Ai.Recording;
-        if (localDriven || f.NetRecording) return "● REC";       // 录音中
+        bool localRecording = f.Ai != null && f.Ai.Recording;
+        if (localRecording || f.NetRecording) return "● REC";       // 录音中
         bool localThink = f.Ai != null && f.Ai.Thinking;
         if (localThink || f.NetThinking)                          // 请求中 → 动态三点
         {
