@@ -126,11 +126,11 @@ namespace PetCompanion
 
         static void OpenSecrets()
         {
-            var roaming = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             // Falls back to Unity's persistent data path when the platform reports no local app
             // data folder.
-            if (string.IsNullOrEmpty(roaming)) roaming = Application.persistentDataPath;
-            var dir = Path.Combine(roaming, "PetCompanion");
+            if (string.IsNullOrEmpty(localAppData)) localAppData = Application.persistentDataPath;
+            var dir = Path.Combine(localAppData, "PetCompanion");
             Directory.CreateDirectory(dir);
             // Saving only happens on SaveSecrets, so binding several keys causes no repeated
             // writes.
