@@ -96,7 +96,7 @@ namespace PetCompanion
                 var dist = Vector3.Distance(camPos, f.transform.position);
 
                 // tag: model name, distance, mood and owner
-                var tagTop = 0f;
+                var tagH = 0f;
                 var tagR = new Rect();
                 if (tagOn)
                 {
@@ -107,10 +107,10 @@ namespace PetCompanion
                     var model = Models.Shown(f.ModelName);
                     var content = "<b>" + model + "</b>  " + dist.ToString("0") + "m\n" + Lang.U(moodKey) + "  |  " + keeper;
                     var sz = _tag.CalcSize(new GUIContent(content));
-                    tagTop = sz.y;
+                    tagH = sz.y;
                     tagR = new Rect(0f, y - sz.y, sz.x, sz.y);
                     tr.W = sz.x;
-                    tr.H = tagTop;
+                    tr.H = tagH;
                     Place(tr, ref tagR, sp3.x, step, dt);
                     GUI.Box(tagR, content, _tag);
                 }
