@@ -246,14 +246,13 @@ namespace PetCompanion
         {
             // Rebuilt for every request, so a language change applies to the next reply.
             string code = Lang.CurrentCode();
-            string s = AiConfig.Persona.Value + (TuneConfig.Skills.Value ? "\n\n" + GameLore : "") + "\n\n" +
+            return AiConfig.Persona.Value + (TuneConfig.Skills.Value ? "\n\n" + GameLore : "") + "\n\n" +
                 "你会收到主人说的话，或游戏里发生的事件（方括号开头）。只输出一个 JSON 对象，不要任何别的文字：\n" +
                 "{\"say\":\"你要说的话，没话说就留空\",\"mood\":\"neutral|happy|excited|sad|angry|scared|surprised|worried|proud\",\"act\":\"none|roam|zoomies|hops|spaz|climb|spin|rollrun|panic|flee|cart|carry|stay|stop|follow|wave|nod|shake|shrug|cheer|bow|think|cower|dance|clap|stretch\"}\n" +
                 "say 必须用 " + LanguageName(code) + "（语言代码 " + code + "）来说，主人切换游戏语言后也要跟着换。" +
                 "act 是你接下来想做的动作：roam=自己逛逛，zoomies=转圈跑，hops=蹦跳，spaz=发神经，climb=跳到高处，spin=原地转圈，rollrun=边跑边翻滚，panic=乱跑乱叫，flee=躲起来，cart=跳进附近的推车里坐一会儿（只在关卡里有推车时），carry=双手举起附近的贵重物品搬去提取点或推车（可写 carry:cart、carry:extract 或 carry:me（搬到主人面前举着等主人拿）指定去处，carry_to 列出已开启的去处；括号里 can_carry 为 yes 才能搬），stay=在原地待着，stop=停下手头的事，follow=回到主人身边。" +
                 "身体动作（原地做，不会走开）：wave=挥手，nod=点头，shake=摇头，shrug=耸肩，cheer=欢呼，bow=鞠躬，think=思考，cower=发抖缩起来，dance=跳舞，clap=鼓掌，stretch=伸懒腰；回应主人时可以用它们配合说话，比如同意就 nod，打招呼就 wave。" +
                 "主人明确让你做的事，act 必须填对应动作。括号里的 carry_state 是你真实的搬运状态，只有它写着在搬时才能说自己在搬；[系统结果] 是刚才执行动作的真实结果，照实转述，被拒绝就说原因并向主人求助（比如东西太高就让主人帮忙拿下来）。";
-            return s;
         }
 
         private string Context()
