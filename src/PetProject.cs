@@ -23,7 +23,7 @@ namespace PetCompanion
         private float _lastAt, _nextAt = 40f;
         private bool _pending;
         private float _sendAt;
-        private int _sTopic, _sStep;
+        private int _sendTopic, _sendStep;
 
         private static bool _hooked;
 
@@ -106,8 +106,8 @@ namespace PetCompanion
         private void Queue(int topic, int step)
         {
             _pending = true;
-            _sTopic = topic;
-            _sStep = step;
+            _sendTopic = topic;
+            _sendStep = step;
             _sendAt = Time.unscaledTime + UnityEngine.Random.Range(3.4f, 4.6f);
         }
 
@@ -180,9 +180,9 @@ namespace PetCompanion
             if (_pending && Time.unscaledTime >= _sendAt)
             {
                 _pending = false;
-                Send(_sTopic, _sStep);
+                Send(_sendTopic, _sendStep);
                 // Sending the end marker also ends our side of the chat.
-                if (_sStep < 0) { Chatting = false; return; }
+                if (_sendStep < 0) { Chatting = false; return; }
                 _lastAt = Time.unscaledTime;
                 return;
             }
