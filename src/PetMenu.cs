@@ -1032,14 +1032,14 @@ namespace PetCompanion
         // A setting row: name and, on hover, its description up in the hint line.
         // Row reads its text by id (ConfigText); the two-argument form is for
         // the rows that are not a setting at all.
-        static Rect Row(string id, float h = 56)
+        static Rect Row(string id, float h = RowH)
         {
             ConfigText.Row r = ConfigText.Find(id);
             // Without a text entry, the id itself is shown as the name and there is no hint.
             return Row(r != null ? ConfigText.NameOf(r) : id, r != null ? ConfigText.DescOf(r) : "", h);
         }
 
-        static Rect Row(string name, string desc, float h = 56)
+        static Rect Row(string name, string desc, float h = RowH)
         {
             Rect r = new Rect(0, _y, _w, h - 8);
             _y += h;
