@@ -1121,8 +1121,8 @@ namespace PetCompanion
             Range(e, out lo, out hi);
             // Invariant culture keeps the decimal point a dot in every locale. In percent mode
             // 0.25 shows as "25%".
-            string val = percent ? Mathf.RoundToInt(e.Value * 100f) + "%" : e.Value.ToString("0.##", CultureInfo.InvariantCulture);
-            Ui.Text(new Rect(r.xMax - 64, r.y, 64, r.height), val, 15, Ui.Dim, TextAnchor.MiddleRight);
+            string shown = percent ? Mathf.RoundToInt(e.Value * 100f) + "%" : e.Value.ToString("0.##", CultureInfo.InvariantCulture);
+            Ui.Text(new Rect(r.xMax - 64, r.y, 64, r.height), shown, 15, Ui.Dim, TextAnchor.MiddleRight);
             float t = Ui.Slider(new Rect(r.x, r.y, r.width - 80, r.height), Mathf.InverseLerp(lo, hi, e.Value));
             float v = Mathf.Lerp(lo, hi, t);
             // A range of 0 to 10 with the slider at 0.333 stores 3.33.
@@ -1355,11 +1355,11 @@ namespace PetCompanion
             {
                 return;
             }
-            VrmInfo i = VrmInfo.Of(name);
-            string who = i.Author != null ? "  |  " + i.Author : "";
-            string lic = i.Licence != null ? "  |  " + i.Licence : "";
+            VrmInfo info = VrmInfo.Of(name);
+            string who = info.Author != null ? "  |  " + info.Author : "";
+            string lic = info.Licence != null ? "  |  " + info.Licence : "";
 
-            Texture2D pv = i.Preview(name);
+            Texture2D pv = info.Preview(name);
             float h = pv != null ? 150 : 62;     // sit snug under the picker above, not in a gap
             Rect r = new Rect(0, _y, _w, h);
             _y += h + 8;
@@ -1375,7 +1375,7 @@ namespace PetCompanion
             }
             float tw = r.xMax - tx - 18;
             // (h - 62) / 2 centres the 62 px of text vertically in the card.
-            Ui.Text(new Rect(tx, r.y + (h - 62) / 2, tw, 26), i.Title, 17, Ui.Ink, TextAnchor.MiddleLeft, true);
+            Ui.Text(new Rect(tx, r.y + (h - 62) / 2, tw, 26), info.Title, 17, Ui.Ink, TextAnchor.MiddleLeft, true);
             Ui.Text(new Rect(tx, r.y + (h - 62) / 2 + 26, tw, 36), name + who + lic, 12, Ui.Dim, TextAnchor.UpperLeft, false, true);
         }
 
