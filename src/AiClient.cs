@@ -325,14 +325,14 @@ namespace PetCompanion
             // A trailing partial sample is dropped. For 16 bit stereo, 9600 bytes give 4800
             // samples.
             int sampleBytes = bits / 8, count = dataLen / sampleBytes;
-            var f = new float[count];
+            var samples = new float[count];
             for (int i = 0; i < count; i++)
-                f[i] = bits == 16 ? BitConverter.ToInt16(b, dataStart + i * 2) / 32768f
+                samples[i] = bits == 16 ? BitConverter.ToInt16(b, dataStart + i * 2) / 32768f
                     : format == 3 ? BitConverter.ToSingle(b, dataStart + i * 4)
                     : BitConverter.ToInt32(b, dataStart + i * 4) / (float)int.MaxValue;
             // The length is given in frames, so those 4800 stereo samples make 2400 frames.
             var clip = AudioClip.Create("PetCloudVoice", count / channels, channels, rate, false);
-            clip.SetData(f, 0);
+            clip.SetData(samples, 0);
             return clip;
         }
 
