@@ -638,16 +638,16 @@ namespace PetCompanion
         {
             // A set, so a collider found through both the avatar root and its tumble is handled
             // once.
-            HashSet<Collider> mine = new HashSet<Collider>();
+            HashSet<Collider> playerColliders = new HashSet<Collider>();
             foreach (PlayerAvatar a in SemiFunc.PlayerGetList())
             {
                 if (a == null) continue;
-                mine.UnionWith(a.transform.root.GetComponentsInChildren<Collider>(true));
-                if (a.tumble != null) mine.UnionWith(a.tumble.GetComponentsInChildren<Collider>(true));
+                playerColliders.UnionWith(a.transform.root.GetComponentsInChildren<Collider>(true));
+                if (a.tumble != null) playerColliders.UnionWith(a.tumble.GetComponentsInChildren<Collider>(true));
             }
-            if (PlayerController.instance != null) mine.UnionWith(PlayerController.instance.transform.root.GetComponentsInChildren<Collider>(true));
+            if (PlayerController.instance != null) playerColliders.UnionWith(PlayerController.instance.transform.root.GetComponentsInChildren<Collider>(true));
             // Only colliders that exist now are ignored.
-            foreach (Collider col in mine)
+            foreach (Collider col in playerColliders)
                 if (col != null && col != Cap) Physics.IgnoreCollision(Cap, col, true);
         }
     }
