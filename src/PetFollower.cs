@@ -875,7 +875,7 @@ internal class PetFollower : MonoBehaviour
         }
         if ((_body != null && _body.Driver != null) || Hum != null)
         {
-            var tin = new BodyDriver.Input
+            var inp = new BodyDriver.Input
             {
                 WorldVelocity = _tumble != null ? _tumble.Rb.linearVelocity : Vector3.zero,
                 Heading = transform.rotation,
@@ -885,8 +885,8 @@ internal class PetFollower : MonoBehaviour
                 SpeedUpgrade = Stats.Speed,
                 Scale = BodyScale,
             };
-            Remember(tin, false);
-            RigTick(tin, dt);
+            Remember(inp, false);
+            RigTick(inp, dt);
         }
         return true;
     }
@@ -1982,7 +1982,7 @@ internal class PetFollower : MonoBehaviour
             {
                 lookAt = Gaze(owner.position, dt);
             }
-            var pin = new BodyDriver.Input
+            var inp = new BodyDriver.Input
             {
                 WorldVelocity = Grounded ? new Vector3(_animVel.x, _vy, _animVel.z) : new Vector3(_vel.x, _vy, _vel.z),
                 Grounded = Grounded,
@@ -1996,8 +1996,8 @@ internal class PetFollower : MonoBehaviour
                 SpeedUpgrade = Stats.Speed,
                 Scale = Mathf.Max(0.1f, 1f) * 0.5f,
             };
-            Remember(pin, roll);
-            RigTick(pin, dt);
+            Remember(inp, roll);
+            RigTick(inp, dt);
             if (roll)
             {
                 // The offset makes the flip pivot around the body's middle instead of the feet.
@@ -2724,9 +2724,9 @@ internal class PetFollower : MonoBehaviour
     private bool _haveIn;
     private bool _lastRoll;
 
-    private void Remember(BodyDriver.Input i, bool roll)
+    private void Remember(BodyDriver.Input inp, bool roll)
     {
-        _lastIn = i;
+        _lastIn = inp;
         _haveIn = true;
         _lastRoll = roll;
     }
@@ -2738,7 +2738,7 @@ internal class PetFollower : MonoBehaviour
     /// </summary>
     internal PetState NetCapture()
     {
-        BodyDriver.Input i = _haveIn ? _lastIn : new BodyDriver.Input
+        BodyDriver.Input inp = _haveIn ? _lastIn : new BodyDriver.Input
         {
             WorldVelocity = new Vector3(_vel.x, _vy, _vel.z),
             Grounded = Grounded,
@@ -2747,20 +2747,20 @@ internal class PetFollower : MonoBehaviour
         };
         Vector3 p = transform.position - _celebrateShift;
         Quaternion r = transform.rotation;
-        int flags = (i.Grounded ? FGround : 0) | (i.Crouching ? FCrouch : 0) | (i.Crawling ? FCrawl : 0)
-                    | (i.Tumbling ? FTumble : 0) | (i.TumbleMove ? FTumbleMove : 0) | (i.LookAt.HasValue ? FLook : 0)
+        int flags = (inp.Grounded ? FGround : 0) | (inp.Crouching ? FCrouch : 0) | (inp.Crawling ? FCrawl : 0)
+                    | (inp.Tumbling ? FTumble : 0) | (inp.TumbleMove ? FTumbleMove : 0) | (inp.LookAt.HasValue ? FLook : 0)
                     | (_lastRoll ? FRoll : 0) | (Moving ? FMoving : 0)
                     | (_gestId << GestShift) | (_gestToggle << 17) | (Running ? FRunning : 0)
                     | (Ai != null && Ai.Thinking ? FThink : 0) | (Ai != null && Ai.Recording ? FRec : 0)
                     | (_hold ? FHeld : 0) | (Carrying ? FCarry : 0);
-        Vector3 l = i.LookAt ?? Vector3.zero;
+        Vector3 look = inp.LookAt ?? Vector3.zero;
         return new PetState
         {
-            Floats = new[] { p.x, p.y, p.z, r.x, r.y, r.z, r.w, i.Heading.x, i.Heading.y, i.Heading.z, i.Heading.w,
-                i.WorldVelocity.x, i.WorldVelocity.y, i.WorldVelocity.z, i.VerticalVelocity, i.Scale, l.x, l.y, l.z, Vit.HurtSeq, WarpSeq },
+            Floats = new[] { p.x, p.y, p.z, r.x, r.y, r.z, r.w, inp.Heading.x, inp.Heading.y, inp.Heading.z, inp.Heading.w,
+                inp.WorldVelocity.x, inp.WorldVelocity.y, inp.WorldVelocity.z, inp.VerticalVelocity, inp.Scale, look.x, look.y, look.z, Vit.HurtSeq, WarpSeq },
             Flags = flags,
             Mood = (int)CurrentMood,
-            Speed = i.SpeedUpgrade,
+            Speed = inp.SpeedUpgrade,
         };
     }
 
