@@ -576,7 +576,7 @@ internal class PetFollower : MonoBehaviour
         Vector3 pos = transform.position;
         var vel = new Vector3(_vel.x, 0f, _vel.z);
         Vector3 toward = vel.normalized;
-        Vector3 best = default;
+        Vector3 flat = default;
         foreach (PhysGrabHinge h in _hinges)
         {
             if (h == null || h.physGrabObject == null || h.physGrabObject.rb == null)
@@ -584,11 +584,11 @@ internal class PetFollower : MonoBehaviour
                 continue;
             }
             Rigidbody rb = h.physGrabObject.rb;
-            Vector3 heading = rb.worldCenterOfMass - (pos + Vector3.up * 0.6f);
-            best = new Vector3(heading.x, 0f, heading.z);
+            Vector3 toMass = rb.worldCenterOfMass - (pos + Vector3.up * 0.6f);
+            flat = new Vector3(toMass.x, 0f, toMass.z);
             // Only a door whose centre of mass is within 1.1 m horizontally and roughly ahead is
             // pushed. A dot of 0.35 is about 70 degrees off the heading.
-            if (best.magnitude > 1.1f || Vector3.Dot(best.normalized, toward) < 0.35f)
+            if (flat.magnitude > 1.1f || Vector3.Dot(flat.normalized, toward) < 0.35f)
             {
                 continue;
             }
@@ -630,10 +630,10 @@ internal class PetFollower : MonoBehaviour
     private void MoodStep(float dt, Transform owner)
     {
         PlayerHealth hp = Owner != null ? Owner.playerHealth : null;
-        float ohp = hp != null && hp.maxHealth > 0 ? (float)hp.health / hp.maxHealth : 1f;
-        float pet = Vit.MaxHealth > 0f ? Vit.Health / Vit.MaxHealth : 1f;
+        float ownerHp = hp != null && hp.maxHealth > 0 ? (float)hp.health / hp.maxHealth : 1f;
+        float petHp = Vit.MaxHealth > 0f ? Vit.Health / Vit.MaxHealth : 1f;
         bool near = owner != null && Planar(owner.position, transform.position) < 5f;
-        Mood m = _feel.Tick(dt, Mathf.Min(pet, 1f), _alertT > 0f, ohp < 0.35f, near);
+        Mood m = _feel.Tick(dt, Mathf.Min(petHp, 1f), _alertT > 0f, ownerHp < 0.35f, near);
         if (m != _faceMood)
         {
             _faceMood = m;
@@ -849,17 +849,17 @@ internal class PetFollower : MonoBehaviour
             LiftOutOfCart();
             // A hard cap of 25 s. It also clears Down and restores at least 30% health so the pet
             // can stand.
-            bool tooFar = _tumble.Age > 25f && !Stranded;
+            bool tooLong = _tumble.Age > 25f && !Stranded;
             // Standing up needs 1.4 s of stillness and at least 1.2 s of tumbling, and must not be
             // down, held or stranded.
             bool up = _tumble.Still > 1.4f && _tumble.Age > 1.2f && !Vit.Down && !_hold && !Stranded;
-            if (tooFar)
+            if (tooLong)
             {
                 Vit.Down = false;
                 Vit.DownT = 0f;
                 Vit.Health = Mathf.Max(Vit.Health, Vit.MaxHealth * 0.3f);
             }
-            if (lost || up || tooFar || (_tumble.Age > 9f && !Vit.Down && !_hold && !Stranded))
+            if (lost || up || tooLong || (_tumble.Age > 9f && !Vit.Down && !_hold && !Stranded))
             {
                 EndTumble(lost);
             }
@@ -953,8 +953,8 @@ internal class PetFollower : MonoBehaviour
     private float Headroom(Vector3 pos, Vector3 dir)
     {
         float room = 5f;
-        Vector3 baseY = pos + Vector3.up * 0.1f;
-        if (Physics.Raycast(baseY, Vector3.up, out RaycastHit up, 5f, PetPhysics.RayMask, QueryTriggerInteraction.Ignore))
+        Vector3 origin = pos + Vector3.up * 0.1f;
+        if (Physics.Raycast(origin, Vector3.up, out RaycastHit up, 5f, PetPhysics.RayMask, QueryTriggerInteraction.Ignore))
         {
             room = Mathf.Min(room, up.distance);
         }
@@ -962,7 +962,7 @@ internal class PetFollower : MonoBehaviour
         {
             foreach (float f in new[] { StandTime, 1.2f })
             {
-                if (Physics.Raycast(baseY + dir * f, Vector3.up, out RaycastHit fwd, 5f, PetPhysics.RayMask, QueryTriggerInteraction.Ignore) && IsObstacle(fwd))
+                if (Physics.Raycast(origin + dir * f, Vector3.up, out RaycastHit fwd, 5f, PetPhysics.RayMask, QueryTriggerInteraction.Ignore) && IsObstacle(fwd))
                 {
                     room = Mathf.Min(room, fwd.distance);
                 }
@@ -1148,8 +1148,8 @@ internal class PetFollower : MonoBehaviour
             for (int e = 0; e < 4 && best == float.MinValue; e++)
             {
                 float ang = e * Mathf.PI * 0.5f;
-                best = CastGround(p.x + Mathf.Cos(ang) * 0.2f, p.y, p.z + Mathf.Sin(ang) * 0.2f, out bool h2);
-                anyHit |= h2;
+                best = CastGround(p.x + Mathf.Cos(ang) * 0.2f, p.y, p.z + Mathf.Sin(ang) * 0.2f, out bool ringHit);
+                anyHit |= ringHit;
             }
         }
         _anyHit = anyHit;
@@ -1220,12 +1220,12 @@ internal class PetFollower : MonoBehaviour
         {
             return spot;
         }
-        float g = GroundY(new Vector3(want.x, owner.position.y, want.z), owner.position.y);
-        if (g < owner.position.y - WalkSpeed)
+        float ground = GroundY(new Vector3(want.x, owner.position.y, want.z), owner.position.y);
+        if (ground < owner.position.y - WalkSpeed)
         {
-            g = owner.position.y;
+            ground = owner.position.y;
         }
-        want.y = g;
+        want.y = ground;
         return want;
     }
 
@@ -1265,12 +1265,12 @@ internal class PetFollower : MonoBehaviour
     /// </summary>
     private bool PickWander(Transform owner)
     {
-        float near = Mathf.Max(2f, Plugin.WanderRadius.Value);
-        near = Mathf.Min(near, Mathf.Max(2f, Plugin.StartDistance.Value - 1.2f));
+        float radius = Mathf.Max(2f, Plugin.WanderRadius.Value);
+        radius = Mathf.Min(radius, Mathf.Max(2f, Plugin.StartDistance.Value - 1.2f));
         for (int i = 0; i < 8; i++)
         {
             float ang = Random.value * Mathf.PI * 2f;
-            float dist = Random.Range(WalkSpeed, near);
+            float dist = Random.Range(WalkSpeed, radius);
             if (!Snap(owner.position + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * dist, 2f, out Vector3 spot))
             {
                 continue;
@@ -1659,10 +1659,10 @@ internal class PetFollower : MonoBehaviour
         Vector3 move = Vector3.zero;
         if (dest != null)
         {
-            Vector3 dd = _pathDest - dest.Value;
+            Vector3 goalShift = _pathDest - dest.Value;
             // Repath when there is no path, when the goal moved (squared threshold: 0.6 while
             // following, else 1), or every 0.6 s.
-            if ((!_hasPath && _corners.Count == 0) || dd.sqrMagnitude > (_following ? StandTime : 1f) || _repathAt <= 0f)
+            if ((!_hasPath && _corners.Count == 0) || goalShift.sqrMagnitude > (_following ? StandTime : 1f) || _repathAt <= 0f)
             {
                 Repath(pos, dest.Value);
                 _repathAt = StandTime;
@@ -2255,14 +2255,14 @@ internal class PetFollower : MonoBehaviour
     {
         // Read once, so every animator gets the falling trigger.
         bool wasFalling = _wasFalling;
-        foreach (KeyValuePair<Animator, Dictionary<string, AnimatorControllerParameterType>> parameters in _anims)
+        foreach (KeyValuePair<Animator, Dictionary<string, AnimatorControllerParameterType>> kv in _anims)
         {
-            Animator a = parameters.Key;
+            Animator a = kv.Key;
             if (a == null)
             {
                 continue;
             }
-            Dictionary<string, AnimatorControllerParameterType> ps = parameters.Value;
+            Dictionary<string, AnimatorControllerParameterType> ps = kv.Value;
             if (ps.TryGetValue("Speed", out AnimatorControllerParameterType st) && st == AnimatorControllerParameterType.Float)
             {
                 a.SetFloat("Speed", planar);
@@ -2898,8 +2898,8 @@ internal class PetFollower : MonoBehaviour
         }
         else
         {
-            var pl = new Vector3(velSnap.x, 0f, velSnap.z);
-            UpdateAnimators(pl.magnitude);
+            var planar = new Vector3(velSnap.x, 0f, velSnap.z);
+            UpdateAnimators(planar.magnitude);
         }
         return true;
     }
@@ -3387,10 +3387,10 @@ internal class PetFollower : MonoBehaviour
         for (int i = 0; i < 8; i++)
         {
             float ang = Random.value * Mathf.PI * 2f;
-            if (Snap(pos + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * Random.Range(12f, 50f), 3f, out Vector3 spot2)
-                && NavMesh.CalculatePath(pos, spot2, NavMesh.AllAreas, _navPath) && _navPath.status == NavMeshPathStatus.PathComplete)
+            if (Snap(pos + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * Random.Range(12f, 50f), 3f, out Vector3 farSpot)
+                && NavMesh.CalculatePath(pos, farSpot, NavMesh.AllAreas, _navPath) && _navPath.status == NavMeshPathStatus.PathComplete)
             {
-                Arrive(spot2);
+                Arrive(farSpot);
                 return true;
             }
         }
