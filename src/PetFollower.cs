@@ -366,9 +366,8 @@ internal class PetFollower : MonoBehaviour
         {
             _collider.gameObject.AddComponent<PetImpact>().F = this;
         }
-        PetAi ai = gameObject.AddComponent<PetAi>();
-        ai.F = this;
-        Ai = ai;
+        Ai = gameObject.AddComponent<PetAi>();
+        Ai.F = this;
         Plugin.Log.LogInfo($"Pet brain attached for {Owner.playerName}");
     }
 
@@ -1604,7 +1603,7 @@ internal class PetFollower : MonoBehaviour
         if (_ceilT <= 0f)
         {
             _ceilT = 0.2f;
-            float bodyH = 1.8f * Mathf.Max(0.1f, 1f) * 0.5f;
+            float bodyH = 1.8f * BodyScale;
             Vector3 hdir = _vel.sqrMagnitude > 0.01f ? _vel.normalized
                      : dest.HasValue ? (Vector3.ProjectOnPlane(dest.Value - pos, Vector3.up)).normalized
                      : Vector3.zero;
@@ -1953,8 +1952,7 @@ internal class PetFollower : MonoBehaviour
         }
         if ((_body != null && _body.Driver != null) || Hum != null)
         {
-            Quaternion h = transform.rotation;
-            Quaternion heading = Quaternion.Euler(0f, h.eulerAngles.y, 0f);
+            Quaternion heading = Quaternion.Euler(0f, transform.rotation.eulerAngles.y, 0f);
             bool roll = _rollT > 0f;
             if (roll)
             {
@@ -1994,7 +1992,7 @@ internal class PetFollower : MonoBehaviour
                 TumbleMove = roll,
                 LookAt = lookAt,
                 SpeedUpgrade = Stats.Speed,
-                Scale = Mathf.Max(0.1f, 1f) * 0.5f,
+                Scale = BodyScale,
             };
             Remember(inp, roll);
             RigTick(inp, dt);
@@ -3231,13 +3229,12 @@ internal class PetFollower : MonoBehaviour
         {
             return false;
         }
-        int mask;
         if (_hingeMask == -2)
         {
             int layer = LayerMask.NameToLayer("PhysGrabObjectHinge");
             _hingeMask = layer >= 0 ? 1 << layer : 0;
         }
-        mask = _hingeMask;
+        int mask = _hingeMask;
         if (mask == 0)
         {
             return false;
