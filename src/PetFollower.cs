@@ -62,7 +62,7 @@ internal class PetFollower : MonoBehaviour
     private float _interestSpeed = 1.1f;
     private Vector3 _interestPos;
     private float _alertT;
-    private int _ci;
+    private int _cornerIndex;
     private Vector3 _pathDest;
     private bool _hasPath;
     private float _repathAt;
@@ -165,7 +165,7 @@ internal class PetFollower : MonoBehaviour
     private int _gestId;
     private int _gestToggle;
     private float _gestCool;
-    private Gest _pendingG;
+    private Gest _pendingGest;
     private float _pendingUntil;
     private float _nextHop;
     private float _fidgetT = 15f;
@@ -1236,7 +1236,7 @@ internal class PetFollower : MonoBehaviour
     private void Repath(Vector3 from, Vector3 dest)
     {
         _corners.Clear();
-        _ci = 0;
+        _cornerIndex = 0;
         _hasPath = false;
         _pathPartial = false;
         _pathDest = dest;
@@ -1668,14 +1668,14 @@ internal class PetFollower : MonoBehaviour
             }
             // Corners within 0.35 m are passed. The last corner is passed only once the goal is
             // reached or the path is partial.
-            while (_ci < _corners.Count && Planar(_corners[_ci], pos) < 0.35f
-                   && (_ci < _corners.Count - 1 || _pathPartial || Planar(dest.Value, pos) < 0.35f))
+            while (_cornerIndex < _corners.Count && Planar(_corners[_cornerIndex], pos) < 0.35f
+                   && (_cornerIndex < _corners.Count - 1 || _pathPartial || Planar(dest.Value, pos) < 0.35f))
             {
-                _ci++;
+                _cornerIndex++;
             }
             // At the end of a partial path the pet holds its position rather than pressing toward
             // an unreachable goal.
-            Vector3 target = _ci < _corners.Count ? _corners[_ci] : (_pathPartial ? pos : dest.Value);
+            Vector3 target = _cornerIndex < _corners.Count ? _corners[_cornerIndex] : (_pathPartial ? pos : dest.Value);
             var toward = Vector3.ProjectOnPlane(target - pos, Vector3.up);
             if (toward.sqrMagnitude > 0.0025f)
             {
@@ -2390,7 +2390,7 @@ internal class PetFollower : MonoBehaviour
         {
             if (force)
             {
-                _pendingG = g;
+                _pendingGest = g;
                 _pendingUntil = Time.time + 6f;
                 return true;
             }
@@ -2426,16 +2426,16 @@ internal class PetFollower : MonoBehaviour
     private void GestureOwnerTick(float dt)
     {
         _gestCool -= dt;
-        if (_pendingG != Gest.None)
+        if (_pendingGest != Gest.None)
         {
             if (Time.time > _pendingUntil)
             {
-                _pendingG = Gest.None;
+                _pendingGest = Gest.None;
             }
             else if (GestBaseOk() && !Moving)
             {
-                GestStart(_pendingG);
-                _pendingG = Gest.None;
+                GestStart(_pendingGest);
+                _pendingGest = Gest.None;
             }
         }
         _fidgetT -= dt;
