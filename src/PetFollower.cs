@@ -3459,7 +3459,7 @@ internal class PetFollower : MonoBehaviour
         if (_hasRoam)
         {
             dest = _roamTarget;
-            speed = 1.5f * _roamSpeed;
+            speed = WalkSpeed * _roamSpeed;
         }
     }
 
