@@ -144,20 +144,20 @@ namespace PetCompanion
         /// none.</summary>
         private bool FixStand(bool lookAround)
         {
-            NavMeshHit nh2;
+            NavMeshHit hit;
             // Snap the stand onto the navmesh within 3 m; a stand with no nearby mesh is kept as
             // is.
-            if (NavMesh.SamplePosition(_stand, out nh2, 3f, NavMesh.AllAreas)) _stand = nh2.position;
+            if (NavMesh.SamplePosition(_stand, out hit, 3f, NavMesh.AllAreas)) _stand = hit.position;
             Vector3 f = F.transform.position;
-            float len; bool fromOwner;
-            if (PetNav.Route(f, _stand, out len, out fromOwner) && fromOwner)
+            float len; bool complete;
+            if (PetNav.Route(f, _stand, out len, out complete) && complete)
             {
                 // When the drop spot is not in the open from the stand, ask for a better stand
                 // near the drop spot before accepting this one. A drop at the player's feet is exempt.
                 if (!lookAround || _kind == PetCarry.Kind.Player || PetNav.Open(_stand, _drop, 0.5f, 0.2f, 0.6f)) { _routeLen = len; return true; }
-                Vector3 ns; float nl;
-                if (PetNav.FindStand(f, _drop, _stand, out ns, out nl, 0.6f))
-                { _stand = ns; _routeLen = nl; return true; }
+                Vector3 better; float betterLen;
+                if (PetNav.FindStand(f, _drop, _stand, out better, out betterLen, 0.6f))
+                { _stand = better; _routeLen = betterLen; return true; }
                 // No better stand was found; the original one is still reachable, so it is
                 // accepted.
                 _routeLen = len; return true;
@@ -172,9 +172,9 @@ namespace PetCompanion
                 if (ot == null) return false;
                 target = ot.position;
             }
-            Vector3 ns2; float nl2;
-            if (PetNav.FindStand(f, target, _stand, out ns2, out nl2, 0.6f))
-            { _stand = ns2; _routeLen = nl2; return true; }
+            Vector3 found; float foundLen;
+            if (PetNav.FindStand(f, target, _stand, out found, out foundLen, 0.6f))
+            { _stand = found; _routeLen = foundLen; return true; }
             return false;
         }
 
@@ -268,13 +268,13 @@ namespace PetCompanion
                 Vector3 from = F.transform.position;
                 // An item that moved more than 1.2 m since its stand was chosen needs a new stand.
                 bool moved = Vector3.Distance(objPos, _fetchFor) > 1.2f;
-                float len = 0f; bool owner = false;
-                bool ok = PetNav.Route(from, _fetch, out len, out owner) && owner;
+                float len = 0f; bool complete = false;
+                bool ok = PetNav.Route(from, _fetch, out len, out complete) && complete;
                 if (!ok || moved)
                 {
-                    Vector3 ns; float nl;
-                    if (PetNav.FindStand(from, objPos, ok && !moved ? _fetch : objPos, out ns, out nl, 0.6f))
-                    { _fetch = ns; _fetchFor = objPos; len = nl; ok = true; }
+                    Vector3 found; float foundLen;
+                    if (PetNav.FindStand(from, objPos, ok && !moved ? _fetch : objPos, out found, out foundLen, 0.6f))
+                    { _fetch = found; _fetchFor = objPos; len = foundLen; ok = true; }
                     else ok = false;
                 }
                 if (ok) { _noRoute = 0f; _routeLen = len; }
@@ -289,14 +289,14 @@ namespace PetCompanion
             }
             Dest = _fetch; FaceAt = objPos; Speed = 3.4f;
             float d = Vector3.Distance(Flat(F.transform.position), Flat(objPos));
-            float d2 = Vector3.Distance(Flat(F.transform.position), Flat(_fetch));
+            float standD = Vector3.Distance(Flat(F.transform.position), Flat(_fetch));
             // Lift when the item is within 1.05 m with a clear line to it, or when the pet has
             // reached the fetch stand.
-            if ((d < 1.05f && PetNav.Open(F.transform.position, objPos, 0.5f, 0.2f, 0.4f)) || d2 < 0.6f)
+            if ((d < 1.05f && PetNav.Open(F.transform.position, objPos, 0.5f, 0.2f, 0.4f)) || standD < 0.6f)
             { NextPhase(1); _liftFrom = objPos; Dest = null; Speed = 0f; F.Carrying = true; return true; }
             // Without a measured route, the stand distance plus 0.5 m caps the straight distance
             // to the item.
-            return Progress(_routeLen > 0.5f ? _routeLen : Mathf.Min(d, d2 + 0.5f));
+            return Progress(_routeLen > 0.5f ? _routeLen : Mathf.Min(d, standD + 0.5f));
         }
 
         private bool Lift()
