@@ -36,8 +36,8 @@ namespace PetCompanion
             // Ends if extraction isn't complete (or the round director is gone), the owner is
             // gone, or after 300 seconds.
             if (o == null || rd == null || !rd.allExtractionPointsCompleted || T > 300f) return false;
-            Vector3 ang = F.transform.position;
-            float dist = Flat(o.position - ang).magnitude;
+            Vector3 pos = F.transform.position;
+            float dist = Flat(o.position - pos).magnitude;
             // Success is judged by the owner reaching within 7 of the truck, not the pet.
             if (Flat(_truck - o.position).magnitude < 7f)
             {
@@ -51,7 +51,7 @@ namespace PetCompanion
                 // Hang back behind the owner and watch them.
                 Vector3 goal = o.position + Flat(o.position - _truck).normalized * 2f;
                 Dest = goal;
-                Speed = Flat(goal - ang).magnitude > 0.9f ? 6f : 0f;
+                Speed = Flat(goal - pos).magnitude > 0.9f ? 6f : 0f;
                 FaceAt = Speed > 0f ? (Vector3?)null : o.position;
                 if (T >= _say) { _say = T + Random.Range(12f, 20f); F.Brain?.Say("lead", "lead_scared", 2, 0f); }
                 return true;
