@@ -5,15 +5,15 @@ namespace PetCompanion
     /// <summary>Stand in place and converse while the chat cycle does the talking.</summary>
     internal sealed class ActChat : PetAct
     {
-        private readonly PetTalk _t;
-        internal ActChat(PetTalk t) { _t = t; }
+        private readonly PetTalk _talk;
+        internal ActChat(PetTalk talk) { _talk = talk; }
 
         protected override bool OnStep(float dt)
         {
             // Conversations are capped at 80 s.
-            if (!_t.Chatting || _t.Partner == null || F.Vit.Down || F.Held || F.Alerting || T > 80f)
+            if (!_talk.Chatting || _talk.Partner == null || F.Vit.Down || F.Held || F.Alerting || T > 80f)
                 return false;
-            Vector3 pp = _t.Partner.transform.position;
+            Vector3 pp = _talk.Partner.transform.position;
             Vector3 away = F.transform.position - pp; away.y = 0f;
             // Stand 1.5 m out so the two look at each other instead of stacking.
             Vector3 spot = pp + (away.sqrMagnitude > 0.01f ? away.normalized : Vector3.forward) * 1.5f;
@@ -28,7 +28,7 @@ namespace PetCompanion
         internal override void End()
         {
             // Always end the conversation, however the act was stopped.
-            _t.Stop();
+            _talk.Stop();
             F.Brain.OnChatEnd();
         }
     }
