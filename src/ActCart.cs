@@ -39,7 +39,7 @@ namespace PetCompanion
             Vector3 s = t.TransformPoint(_localSeat);
             // Probe depth follows the hull's height, at least 0.3 m.
             float d = Mathf.Max(0.3f, t.lossyScale.y);
-            float g = 0f;
+            float foothold = 0f;
             for (int k = 0; k < 5; k++)
             {
                 Vector3 off = k == 0 ? Vector3.zero
@@ -55,13 +55,13 @@ namespace PetCompanion
                     if (c == null || c.GetComponentInParent<PetFollower>() != null
                         || c.GetComponentInParent<PlayerAvatar>() != null) continue;
                     // Height of the hit measured along the cart's up axis from the seat.
-                    g = Mathf.Max(g, Vector3.Dot(Hits[i].point - s, a));
+                    foothold = Mathf.Max(foothold, Vector3.Dot(Hits[i].point - s, a));
                 }
             }
-            g = Mathf.Clamp(g, 0f, d * 0.7f);
+            foothold = Mathf.Clamp(foothold, 0f, d * 0.7f);
             // Rises at 3 m/s and sinks at 1.5 m/s, so cargo shifting under the pet does not make
             // it jitter.
-            _lift = Mathf.MoveTowards(_lift, g, (g > _lift ? 3f : 1.5f) * dt);
+            _lift = Mathf.MoveTowards(_lift, foothold, (foothold > _lift ? 3f : 1.5f) * dt);
         }
 
         internal ActCart(PhysGrabCart cart)
