@@ -603,7 +603,7 @@ internal class PetBrain : MonoBehaviour
         }
 
         // an item lying around nearby, shop stock does not count
-        ItemAttributes bi = null;
+        ItemAttributes bestItem = null;
         bestD = 12f;
         foreach (ItemAttributes ia in _items)
         {
@@ -616,30 +616,30 @@ internal class PetBrain : MonoBehaviour
             if (d < bestD)
             {
                 bestD = d;
-                bi = ia;
+                bestItem = ia;
             }
         }
-        if (bi == null)
+        if (bestItem == null)
         {
             return;
         }
         {
-            string key = bi.item.itemType switch
+            string key = bestItem.item.itemType switch
             {
                 SemiFunc.itemType.grenade or SemiFunc.itemType.melee or SemiFunc.itemType.gun or SemiFunc.itemType.mine => "item_weapon",
                 SemiFunc.itemType.healthPack => "item_heal",
                 SemiFunc.itemType.cart or SemiFunc.itemType.pocket_cart => "item_cart",      // cart and small cart
                 _ => "item_other",
             };
-            string name = ItemName(bi);
+            string name = ItemName(bestItem);
             // longer cooldown
             if (Say("i", key, 1, 45f, name))
             {
-                _seen.Add(bi.GetInstanceID());
+                _seen.Add(bestItem.GetInstanceID());
                 // Only a 20% chance to walk over, and only when idle.
                 if (!F.Busy && UnityEngine.Random.value < 0.2f)
                 {
-                    F.GoLook(bi.transform.position, UnityEngine.Random.Range(2f, 4f), 1.1f);
+                    F.GoLook(bestItem.transform.position, UnityEngine.Random.Range(2f, 4f), 1.1f);
                 }
             }
         }
@@ -942,7 +942,7 @@ internal class PetBrain : MonoBehaviour
 
     sealed class Take
     {
-        internal Attitude A;
+        internal Attitude Attitude;
         internal float Until;       // how long this reaction holds
         internal float PlayAt;      // when a curious one gets a go at playing with it
     }
@@ -965,7 +965,7 @@ internal class PetBrain : MonoBehaviour
         float r = UnityEngine.Random.value;
         t = new Take
         {
-            A = r < afraid ? Attitude.Afraid : r < afraid + curious ? Attitude.Curious : Attitude.Ignore,
+            Attitude = r < afraid ? Attitude.Afraid : r < afraid + curious ? Attitude.Curious : Attitude.Ignore,
             Until = now + UnityEngine.Random.Range(60f, 120f),
             PlayAt = now + UnityEngine.Random.Range(1f, 4f),
         };
@@ -1007,7 +1007,7 @@ internal class PetBrain : MonoBehaviour
             string key = "enemy" + ep.GetInstanceID();
             var take = Roll(ep);
             bool chasing = IsChasing(ep);               // chasing always wins
-            if (chasing || take.A == Attitude.Afraid)
+            if (chasing || take.Attitude == Attitude.Afraid)
             {
                 if (d < EnemyClose)
                 {
@@ -1021,7 +1021,7 @@ internal class PetBrain : MonoBehaviour
                     F.Sneak(5f);
                 }
             }
-            else if (take.A == Attitude.Curious && Time.unscaledTime >= take.PlayAt && petD < EnemyNear && CanPlay())
+            else if (take.Attitude == Attitude.Curious && Time.unscaledTime >= take.PlayAt && petD < EnemyNear && CanPlay())
             {
                 // The next play chance is pushed 45–90 s out. The Take itself may expire first and
                 // be rolled again.
@@ -1116,12 +1116,12 @@ internal class PetBrain : MonoBehaviour
             }
             if (cheap[i] != best && best.value + cheap[i].value <= money)
             {
-                bool said2 = Say("shop", "shop_two", 1, 0f, ItemName(best), ItemName(cheap[i]), Dollars(best.value + cheap[i].value), Dollars(money - best.value - cheap[i].value));
-                if (said2)
+                bool saidPair = Say("shop", "shop_two", 1, 0f, ItemName(best), ItemName(cheap[i]), Dollars(best.value + cheap[i].value), Dollars(money - best.value - cheap[i].value));
+                if (saidPair)
                 {
                     F.GoLook(best.transform.position, 4f, 1.1f);    // walks over to the first one, the pair is in the line
                 }
-                return said2;
+                return saidPair;
             }
         }
         // "Most of the money" means over 80% of the balance.
@@ -1169,9 +1169,9 @@ internal class PetBrain : MonoBehaviour
     void Carrying(int money)
     {
         PhysGrabber grabber = F.Owner.physGrabber;
-        ItemAttributes now = grabber != null && grabber.grabbed && grabber.grabbedPhysGrabObject != null
+        ItemAttributes held = grabber != null && grabber.grabbed && grabber.grabbedPhysGrabObject != null
             ? grabber.grabbedPhysGrabObject.GetComponentInParent<ItemAttributes>() : null;
-        if (now == null || !now.shopItem || now.item == null)
+        if (held == null || !held.shopItem || held.item == null)
         {
             // The held item is kept for 4 s after it leaves the hand. A purchase removes it from
             // the grab, and Bought still needs to know what it was.
@@ -1184,13 +1184,13 @@ internal class PetBrain : MonoBehaviour
         _carriedAt = Time.unscaledTime;
         // Each item is talked about once per pick-up. Dropping it for more than 4 s and grabbing
         // it again counts as a new one.
-        if (now == _carried)
+        if (held == _carried)
         {
             return;
         }
-        _carried = now;
-        string name = ItemName(now);
-        int cost = now.value;
+        _carried = held;
+        string name = ItemName(held);
+        int cost = held.value;
         int left = money - cost;
         float hp = HpRatio();
         if (cost > money)
@@ -1203,7 +1203,7 @@ internal class PetBrain : MonoBehaviour
             Say("shopheld", "shop_held_broke", 2, 0f, name, Dollars(cost), Dollars(left));
             F.Feel(Mood.Surprised, 4f);
         }
-        else if (ItemScore(now, hp) >= 50)
+        else if (ItemScore(held, hp) >= 50)
         {
             Say("shopheld", "shop_held_good", 2, 0f, name, Dollars(cost), Dollars(left));
             F.Feel(Mood.Happy, 4f);
