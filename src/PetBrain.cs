@@ -358,7 +358,7 @@ internal class PetBrain : MonoBehaviour
 
     internal bool OnHeld(float value)
     {
-        return Say("held", value >= 3000f ? "held_big" : "held", 1, EnemyNear, Money(value));
+        return Say("held", value >= 3000f ? "held_big" : "held", 1, 10f, Money(value));
     }
 
     internal void OnAbandon() => Say("abandon", "abandon", 3, 20f);
