@@ -687,8 +687,7 @@ internal class PetBrain : MonoBehaviour
         {
             return false;
         }
-        string why;
-        return BeginCarry(18f, TuneConfig.CarryPlayer.Value && UnityEngine.Random.value < 0.3f ? PetCarry.Kind.Player : PetCarry.Kind.None, out why);
+        return BeginCarry(18f, TuneConfig.CarryPlayer.Value && UnityEngine.Random.value < 0.3f ? PetCarry.Kind.Player : PetCarry.Kind.None, out _);
     }
 
     // why it cannot take a job, as the line it says about it
