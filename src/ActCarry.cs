@@ -465,9 +465,9 @@ namespace PetCompanion
         {
             Transform t = F.OwnerTransform();
             if (t == null) return Throw();
-            Vector3 o = Obj.transform.position;
+            Vector3 from = Obj.transform.position;
             Vector3 tg = t.position + Vector3.up * 1f;
-            Vector3 to = tg - o;
+            Vector3 to = tg - from;
             // Flight time grows with distance at 12 m/s, clamped to 0.25–0.9 s. A 6 m shot takes
             // 0.5 s.
             float tt = Mathf.Clamp(to.magnitude / 12f, 0.25f, 0.9f);
