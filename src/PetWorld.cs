@@ -35,7 +35,7 @@ internal sealed class PetWorld : MonoBehaviour
 	private void Update()
 	{
 		// Runs only on the owner's own client, so each player's pet reacts just once.
-		if (!((Object)(object)F == (Object)null) && !((Object)(object)F.Brain == (Object)null) && !((Object)(object)F.Owner == (Object)null) && F.Owner.isLocal)
+		if (F != null && F.Brain != null && F.Owner != null && F.Owner.isLocal)
 		{
 			if (Time.unscaledTime >= _scanAt)
 			{
@@ -75,16 +75,16 @@ internal sealed class PetWorld : MonoBehaviour
 		HashSet<int> hashSet = new HashSet<int>();
 		foreach (PlayerAvatar item in list)
 		{
-			if ((Object)(object)item == (Object)null)
+			if (item == null)
 			{
 				continue;
 			}
-			int instanceID = ((Object)item).GetInstanceID();
+			int instanceID = item.GetInstanceID();
 			hashSet.Add(instanceID);
 			bool deadSet = item.deadSet;
 			// The first scan only records state, so players already present are not announced as
 			// joining. The owner is tracked but never reacted to.
-			if (_primed && (Object)(object)item != (Object)(object)F.Owner)
+			if (_primed && item != F.Owner)
 			{
 				if (!_seen.ContainsKey(instanceID))
 				{
@@ -134,15 +134,15 @@ internal sealed class PetWorld : MonoBehaviour
 
 	private void Monsters()
 	{
-		if ((Object)(object)EnemyDirector.instance == (Object)null || EnemyDirector.instance.enemiesSpawned == null)
+		if (EnemyDirector.instance == null || EnemyDirector.instance.enemiesSpawned == null)
 		{
 			return;
 		}
 		foreach (EnemyParent item in EnemyDirector.instance.enemiesSpawned)
 		{
-			if (!((Object)(object)item == (Object)null) && !((Object)(object)item.Enemy == (Object)null) && !((Object)(object)item.Enemy.Health == (Object)null))
+			if (item != null && item.Enemy != null && item.Enemy.Health != null)
 			{
-				int instanceID = ((Object)item).GetInstanceID();
+				int instanceID = item.GetInstanceID();
 				bool dead = item.Enemy.Health.dead;
 				// A monster first seen already dead does not trigger a reaction. Only a recorded
 				// alive-to-dead change does.
@@ -186,10 +186,9 @@ internal sealed class PetWorld : MonoBehaviour
 		}
 		// The pet walks over to look only if the position is known, within 25 units, and the pet
 		// is idle. Deaths always speak on the spot.
-		if (at.HasValue && !F.Acting && !F.Busy && (Object)(object)F.Owner != (Object)null && Vector3.Distance(at.Value, ((Component)F).transform.position) < 25f && key != "pworld_died")
+		if (at.HasValue && !F.Acting && !F.Busy && F.Owner != null && Vector3.Distance(at.Value, F.transform.position) < 25f && key != "pworld_died")
 		{
-			Vector3 dest = at.Value;
-			F.GoLook(dest, 2.5f, 1.5f, delegate
+			F.GoLook(at.Value, 2.5f, 1.5f, delegate
 			{
 				F.Brain.Say("pw" + key, key, prio, 0f, who);
 			});
@@ -205,12 +204,12 @@ internal sealed class PetWorld : MonoBehaviour
 		StringBuilder stringBuilder = new StringBuilder();
 		bool flag = SemiFunc.RunIsLevel();
 		RoundDirector instance = RoundDirector.instance;
-		Level val = (((Object)(object)RunManager.instance != (Object)null) ? RunManager.instance.levelCurrent : null);
-		stringBuilder.Append("level=").Append(((Object)(object)val != (Object)null) ? ((Object)val).name.Replace("Level - ", "").Trim() : "?");
+		Level val = ((RunManager.instance != null) ? RunManager.instance.levelCurrent : null);
+		stringBuilder.Append("level=").Append((val != null) ? val.name.Replace("Level - ", "").Trim() : "?");
 		// Shows levels completed + 1, so the first level reads number=1.
 		stringBuilder.Append(", number=").Append(SemiFunc.RunGetLevelsCompleted() + 1);
 		// Haul, extraction and loot are only included while inside a level.
-		if (flag && (Object)(object)instance != (Object)null)
+		if (flag && instance != null)
 		{
 			stringBuilder.Append(", haul=$").Append(instance.currentHaul).Append("/goal $")
 				.Append(instance.haulGoal);
@@ -227,13 +226,13 @@ internal sealed class PetWorld : MonoBehaviour
 		{
 			foreach (PlayerAvatar item in list)
 			{
-				if (!((Object)(object)item == (Object)null))
+				if (item != null)
 				{
 					if (num++ > 0)
 					{
 						stringBuilder.Append(", ");
 					}
-					stringBuilder.Append(Name(item)).Append(((Object)(object)item == (Object)(object)F.Owner) ? "(owner)" : "").Append(item.deadSet ? "(dead)" : "(alive)");
+					stringBuilder.Append(Name(item)).Append((item == F.Owner) ? "(owner)" : "").Append(item.deadSet ? "(dead)" : "(alive)");
 				}
 			}
 		}
@@ -251,10 +250,9 @@ internal sealed class PetWorld : MonoBehaviour
 		}
 		float num = 0f;
 		int num2 = 0;
-		ValuableObject[] loot = _loot;
-		foreach (ValuableObject val in loot)
+		foreach (ValuableObject val in _loot)
 		{
-			if (!((Object)(object)val == (Object)null) && ((Component)val).gameObject.activeInHierarchy)
+			if (val != null && val.gameObject.activeInHierarchy)
 			{
 				num += val.dollarValueCurrent;
 				num2++;
@@ -269,7 +267,7 @@ internal sealed class PetWorld : MonoBehaviour
 
 	private static void Enemies(StringBuilder b)
 	{
-		if ((Object)(object)EnemyDirector.instance == (Object)null || EnemyDirector.instance.enemiesSpawned == null)
+		if (EnemyDirector.instance == null || EnemyDirector.instance.enemiesSpawned == null)
 		{
 			return;
 		}
@@ -279,11 +277,11 @@ internal sealed class PetWorld : MonoBehaviour
 		HashSet<string> hashSet = new HashSet<string>();
 		foreach (EnemyParent item in EnemyDirector.instance.enemiesSpawned)
 		{
-			if (!((Object)(object)item == (Object)null))
+			if (item != null)
 			{
 				// Enemies missing Enemy or Health count as alive. Dead ones are counted but not
 				// named.
-				if ((Object)(object)item.Enemy != (Object)null && (Object)(object)item.Enemy.Health != (Object)null && item.Enemy.Health.dead)
+				if (item.Enemy != null && item.Enemy.Health != null && item.Enemy.Health.dead)
 				{
 					num2++;
 					continue;
@@ -300,7 +298,7 @@ internal sealed class PetWorld : MonoBehaviour
 		}
 		if (num + num2 > 0)
 		{
-			b.Append(", monsters alive=").Append(num).Append((num > 0) ? (" (" + stringBuilder?.ToString() + ")") : "")
+			b.Append(", monsters alive=").Append(num).Append((num > 0) ? (" (" + stringBuilder.ToString() + ")") : "")
 				.Append(", killed=")
 				.Append(num2);
 		}
