@@ -67,40 +67,40 @@ internal sealed class PetWorld : MonoBehaviour
 
 	private void Players()
 	{
-		List<PlayerAvatar> list = SemiFunc.PlayerGetList();
-		if (list == null)
+		List<PlayerAvatar> players = SemiFunc.PlayerGetList();
+		if (players == null)
 		{
 			return;
 		}
-		HashSet<int> hashSet = new HashSet<int>();
-		foreach (PlayerAvatar item in list)
+		HashSet<int> present = new HashSet<int>();
+		foreach (PlayerAvatar player in players)
 		{
-			if (item == null)
+			if (player == null)
 			{
 				continue;
 			}
-			int instanceID = item.GetInstanceID();
-			hashSet.Add(instanceID);
-			bool deadSet = item.deadSet;
+			int instanceID = player.GetInstanceID();
+			present.Add(instanceID);
+			bool deadSet = player.deadSet;
 			// The first scan only records state, so players already present are not announced as
 			// joining. The owner is tracked but never reacted to.
-			if (_primed && item != F.Owner)
+			if (_primed && player != F.Owner)
 			{
 				if (!_seen.ContainsKey(instanceID))
 				{
-					React("pworld_join", Name(item), item.transform.position, 3);
+					React("pworld_join", Name(player), player.transform.position, 3);
 				}
 				else
 				{
-					if (_dead.TryGetValue(instanceID, out var value))
+					if (_dead.TryGetValue(instanceID, out var wasDead))
 					{
-						if (!value && deadSet)
+						if (!wasDead && deadSet)
 						{
-							React("pworld_died", Name(item), item.transform.position, 3);
+							React("pworld_died", Name(player), player.transform.position, 3);
 						}
-						else if (value && !deadSet)
+						else if (wasDead && !deadSet)
 						{
-							React("pworld_revived", Name(item), item.transform.position, 3);
+							React("pworld_revived", Name(player), player.transform.position, 3);
 						}
 					}
 				}
@@ -108,25 +108,25 @@ internal sealed class PetWorld : MonoBehaviour
 			// State is updated even when React was blocked by the cooldown, so a suppressed event
 			// is lost rather than queued.
 			_dead[instanceID] = deadSet;
-			_seen[instanceID] = Name(item);
+			_seen[instanceID] = Name(player);
 		}
 		if (_primed)
 		{
-			List<int> list2 = new List<int>();
-			foreach (KeyValuePair<int, string> item2 in _seen)
+			List<int> gone = new List<int>();
+			foreach (KeyValuePair<int, string> entry in _seen)
 			{
-				if (!hashSet.Contains(item2.Key))
+				if (!present.Contains(entry.Key))
 				{
-					list2.Add(item2.Key);
-					React("pworld_left", item2.Value, null, 3);
+					gone.Add(entry.Key);
+					React("pworld_left", entry.Value, null, 3);
 				}
 			}
 			// Removal happens after the loop because _seen cannot be modified while it is being
 			// enumerated.
-			foreach (int item3 in list2)
+			foreach (int id in gone)
 			{
-				_seen.Remove(item3);
-				_dead.Remove(item3);
+				_seen.Remove(id);
+				_dead.Remove(id);
 			}
 		}
 		_primed = true;
@@ -138,17 +138,17 @@ internal sealed class PetWorld : MonoBehaviour
 		{
 			return;
 		}
-		foreach (EnemyParent item in EnemyDirector.instance.enemiesSpawned)
+		foreach (EnemyParent e in EnemyDirector.instance.enemiesSpawned)
 		{
-			if (item != null && item.Enemy != null && item.Enemy.Health != null)
+			if (e != null && e.Enemy != null && e.Enemy.Health != null)
 			{
-				int instanceID = item.GetInstanceID();
-				bool dead = item.Enemy.Health.dead;
+				int instanceID = e.GetInstanceID();
+				bool dead = e.Enemy.Health.dead;
 				// A monster first seen already dead does not trigger a reaction. Only a recorded
 				// alive-to-dead change does.
-				if (_monsterDead.TryGetValue(instanceID, out var value) && !value && dead)
+				if (_monsterDead.TryGetValue(instanceID, out var wasDead) && !wasDead && dead)
 				{
-					React("monster_died", Clean(item), null, 2);
+					React("monster_died", Clean(e), null, 2);
 				}
 				_monsterDead[instanceID] = dead;
 			}
@@ -202,37 +202,37 @@ internal sealed class PetWorld : MonoBehaviour
 	private string Build()
 	{
 		StringBuilder stringBuilder = new StringBuilder();
-		bool flag = SemiFunc.RunIsLevel();
-		RoundDirector instance = RoundDirector.instance;
-		Level val = ((RunManager.instance != null) ? RunManager.instance.levelCurrent : null);
-		stringBuilder.Append("level=").Append((val != null) ? val.name.Replace("Level - ", "").Trim() : "?");
+		bool inLevel = SemiFunc.RunIsLevel();
+		RoundDirector round = RoundDirector.instance;
+		Level level = ((RunManager.instance != null) ? RunManager.instance.levelCurrent : null);
+		stringBuilder.Append("level=").Append((level != null) ? level.name.Replace("Level - ", "").Trim() : "?");
 		// Shows levels completed + 1, so the first level reads number=1.
 		stringBuilder.Append(", number=").Append(SemiFunc.RunGetLevelsCompleted() + 1);
 		// Haul, extraction and loot are only included while inside a level.
-		if (flag && instance != null)
+		if (inLevel && round != null)
 		{
-			stringBuilder.Append(", haul=$").Append(instance.currentHaul).Append("/goal $")
-				.Append(instance.haulGoal);
-			stringBuilder.Append(", extraction ").Append(instance.extractionPointsCompleted).Append("/")
-				.Append(instance.extractionPoints);
-			stringBuilder.Append(instance.allExtractionPointsCompleted ? ", all extractions done, go to the truck" : "");
+			stringBuilder.Append(", haul=$").Append(round.currentHaul).Append("/goal $")
+				.Append(round.haulGoal);
+			stringBuilder.Append(", extraction ").Append(round.extractionPointsCompleted).Append("/")
+				.Append(round.extractionPoints);
+			stringBuilder.Append(round.allExtractionPointsCompleted ? ", all extractions done, go to the truck" : "");
 			Loot(stringBuilder);
 		}
 		Enemies(stringBuilder);
 		stringBuilder.Append("; players: ");
-		List<PlayerAvatar> list = SemiFunc.PlayerGetList();
-		int num = 0;
-		if (list != null)
+		List<PlayerAvatar> players = SemiFunc.PlayerGetList();
+		int listed = 0;
+		if (players != null)
 		{
-			foreach (PlayerAvatar item in list)
+			foreach (PlayerAvatar player in players)
 			{
-				if (item != null)
+				if (player != null)
 				{
-					if (num++ > 0)
+					if (listed++ > 0)
 					{
 						stringBuilder.Append(", ");
 					}
-					stringBuilder.Append(Name(item)).Append((item == F.Owner) ? "(owner)" : "").Append(item.deadSet ? "(dead)" : "(alive)");
+					stringBuilder.Append(Name(player)).Append((player == F.Owner) ? "(owner)" : "").Append(player.deadSet ? "(dead)" : "(alive)");
 				}
 			}
 		}
@@ -248,20 +248,20 @@ internal sealed class PetWorld : MonoBehaviour
 			// inactive entries are skipped in the meantime.
 			_loot = Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None);
 		}
-		float num = 0f;
-		int num2 = 0;
-		foreach (ValuableObject val in _loot)
+		float worth = 0f;
+		int count = 0;
+		foreach (ValuableObject v in _loot)
 		{
-			if (val != null && val.gameObject.activeInHierarchy)
+			if (v != null && v.gameObject.activeInHierarchy)
 			{
-				num += val.dollarValueCurrent;
-				num2++;
+				worth += v.dollarValueCurrent;
+				count++;
 			}
 		}
-		if (num2 > 0)
+		if (count > 0)
 		{
-			b.Append(", loot left in level=").Append(num2).Append(" items worth about $")
-				.Append(Mathf.RoundToInt(num));
+			b.Append(", loot left in level=").Append(count).Append(" items worth about $")
+				.Append(Mathf.RoundToInt(worth));
 		}
 	}
 
@@ -271,36 +271,36 @@ internal sealed class PetWorld : MonoBehaviour
 		{
 			return;
 		}
-		int num = 0;
-		int num2 = 0;
-		StringBuilder stringBuilder = new StringBuilder();
-		HashSet<string> hashSet = new HashSet<string>();
-		foreach (EnemyParent item in EnemyDirector.instance.enemiesSpawned)
+		int alive = 0;
+		int killed = 0;
+		StringBuilder names = new StringBuilder();
+		HashSet<string> listed = new HashSet<string>();
+		foreach (EnemyParent e in EnemyDirector.instance.enemiesSpawned)
 		{
-			if (item != null)
+			if (e != null)
 			{
 				// Enemies missing Enemy or Health count as alive. Dead ones are counted but not
 				// named.
-				if (item.Enemy != null && item.Enemy.Health != null && item.Enemy.Health.dead)
+				if (e.Enemy != null && e.Enemy.Health != null && e.Enemy.Health.dead)
 				{
-					num2++;
+					killed++;
 					continue;
 				}
-				num++;
-				string text = Clean(item);
+				alive++;
+				string name = Clean(e);
 				// Names are de-duplicated and joined with "/", so two enemies of the same kind
 				// list once but count twice.
-				if (hashSet.Add(text))
+				if (listed.Add(name))
 				{
-					stringBuilder.Append((stringBuilder.Length > 0) ? "/" : "").Append(text);
+					names.Append((names.Length > 0) ? "/" : "").Append(name);
 				}
 			}
 		}
-		if (num + num2 > 0)
+		if (alive + killed > 0)
 		{
-			b.Append(", monsters alive=").Append(num).Append((num > 0) ? (" (" + stringBuilder.ToString() + ")") : "")
+			b.Append(", monsters alive=").Append(alive).Append((alive > 0) ? (" (" + names.ToString() + ")") : "")
 				.Append(", killed=")
-				.Append(num2);
+				.Append(killed);
 		}
 	}
 }
