@@ -159,7 +159,7 @@ namespace PetCompanion
             F.ClearInterest();
             // Max keeps any longer pause already set.
             F.RoamPause = Mathf.Max(F.RoamPause, 30f);
-            if (Plugin.Roam) Plugin.Log.LogInfo((object)("Pet roam: paused 30s (called)"));
+            if (Plugin.Roam) Plugin.Log.LogInfo("Pet roam: paused 30s (called)");
             Speak(ck == CallStyle.Fast ? "call_fast" : ck == CallStyle.Grumble ? "call_grumble" : "call_ok",
                 ck == CallStyle.Fast ? Mood.Excited : ck == CallStyle.Grumble ? Mood.Angry : Mood.Happy, 6f);
             if (F.Recovering)

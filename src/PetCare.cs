@@ -190,7 +190,7 @@ namespace PetCompanion
                     F.Kneel(false);
                     F.Owner.Revive(false);
                     F.Brain?.OnRevived();
-                    Plugin.Log.LogInfo((object)("Pet revived its owner (" + _used + "/" + cap + " this level)"));
+                    Plugin.Log.LogInfo("Pet revived its owner (" + _used + "/" + cap + " this level)");
                     // Back to approach. If the owner still counts as down, the next attempt meets
                     // the 15 second cooldown.
                     _phase = 0;
