@@ -156,7 +156,7 @@ internal sealed class PetFlashlight : MonoBehaviour
     {
         // not before the level is running, not in the lobby or the menu level, and in the shop
         // only when the environment asks for flashlights there
-        if (GameDirector.instance == null || (int)GameDirector.instance.currentState < 2)
+        if (GameDirector.instance == null || GameDirector.instance.currentState < GameDirector.gameState.Main)
         {
             return false;
         }
