@@ -120,7 +120,7 @@ namespace PetCompanion
 
             // What it is busy with decides how likely it is to drop everything.
             bool carrying = act is ActCarry || act is ActCart;
-            bool indoors = act is ActChat || act is ActStare;
+            bool social = act is ActChat || act is ActStare;
             float refuse;
             // The 25 second window after a refusal is shared with Warp, so refusing one key makes
             // the next call or warp certain.
@@ -132,7 +132,7 @@ namespace PetCompanion
             {
                 refuse = 0.5f;
             }
-            else if (indoors)
+            else if (social)
             {
                 refuse = 0.4f;
             }
@@ -154,24 +154,24 @@ namespace PetCompanion
 
             float which = UnityEngine.Random.value;
             // 32% fast, 32% grumbling, 36% normal.
-            CallStyle ck = which < 0.32f ? CallStyle.Fast : which < 0.64f ? CallStyle.Grumble : CallStyle.Normal;
+            CallStyle style = which < 0.32f ? CallStyle.Fast : which < 0.64f ? CallStyle.Grumble : CallStyle.Normal;
             if (act != null) F.EndAct();
             F.ClearInterest();
             // Max keeps any longer pause already set.
             F.RoamPause = Mathf.Max(F.RoamPause, 30f);
             if (Plugin.Roam) Plugin.Log.LogInfo("Pet roam: paused 30s (called)");
-            Speak(ck == CallStyle.Fast ? "call_fast" : ck == CallStyle.Grumble ? "call_grumble" : "call_ok",
-                ck == CallStyle.Fast ? Mood.Excited : ck == CallStyle.Grumble ? Mood.Angry : Mood.Happy, 6f);
+            Speak(style == CallStyle.Fast ? "call_fast" : style == CallStyle.Grumble ? "call_grumble" : "call_ok",
+                style == CallStyle.Fast ? Mood.Excited : style == CallStyle.Grumble ? Mood.Angry : Mood.Happy, 6f);
             if (F.Recovering)
             {
                 // Mid recovery it has to stand up first.
-                _resumeStyle = ck;
+                _resumeStyle = style;
                 // Follow starts the run only after this half second, and only once recovery and
                 // any act have ended.
                 _resumeAt = Time.time + 0.5f;
                 return;
             }
-            StartRun(ck, true);
+            StartRun(style, true);
         }
 
         void StartRun(CallStyle style, bool canTrip)
