@@ -21,7 +21,7 @@ internal sealed class PetFlashlight : MonoBehaviour
     private Behaviour _halo;
     private float _timer, _scale;
     private float _introRot, _outroRot, _lightOn, _clickLerp;
-    private bool _click2;
+    private bool _clicking;
     private float _intensity, _retryAt;
     private Quaternion _aim = Quaternion.identity;
     private bool _aimSet;
@@ -67,7 +67,7 @@ internal sealed class PetFlashlight : MonoBehaviour
         _hide = BodyClone.Map(fc.hideTransform, src, T);
         _click = BodyClone.Map(fc.clickTransform, src, T);
         var mesh = BodyClone.Map(fc.mesh.transform, src, T);
-        var msh = BodyClone.Map(fc.meshShadows != null ? fc.meshShadows.transform : null, src, T);
+        var shadowMesh = BodyClone.Map(fc.meshShadows != null ? fc.meshShadows.transform : null, src, T);
         var spot = BodyClone.Map(fc.spotlight.transform, src, T);
         var halo = fc.halo != null ? BodyClone.Map(fc.halo.transform, src, T) : null;
         // The halo's type is taken from the source so the matching component on the clone can be
@@ -81,16 +81,16 @@ internal sealed class PetFlashlight : MonoBehaviour
         }
 
         _mesh = mesh.GetComponent<MeshRenderer>();
-        _shadows = msh != null ? msh.GetComponent<MeshRenderer>() : null;
+        _shadows = shadowMesh != null ? shadowMesh.GetComponent<MeshRenderer>() : null;
         _spot = spot.GetComponent<Light>();
         _halo = halo != null && haloType != null ? halo.GetComponent(haloType) as Behaviour : null;
 
         // strip every script from the clone but the halo, destroying immediately so no cloned
         // script gets another Update on the copied spotlight
-        const int PassorMaxPasses = 3;
+        const int Passes = 3;
         // Each pass reads the children again. A failed destroy is swallowed so one component
         // cannot stop the rest, and PetFlashlight itself is skipped.
-        for (var pass = 0; pass < PassorMaxPasses; pass++)
+        for (var pass = 0; pass < Passes; pass++)
         {
             foreach (var mb in root.GetComponentsInChildren<MonoBehaviour>(true))
             {
@@ -308,7 +308,7 @@ internal sealed class PetFlashlight : MonoBehaviour
                     _timer = 0.5f;
                     _introRot = 0f;
                     // Starts the switch click; LightOff starts one as well.
-                    _click2 = true;
+                    _clicking = true;
                 }
                 else
                 {
@@ -343,7 +343,7 @@ internal sealed class PetFlashlight : MonoBehaviour
                 {
                     _st = St.LightOff;
                     _timer = quick ? 0f : 0.25f;
-                    _click2 = true;
+                    _clicking = true;
                 }
 
                 break;
@@ -417,8 +417,8 @@ internal sealed class PetFlashlight : MonoBehaviour
     // aim the beam along the pet's heading, tilted a little down, clamped and eased
     private void AimLight(float dt)
     {
-        var body = F.transform.forward;
-        var flat = Vector3.ProjectOnPlane(body, Vector3.up);
+        var heading = F.transform.forward;
+        var flat = Vector3.ProjectOnPlane(heading, Vector3.up);
         // If the heading is nearly vertical (flat length under 0.1), the current forward is kept.
         if (flat.sqrMagnitude < 0.01f)
         {
@@ -438,7 +438,7 @@ internal sealed class PetFlashlight : MonoBehaviour
 
     private void ClickAnim(float dt)
     {
-        if (_click2 && _click != null)
+        if (_clicking && _click != null)
         {
             var a = Mathf.LerpUnclamped(0f, _src.clickStrength, Eval(_src.clickCurve, _clickLerp));
             _click.localRotation = Quaternion.Euler(0f, -a, 0f);
@@ -446,7 +446,7 @@ internal sealed class PetFlashlight : MonoBehaviour
             if (_clickLerp >= 1f)
             {
                 _clickLerp = 0f;
-                _click2 = false;
+                _clicking = false;
             }
         }
     }
