@@ -191,14 +191,14 @@ namespace PetCompanion
             // the nearest wall between camera and target (a pet or its tumble body does not count,
             // nor what the camera starts in) pulls the target in front of it
             var cam = Cam.transform;
-            var puller = _dist;
+            var pullDist = _dist;
             foreach (var wall in Physics.SphereCastAll(cam.position, 0.3f, cam.forward, _dist, PetPhysics.RayMask,
                     QueryTriggerInteraction.Ignore))
                 if (wall.distance > 0f && wall.collider.GetComponentInParent<PetFollower>() == null
                     && wall.collider.GetComponentInParent<PetTumble>() == null)
-                    puller = Mathf.Min(puller, Mathf.Max(0.5f, wall.distance - 0.05f));
+                    pullDist = Mathf.Min(pullDist, Mathf.Max(0.5f, wall.distance - 0.05f));
 
-            _puller = cam.position + cam.forward * puller;
+            _puller = cam.position + cam.forward * pullDist;
             // This smoothed velocity of the target point later becomes the release velocity. The
             // floor on deltaTime keeps a zero-length frame from dividing by zero.
             _pullerVel = Vector3.Lerp(_pullerVel, (_puller - _lastPuller) / Mathf.Max(Time.deltaTime, 0.001f), 0.35f);
@@ -222,14 +222,14 @@ namespace PetCompanion
             var tumble = F.TumbleBody;
             if (tumble == null) return;
             Hold(tumble);
-            var local = tumble.transform.TransformPoint(_localGrab); // grab point in the world
+            var grip = tumble.transform.TransformPoint(_localGrab); // grab point in the world
             if (rotate && (Mathf.Abs(spinRate) > 0.01f || Mathf.Abs(pitchRate) > 0.01f))
             {
                 // A rate of 1 gives a vector of length 6. Together with the extra factor of 6
                 // below, that turns the pet at 36 degrees per second.
                 _spin = (cam.up * -spinRate + cam.right * pitchRate) * 6f;
-                tumble.transform.RotateAround(local, _spin.normalized, _spin.magnitude * Time.deltaTime * 6f);
-                local = tumble.transform.TransformPoint(_localGrab);
+                tumble.transform.RotateAround(grip, _spin.normalized, _spin.magnitude * Time.deltaTime * 6f);
+                grip = tumble.transform.TransformPoint(_localGrab);
             }
             else _spin = Vector3.zero;
 
@@ -238,7 +238,7 @@ namespace PetCompanion
             var wish = 1f - Mathf.Exp(-25f * Time.deltaTime); // frame-rate independent approach to the target
             // The body is kinematic during the hold, so moving its transform directly is not
             // undone by physics.
-            tumble.transform.position += (_puller - local) * wish;
+            tumble.transform.position += (_puller - grip) * wish;
 
             // The beam is created once and reused for every later hold; OnDestroy removes it.
             _beam = _beam ?? new PetBeam(F.Owner);
