@@ -36,21 +36,21 @@ namespace PetCompanion
             var radius = 0.5f;
             // With radius 0.5 the box is centred 0.45m above the root and measures 0.35 x 0.9 x
             // 0.35m.
-            var head = new Bounds(c + Vector3.up * 0.9f * radius, new Vector3(0.7f * radius, 1.8f * radius, 0.7f * radius));
+            var box = new Bounds(c + Vector3.up * 0.9f * radius, new Vector3(0.7f * radius, 1.8f * radius, 0.7f * radius));
 
             foreach (var hc in _all)
             {
                 if (hc == null || !hc.isActiveAndEnabled || !hc.playerLogic || hc.detectionOnly) continue;
                 if (!hc.playerKill && hc.playerDamage <= 0) continue; // no damage to players
                 var col = hc.GetComponent<Collider>();
-                if (col == null || !col.enabled || !col.bounds.Intersects(head)) continue;
+                if (col == null || !col.enabled || !col.bounds.Intersects(box)) continue;
                 // cooldown is at least 0.5s per source
                 var id = hc.GetInstanceID();
                 float next;
                 if (_cool.TryGetValue(id, out next) && Time.unscaledTime < next) continue;
                 // Cooldowns are keyed by instance ID, so each hurt collider is timed separately.
                 _cool[id] = Time.unscaledTime + Mathf.Max(0.5f, hc.playerDamageCooldown);
-                var dir = head.center - col.bounds.center;
+                var dir = box.center - col.bounds.center;
                 dir.y = 0f;
                 // A kill source deals a fixed 45; any other source deals its player damage clamped
                 // to 5..60.
