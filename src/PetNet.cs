@@ -47,13 +47,13 @@ internal static class PetNet
         foreach (var p in PhotonNetwork.PlayerListOthers)
         {
             bool mod = p.CustomProperties != null && p.CustomProperties.ContainsKey("pet.ver");
-            Peers.TryGetValue(p.ActorNumber, out var k);
+            Peers.TryGetValue(p.ActorNumber, out var peer);
             s.Append("; ").Append(p.NickName).Append("#").Append(p.ActorNumber)
                 .Append(mod ? " mod" : " no-mod");
-            if (mod) s.Append(k == null
+            if (mod) s.Append(peer == null
                 ? " heard nothing"
-                : " pose " + k.States + " speech " + k.Speech
-                  + " last " + (Time.unscaledTime - k.LastAt).ToString("0.0") + "s ago, no pet found " + k.Missed + "x");
+                : " pose " + peer.States + " speech " + peer.Speech
+                  + " last " + (Time.unscaledTime - peer.LastAt).ToString("0.0") + "s ago, no pet found " + peer.Missed + "x");
         }
         Plugin.Log.LogInfo(s.ToString());
     }
