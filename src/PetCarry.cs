@@ -368,8 +368,8 @@ namespace PetCompanion
             ExtractionPoint idle = null;
             // An active point counts only within 45 m. An idle one counts at any distance, and
             // completed points never count.
-            float d1 = 45f;
-            float d3 = float.MaxValue;
+            float activeDist = 45f;
+            float idleDist = float.MaxValue;
             foreach (ExtractionPoint p in Points())
             {
                 if (p.extractionArea == null)
@@ -377,14 +377,14 @@ namespace PetCompanion
                     continue;
                 }
                 float d = Vector3.Distance(from, p.extractionArea.transform.position);
-                if (Active(p) && d < d1)
+                if (Active(p) && d < activeDist)
                 {
-                    d1 = d;
+                    activeDist = d;
                     active = p;
                 }
-                else if (!Active(p) && p.currentState != ExtractionPoint.State.Complete && d < d3)
+                else if (!Active(p) && p.currentState != ExtractionPoint.State.Complete && d < idleDist)
                 {
-                    d3 = d;
+                    idleDist = d;
                     idle = p;
                 }
             }
