@@ -109,8 +109,8 @@ namespace PetCompanion
             // fire afterwards.
             if (!hurt || _hitCool > 0f) return;
             _hitCool = 9f;
-            string n;
-            var at = NearestEnemy(out n);
+            string enemy;
+            var at = NearestEnemy(out enemy);
             // With no enemy within 14 units there is no reaction, but the cooldown is still spent.
             if (!at.HasValue) return;
             float r = Random.value;
@@ -122,7 +122,7 @@ namespace PetCompanion
                 F.StartAct(new ActFlee(at.Value, Random.Range(8f, 14f)));
                 return;
             }
-            F.Brain.OnOwnerHit(n, r < 0.55f ? 0 : r < 0.8f ? 1 : 2);
+            F.Brain.OnOwnerHit(enemy, r < 0.55f ? 0 : r < 0.8f ? 1 : 2);
             F.Feel(r < 0.55f ? Mood.Angry : Mood.Scared, 5f);
         }
 
@@ -131,14 +131,14 @@ namespace PetCompanion
             name = null;
             Vector3? best = null;
             // Only enemies nearer than 14 units count.
-            float bd = 14f;
+            float bestDist = 14f;
             if (EnemyDirector.instance == null || EnemyDirector.instance.enemiesSpawned == null) return null;
             foreach (var e in EnemyDirector.instance.enemiesSpawned)
             {
                 if (e == null || !e.Spawned || e.Enemy == null) continue;
                 var pos = e.Enemy.CenterTransform != null ? e.Enemy.CenterTransform : e.Enemy.transform;
                 float d = Vector3.Distance(pos.position, F.Owner.transform.position);
-                if (d < bd) { bd = d; best = pos.position; name = Names.Enemy(e); }
+                if (d < bestDist) { bestDist = d; best = pos.position; name = Names.Enemy(e); }
             }
             return best;
         }
