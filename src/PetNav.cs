@@ -30,9 +30,9 @@ internal static class PetNav
             if (_mask == -2)
             {
                 int m = PetPhysics.RayMask;
-                int nom = LayerMask.NameToLayer("NavmeshOnly");
+                int navOnly = LayerMask.NameToLayer("NavmeshOnly");
                 // NameToLayer gives -1 for a missing layer, and then the mask is left as is.
-                if (nom >= 0) m &= ~(1 << nom);
+                if (navOnly >= 0) m &= ~(1 << navOnly);
                 _mask = m;
             }
             return _mask;
