@@ -11,7 +11,7 @@ namespace PetCompanion;
 internal sealed class PetFlashlight : MonoBehaviour
 {
     internal PetFollower F;
-    private PetFlashlight.St _st = PetFlashlight.St.Hidden;
+    private St _st = St.Hidden;
     private BodyClone.Body _builtFor;
     private FlashlightController _src;
     private GameObject _root;
