@@ -21,10 +21,6 @@ internal class PetFollower : MonoBehaviour
     /// there a gap over 5 m snaps rather than blends.
     /// </summary>
     private const float TeleportDistance = 25f;
-    /// <summary>
-    /// Also reused as a plain distance and duration in several places: 1.5 m ahead of the owner,
-    /// the wander minimum, the seen-mark interval, and a 1.5 s brake pause.
-    /// </summary>
     private const float WalkSpeed = 1.5f;
     private const float MaxRunSpeed = 4.8f;
 
@@ -123,10 +119,6 @@ internal class PetFollower : MonoBehaviour
     private Quaternion _standFromRot;
     private Vector3 _standToPos;
     private Quaternion _standToRot;
-    /// <summary>
-    /// Besides the stand-up blend, this value also serves as the repath interval, the ground-drop
-    /// threshold, a headroom probe offset and a corner-skip threshold.
-    /// </summary>
     private const float StandTime = 0.6f;
     private Vector3 _celebrateShift;
     private float _duckHold;
@@ -191,10 +183,6 @@ internal class PetFollower : MonoBehaviour
     private float _lowT;
     private float _noGroundT;
     private bool _hadFloor;
-    /// <summary>
-    /// Also used as the 30 s stranded-talk threshold and as the roam pause after a stuck teleport
-    /// when roaming is off.
-    /// </summary>
     private const float VoidDepth = 30f;
 
     internal float RoamPause;
@@ -664,7 +652,7 @@ internal class PetFollower : MonoBehaviour
         // When the owner looks straight up or down, the flattened forward is near zero, so world
         // forward is used.
         fwd = fwd.sqrMagnitude > 0.01f ? fwd.normalized : Vector3.forward;
-        if (!Snap(owner.position + fwd * WalkSpeed, 2f, out Vector3 spot) || !Visible(owner, spot))
+        if (!Snap(owner.position + fwd * 1.5f, 2f, out Vector3 spot) || !Visible(owner, spot))
         {
             spot = SpotNear(owner);
         }
@@ -778,7 +766,7 @@ internal class PetFollower : MonoBehaviour
             {
                 float yaw = transform.eulerAngles.y + Random.Range(-85f, 85f);
                 _gazePos = transform.position + Quaternion.Euler(0f, yaw, 0f) * Vector3.forward * Random.Range(3f, 7f)
-                    + Vector3.up * Random.Range(0.2f, WalkSpeed);
+                    + Vector3.up * Random.Range(0.2f, 1.5f);
             }
         }
         if (_gazeSpot != null && _gazeSpot.Alive)
@@ -959,7 +947,7 @@ internal class PetFollower : MonoBehaviour
         }
         if (dir != Vector3.zero)
         {
-            foreach (float f in new[] { StandTime, 1.2f })
+            foreach (float f in new[] { 0.6f, 1.2f })
             {
                 if (Physics.Raycast(origin + dir * f, Vector3.up, out RaycastHit fwd, 5f, PetPhysics.RayMask, QueryTriggerInteraction.Ignore) && IsObstacle(fwd))
                 {
@@ -1220,7 +1208,7 @@ internal class PetFollower : MonoBehaviour
             return spot;
         }
         float ground = GroundY(new Vector3(want.x, owner.position.y, want.z), owner.position.y);
-        if (ground < owner.position.y - WalkSpeed)
+        if (ground < owner.position.y - 1.5f)
         {
             ground = owner.position.y;
         }
@@ -1269,7 +1257,7 @@ internal class PetFollower : MonoBehaviour
         for (int i = 0; i < 8; i++)
         {
             float ang = Random.value * Mathf.PI * 2f;
-            float dist = Random.Range(WalkSpeed, radius);
+            float dist = Random.Range(1.5f, radius);
             if (!Snap(owner.position + new Vector3(Mathf.Cos(ang), 0f, Mathf.Sin(ang)) * dist, 2f, out Vector3 spot))
             {
                 continue;
@@ -1382,7 +1370,7 @@ internal class PetFollower : MonoBehaviour
         if (_routeT <= 0f)
         {
             _routeT = 0.4f;
-            if (Mathf.Abs(owner.position.y - pos.y) < 1.8f && PetNav.Open(pos, owner.position, StandTime, StandTime))
+            if (Mathf.Abs(owner.position.y - pos.y) < 1.8f && PetNav.Open(pos, owner.position, 0.6f, 0.6f))
             {
                 _detour = 0f;
                 _routeOk = true;
@@ -1612,7 +1600,7 @@ internal class PetFollower : MonoBehaviour
             if (_forceDuckT > 0f)
             {
                 // A forced duck caps room at 0.54 m, which lies in the crawl band.
-                room = Mathf.Min(room, bodyH * StandTime);
+                room = Mathf.Min(room, bodyH * 0.6f);
                 blocked = true;
             }
             // The duck hold lasts 0.7 s and drops by 0.2 per probe, so the pet stays low for about
@@ -1661,10 +1649,10 @@ internal class PetFollower : MonoBehaviour
             Vector3 goalShift = _pathDest - dest.Value;
             // Repath when there is no path, when the goal moved (squared threshold: 0.6 while
             // following, else 1), or every 0.6 s.
-            if ((!_hasPath && _corners.Count == 0) || goalShift.sqrMagnitude > (_following ? StandTime : 1f) || _repathAt <= 0f)
+            if ((!_hasPath && _corners.Count == 0) || goalShift.sqrMagnitude > (_following ? 0.6f : 1f) || _repathAt <= 0f)
             {
                 Repath(pos, dest.Value);
-                _repathAt = StandTime;
+                _repathAt = 0.6f;
             }
             // Corners within 0.35 m are passed. The last corner is passed only once the goal is
             // reached or the path is partial.
@@ -1684,7 +1672,7 @@ internal class PetFollower : MonoBehaviour
             float left = Planar(dest.Value, pos);
             // Slow down near the goal. 0.5 m left allows 2 m/s, never less than 0.6. Under 0.15 m
             // the pet stops.
-            speed = Mathf.Min(speed, Mathf.Max(StandTime, left / 0.25f));
+            speed = Mathf.Min(speed, Mathf.Max(0.6f, left / 0.25f));
             if (left < 0.15f)
             {
                 move = Vector3.zero;
@@ -1785,7 +1773,7 @@ internal class PetFollower : MonoBehaviour
         {
             // A drop of more than 0.6 m starts a fall. Smaller steps are followed smoothly at a
             // rate of 18/s.
-            if (ground < py - StandTime)
+            if (ground < py - 0.6f)
             {
                 Grounded = false;
                 _vy = 0f;
@@ -1881,7 +1869,7 @@ internal class PetFollower : MonoBehaviour
             }
         }
         // After 2 s stuck, slide back toward the nearest navmesh at up to 1.6 m/s.
-        if (_stuckT > 2f && Grounded && _place == null && NavMesh.SamplePosition(transform.position, out NavMeshHit np, WalkSpeed, NavMesh.AllAreas))
+        if (_stuckT > 2f && Grounded && _place == null && NavMesh.SamplePosition(transform.position, out NavMeshHit np, 1.5f, NavMesh.AllAreas))
         {
             Vector3 back = np.position - transform.position;
             back.y = 0f;
@@ -1911,7 +1899,7 @@ internal class PetFollower : MonoBehaviour
             else
             {
                 Plugin.Log.LogInfo("Pet stuck: teleporting to the owner from " + pos.ToString("0.0"));
-                Teleport(SpotNear(owner), Plugin.Roam ? 8f : VoidDepth);
+                Teleport(SpotNear(owner), Plugin.Roam ? 8f : 30f);
                 return;
             }
         }
@@ -1966,7 +1954,7 @@ internal class PetFollower : MonoBehaviour
             }
             else if (face != null)
             {
-                lookAt = face.Value + Vector3.up * StandTime;
+                lookAt = face.Value + Vector3.up * 0.6f;
             }
             else if (_blocked)
             {
@@ -2452,7 +2440,7 @@ internal class PetFollower : MonoBehaviour
         if (GestNow != Gest.None && GestT >= _nextHop && Grounded)
         {
             // Cheer hops 0.45 m every 0.9 s. Dance hops 0.22 m every 0.6 s.
-            _nextHop += GestNow == Gest.Cheer ? 0.9f : StandTime;
+            _nextHop += GestNow == Gest.Cheer ? 0.9f : 0.6f;
             Jump(GestNow == Gest.Cheer ? 0.45f : 0.22f);
         }
     }
@@ -2981,7 +2969,7 @@ internal class PetFollower : MonoBehaviour
         _safeT = 0.5f;
         if (Grounded && _hadFloor && _place == null && !_hold && _tumble == null && !Vit.Down
             && !PetPit.Inside(PitProbe())
-            && NavMesh.SamplePosition(transform.position, out NavMeshHit hit, StandTime, NavMesh.AllAreas))
+            && NavMesh.SamplePosition(transform.position, out NavMeshHit hit, 0.6f, NavMesh.AllAreas))
         {
             _safe.Add(hit.position);
             while (_safe.Count > 8)
@@ -3134,7 +3122,7 @@ internal class PetFollower : MonoBehaviour
         }
         float t = StrandedFor;
         string key = t < 12f ? "pit_help"
-                   : t < VoidDepth ? (_strandedStage % 2 == 0 ? "pit_sad" : "pit_help")
+                   : t < 30f ? (_strandedStage % 2 == 0 ? "pit_sad" : "pit_help")
                    : (_strandedStage % 2 == 0 ? "pit_angry" : "pit_sad");
         var mood = key == "pit_help" ? Mood.Worried : key == "pit_sad" ? Mood.Sad : Mood.Angry;
         Brain.ClearGate();
@@ -3146,7 +3134,7 @@ internal class PetFollower : MonoBehaviour
         {
             _strandedStage++;
         }
-        _strandedLine = Time.time + (spoke ? Random.Range(5f, 8f) : WalkSpeed);
+        _strandedLine = Time.time + (spoke ? Random.Range(5f, 8f) : 1.5f);
     }
 
     /// <summary>
@@ -3255,7 +3243,7 @@ internal class PetFollower : MonoBehaviour
                 else if (Time.time - _brakeSince > 3f)
                 {
                     _brakeSince = -1f;
-                    _brakeOffUntil = Time.time + WalkSpeed;
+                    _brakeOffUntil = Time.time + 1.5f;
                     return false;
                 }
                 return true;
@@ -3420,7 +3408,7 @@ internal class PetFollower : MonoBehaviour
             _roamFor += dt;
             if (Time.time > _markAt)
             {
-                _markAt = Time.time + WalkSpeed;
+                _markAt = Time.time + 1.5f;
                 MarkSeen(pos);
             }
             // Arriving within 0.9 m or running out of time both end the roam and reset the stuck
@@ -3429,7 +3417,7 @@ internal class PetFollower : MonoBehaviour
             {
                 _hasRoam = false;
                 _roamStuck = 0;
-                _roamWait = _roamSpot != null ? Random.Range(3.5f, 7f) : Random.Range(WalkSpeed, 5f);
+                _roamWait = _roamSpot != null ? Random.Range(3.5f, 7f) : Random.Range(1.5f, 5f);
                 _roamFace = _roamSpot != null && _roamSpot.Alive ? _roamSpot.Pos : (Vector3?)null;
                 if (Random.value < 0.25f)
                 {
