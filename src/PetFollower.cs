@@ -2940,12 +2940,12 @@ internal class PetFollower : MonoBehaviour
             return;
         }
         string key = PetPrefs.KeyOf(Owner);
-        if (!PetPrefs.Has(key, 4))
+        if (!PetPrefs.Has(key, PetPrefs.Text))
         {
             RawText = text;
             RawUntil = Time.unscaledTime + 6f;
         }
-        if (!PetPrefs.Has(key, 2))
+        if (!PetPrefs.Has(key, PetPrefs.Mute))
         {
             Voice.Speak(text, string.IsNullOrEmpty(lang) ? null : lang, null, dyn);
         }

@@ -857,11 +857,11 @@ namespace PetCompanion
             {
                 float x0 = card.x + card.width * 0.42f;
                 float cw = (card.xMax - 12 - x0) / 3f;
-                // The flags 1, 2 and 4 are separate bits, so the three switches combine in one
-                // value per player key.
-                Switch(new Rect(x0, card.y, cw, card.height), Lang.U("ui_pl_hide"), key, 1);
-                Switch(new Rect(x0 + cw, card.y, cw, card.height), Lang.U("ui_pl_mute"), key, 2);
-                Switch(new Rect(x0 + cw * 2, card.y, cw, card.height), Lang.U("ui_pl_text"), key, 4);
+                // The flags Hide, Mute and Text are separate bits, so the three switches combine in
+                // one value per player key.
+                Switch(new Rect(x0, card.y, cw, card.height), Lang.U("ui_pl_hide"), key, PetPrefs.Hide);
+                Switch(new Rect(x0 + cw, card.y, cw, card.height), Lang.U("ui_pl_mute"), key, PetPrefs.Mute);
+                Switch(new Rect(x0 + cw * 2, card.y, cw, card.height), Lang.U("ui_pl_text"), key, PetPrefs.Text);
             }
         }
 

@@ -322,7 +322,7 @@ public class Plugin : BaseUnityPlugin
     private string ModelFor(PlayerAvatar a)
     {
         if (a.isLocal) return MyModel;
-        if (!ShowOthers.Value || PetPrefs.Has(PetPrefs.KeyOf(a), 1)) return "";
+        if (!ShowOthers.Value || PetPrefs.Has(PetPrefs.KeyOf(a), PetPrefs.Hide)) return "";
         try
         {
             var owner = a.photonView != null ? a.photonView.Owner : null;
@@ -397,7 +397,7 @@ public class Plugin : BaseUnityPlugin
     // 气泡里的字：录音 → 思考 → 本地文字 → 远端回复
     internal static string BubbleTextOf(PetFollower f)
     {
-        if (f.Owner != null && !f.Owner.isLocal && PetPrefs.Has(PetPrefs.KeyOf(f.Owner), 4))
+        if (f.Owner != null && !f.Owner.isLocal && PetPrefs.Has(PetPrefs.KeyOf(f.Owner), PetPrefs.Text))
             return null;                                             // 别人的宠物被屏蔽 → 不冒泡
         bool localRecording = f.Ai != null && f.Ai.Recording;
         if (localRecording || f.NetRecording) return "● REC";       // 录音中
