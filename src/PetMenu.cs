@@ -517,7 +517,7 @@ namespace PetCompanion
             Sidebar(side);
             SaveButton(side);
 
-            Content(new Rect(side.xMax + 28, panel.y + 22, w - 210 - RowH, h - 44));
+            Content(new Rect(side.xMax + 28, panel.y + 22, w - 210 - 56, h - 44));
         }
 
         static void Sidebar(Rect side)
