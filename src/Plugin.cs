@@ -132,7 +132,7 @@ public class Plugin : BaseUnityPlugin
         MenuKey = LangHost.B("keyMenu", KeyCode.F4);
         // Called after every LangHost.B binding above.
         LangHost.Finish();
-        Log.LogInfo("Pet Companion 1.3.4 loaded, models: " + string.Join(", ", Models.List()));
+        Log.LogInfo("Pet Companion " + Version + " loaded, models: " + string.Join(", ", Models.List()));
     }
 
     private void Update()
