@@ -210,7 +210,7 @@ namespace PetCompanion
                 case GestureKind.Shake:
                     P.Head += new V3(0f, (float)System.Math.Sin(t * 10.0) * 30f * w, 0f);
                     break;
-                case GestureKind.Laugh:
+                case GestureKind.Shrug:
                     MixArm(0, 4f, 30f, 80f, w);
                     MixArm(1, 4f, 30f, 80f, w);
                     _shrug[0] = _shrug[1] = 12f * w;
@@ -231,13 +231,13 @@ namespace PetCompanion
                     MixArm(0, 18f, 6f, 20f, w);
                     MixArm(1, 18f, 6f, 20f, w);
                     break;
-                case GestureKind.Shrug:
+                case GestureKind.Think:
                     Palm(0, new V3(-0.5f, 0.5f, 0.6f), w);
                     MixArm(0, 55f, -10f, 130f, w);
                     MixArm(1, 30f, -8f, 100f, w);
                     P.Head += new V3(6f * w, 0f, 8f * w);
                     break;
-                case GestureKind.Point:
+                case GestureKind.Cower:
                     P.Spine += new V3(20f * w, 0f, 0f);
                     P.Chest += new V3(15f * w, 0f, 0f);
                     MixArm(0, 70f, 20f, 110f, w);
@@ -258,7 +258,7 @@ namespace PetCompanion
                     MixArm(0, 70f, 12f + 10f * (float)System.Math.Sin(t * 14.0), 70f, w);
                     MixArm(1, 70f, 12f + 10f * (float)System.Math.Sin(t * 14.0), 70f, w);
                     break;
-                case GestureKind.Think:
+                case GestureKind.Stretch:
                     MixArm(0, 0f, 170f, 5f, w);
                     MixArm(1, 0f, 170f, 5f, w);
                     P.Spine += new V3(-8f * w, 0f, 0f);
@@ -285,8 +285,8 @@ namespace PetCompanion
             bool air = !m.Grounded && !m.Tumbling;
             // At speeds of 0.25 or less the character stands rather than walks.
             bool loco = m.Grounded && !m.Tumbling && m.Speed > 0.25f;
-            // GestureKind.Point carries Gest.Cower, which curls down into a partial crouch.
-            float cower = m.Gesture == GestureKind.Point ? m.GestW * 0.55f : 0f;
+            // Cower curls down into a partial crouch.
+            float cower = m.Gesture == GestureKind.Cower ? m.GestW * 0.55f : 0f;
             _walk = Dmp(_walk, loco ? 1f : 0f, 9f);
             // Run weight follows the Run flag, or ramps from 0 at 2.2 to 1 at 4.4 leg lengths of
             // speed.

@@ -11,7 +11,7 @@ namespace PetCompanion {
   enum Gest : int { None = 0, Wave = 1, Nod = 2, Shake = 3, Shrug = 4, Cheer = 5, Bow = 6, Think = 7, Cower = 8, Dance = 9, Clap = 10, Stretch = 11 }
   // MotionGen's names for the Gest values that MotionIn.Gesture carries.
   static class GestureKind {
-    internal const int None = 0, Wave = 1, Nod = 2, Shake = 3, Laugh = 4, Cheer = 5, Bow = 6, Shrug = 7, Point = 8, Dance = 9, Clap = 10, Think = 11;
+    internal const int None = 0, Wave = 1, Nod = 2, Shake = 3, Shrug = 4, Cheer = 5, Bow = 6, Think = 7, Cower = 8, Dance = 9, Clap = 10, Stretch = 11;
   }
 
   struct MotionIn {
