@@ -592,10 +592,10 @@ internal sealed class Humanoid
         float planar = vf.magnitude;
         Weights(inp, planar);
         Motion(inp);
-        // Stride cycles per second. The speed is divided by scale, with HipDrop as the floor for a
+        // Stride cycles per second. The speed is divided by scale, with 0.05 as the floor for a
         // zero scale, then clamped to 0.6..1.9. For example, 3 m/s at scale 1 gives 2, clamped to
         // 1.9.
-        float spd = Mathf.Clamp(planar / Mathf.Max(HipDrop, inp.Scale) / 1.5f, 0.6f, 1.9f);
+        float spd = Mathf.Clamp(planar / Mathf.Max(0.05f, inp.Scale) / 1.5f, 0.6f, 1.9f);
         // The pose order matters. Weights and Motion feed everything after them. Legs and Upper
         // assign rotations outright. Lively and Gestures multiply onto those. Hang slerps last, so
         // it wins. Moving an additive step before Upper would have its work overwritten.
@@ -676,9 +676,9 @@ internal sealed class Humanoid
         // The left leg runs half a cycle behind the right.
         float lr = Leg(ThR, KnR, FtR, _phase),
             ll = Leg(ThL, KnL, FtL, _phase + Mathf.PI);
-        // 0.11 is Ankle + HipDrop, so a fully straight leg gives exactly StandY. In the air,
+        // With Ankle and HipDrop added, a fully straight leg gives exactly StandY. In the air,
         // tucked or hanging, the hips stop following the legs and go back to StandY.
-        float target = Mathf.Lerp(0.11f + Mathf.Max(lr, ll), StandY, Mathf.Max(Mathf.Max(_air, _tuck), _hang));
+        float target = Mathf.Lerp(Ankle + HipDrop + Mathf.Max(lr, ll), StandY, Mathf.Max(Mathf.Max(_air, _tuck), _hang));
         float bob = Mathf.Sin(_phase), idle = 1f - _walk;
         // A little weight shift on one hip from time to time, when standing still.
         float shift = Mathf.Sin(Time.time * 0.9f);
