@@ -163,14 +163,14 @@ internal static class BodyClone
 
         // The talker's Ex eyes, brow and mouth are enum int fields the
         // voice pipeline writes each frame; recorded once here, replayed
-        // onto the clone's own renderers every frame in Body.cs.
+        // onto the clone's own renderers every frame by PetFace.
         var face = PetFace.Capture(model.GetComponentInChildren<PlayerExpression>(true));
 
         // Jaw: PlayerAvatarTalkAnimation.Update() drives the raw voice
         // volume straight onto the jaw's Z rotation. The clone's talk
         // component is never Setup (no voice chat link), so its volume is
         // dead air and its jaw sat frozen closed. Redriven from the pet's
-        // own voice in Body.cs instead.
+        // own voice in PetMouth instead.
         var talk = model.GetComponentInChildren<PlayerAvatarTalkAnimation>(true);
         var jaw = talk != null && talk.objectToRotate != null
             ? talk.objectToRotate.transform : null;
@@ -182,7 +182,7 @@ internal static class BodyClone
         // frame by PlayerAvatarRightArm/LeftArm from the real player's held
         // state and left alone when false, so the clone's own arms stay in
         // the tucked pose and the body looks yanked back. Recorded here and
-        // redriven from the pet's own carry/held state in Body.cs, which
+        // redriven from the pet's own carry/held state in PetPose, which
         // tweens in/out symmetric to the vanilla update.
         var rArm = model.GetComponentInChildren<PlayerAvatarRightArm>(true);
         var lArm = model.GetComponentInChildren<PlayerAvatarLeftArm>(true);

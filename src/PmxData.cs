@@ -199,7 +199,7 @@ namespace PetCompanion
             }
         }
 
-        // Bone index -> humanoid name. The first bone of each role wins; hips is then the
+        // Humanoid name -> bone index. The first bone of each role wins; hips is then the
         // bone found by Common, when there is one.
         internal static Dictionary<string, int> Map(PmxBone[] bones)
         {
