@@ -613,8 +613,8 @@ namespace PetCompanion
                 // the origin.
                 Nodes[i].localPosition = Pmx.Rest[i] - (parented ? Pmx.Rest[p] : Vector3.zero);
             }
-            // _humanBones must be set before the renderer and the passes below, because Bone, Appends and
-            // Iks all read it. Its values are bone indices, which equal indices into Nodes.
+            // _humanBones must be set before the renderer and the passes below, because Bone, Appends
+            // and Iks all read it. Its values are bone indices, which equal indices into Nodes.
             _humanBones = new Dictionary<string, int>(Pmx.Human);
 
             var r = new GameObject("prim").AddComponent<SkinnedMeshRenderer>();
