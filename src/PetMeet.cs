@@ -106,8 +106,8 @@ namespace PetCompanion
             foreach (var e in EnemyDirector.instance.enemiesSpawned)
             {
                 if (e == null || !e.Spawned || e.Enemy == null) continue;
-                var ep = e.Enemy.CenterTransform != null ? e.Enemy.CenterTransform : e.Enemy.transform;
-                var d = Vector3.Distance(ep.position, F.transform.position);
+                var center = e.Enemy.CenterTransform != null ? e.Enemy.CenterTransform : e.Enemy.transform;
+                var d = Vector3.Distance(center.position, F.transform.position);
                 // Only enemies between 8m and 22m away are taunted.
                 if (d < 8f || d > 22f) continue;
                 _tauntCool = Random.Range(30f, 60f);

@@ -87,10 +87,10 @@ namespace PetCompanion
                 // later.
                 _hp[id] = hp;
 
-                var pos = e.Enemy.CenterTransform != null ? e.Enemy.CenterTransform : e.Enemy.transform;
+                var center = e.Enemy.CenterTransform != null ? e.Enemy.CenterTransform : e.Enemy.transform;
                 // The first sighting only records a baseline.
                 if (!seen || hp >= last || _atkCool > 0f) continue;
-                if (Vector3.Distance(pos.position, F.Owner.transform.position) >= 9f) continue;
+                if (Vector3.Distance(center.position, F.Owner.transform.position) >= 9f) continue;
 
                 // 7s means 35 ticks. Once set, it stops any other enemy firing this tick.
                 _atkCool = 7f; // keeps gaps between events
@@ -108,9 +108,9 @@ namespace PetCompanion
             {
                 if (e == null || !e.Spawned || e.Enemy == null || e.Enemy.TargetPlayerAvatar != F.Owner) continue;
                 var st = e.Enemy.CurrentState;
-                var pos = e.Enemy.CenterTransform != null ? e.Enemy.CenterTransform : e.Enemy.transform;
+                var center = e.Enemy.CenterTransform != null ? e.Enemy.CenterTransform : e.Enemy.transform;
                 if (st != EnemyState.Chase && st != EnemyState.ChaseBegin) continue;
-                if (Vector3.Distance(pos.position, F.Owner.transform.position) >= 12f) continue;
+                if (Vector3.Distance(center.position, F.Owner.transform.position) >= 12f) continue;
                 // Only the first chasing enemy within range counts. The cooldown applies whatever
                 // the outcome.
                 _chaseCool = 18f;
@@ -119,7 +119,7 @@ namespace PetCompanion
                 if (Random.value < 0.3f && !F.Acting)
                 {
                     F.Brain.OnAbandon();
-                    F.StartAct(new ActFlee(pos.position, Random.Range(9f, 16f)));
+                    F.StartAct(new ActFlee(center.position, Random.Range(9f, 16f)));
                     return;
                 }
                 if (Random.value < 0.45f && !F.Acting)

@@ -136,9 +136,9 @@ namespace PetCompanion
             foreach (var e in EnemyDirector.instance.enemiesSpawned)
             {
                 if (e == null || !e.Spawned || e.Enemy == null) continue;
-                var pos = e.Enemy.CenterTransform != null ? e.Enemy.CenterTransform : e.Enemy.transform;
-                float d = Vector3.Distance(pos.position, F.Owner.transform.position);
-                if (d < bestDist) { bestDist = d; best = pos.position; name = Names.Enemy(e); }
+                var center = e.Enemy.CenterTransform != null ? e.Enemy.CenterTransform : e.Enemy.transform;
+                float d = Vector3.Distance(center.position, F.Owner.transform.position);
+                if (d < bestDist) { bestDist = d; best = center.position; name = Names.Enemy(e); }
             }
             return best;
         }
