@@ -245,7 +245,7 @@ internal sealed class PetVoice
 
 	private void Tune()
 	{
-		if (!(_src == null))
+		if (_src != null)
 		{
 			// Speed is applied as the AudioSource pitch, which also raises the tone. The base
 			// frequency is divided by speed to offset that: Pit 1.0 at Spd 1.25 gives
@@ -367,7 +367,7 @@ internal sealed class PetVoice
 	{
 		// This is a one-shot diagnostic fired about 1.5 s after speaking. Resetting _checkAt to 0
 		// keeps it from repeating.
-		if (!(_checkAt <= 0f) && !(Time.time < _checkAt) && !(_src == null))
+		if (!(_checkAt <= 0f) && !(Time.time < _checkAt) && _src != null)
 		{
 			_checkAt = 0f;
 			Plugin.Log.LogInfo("Pet voice check: playing=" + _src.isPlaying + " volume=" + _src.volume + " mixer=" + ((_src.outputAudioMixerGroup != null) ? _src.outputAudioMixerGroup.name : "none") + " active=" + _src.gameObject.activeInHierarchy + " speaking=" + (_tts != null && _tts.isSpeaking));
